@@ -1,0 +1,12 @@
+namespace Evvilio.Utils;
+
+public class DateUtils
+{
+    public static DateTime DateFromDouble(double value)
+    {
+        DateTime dateTime = new DateTime();
+        // Counts seconds from DateTime.MinValue (year 1), not from the Unix epoch; for example
+        // 86400 gives 2 January of year 1.
+        return dateTime.AddSeconds(value);
+    }
+}

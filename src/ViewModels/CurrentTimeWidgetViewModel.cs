@@ -1,0 +1,116 @@
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Evvilio.Models;
+using Evvilio.Utils;
+using Evvilio.Views;
+using Evvilio.Views.Widgets;
+using System;
+using System.Threading.Tasks;
+
+namespace Evvilio.ViewModels
+{
+    /// <summary>
+    /// Dashboard widget showing the elapsed race timer.
+    /// </summary>
+    public class CurrentTimeWidgetViewModel : WidgetBaseViewModel<Race>
+    {
+        #region Atributos
+        /// <summary>
+        /// Elemento de carrera a mostrar
+        /// </summary>
+        private Race _race;
+        /// <summary>
+        /// Comando principal de carga del ViewModel
+        /// </summary>
+        public Command LoadItemsCommand { get; set; }
+        /// <summary>
+        /// Not read anywhere in this class.
+        /// </summary>
+        public double BestTime;
+        #endregion
+        #region Propiedades
+        /// <summary>
+        /// Main content grid
+        /// </summary>
+        private ContentView Context;
+        #endregion
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public CurrentTimeWidgetViewModel(ContentView context)
+        {
+            this.Context = context;
+            this.LoadItemsCommand = new Command(async () => await ExecuteLoadItemsCommand());
+        }
+
+        public override void Initialize(Race raceData, string ID, long DriverID = -1)
+        {
+            _race = raceData;
+            this.WidgetID = ID;
+            // Data is taken straight from RaceTimer on each Initialize and Update, so it only
+            // changes when Update is called.
+            Data = _race.RaceTimer;
+        }
+
+        public override void Update()
+        {
+            Data = _race.RaceTimer;
+        }
+
+        public override void Clear()
+        {
+            base.Clear();
+            // DateTime.MinValue is the empty value shown after a reset.
+            Data = DateTime.MinValue;
+        }
+
+        /// <summary>
+        /// Método de carga de datos
+        /// </summary>
+        protected override async Task ExecuteLoadItemsCommand()
+        {
+            try
+            {
+                await LoadData();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Método de carga de datos
+        /// </summary>
+        public async Task LoadData()
+        {
+            #region Control de concurrencia
+            //Si ya hay una tarea en ejecución, no hacer nada
+            if (IsBusy)
+            {
+                return;
+            }
+            //Marcar en ejecución antes de la carga
+            this.IsBusy = true;
+            #endregion
+
+            try
+            {
+                #region Preparar la carga de datos
+                #endregion
+
+                #region Carga de datos
+
+                #endregion
+            }
+            #region Fin de la tarea de carga
+            finally
+            {
+                //Terminó la tarea de carga
+                this.IsBusy = false;
+
+            }
+            #endregion
+        }
+
+    }
+}

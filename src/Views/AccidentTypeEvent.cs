@@ -1,0 +1,13 @@
+using System;
+using System.Timers;
+
+namespace Evvilio.Views
+{
+    /// <summary>
+    /// Carries the kind of track accident reported during a race.
+    /// </summary>
+    public class AccidentTypeEvent
+    {
+        public AccidentType Type { get; set; }
+    }
+}

@@ -1,0 +1,64 @@
+using Evvilio.Models;
+using System.Threading.Tasks;
+namespace Evvilio.Views;
+
+public partial class PenaltyPage
+{
+	/// <summary>
+	/// Completed only by OK; Cancel pops the popup without setting a result, so an awaiter of
+	/// PopupClosedTask keeps waiting after a cancel.
+	/// </summary>
+	TaskCompletionSource<Penalty> _taskCompletionSource;
+	List<Drivers> drivers;
+
+	public Task<Penalty> PopupClosedTask => _taskCompletionSource.Task;
+	
+
+	public PenaltyPage(List<Drivers> _drivers)
+	{
+		InitializeComponent();
+
+		drivers = _drivers;
+
+		pickerDriver.ItemsSource = drivers;
+		pickerDriver.SelectedIndex = 0;
+		_taskCompletionSource = new();
+	}
+
+	async void Button_Clicked(System.Object sender, System.EventArgs e)
+	{
+		MessagingCenter.Send<object>(this, "HideOsNavigationBar");
+		await Mopups.Services.MopupService.Instance.PopAsync();
+    }
+
+    private async void pickerDriver_SelectedIndexChanged(object sender, EventArgs e)
+    {
+    }
+
+
+    private async void btnOk_Clicked(object sender, EventArgs e)
+    {
+		// SelectedIndex is -1 when the driver list is empty, so this indexing throws.
+		var driverSelected = drivers[pickerDriver.SelectedIndex];
+		// Drive-through is the fallback when neither Lap nor DQF is checked, matching its
+		// IsChecked default.
+		var penaltyType = PenaltyType.DriveThrough;
+		if (radioLap.IsChecked)
+		{
+            penaltyType = PenaltyType.Lap;
+        }
+        else if (radioDQF.IsChecked)
+        {
+            penaltyType = PenaltyType.DQF;
+        }
+		Penalty penalty = new Penalty
+		{
+			ID = driverSelected.ID,
+			Type = penaltyType
+		};
+		// SetResult throws if called twice, so a second OK tap before the pop finishes would fail.
+		_taskCompletionSource.SetResult(penalty);
+		MessagingCenter.Send<object>(this, "HideOsNavigationBar");
+		await Mopups.Services.MopupService.Instance.PopAsync();
+    }
+}

@@ -1,0 +1,18 @@
+using Mopups.Pages;
+using Evvilio.Resources.Scripting.BusinessLogic;
+
+namespace Evvilio.Views.QuickTourSteps;
+
+public partial class RaceQuickTourStep5PopUp : BaseQuickTourPage, IQuickTourLauncher
+{
+    public RaceQuickTourStep5PopUp()
+    {
+        InitializeComponent();
+    }
+
+    public Task LaunchAsync()
+    {
+        // The second argument, false, pushes this pop-up without any animation.
+        return Mopups.Services.MopupService.Instance.PushAsync(this, false);
+    }
+}
