@@ -65,7 +65,7 @@ public partial class App : Application {
             }
 
             var ctrlWidget = new WidgetController();
-            List<WidgetDB> lstWidgets = ctrlWidget.GetList().Result;
+            List<WidgetProfileDB> lstWidgets = ctrlWidget.GetList().Result;
 
             // A default profile is created only when no widgets exist, so user layouts are never
             // overwritten.

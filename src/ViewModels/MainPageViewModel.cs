@@ -443,7 +443,7 @@ namespace Evvilio.ViewModels
                     if (ConnectedControl())
                     {
                         CarController ct = new CarController();
-                        List<CarDB> listocars = await ct.GetSyncList();
+                        List<Models.Car> listocars = await ct.GetSyncList();
                         if (listocars.Count <= 0)
                         {
                             await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_Ups"), ResourceManagerHelper.GetTranslation("General_NoCars"), false, true));
@@ -464,7 +464,7 @@ namespace Evvilio.ViewModels
                         if (ConnectedControl())
                         {
                             CarController ct = new CarController();
-                            List<CarDB> listocars = await ct.GetSyncList();
+                            List<Models.Car> listocars = await ct.GetSyncList();
                             if (listocars.Count <= 0)
                             {
                                 await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_Ups"), ResourceManagerHelper.GetTranslation("General_NoCarsSync"), false, true));
@@ -485,7 +485,7 @@ namespace Evvilio.ViewModels
                     if (ConnectedControl())
                     {
                         CarController ct = new CarController();
-                        List<CarDB> listocars = await ct.GetSyncList();
+                        List<Models.Car> listocars = await ct.GetSyncList();
                         if (listocars.Count <= 0)
                         {
                             await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_Ups"), ResourceManagerHelper.GetTranslation("General_NoCars"), false, true));

@@ -98,7 +98,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         // A saved row replaces the whole config with the stored JSON, so none of
                         // the defaults below apply to it. The defaults are used only when no row
@@ -175,7 +175,7 @@ namespace Evvilio.ViewModels
                     {
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode); ;
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode)); ;
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -201,7 +201,7 @@ namespace Evvilio.ViewModels
                     {
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -234,7 +234,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -262,7 +262,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -291,7 +291,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -342,7 +342,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode); ;
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode)); ;
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -379,7 +379,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -410,7 +410,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -435,7 +435,7 @@ namespace Evvilio.ViewModels
                     {
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
@@ -465,7 +465,7 @@ namespace Evvilio.ViewModels
 
                         RaceConfig config = new RaceConfig();
                         RaceConfigController configController = new RaceConfigController();
-                        RaceConfigDB configDB = await configController.Get(mode);
+                        RaceConfigDB configDB = await configController.Get(int.Parse(mode));
 
                         if (configDB != null) config = JsonConvert.DeserializeObject<RaceConfig>(configDB.Config);
                         else
