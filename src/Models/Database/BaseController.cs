@@ -11,14 +11,28 @@ namespace Evvilio.Models.Database;
 public abstract class BaseController
 {
     const string FileName = "evvilio.db3";
+    static readonly object gate = new();
     static SQLiteAsyncConnection connection;
-    static readonly ConcurrentDictionary<Type, Task> tables = new();
+    static ConcurrentDictionary<Type, Task> tables;
 
     protected static async Task<SQLiteAsyncConnection> Db<T>() where T : new()
     {
-        connection ??= new SQLiteAsyncConnection(Path.Combine(FileSystem.AppDataDirectory, FileName));
-        await tables.GetOrAdd(typeof(T), _ => connection.CreateTableAsync<T>()).ConfigureAwait(false);
-        return connection;
+        var path = Path.Combine(FileSystem.AppDataDirectory, FileName);
+        SQLiteAsyncConnection db;
+        ConcurrentDictionary<Type, Task> made;
+        lock (gate)
+        {
+            // A new app-data folder (a test's own) opens the database file found there.
+            if (connection?.DatabasePath != path)
+            {
+                connection = new SQLiteAsyncConnection(path);
+                tables = new();
+            }
+            db = connection;
+            made = tables;
+        }
+        await made.GetOrAdd(typeof(T), _ => db.CreateTableAsync<T>()).ConfigureAwait(false);
+        return db;
     }
 
     protected static async Task<AsyncTableQuery<T>> Table<T>() where T : new()
