@@ -11,15 +11,11 @@ namespace CommunityToolkit.Maui.Alerts
 
         public string Text { get; init; }
 
-        public Action Action { get; init; }
-
         public string ActionButtonText { get; init; }
 
         public TimeSpan Duration { get; init; }
 
         public SnackbarOptions VisualOptions { get; init; }
-
-        public IView Anchor { get; init; }
 
         public static ISnackbar Make(string message, Action action = null, string actionButtonText = "OK", TimeSpan? duration = null,
             SnackbarOptions visualOptions = null, IView anchor = null)
@@ -27,11 +23,9 @@ namespace CommunityToolkit.Maui.Alerts
             return new Snackbar
             {
                 Text = message,
-                Action = action,
                 ActionButtonText = actionButtonText,
                 Duration = duration ?? TimeSpan.FromSeconds(3),
-                VisualOptions = visualOptions ?? new SnackbarOptions(),
-                Anchor = anchor
+                VisualOptions = visualOptions ?? new SnackbarOptions()
             };
         }
 
