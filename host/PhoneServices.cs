@@ -1,0 +1,72 @@
+using System.Reflection;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Media;
+using Microsoft.Maui.Networking;
+using Microsoft.Maui.Storage;
+
+namespace Evvilio.Host;
+
+// What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the
+// preferences and app version (under VersionTracking), speech and the browser. Speech and the browser are
+// printed where a phone would speak or open them.
+sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser
+{
+    readonly Dictionary<string, object> preferences = new();
+
+    public string DataFolder { get; set; }
+
+    public string AppDataDirectory => DataFolder;
+    public string CacheDirectory => Directory.CreateDirectory(Path.Combine(DataFolder, "cache")).FullName;
+    public Task<Stream> OpenAppPackageFileAsync(string filename) =>
+        Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
+    public Task<bool> AppPackageFileExistsAsync(string filename) =>
+        Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
+
+    public NetworkAccess NetworkAccess => NetworkAccess.Internet;
+    public IEnumerable<ConnectionProfile> ConnectionProfiles => [ConnectionProfile.WiFi];
+    public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged { add { } remove { } }
+
+    public bool ContainsKey(string key, string sharedName) { lock (preferences) return preferences.ContainsKey(sharedName + "/" + key); }
+    public void Remove(string key, string sharedName) { lock (preferences) preferences.Remove(sharedName + "/" + key); }
+    public void Clear(string sharedName)
+    {
+        lock (preferences)
+            foreach (var key in preferences.Keys.Where(k => k.StartsWith(sharedName + "/")).ToList())
+                preferences.Remove(key);
+    }
+    public void Set<T>(string key, T value, string sharedName) { lock (preferences) preferences[sharedName + "/" + key] = value; }
+    public T Get<T>(string key, T defaultValue, string sharedName)
+    {
+        lock (preferences)
+            return preferences.TryGetValue(sharedName + "/" + key, out var value) && value is T t ? t : defaultValue;
+    }
+
+    public string PackageName => "com.evvilio.app";
+    public string Name => "Evvilio";
+    public Version Version => Assembly.Load("Evvilio").GetName().Version;
+    public string VersionString => Version.ToString(3);
+    public string BuildString => Version.Revision.ToString();
+    public void ShowSettingsUI() { }
+    public AppTheme RequestedTheme => AppTheme.Light;
+    public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
+    public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+
+    public Task<IEnumerable<Locale>> GetLocalesAsync() =>
+        Task.FromResult<IEnumerable<Locale>>([NewLocale("en", "US", "English"), NewLocale("es", "ES", "Español")]);
+
+    public Task SpeakAsync(string text, SpeechOptions options = null, CancellationToken cancelToken = default)
+    {
+        Console.WriteLine("[speech] " + text);
+        return Task.CompletedTask;
+    }
+
+    public Task<bool> OpenAsync(Uri uri, BrowserLaunchOptions options)
+    {
+        Console.WriteLine("[browser] " + uri);
+        return Task.FromResult(true);
+    }
+
+    static Locale NewLocale(string language, string country, string name) =>
+        (Locale)Activator.CreateInstance(typeof(Locale), BindingFlags.Instance | BindingFlags.NonPublic, null,
+            [language, country, name, language + "-" + country], null);
+}

@@ -1,0 +1,3 @@
+using Evvilio.Host;
+
+PhonePlatform.Install(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Evvilio"));
