@@ -14,6 +14,9 @@ public static class ResourceManagerHelper
         // Resource lookups use the current culture unless Speech is set, which switches to the
         // culture named by GlobalSettings.Language.
         var resourceManager = new ResourceManager("Evvilio.Resources.AppResources", Assembly.GetExecutingAssembly());
+        // The code asks for both "General_ERROR" and "General_Error", and resources cannot hold two
+        // names that differ only in case: one entry serves both.
+        resourceManager.IgnoreCase = true;
 
         try
         {
