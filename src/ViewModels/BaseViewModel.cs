@@ -29,4 +29,11 @@ namespace Evvilio.ViewModels
 
         }
     }
+
+    /// <summary>
+    /// Base of the view models that keep their own list.
+    /// </summary>
+    public abstract class BaseViewModel : MasterViewModel
+    {
+    }
 }

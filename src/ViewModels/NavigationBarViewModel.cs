@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Evvilio.Class.Manager;
 using Evvilio.Views.NavigationBar;
 using System;
 using System.Collections.ObjectModel;

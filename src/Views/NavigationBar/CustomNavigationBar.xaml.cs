@@ -2,8 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Maui.Controls;
-using Evvilio.Constants;
-using Evvilio.Pages;
+using System.Collections.ObjectModel;
 using Evvilio.ViewModels;
 using Button = Microsoft.Maui.Controls.Button;
 
@@ -14,31 +13,30 @@ public partial class CustomNavigationBar : ContentView
 {
     /// <summary>
     /// Top bar shared by the main section pages; the page body goes in through Content, an optional
-    /// strip through BottomContent, and the bar shows the section labels, the highlighted tab and
-    /// the connection icon.
+    /// strip through BottomContent, and the bar shows the back button, the page title and the
+    /// page's command buttons.
     /// </summary>
     public CustomNavigationBar()
     {
         InitializeComponent();
-        // The handler stays subscribed to a static event and is never removed, so each bar created
-        // stays referenced by GeneralSettings.
-        GeneralSettings.OnLanguageChange += UpdateLanguageTexts;
-        UpdateLanguageTexts();
-        // Runs in the constructor, before any binding context is set, so the view model is
-        // normally null here and the offline icon is shown.
-        UpdateBluetoothStatus();
+        viewModel = new NavigationBarViewModel(this);
+        Header.BindingContext = viewModel;
     }
 
-    void UpdateLanguageTexts()
+    private readonly NavigationBarViewModel viewModel;
+
+    /// <summary>
+    /// Sets up the header of a page: back button, title, the buttons on the right and the
+    /// background colour.
+    /// </summary>
+    public void Initialize(bool _showBackButton, string _labelString, ObservableCollection<NavigationBarCommand> _menuBarCommands, Color color = default)
     {
-        lblHome.Text = Helpers.Localization.Get("General_Home");
-        lblCar.Text = Helpers.Localization.Get("General_Cars");
-        lblTracks.Text = Helpers.Localization.Get("General_Tracks");
-        lblMyMenu.Text = Helpers.Localization.Get("General_MyMenu");
-        lblHistory.Text = Helpers.Localization.Get("General_History");
-        lblSuppliers.Text = Helpers.Localization.Get("General_Suppliers");
+        viewModel.HasBackButton = _showBackButton;
+        TitleLabel.Text = _labelString;
+        viewModel.Commands = _menuBarCommands;
+        viewModel.BackgroundColor = color;
     }
-   
+
     public static readonly BindableProperty ContentProperty =
         BindableProperty.Create(nameof(Content), typeof(View), typeof(CustomNavigationBar), null,
             propertyChanged: OnContentChanged);
@@ -63,13 +61,6 @@ public partial class CustomNavigationBar : ContentView
         set => SetValue(BottomContentProperty, value);
     }
 
-    /// <summary>
-    /// Opens the settings page on top of the current Shell navigation stack.
-    /// </summary>
-    async void OnSetupTapped(object sender,EventArgs  e)
-    {
-        await Shell.Current.Navigation.PushAsync(new GeneralSettingsPage());
-    }
     public static readonly BindableProperty HideCenterButtonProperty =
     BindableProperty.Create(
         nameof(HideCenterButton),
@@ -99,119 +90,15 @@ public partial class CustomNavigationBar : ContentView
         control.BottomContentHost.Content = (View)newValue;
     }
     /// <summary>
-    /// Maps the button's StyleId to a tab and raises TabSelected with its integer value; an unknown
-    /// id or a sender that is not a Button falls back to Home.
+    /// Places the new view in ContentHost when that named element exists.
     /// </summary>
-    private void PurchaseClicked(object sender, EventArgs e)
-    {
-        SelectedTab tab = SelectedTab.Home;
-
-        Button button = sender as Button;
-        if (button != null)
-        {
-            switch (button.StyleId)
-            {
-                case "lblHome":
-                    tab = SelectedTab.Home;
-                    break;
-                case "lblCars":
-                    tab = SelectedTab.Cars;
-                    break;
-                case "lblTracks":
-                    tab = SelectedTab.Tracks;
-                    break;
-                case "lblSuppliers":
-                    tab = SelectedTab.Suppliers;
-                    break;
-                case "lblMenu":
-                    tab = SelectedTab.MyMenu;
-                    break;
-                case "lblHistory":
-                    tab = SelectedTab.History;
-                    break;
-            }
-        }
-        GeneralCommand((int)tab);
-
-    }
-
-    /// <summary>
-    /// Places the new view in ContentHost when that named element exists, then refreshes the tab
-    /// colours after a 10 ms delay.
-    /// </summary>
-    static async void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
+    static void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
     {
         var control = (CustomNavigationBar)bindable;
 
         if (control.FindByName("ContentHost") is ContentView host)
         {
             host.Content = (View)newValue;
-            await Task.Delay(10);
-            UpdateColors(control);
-        }
-    }
-
-    private async void OnCart(object sender, TappedEventArgs e)
-    {
-        await Shell.Current.Navigation.PushAsync(new TrackCartsPage());
-    }
-
-    /// <summary>
-    /// Needs a DrivePageViewModel as binding context; any other context makes the loop throw a
-    /// NullReferenceException.
-    /// </summary>
-    static void UpdateColors(CustomNavigationBar control)
-    {
-        SelectedTab selectedTab = SelectedTab.Home;
-
-        foreach(var tabs in (control.BindingContext as DrivePageViewModel).mViewFactoryModel.TabsList)
-        {            
-            // The first tab whose font colour equals the theme's PrimaryColor becomes the view
-            // model's SelectedTab, and the method returns without touching the background colours.
-            if(tabs.FontColor == Helpers.ThemeHelper.GetColor("PrimaryColor"))
-            {
-                (control.BindingContext as DrivePageViewModel).SelectedTab = tabs.Key;
-                return;
-            }
-        }
-        
-         
-        control.Home.BackgroundColor = Helpers.ThemeHelper.GetColor("BackgroundNavigationBar");
-        control.Cars.BackgroundColor = Helpers.ThemeHelper.GetColor("BackgroundNavigationBar");
-        control.Tracks.BackgroundColor = Helpers.ThemeHelper.GetColor("BackgroundNavigationBar");
-
-        control.Suppliers.BackgroundColor = Helpers.ThemeHelper.GetColor("BackgroundNavigationBar");
-        control.MyMenu.BackgroundColor = Helpers.ThemeHelper.GetColor("BackgroundNavigationBar");
-        control.History.BackgroundColor = Helpers.ThemeHelper.GetColor("BackgroundNavigationBar");
-       
-        // selectedTab is still Home here, so this switch always takes the default branch and
-        // highlights Home.
-        switch (selectedTab)
-        {
-            case SelectedTab.Cars:
-                
-                control.Cars.BackgroundColor = Helpers.ThemeHelper.GetColor("SelectedTabBackground");
-                break;
-            case SelectedTab.Tracks:
-                
-                control.Tracks.BackgroundColor = Helpers.ThemeHelper.GetColor("SelectedTabBackground");
-                break;
-            case SelectedTab.Suppliers:
-               
-                control.Suppliers.BackgroundColor = Helpers.ThemeHelper.GetColor("SelectedTabBackground");
-                break;
-            case SelectedTab.MyMenu:
-               
-                control.MyMenu.BackgroundColor = Helpers.ThemeHelper.GetColor("SelectedTabBackground");
-                break;
-            case SelectedTab.History:
-               
-                control.History.BackgroundColor = Helpers.ThemeHelper.GetColor("SelectedTabBackground");
-                break;
-            default:
-                
-                control.Home.BackgroundColor = Helpers.ThemeHelper.GetColor("SelectedTabBackground");
-                break;
         }
     }
 
@@ -219,29 +106,5 @@ public partial class CustomNavigationBar : ContentView
     void GeneralCommand(int index)
     {
         TabSelected?.Invoke(this, index);
-    }
-
-    private void OnTabSelected(object sender, TappedEventArgs e)
-    {
-        // The tap parameter must be an integer string; anything else makes int.Parse throw.
-        int index = int.Parse(e.Parameter.ToString());
-
-        (this.BindingContext as DrivePageViewModel).TapCommand.Execute(index);
-    }
-
-    void UpdateBluetoothStatus()
-    {
-        var viewModel = BindingContext as DrivePageViewModel;
-        // Offline whenever there is no DrivePageViewModel context or its ID reports offline.
-        bool state = viewModel != null && viewModel.ID.isOnline;
-
-        if(state)
-        {
-            imgBluetooth.Source = "bluetooth_online.png";
-        }
-        else
-        {
-            imgBluetooth.Source = "bluetooth_offline.png";
-        }
     }
 }

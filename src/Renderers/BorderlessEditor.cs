@@ -1,0 +1,18 @@
+using Microsoft.Maui.Controls;
+
+namespace Evvilio.Renderers
+{
+    /// <summary>
+    /// Editor drawn without the platform's border or underline; the page's own frame outlines it.
+    /// </summary>
+    public class BorderlessEditor : Editor
+    {
+    }
+
+    /// <summary>
+    /// Search bar drawn without the platform's border.
+    /// </summary>
+    public class BorderlessSearchBar : SearchBar
+    {
+    }
+}
