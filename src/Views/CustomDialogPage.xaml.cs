@@ -21,7 +21,10 @@ namespace Evvilio.Views
         // Propiedad para que PopupNavigation pueda awaitar el resultado
         public Task<bool> PopupClosedTask => _taskCompletionSource.Task;
 
-        public CustomDialogPage(string title, string message, bool IsCancellable = false, bool canDismiss = true)
+        // yesNoBtnVisible and showCancel are other callers' names for IsCancellable; resetMessage,
+        // isMessage and isPhantom ask for the plain dialog.
+        public CustomDialogPage(string title, string message, bool IsCancellable = false, bool canDismiss = true,
+            bool yesNoBtnVisible = false, bool showCancel = false, bool resetMessage = false, bool isMessage = false, bool isPhantom = false)
         {
             InitializeComponent();
 
@@ -30,7 +33,7 @@ namespace Evvilio.Views
             lblTitle.Text = title;
             lblMessage.Text = message;
 
-            if (!IsCancellable)
+            if (!IsCancellable && !yesNoBtnVisible && !showCancel)
             {
                 btnCancel.IsVisible = false;
             }

@@ -1,0 +1,19 @@
+using System.Globalization;
+
+namespace Evvilio.Converters;
+
+/// <summary>
+/// The bound text in capitals.
+/// </summary>
+public class UpperCaseConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        return value?.ToString().ToUpper(culture);
+    }
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
+    {
+        throw new NotSupportedException();
+    }
+}
