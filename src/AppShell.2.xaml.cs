@@ -8,7 +8,7 @@ public partial class AppShell : Shell
     /// <summary>
     /// init the popup dialog for preparing the application
     /// </summary>
-    private async void initializePreparingPopupAsync()
+    private async void OnConnectedEvent(object sender, string id)
     {
         try
         {

@@ -182,7 +182,7 @@ namespace Evvilio.Services {
         /// With a known id, retries every 3 s until connected. With no id, it scans, and BLFound
         /// connects to the first matching track.
         /// </summary>
-        public static async Task Connect(Guid? _deviceID)
+        public static async Task Connect(Guid? _deviceID = null)
         {
             if (autoconnect == true)
                 try
@@ -555,7 +555,7 @@ namespace Evvilio.Services {
         /// Enqueues the framed command. It is written right away only if the queue was empty;
         /// otherwise MessageReceived sends it after the previous reply.
         /// </summary>
-        public static async Task Write(string pare, string msg, string value)
+        public static async Task Write(string pare, string msg, string value = "")
         {
             try
             {
@@ -594,7 +594,7 @@ namespace Evvilio.Services {
         /// Updates the car's local status to match the command, then queues it the same way as
         /// Write, using the car id as the address.
         /// </summary>
-        public static async Task WriteCarSetting(Drivers d, string msg, string value)
+        public static async Task WriteCarSetting(Drivers d, string msg, string value = "")
         {
             try
             {

@@ -4,7 +4,6 @@ using Mopups.Services;
 using Plugin.BLE.Abstractions.Exceptions;
 using Evvilio.Helper;
 using Evvilio.Models;
-using Evvilio.Models.BLE;
 using Evvilio.Models.Database;
 using Evvilio.Services;
 using System.Linq;

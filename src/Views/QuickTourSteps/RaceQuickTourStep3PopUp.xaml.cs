@@ -131,7 +131,7 @@ public partial class RaceQuickTourStep3PopUp : BaseQuickTourPage, IQuickTourLaun
 
                 syncID = syncid;
 
-                List<string> syncTable = BluetoothManager.syncTable;
+                List<Models.SyncTable> syncTable = BluetoothManager.syncTable;
 
 
                 // The reply is split on '-': the part before it becomes the car's sync value, the
