@@ -1,5 +1,5 @@
 using System.Globalization;
-using System.Reflection;
+using Evvilio.Host;
 using Evvilio.Models.Database;
 
 namespace Evvilio.Tests;
@@ -10,7 +10,7 @@ public class DatabaseTests : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "evvilio-db-" + Guid.NewGuid().ToString("N"));
 
-    public DatabaseTests() => TempPlatform.Install(folder);
+    public DatabaseTests() => PhonePlatform.Install(folder);
 
     public void Dispose()
     {
@@ -42,6 +42,19 @@ public class DatabaseTests : IDisposable
         await ctrl.DeleteAll();
         await ctrl.SetDefaultConfig();
         Assert.True((await ctrl.Get()).FirstTimeConfiguredVersionControl);
+    }
+
+    [Fact]
+    public void Config_ReadBlockingOnTheMainThread_AsTheAppStartDoes()
+    {
+        // App reads the settings with .Result on the main thread; the read must not wait for it.
+        var read = Task.Run(() => PhonePlatform.Run(() =>
+        {
+            new ConfigController().SetDefaultConfig().Wait();
+            return Task.FromResult(new ConfigController().Get().Result.Language);
+        }));
+        Assert.True(read.Wait(TimeSpan.FromSeconds(20)));
+        Assert.NotNull(read.Result);
     }
 
     [Fact]
@@ -176,23 +189,5 @@ public class DatabaseTests : IDisposable
         await ctrl.SetActive(second, true);
 
         Assert.Equal("Mine", Assert.Single(await ctrl.GetList(), d => d.Active).Name);
-    }
-}
-
-// Temporary: the host helper's platform part replaces this.
-static class TempPlatform
-{
-    sealed class Fs : IFileSystem
-    {
-        public string AppDataDirectory { get; set; }
-        public string CacheDirectory => AppDataDirectory;
-        public Task<Stream> OpenAppPackageFileAsync(string filename) => throw new NotSupportedException();
-        public Task<bool> AppPackageFileExistsAsync(string filename) => Task.FromResult(false);
-    }
-    static readonly Fs fs = new();
-    public static void Install(string folder)
-    {
-        fs.AppDataDirectory = Directory.CreateDirectory(folder).FullName;
-        typeof(FileSystem).GetMethod("SetCurrent", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, [fs]);
     }
 }
