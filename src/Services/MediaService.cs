@@ -1,0 +1,12 @@
+namespace Evvilio.Services;
+
+/// <summary>Picks a picture from the device's gallery.</summary>
+public class MediaService
+{
+    /// <summary>The picked picture, or null when the user cancels.</summary>
+    public async Task<Stream> GetMediaFromFolder()
+    {
+        var photo = await MediaPicker.Default.PickPhotoAsync();
+        return photo == null ? null : await photo.OpenReadAsync();
+    }
+}
