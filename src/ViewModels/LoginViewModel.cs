@@ -89,6 +89,7 @@ public class LoginViewModel : BaseViewModel<User>
                     rUser.Birthday = userResult.Birthday;
                     rUser.FirstName = userResult.FirstName;
                     rUser.Image = userResult.Image;
+                    rUser.Email = userResult.Email;
 
                     rUser.pwdhass = CryptoProvider.Base64Encode($"{rUser.UserName};{(Data as UserLogin).Password.ToString()}");
 

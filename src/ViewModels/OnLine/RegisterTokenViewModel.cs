@@ -124,15 +124,15 @@ public class RegisterTokenViewModel : MasterViewModel
                 await Context.Navigation.PopToRootAsync();
                 await MopupService.Instance.PushAsync(new CustomDialogPage(Helper.ResourceManagerHelper.GetTranslation("SettingsPage_12", false),
                     Helper.ResourceManagerHelper.GetTranslation("RegisterPage_27", false),
-                    showCancel:false,
-                    resetMessage:true), true);
+                    false,
+                    true), true);
             }
             else
             {
                 await MopupService.Instance.PushAsync(new CustomDialogPage(Helper.ResourceManagerHelper.GetTranslation("General_ERROR", false), 
                     Helper.ResourceManagerHelper.GetTranslation("RegisterPage_28", false), 
-                    showCancel:false, 
-                    resetMessage:true), true);
+                    false, 
+                    true), true);
             }
         }
         catch (Exception e)
@@ -141,8 +141,8 @@ public class RegisterTokenViewModel : MasterViewModel
             // general failure message.
             await MopupService.Instance.PushAsync(new CustomDialogPage(Helper.ResourceManagerHelper.GetTranslation("General_ERROR", false), 
                 Helper.ResourceManagerHelper.GetTranslation("RegisterPage_25", false), 
-                showCancel:false, 
-                resetMessage:true), true);
+                false, 
+                true), true);
         }
         finally
         {

@@ -49,6 +49,9 @@ namespace Evvilio.ViewModels.Online
             // Fields start empty and the terms box unchecked, so an untouched form fails the
             // checks in Next.
             Data = new Profile(){
+                UserName = string.Empty,
+                FirstName = string.Empty,
+                EmailRepeat = string.Empty,
                 NameSurname =string.Empty,
                 Birthday = DateTime.Now,
                 Password = string.Empty,

@@ -209,7 +209,8 @@ namespace Evvilio.ViewModels.Online
         }
         public void Init()
         {
-            
+            ListTracks = new ObservableCollection<Track_Ranking>();
+            ListFriends = new ObservableCollection<Friend_Comparative>();
         }
 
         public UserProfileViewModel(ContentPage v, string USERID, bool myProfile = true)
@@ -399,7 +400,7 @@ namespace Evvilio.ViewModels.Online
         {
             try
             {
-                CustomDialogPage popup = new CustomDialogPage("Eliminar", "Se eliminará a tu lista de amigos");
+                CustomDialogPage popup = new CustomDialogPage("Eliminar", "Se eliminará a tu lista de amigos", true);
                 await MopupService.Instance.PushAsync(popup);
                 bool result = await popup.PopupClosedTask;
 
@@ -513,7 +514,7 @@ namespace Evvilio.ViewModels.Online
         /// </summary>
         async Task CloseSession()
         {
-            CustomDialogPage popup = new CustomDialogPage("Cerrar Sesión", "¿Está seguro de cerrar la sesión?");
+            CustomDialogPage popup = new CustomDialogPage("Cerrar Sesión", "¿Está seguro de cerrar la sesión?", true);
             await MopupService.Instance.PushAsync(popup);
             bool result = await popup.PopupClosedTask;
 
@@ -540,7 +541,7 @@ namespace Evvilio.ViewModels.Online
         {
             try
             {
-                CustomDialogPage popup = new CustomDialogPage(ResourceManagerHelper.GetTranslation("CarPage_DeleteDescription"), ResourceManagerHelper.GetTranslation("UserPage_16"));
+                CustomDialogPage popup = new CustomDialogPage(ResourceManagerHelper.GetTranslation("CarPage_DeleteDescription"), ResourceManagerHelper.GetTranslation("UserPage_16"), true);
                 await MopupService.Instance.PushAsync(popup);
                 bool result = await popup.PopupClosedTask;
 
