@@ -53,20 +53,21 @@ namespace Evvilio.Views
                     support.Message = txtBody.Text;
 
                     ServiceConnect<bool> service = new ServiceConnect<bool>();
-                    // The result of the post is not read, so the success dialog shows whenever the
-                    // call returns without throwing.
-                    await service.PostDataAsync("api/Support/SendMail", JsonConvert.SerializeObject(support), true);
-
-                    await MopupService.Instance.PushAsync(new CustomDialogPage
-                        (
-                            ResourceManagerHelper.GetTranslation("CustomDialogPage_2", false),
-                            ResourceManagerHelper.GetTranslation("Support_1", false),
-                            false,
-                            true
-                        ), true);
-                    // The return keeps the no-connection dialog from also showing. This popup
-                    // stays open under the pushed dialog.
-                    return;
+                    // Only a request the server accepts shows the success dialog; a refused one
+                    // falls through to the failure dialog below.
+                    if (await service.PostDataAsync("api/Support/SendMail", JsonConvert.SerializeObject(support), true))
+                    {
+                        await MopupService.Instance.PushAsync(new CustomDialogPage
+                            (
+                                ResourceManagerHelper.GetTranslation("CustomDialogPage_2", false),
+                                ResourceManagerHelper.GetTranslation("Support_1", false),
+                                false,
+                                true
+                            ), true);
+                        // The return keeps the failure dialog from also showing. This popup
+                        // stays open under the pushed dialog.
+                        return;
+                    }
                 }
 
                 await MopupService.Instance.PushAsync(new CustomDialogPage
