@@ -119,6 +119,7 @@ public class OnlineTutorialViewModel : BaseViewModel<OnBoardingModel>
         // Setting this flag before updating is what marks the tutorial as seen, so the app can
         // tell the online intro was already shown.
         config.FirstTimeOnline = true;
+        Evvilio.Clases.GlobalSettings.FirstTimeOnline = true;
         await _configController.Update(config);
 
         // Closes the modal only after the config update has been awaited, so the completion flag

@@ -453,7 +453,7 @@ namespace Evvilio.ViewModels.Online
                     if (stream != null)
                     {
                         byte[] byteArray = new byte[stream.Length];
-                        await stream.ReadAsync(byteArray, 0, Convert.ToInt32(stream.Length - 1));
+                        await stream.ReadAsync(byteArray, 0, Convert.ToInt32(stream.Length));
                         // The preview factory wraps the copied byte array. A new MemoryStream is
                         // produced each time the image source asks for one, independent of the
                         // picker stream.
