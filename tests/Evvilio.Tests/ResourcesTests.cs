@@ -26,6 +26,28 @@ public class ResourcesTests
     static string Translate(string key) => (string)new TranslateExtension { Text = key }.ProvideValue(null);
 
     [Fact]
+    public void CsKey_ResolvesInEnglishAndSpanish_SpeechInTheAppLanguage()
+    {
+        Assert.Equal("Drivers", InCulture("en-US", () => ResourceManagerHelper.GetTranslation("DriversPage_Title")));
+        Assert.Equal("Pilotos", InCulture("es-ES", () => ResourceManagerHelper.GetTranslation("DriversPage_Title")));
+        Assert.Equal("Error", InCulture("es-ES", () => ResourceManagerHelper.GetTranslation("General_Error")));
+
+        string language = Evvilio.Clases.GlobalSettings.Language;
+        try
+        {
+            Evvilio.Clases.GlobalSettings.Language = "es-ES";
+            Assert.Equal("Última vuelta", InCulture("en-US", () => ResourceManagerHelper.GetTranslation("RaceManagerViewModel_3", true)));
+            // A culture name that does not exist falls back to the thread's culture.
+            Evvilio.Clases.GlobalSettings.Language = "no such culture";
+            Assert.Equal("Última vuelta", InCulture("es-ES", () => ResourceManagerHelper.GetTranslation("RaceManagerViewModel_3", true)));
+        }
+        finally
+        {
+            Evvilio.Clases.GlobalSettings.Language = language;
+        }
+    }
+
+    [Fact]
     public void XamlKey_ResolvesInEnglishAndSpanish()
     {
         Assert.Equal("Cancel", InCulture("en-US", () => Translate("General_Cancel")));
