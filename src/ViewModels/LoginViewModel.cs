@@ -1,7 +1,6 @@
 using Mopups.Services;
 using Newtonsoft.Json;
 using Evvilio.Controls;
-using Evvilio.Enums;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;

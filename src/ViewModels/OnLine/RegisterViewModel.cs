@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui;
 using Evvilio.Controls;
-using Evvilio.Enumerables;
 using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Services;
