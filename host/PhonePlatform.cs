@@ -8,9 +8,10 @@ using Microsoft.Maui.Storage;
 namespace Evvilio.Host;
 
 // What a phone's platform gives the app before it starts: the main thread (its dispatcher, its
-// SynchronizationContext and MainThread's hook, one loop for posted work and timers) and the Essentials
-// services that throw on plain net10.0. The host and the tests install it the same way.
-public static class PhonePlatform
+// SynchronizationContext and MainThread's hook, one loop for posted work and timers), the Essentials
+// services that throw on plain net10.0, the push service the app asks DependencyService for, and the
+// snackbar drawn (printed). The host and the tests install it the same way.
+public static partial class PhonePlatform
 {
     static readonly object gate = new();
     static MainLoop loop;
@@ -36,6 +37,9 @@ public static class PhonePlatform
             SetInternal(typeof(AppInfo), "SetCurrent", services);
             SetInternal(typeof(TextToSpeech), "SetDefault", services);
             SetInternal(typeof(Browser), "SetDefault", services);
+            DependencyService.RegisterSingleton<Evvilio.Services.IFirebaseAnalyticsService>(services);
+            CommunityToolkit.Maui.Alerts.Snackbar.Shown += (bar, _) =>
+                Console.WriteLine("[snackbar] " + ((CommunityToolkit.Maui.Alerts.Snackbar)bar).Text);
         }
     }
 

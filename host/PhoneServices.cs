@@ -7,9 +7,10 @@ using Microsoft.Maui.Storage;
 namespace Evvilio.Host;
 
 // What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the
-// preferences and app version (under VersionTracking), speech and the browser. Speech and the browser are
-// printed where a phone would speak or open them.
-sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser
+// preferences and app version (under VersionTracking), speech, the browser and the push topics. Speech, the
+// browser and the topics are printed where a phone would speak, open or subscribe.
+sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser,
+    Evvilio.Services.IFirebaseAnalyticsService
 {
     readonly Dictionary<string, object> preferences = new();
 
@@ -65,6 +66,9 @@ sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo,
         Console.WriteLine("[browser] " + uri);
         return Task.FromResult(true);
     }
+
+    public void SubscribeFCMToDiscount() => Console.WriteLine("[push] subscribed to the discount topic");
+    public void UnSubscribeFCMToDiscount() => Console.WriteLine("[push] unsubscribed from the discount topic");
 
     static Locale NewLocale(string language, string country, string name) =>
         (Locale)Activator.CreateInstance(typeof(Locale), BindingFlags.Instance | BindingFlags.NonPublic, null,

@@ -1,0 +1,56 @@
+using Mopups.Services;
+
+namespace Evvilio.Host;
+
+// The typed commands that touch the screen; each runs on the main thread and returns an error or null.
+static class Commands
+{
+    public static string Run(string command, string name, string rest)
+    {
+        if (command == "show")
+            return null;
+        if (command == "back")
+            return Back();
+        if (name == null)
+            return "usage: show | tap NAME-or-TEXT | type NAME TEXT | pick NAME INDEX | toggle NAME | item LIST INDEX | back | wait SECONDS | track TEXT | quit";
+        var element = Screen.Find(command == "tap" && rest != null ? name + " " + rest : name);
+        if (element == null)
+            return "nothing named or showing \"" + name + "\"";
+        int.TryParse(rest, out int index);
+        switch (command)
+        {
+            case "tap":
+                return Screen.Tap(element) ? null : name + " cannot be tapped now";
+            case "type" when element is InputView input:
+                input.Text = rest ?? "";
+                return null;
+            case "pick" when element is Picker picker && index >= 0 && index < picker.Items.Count:
+                picker.SelectedIndex = index;
+                return null;
+            case "toggle" when element is Switch toggle:
+                toggle.IsToggled = !toggle.IsToggled;
+                return null;
+            case "toggle" when element is CheckBox check:
+                check.IsChecked = !check.IsChecked;
+                return null;
+            case "item":
+                return Screen.TapItem(element, index) ? null : "no item " + rest + " to tap in " + name;
+        }
+        return "cannot " + command + " " + name;
+    }
+
+    // The phone's back button: closes the top popup (unless it refuses), else the open flyout, else goes back.
+    static string Back()
+    {
+        if (PhonePlatform.Popups.LastOrDefault() is { } popup)
+        {
+            if (!popup.SendBackButtonPressed())
+                MopupService.Instance.PopAsync();
+        }
+        else if (PhonePlatform.Window?.Page is Shell { FlyoutIsPresented: true } shell)
+            shell.FlyoutIsPresented = false;
+        else
+            PhonePlatform.Window?.Page?.SendBackButtonPressed();
+        return null;
+    }
+}

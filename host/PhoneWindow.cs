@@ -1,0 +1,80 @@
+using Microsoft.Maui.Hosting;
+
+namespace Evvilio.Host;
+
+// The phone's window: the app that MauiProgram builds, started as a platform starts it, and the page
+// lifecycle a platform drives (Shell's current content created, Appearing / Disappearing as pages come and go).
+public static partial class PhonePlatform
+{
+    static Page shownPage;
+
+    public static Window Window { get; private set; }
+
+    // Builds the App from the MauiApp's services, lets `configure` adjust it (resources), opens its window.
+    public static Window Start(MauiApp mauiApp, Action<Application> configure = null)
+    {
+        Window = Run(() =>
+        {
+            var context = new MauiContext(mauiApp.Services);
+            var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+            app.Handler = new Handler(context);
+            configure?.Invoke(app);
+            var window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
+            window.Handler = new Handler(context);
+            ((IWindow)window).Created();
+            ((IWindow)window).Activated();
+            return Task.FromResult(window);
+        });
+        AfterWork = Present;
+        Run(() => { Present(); return Task.CompletedTask; });
+        return Window;
+    }
+
+    // The page the user sees under any popup: the shell's current page (its content created on demand) or
+    // the top of the window page's navigation stack.
+    public static Page CurrentPage
+    {
+        get
+        {
+            if (Window?.Page is Shell shell)
+            {
+                if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content && content.Page == null)
+                    content.GetOrCreateContent();
+                return shell.CurrentPage;
+            }
+            var stack = Window?.Page?.Navigation.NavigationStack;
+            return stack?.Count > 0 ? stack[^1] : Window?.Page;
+        }
+    }
+
+    // The current page gets Appearing, the one it replaces Disappearing (Mopups sends them to popups).
+    static void Present()
+    {
+        var page = CurrentPage;
+        if (page != shownPage)
+        {
+            var old = shownPage;
+            shownPage = page;
+            old?.SendDisappearing();
+            page?.SendAppearing();
+        }
+    }
+
+    // The popups over the page (Mopups' stack), the last one on top.
+    public static IReadOnlyList<Page> Popups => Mopups.Services.MopupService.Instance.PopupStack;
+
+    // Set when the app quits (Application.Quit, as ICloseApplication does).
+    public static bool Closed { get; internal set; }
+
+    sealed class Handler(IMauiContext context) : IElementHandler
+    {
+        public object PlatformView => null;
+        public IElement VirtualView { get; private set; }
+        public IMauiContext MauiContext => context;
+        public void SetMauiContext(IMauiContext mauiContext) { }
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void Invoke(string command, object args = null) => Closed |= command == "Terminate";
+        public void DisconnectHandler() => VirtualView = null;
+    }
+}
