@@ -40,6 +40,12 @@ while (!PhonePlatform.Closed && (line = Console.ReadLine()) != null)
         break;
     if (command == "wait" && double.TryParse(name, System.Globalization.CultureInfo.InvariantCulture, out double seconds))
         Thread.Sleep(TimeSpan.FromSeconds(seconds));
+    else if (command == "track" && name != null)
+    {
+        // One line is one message of the track's control unit, ended as the unit ends its lines.
+        if (!Plugin.BLE.Simulation.TrackUnit.Current.Send(line.Trim()[6..] + "\r\n"))
+            Console.WriteLine("? the track is not connected");
+    }
     else
         PhonePlatform.Run(() =>
         {
