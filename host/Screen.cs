@@ -53,7 +53,7 @@ static class Screen
 
     static IEnumerable<(Element, int)> Walk(Element element, int depth)
     {
-        if (element is VisualElement { IsVisible: false })
+        if (element is VisualElement { IsVisible: false } or VisualElement { HeightRequest: 0 } or VisualElement { WidthRequest: 0 })
             yield break;
         yield return (element, depth);
         if (Items(element) != null)

@@ -2,7 +2,6 @@ using System.Text;
 using Evvilio.Clases.Yeelight;
 using Evvilio.Helper;
 using Evvilio.Models;
-using Evvilio.Repositories;
 using Evvilio.Services;
 using Evvilio.Views;
 
