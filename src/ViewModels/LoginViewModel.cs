@@ -1,7 +1,6 @@
 using Mopups.Services;
 using Newtonsoft.Json;
 using Evvilio.Controls;
-using Evvilio.Enums;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
@@ -89,6 +88,7 @@ public class LoginViewModel : BaseViewModel<User>
                     rUser.Birthday = userResult.Birthday;
                     rUser.FirstName = userResult.FirstName;
                     rUser.Image = userResult.Image;
+                    rUser.Email = userResult.Email;
 
                     rUser.pwdhass = CryptoProvider.Base64Encode($"{rUser.UserName};{(Data as UserLogin).Password.ToString()}");
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui;
 using Evvilio.Controls;
-using Evvilio.Enumerables;
 using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Services;
@@ -49,6 +48,9 @@ namespace Evvilio.ViewModels.Online
             // Fields start empty and the terms box unchecked, so an untouched form fails the
             // checks in Next.
             Data = new Profile(){
+                UserName = string.Empty,
+                FirstName = string.Empty,
+                EmailRepeat = string.Empty,
                 NameSurname =string.Empty,
                 Birthday = DateTime.Now,
                 Password = string.Empty,
