@@ -184,7 +184,7 @@ namespace Evvilio.ViewModels
                     var assignedCar = Cars.Where(d => d.DriverID == Data.ID); 
                     if(assignedCar.Count() > 0)
                     {
-                     MessagingCenter.Send(new CarDB() { ID = assignedCar.First().ID }, "REMOVE_RACINGCAR");
+                     MessagingCenter.Send(new CarDB() { ID = assignedCar.First().CarID }, "REMOVE_RACINGCAR");
                     }
 
                 }
