@@ -3,7 +3,7 @@ using Mopups.Services;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Evvilio.Resources;
-using Evvilio.Classes;
+using Evvilio.Clases;
 
 namespace Evvilio.Views.QuickTourSteps
 {

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using Mopups.Pages;
 using Mopups.Services;
 using Evvilio.Services;
-using Evvilio.Views.QuickTour;
 using System.Threading.Tasks;
 
 namespace Evvilio.Views.QuickTourSteps;

@@ -1,5 +1,4 @@
 using Mopups.Pages;
-using Evvilio.Resources.Scripting.BusinessLogic;
 
 namespace Evvilio.Views.QuickTourSteps;
 

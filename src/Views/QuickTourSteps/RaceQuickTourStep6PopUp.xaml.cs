@@ -5,7 +5,6 @@ using Evvilio.Models.Database;
 
 namespace Evvilio.Views.QuickTourSteps;
 
-[XamlFilePath("Views\\QuickTourSteps\\Race\\RaceQuickTourStep6PopUp.xaml")]
 public partial class RaceQuickTourStep6PopUp : BaseQuickTourPage, IQuickTourLauncher
 {
 	public RaceQuickTourStep6PopUp() : base()
