@@ -384,7 +384,7 @@ namespace Evvilio.Clases {
         }
 
         /// <summary>
-        /// The popup answer picks the action: green flag goes to VSC, safety car sends the phantom
+        /// The popup answer picks the action: virtual safety car goes to VSC, safety car sends the phantom
         /// safety car out, red flag goes to the red flag toggle. Exceptions are swallowed.
         /// </summary>
         private async Task _SafetyCarCommand() {
@@ -400,7 +400,7 @@ namespace Evvilio.Clases {
                 
                 if (answer != null) {
                     AccidentTypeDeployed = answer.Type;
-                    if (answer.Type == AccidentType.GreenFlag) {
+                    if (answer.Type == AccidentType.VirtualSafetyCar) {
                         // Lanzamos directamente el virtual.
                         await _VirtualSafetyCarCommand();
                     }
@@ -490,7 +490,7 @@ namespace Evvilio.Clases {
                 MainThread.BeginInvokeOnMainThread(() => { btnSafetyCarStart.IsVisible = false; btnSafetyCarEnd.IsVisible = true; });
             } else {
                 if (race.SafetyCarDeployed) {
-                    if (AccidentTypeDeployed == AccidentType.GreenFlag) {
+                    if (AccidentTypeDeployed == AccidentType.VirtualSafetyCar) {
                         OnEndSafetyCarEventHandler(this, false);
                     } else {
                         // En el caso de safety car

@@ -284,7 +284,7 @@ namespace Evvilio.Clases
                     // empty catch then drops the penalty.
                     var carTemp = race.Drivers.Where(d => d.ID == penalty.ID).First();
 
-                    if (penalty.Type == PenaltyType.PitSpeed)
+                    if (penalty.Type == PenaltyType.DriveThrough)
                     {
                         carTemp.PitBoxSpeedPenalty = true;
                         AnimatePenaltyAlert(race.Drivers.Where(d => d.ID == penalty.ID).First().Name);

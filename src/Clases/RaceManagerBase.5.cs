@@ -50,7 +50,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    SetGameMode();
+                    SetGameMode(true);
                 }
                 );
                 widgetMaster.Clear();
@@ -145,7 +145,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    SetGameMode();
+                    SetGameMode(true);
                 }
                 );
 
@@ -521,7 +521,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                                                    raceStarting = false;
                                                    if (!isAnalogic)
                                                    {
-                                                       if ((config.RaceMode == Race.RaceMode.Normal) || (config.RaceMode == Race.RaceMode.Quick) || (config.RaceMode == Race.RaceMode.Time) || (config.RaceMode == Race.RaceMode.Classification))
+                                                       if ((config.RaceMode == Race.RaceMode.Laps) || (config.RaceMode == Race.RaceMode.Quick) || (config.RaceMode == Race.RaceMode.Time) || (config.RaceMode == Race.RaceMode.Classification))
                                                        {
                                                            if (config.SafetyCar)
                                                            {

@@ -79,7 +79,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                 driver.GasEmpty = false;
                 driver.GasoilShow = driver.GasoilQuantity * 100;
                 if (!driver.App && !driver.TyreChanged)
-                    if (driver.TimeInPit >= appGlobalSettings.TyreChangeSeconds)
+                    if (driver.TimeInPit >= config.TyreChangeSeconds)
                     {
                         if (config.Weather)
                         {
@@ -182,7 +182,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                     if (driver.weatherTyre == weatherList[weatherTick] || weatherList[weatherTick] == "N")
                     {
                         driver.TyrePit = false;
-                        if (driver.TimeInPit < appGlobalSettings.TyreChangeSeconds)
+                        if (driver.TimeInPit < config.TyreChangeSeconds)
                             return true;
                     }
                 }
@@ -377,7 +377,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                     {
                         foreach (var driver in race.Drivers.Where(d => !d.Phantom))
                         {
-                            await BluetoothManager.WriteCarSetting(driver, "SILE");
+                            await BluetoothManager.WriteCarSetting(driver, "SILE", "");
                         }
                     }
                 }); return !final; }
@@ -453,7 +453,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                         }
                         else
                         {
-                            await BluetoothManager.Write(race.Drivers[carIndex].carid, "STOP");
+                            await BluetoothManager.Write(race.Drivers[carIndex].carid, "STOP", "");
                             return;
                         }
                     }
@@ -469,7 +469,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
         // The light command is sent only when the wanted state differs from the last state sent.
         if (driver.Lights != driver.GeneralStatus.LightsOn)
         {
-            await BluetoothManager.WriteCarSetting(driver, driver.Lights ? "SILU" : "NOLU");
+            await BluetoothManager.WriteCarSetting(driver, driver.Lights ? "SILU" : "NOLU", "");
             driver.GeneralStatus.LightsOn = driver.Lights;
         }
     }
@@ -744,7 +744,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                             }
                             else
                             {
-                                await BluetoothManager.WriteCarSetting(race.Drivers[carIndex], "STOP");
+                                await BluetoothManager.WriteCarSetting(race.Drivers[carIndex], "STOP", "");
                                 return;
                             }
                         }

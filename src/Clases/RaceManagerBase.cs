@@ -162,17 +162,17 @@ namespace Evvilio.Clases
 
             Text2Speech("");
 
-            FinishCommand = new Microsoft.Maui.Controls.Command(_FinishCommand);
+            FinishCommand = new Microsoft.Maui.Controls.Command(_finishApp);
             RestartCommand = new Microsoft.Maui.Controls.Command(async () => await _RestartCommand());
-            StartCommand = new Microsoft.Maui.Controls.Command(_StartCommand);
-            SafetyCarCommand = new Microsoft.Maui.Controls.Command(_SafetyCarCommand);
-            VirtualSafetyCarCommand = new Microsoft.Maui.Controls.Command(_VirtualSafetyCarCommand);
-            RedFlagCommand = new Microsoft.Maui.Controls.Command(_RedFlagCommand);
-            DismissMessageCommand = new Microsoft.Maui.Controls.Command(_DismissMessageCommand);
-            TrainingCommand = new Microsoft.Maui.Controls.Command(_TrainingCommand);
-            PenaltyCommand = new Microsoft.Maui.Controls.Command(_PenaltyCommand);
-            DeleteCommand = new Microsoft.Maui.Controls.Command(_DeleteCommand);
-            WidgetsCommand = new Microsoft.Maui.Controls.Command(_WidgetsCommand);
+            StartCommand = new Microsoft.Maui.Controls.Command(_startApp);
+            SafetyCarCommand = new Microsoft.Maui.Controls.Command(_safetyCarApp);
+            VirtualSafetyCarCommand = new Microsoft.Maui.Controls.Command(_virtualSafetyCarApp);
+            RedFlagCommand = new Microsoft.Maui.Controls.Command(_redFlagApp);
+            DismissMessageCommand = new Microsoft.Maui.Controls.Command(_dismissMessageApp);
+            TrainingCommand = new Microsoft.Maui.Controls.Command(_trainingApp);
+            PenaltyCommand = new Microsoft.Maui.Controls.Command(_penaltyApp);
+            DeleteCommand = new Microsoft.Maui.Controls.Command(_dismissDriverApp);
+            WidgetsCommand = new Microsoft.Maui.Controls.Command(_widgetsApp);
             ResultsCommand = new Microsoft.Maui.Controls.Command(async () => await _ResultsCommand());
 
             stackSemaforo = context.FindByName<Microsoft.Maui.Controls.StackLayout>("stackSemaforo");
@@ -193,8 +193,8 @@ namespace Evvilio.Clases
             btnTraining = context.FindByName<Microsoft.Maui.Controls.Grid>("btnTraining");
             btnPenalty = context.FindByName<Microsoft.Maui.Controls.Grid>("btnPenalty");
             btnDeleteAll = context.FindByName<Microsoft.Maui.Controls.Button>("btnDeleteAll");
-            MenuCommand = new Microsoft.Maui.Controls.Command(_MenuCommand);
-            ModeCommand = new Microsoft.Maui.Controls.Command(_ModeCommand);
+            MenuCommand = new Microsoft.Maui.Controls.Command(_MenuApp);
+            ModeCommand = new Microsoft.Maui.Controls.Command(_ModeApp);
 
             // These are static events, so this instance stays subscribed after the page goes away
             // unless something unsubscribes it.
@@ -275,14 +275,14 @@ namespace Evvilio.Clases
 
             ZoomInit();
 
-            MessagingCenter.Subscribe<TrackDB>(this, "TRACK_MODIFY", TrackChanged_Event);
-            MessagingCenter.Subscribe<RaceConfig>(this, "CHANGE_GAMEMODE", EventChangeGameMode);
-            MessagingCenter.Subscribe<CarDB>(this, "CHANGE_TUNNING", CarChange_Event);
-            MessagingCenter.Subscribe<DriverDB>(this, "MODIFY_DRIVER", DriverEdited_Event);
-            MessagingCenter.Subscribe<CarDB>(this, "CAR_MODIFY", CarEdited_Event);
-            MessagingCenter.Subscribe<ConfigDB>(this, "MODIFY_SETTINGS", Settings_Edited);
-            MessagingCenter.Subscribe<CarDB>(this, "REMOVE_RACINGCAR", RemoveCar);
-            MessagingCenter.Subscribe<CarDB>(this, "REMOVE_ALLRACINGCAR", RemoveAllCars);
+            MessagingCenter.Subscribe<TrackDB>(this, "TRACK_MODIFY", _TrackChanged);
+            MessagingCenter.Subscribe<RaceConfig>(this, "CHANGE_GAMEMODE", _SettingsChanged);
+            MessagingCenter.Subscribe<CarDB>(this, "CHANGE_TUNNING", _CarChanged);
+            MessagingCenter.Subscribe<DriverDB>(this, "MODIFY_DRIVER", _DriverChanged);
+            MessagingCenter.Subscribe<CarDB>(this, "CAR_MODIFY", _CarNameChanged);
+            MessagingCenter.Subscribe<ConfigDB>(this, "MODIFY_SETTINGS", _Settings);
+            MessagingCenter.Subscribe<CarDB>(this, "REMOVE_RACINGCAR", _PhantomChanged);
+            MessagingCenter.Subscribe<CarDB>(this, "REMOVE_ALLRACINGCAR", _PhantomRefresh);
         }
 
 
@@ -578,7 +578,7 @@ namespace Evvilio.Clases
                 if (d.GeneralStatus.Stopped)
                 {
                     anyConfig = true;
-                    await BluetoothManager.WriteCarSetting(d, "LIBRE");
+                    await BluetoothManager.WriteCarSetting(d, "LIBRE", "");
                     d.GeneralStatus.Stopped = false;
                 }
 

@@ -1,12 +1,12 @@
 namespace Evvilio.Utils;
 
-public class CarSoundUtil
+public static class CarSoundUtil
 {
     /// <summary>
     /// Maps a stored sound number to a sound name; 1 and any value outside 1 to 11, including 0 and
     /// negatives, give "lap".
     /// </summary>
-    public static string ParseSound(int sound)
+    public static string ParseSound(this int sound)
     {
         switch (sound)
         {

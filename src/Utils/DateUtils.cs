@@ -1,8 +1,8 @@
 namespace Evvilio.Utils;
 
-public class DateUtils
+public static class DateUtils
 {
-    public static DateTime DateFromDouble(double value)
+    public static DateTime DateFromDouble(this double value)
     {
         DateTime dateTime = new DateTime();
         // Counts seconds from DateTime.MinValue (year 1), not from the Unix epoch; for example

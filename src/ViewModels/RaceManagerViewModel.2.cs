@@ -47,7 +47,7 @@ namespace Evvilio.ViewModels {
           if (this.config.Penalty && (!this.race.Drivers[index].Junior || this.race.Drivers[index].JuniorPenalty) && this.raceStarting) {
             if (this.isAnalogic)
               return;
-            if (this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
+            if (this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
               if (this.appGlobalSettings.SoundPenalizacion)
                 this.Text2Speech(string.Format("{0} {1}", (object) this.race.Drivers[index].Name, (object) ResourceManagerHelper.GetTranslation("RaceManagerViewModel_10", true)));
               this.race.Drivers[index].PitBoxSpeedPenalty = true;
@@ -55,16 +55,16 @@ namespace Evvilio.ViewModels {
             }
           }
           await this.checkPhantom(this.race.Drivers[index]);
-          // Once the race is final, or the car has its full lap count in GenesisbyJC, Maddness or
+          // Once the race is final, or the car has its full lap count in Laps, Maddness or
           // Quick, further crossings for it are ignored. Time and Classification are not capped
           // here.
-          if (this.final || (this.config.RaceMode == Race.RaceMode.GenesisbyJC && this.race.Drivers[index].Laps >= this.config.Laps || this.config.RaceMode == Race.RaceMode.Maddness && this.race.Drivers[index].Laps >= this.config.Laps) || this.config.RaceMode == Race.RaceMode.Quick && this.race.Drivers[index].Laps >= this.config.Laps)
+          if (this.final || (this.config.RaceMode == Race.RaceMode.Laps && this.race.Drivers[index].Laps >= this.config.Laps || this.config.RaceMode == Race.RaceMode.Maddness && this.race.Drivers[index].Laps >= this.config.Laps) || this.config.RaceMode == Race.RaceMode.Quick && this.race.Drivers[index].Laps >= this.config.Laps)
             return;
           if (this.race.Drivers[index].PhantomSafetyCar && !this.race.SafetyCarDeployed && this.raceStarted)
             await BluetoothManager.WriteCarSetting(this.race.Drivers[index], "FRENO", "100");
-          // In GenesisbyJC a car that reaches its last lap (19 of 20) with an unserved speed
+          // In Laps a car that reaches its last lap (19 of 20) with an unserved speed
           // penalty is stopped and disqualified instead of having the lap counted.
-          if (this.pista != "I" && this.config.RaceMode == Race.RaceMode.GenesisbyJC && this.race.Drivers[index].Laps >= this.config.Laps - 1 && this.race.Drivers[index].PitBoxSpeedPenalty) {
+          if (this.pista != "I" && this.config.RaceMode == Race.RaceMode.Laps && this.race.Drivers[index].Laps >= this.config.Laps - 1 && this.race.Drivers[index].PitBoxSpeedPenalty) {
             await BluetoothManager.WriteCarSetting(this.race.Drivers[index], "STOP", "");
             if (this.appGlobalSettings.SoundPenalizacion)
               this.Text2Speech(string.Format("{0} {1}", (object) this.race.Drivers[index].Name, (object) ResourceManagerHelper.GetTranslation("RaceManagerViewModel_7", true)));
@@ -94,7 +94,7 @@ namespace Evvilio.ViewModels {
                   }
                   if (this.race.Drivers[index].PhantomSafetyCar)
                     return;
-                  if (this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
+                  if (this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
                     if (this.config.Penalty) {
                       // A pit stop shorter than BoxMinimalTime gives a speed penalty. Phantoms,
                       // exempt juniors and cars already holding a pit-lap penalty are excluded. In
@@ -148,7 +148,7 @@ namespace Evvilio.ViewModels {
                 }
                 if (this.race.Drivers[index].Sound != 0)
                   AudioService.PlayAudioFile(CarSoundUtil.ParseSound(this.race.Drivers[index].Sound));
-                if ((this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) && this.race.Drivers[index].PitBoxSpeedPenalty) {
+                if ((this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) && this.race.Drivers[index].PitBoxSpeedPenalty) {
                   // Each counted crossing under a pending penalty adds one penalty lap. When the
                   // count reaches BoxPenalizationLaps, or the car is on its final lap, the car is
                   // stopped and disqualified. Example: BoxPenalizationLaps 3 gives a warning at 2
@@ -165,7 +165,7 @@ namespace Evvilio.ViewModels {
                     this.Text2Speech(string.Format("{0} {1}", (object) this.race.Drivers[index].Name, (object) ResourceManagerHelper.GetTranslation("RaceManagerViewModel_8", true)));
                   ++this.race.Drivers[index].PitBoxSpeedLaps;
                 }
-                if (this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
+                if (this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
                   if (this.race.SafetyCarDeployed) {
                     if (this.race.Drivers[index].PhantomSafetyCar) {
                       ++this.race.Drivers[index].LapsSafetyCar;
@@ -269,7 +269,7 @@ namespace Evvilio.ViewModels {
                   this.race.Drivers[index].MessageSF = ResourceManagerHelper.GetTranslation("RaceManagerPage_60", false);
                   this.OnEndSafetyCarEventHandler((object) this, false);
                 }
-                if (this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
+                if (this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification) {
                   if (!this.race.Drivers[index].Phantom) {
                     this.race.Drivers[index].Box = true;
                     this.race.Drivers[index].TimePitShow = 0.0;
@@ -305,7 +305,7 @@ namespace Evvilio.ViewModels {
             if (this.pista != "I") {
               // Tyres and fuel are only managed on normal crossings after the first lap, never on
               // pit exit.
-              if ((this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification || this.config.RaceMode == Race.RaceMode.Quick) && !this.race.Drivers[index].Phantom && (!this.race.Drivers[index].Junior || this.race.Drivers[index].JuniorBox) && this.pista != "O" && this.race.Drivers[index].Laps != 0) {
+              if ((this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Time || this.config.RaceMode == Race.RaceMode.Classification || this.config.RaceMode == Race.RaceMode.Quick) && !this.race.Drivers[index].Phantom && (!this.race.Drivers[index].Junior || this.race.Drivers[index].JuniorBox) && this.pista != "O" && this.race.Drivers[index].Laps != 0) {
                 await this.TyresManagement(this.coche, index);
                 await this.FuelManagement(this.coche, index);
               }
@@ -354,7 +354,7 @@ namespace Evvilio.ViewModels {
                   });
                 }
               }
-              if (this.config.RaceMode != Race.RaceMode.Free && (this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Quick || this.config.RaceMode == Race.RaceMode.Maddness) && this.race.Drivers[index].Index == 1 && this.race.Drivers[index].Laps == this.config.Laps) {
+              if (this.config.RaceMode != Race.RaceMode.Free && (this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Quick || this.config.RaceMode == Race.RaceMode.Maddness) && this.race.Drivers[index].Index == 1 && this.race.Drivers[index].Laps == this.config.Laps) {
                 YeelightEvents.OnLightEvent?.Invoke(string.Empty, YeelightEventsEnum.OnWin);
                 this.race.Drivers[index].Winner = true;
                 this.race.Events.Add(new RaceEvent() {
@@ -369,7 +369,7 @@ namespace Evvilio.ViewModels {
                 if (this.appGlobalSettings.FinalizeSelectionMode == 1)
                   finishedCars = this.race.Drivers.Count<Drivers>();
               }
-              if (this.config.RaceMode != Race.RaceMode.Free && (this.config.RaceMode == Race.RaceMode.GenesisbyJC || this.config.RaceMode == Race.RaceMode.Quick || this.config.RaceMode == Race.RaceMode.Maddness) && this.race.Drivers[index].Laps == this.config.Laps) {
+              if (this.config.RaceMode != Race.RaceMode.Free && (this.config.RaceMode == Race.RaceMode.Laps || this.config.RaceMode == Race.RaceMode.Quick || this.config.RaceMode == Race.RaceMode.Maddness) && this.race.Drivers[index].Laps == this.config.Laps) {
                 // The race ends when finished cars cover every non-disqualified driver. Example: 4
                 // drivers with 1 disqualified need 3 finished.
                 if (finishedCars >= this.race.Drivers.Count<Drivers>((Func<Drivers, bool>) (d => !d.Descalificado))) {

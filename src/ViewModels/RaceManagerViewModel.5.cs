@@ -7,22 +7,17 @@ using Evvilio.Models.Database;
 using Evvilio.Models;
 using Evvilio.Clases;
 using Evvilio.Clases.Yeelight;
-using Evvilio.Models.Race;
+using static Evvilio.Models.Race;
 using Evvilio.Helper;
 using CommunityToolkit.Maui.Views;
 using Mopups.Services;
-using Evvilio.ViewModels.PopUps;
-using Evvilio.Enums;
-using Evvilio.Views.Pages.Popups.PopUpExternalModes;
 using Microsoft.Maui.ApplicationModel;
 using System.Timers;
 using System.Globalization;
 using Microsoft.Maui.Storage;
-using Evvilio.PopUps;
 using Evvilio.Platform.Services;
 using Color = Microsoft.Maui.Graphics.Color;
 using Evvilio.Utils;
-using Evvilio.Clases.GameMode;
 
 namespace Evvilio.ViewModels
 {
@@ -30,7 +25,7 @@ namespace Evvilio.ViewModels
     /// Lap-signal handling for the track lanes: turns each incoming reading into lap counts, lap
     /// times, best and fastest laps, speed, positions and the end of the race.
     /// </summary>
-    public class RaceManagerViewModel : RaceManagerBase
+    public partial class RaceManagerViewModel : RaceManagerBase
     {
         /// <summary>
         /// Car id of the current reading; it selects the driver in race.Drivers by carid.
@@ -731,6 +726,8 @@ namespace Evvilio.ViewModels
 
             try
             {
+                if (!raceStarted && !raceStarting && !isAnalogic)
+                    await LoadGrid();
                 Data = race;
             }
             catch (Exception ex)
@@ -740,6 +737,81 @@ namespace Evvilio.ViewModels
             {
                 IsBusy = false;
             }
+        }
+
+        /// <summary>
+        /// Puts on the grid each synced car that has a driver assigned (CarAssigmentPage), with the
+        /// car's tuning and ghost, and sets the new car up for the race.
+        /// </summary>
+        private async Task LoadGrid()
+        {
+            var carController = new CarController();
+            var assigned = await carController.GetAssignedSyncList();
+            var drivers = await new DriverController().GetList();
+
+            foreach (var car in await carController.GetSyncList())
+            {
+                var assignment = assigned.FirstOrDefault(a => a.CarID == car.ID);
+                var driverDB = assignment == null ? null : drivers.FirstOrDefault(d => d.ID == assignment.DriverID);
+                if (driverDB == null || race.Drivers.Any(d => d.ID == driverDB.ID && d.SelectedCar.ID == car.ID))
+                    continue;
+
+                var driver = new Drivers()
+                {
+                    ID = driverDB.ID, Name = driverDB.Nombre, Alias = driverDB.Alias, Dorsal = driverDB.Dorsal, Color = driverDB.Color,
+                    AppID = driverDB.AppID, App = !string.IsNullOrEmpty(driverDB.AppID), Junior = driverDB.Junior, JuniorSpeed = driverDB.JuniorSpeed,
+                    JuniorBox = driverDB.JuniorBox, JuniorPenalty = driverDB.JuniorPenalty, Sound = driverDB.Sound,
+                    carid = car.SyncID, SelectedCar = car, Phantom = car.Phantom, Lights = car.Light, GasoilType = car.FuelTank,
+                    TyreType = GetTyre(car.TyreS1), Active = true, MessageSF = ResourceManagerHelper.GetTranslation("RaceManagerPage_60")
+                };
+                if (car.Phantom)
+                {
+                    driver.SelectedPhantom = await new PhantomController().Get(car.PhantomID);
+                    driver.PhantomSafetyCar = driver.SelectedPhantom != null && driver.SelectedPhantom.IsSecurity;
+                }
+
+                race.Drivers.Add(driver);
+                ListData.Add(driver);
+                await LoadDriversConfig(driver);
+            }
+
+            race.EmptyList = race.Drivers.Count == 0;
+            idj.DataSource?.Refresh();
+        }
+
+        /// <summary>
+        /// Stores the race just run (RaceResultsDB) and keeps it for the results page.
+        /// </summary>
+        public async Task SendStatistics()
+        {
+            var winner = race.Drivers.FirstOrDefault(d => d.Winner);
+            statistics = new RaceStatistics()
+            {
+                ID = DateTime.Now.Ticks,
+                Date = DateTime.Now,
+                GameMode = race.GameMode,
+                Winner = winner?.Name,
+                FastestLap = race.FastestLapShow,
+                Events = race.Events.ToList(),
+                Drivers = race.Drivers.OrderBy(d => d.Index).Select(d => new DriverResult()
+                {
+                    Name = d.Name, CarName = d.SelectedCar.Nombre, BestLap = d.BestLap, Position = d.Index, Laps = d.Laps
+                }).ToList()
+            };
+
+            await new RaceResultsController().Insert(new RaceResultsDB()
+            {
+                Date = statistics.Date,
+                Data = Newtonsoft.Json.JsonConvert.SerializeObject(statistics)
+            });
+        }
+
+        /// <summary>
+        /// Online rivals are the drivers that joined from the network (IsOnline).
+        /// </summary>
+        public async Task LoadRivals()
+        {
+            HasRivals = race.Drivers.Any(d => d.IsOnline);
         }
     }
 }

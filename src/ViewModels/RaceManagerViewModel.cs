@@ -30,9 +30,6 @@ namespace Evvilio.ViewModels
         private double columnwidth;
         private float imageDriverWidth;
         private object block = false;
-        private string coche = string.Empty;
-        private string pista = string.Empty;
-        private string tiempo = string.Empty;
         private ContentPage Context;
         private EventHandler OnStartRace;
         IEnumerable<Locale> locale;
@@ -141,6 +138,52 @@ namespace Evvilio.ViewModels
         protected override void ProcessMessageAnalogic(NewLapAnalogic lap)
         {
             ProcessMessage($"{lap.Line} {lap.Line} {lap.Time}");
+        }
+
+        /// <summary>
+        /// A lap message "[car]&amp;VUEL lane time" keeps its car, lane and time; the time lacks its
+        /// last digit, which comes as the next message "d\r\n" and is appended by the mode's
+        /// handler, so the crossing is handed over then. Analog laps come whole and go at once.
+        /// </summary>
+        protected override void ProcessMessage(string msg)
+        {
+            lock (block)
+            {
+                string[] data = msg.Replace("\r\n", "").Split(' ');
+                if (data.Length >= 3)
+                {
+                    coche = data[0].Replace("&VUEL", "").Replace("[", "").Replace("]", "");
+                    pista = data[1];
+                    tiempo = data[2];
+                    if (!isAnalogic)
+                        return;
+                }
+
+                switch (config.RaceMode)
+                {
+                    case Race.RaceMode.LapAttack:
+                        LapAttackGameMode(msg);
+                        break;
+                    case Race.RaceMode.FormulaE:
+                        FormulaEGameMode(msg);
+                        break;
+                    case Race.RaceMode.Hunting:
+                        HuntingGameMode(msg);
+                        break;
+                    case Race.RaceMode.Pursuit:
+                        PursuitGameMode(msg);
+                        break;
+                    case Race.RaceMode.Online:
+                        OnlineGameMode(msg);
+                        break;
+                    case Race.RaceMode.Ice:
+                        IceGameMode(msg);
+                        break;
+                    default:
+                        LapGameMode(msg);
+                        break;
+                }
+            }
         }
     }
 }

@@ -10,4 +10,12 @@ namespace Evvilio.Views
     {
         public AccidentType Type { get; set; }
     }
+
+    public enum AccidentType
+    {
+        None,
+        VirtualSafetyCar,
+        SafetyCar,
+        RedFlag
+    }
 }

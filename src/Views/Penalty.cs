@@ -16,4 +16,11 @@ namespace Evvilio.Views
         public PenaltyType Type { get; set; }
 
     }
+
+    public enum PenaltyType
+    {
+        DriveThrough,
+        Lap,
+        DQF
+    }
 }

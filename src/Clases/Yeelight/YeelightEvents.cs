@@ -1,0 +1,29 @@
+using System;
+
+namespace Evvilio.Clases.Yeelight
+{
+    /// <summary>
+    /// Moments of the race and of the link that the smart lights can follow; raised as
+    /// OnLightEvent(light, moment).
+    /// </summary>
+    public static class YeelightEvents
+    {
+        public static Action<string, YeelightEventsEnum> OnLightEvent;
+    }
+
+    public enum YeelightEventsEnum
+    {
+        OnRaceNotStarted,
+        OnRedLight,
+        OnGreenLight,
+        OnFirstLap,
+        OnWin,
+        OnBox,
+        OnBoxEmpty,
+        OnSunnyWeather,
+        OnCloudyWeather,
+        OnRainWeather,
+        OnConnected,
+        OnApplicationClose
+    }
+}

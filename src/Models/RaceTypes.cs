@@ -1,0 +1,38 @@
+namespace Evvilio.Models
+{
+    public enum raceEventType
+    {
+        Winner,
+        VSC,
+        EndVSC,
+        Sun,
+        Rain,
+        FastestLap,
+        RedFlag,
+        EndRedFlag,
+        Penalty,
+        DQF,
+        Leader
+    }
+
+    /// <summary>
+    /// Tyre compounds in the order of their codes 0-4 (GetTyre).
+    /// </summary>
+    public enum enumTyre
+    {
+        ExtraBlando,
+        Blando,
+        Intermedio,
+        Duro,
+        Wet
+    }
+
+    /// <summary>
+    /// A tyre chosen for a car: IP names the car, Value the compound code.
+    /// </summary>
+    public class Tyre
+    {
+        public string IP { get; set; }
+        public int Value { get; set; }
+    }
+}
