@@ -1,9 +1,5 @@
 using Evvilio.Models;
 using Evvilio.Models.Database;
-using Evvilio.Services.Bluetooth;
-using Evvilio.Enums;
-using Evvilio.Globals;
-using Evvilio.Vistas.Popups;
 using Evvilio.ViewModels;
 using System;
 using System.Linq;
@@ -12,23 +8,14 @@ using System.Timers;
 using Mopups.Interfaces;
 using Mopups.Services;
 using Evvilio.Utils;
-using Evvilio.vistas.Popups;
 using Syncfusion.Maui.DataSource.Extensions;
-using Evvilio.Controladores;
 using Plugin.InAppBilling;
 using SyneDex.Entities;
 using Evvilio.Services;
-using Evvilio.Models.Circuit;
-using Evvilio.Controladores.Incidences;
-using Evvilio.Controladores.OnlineChalenge;
 using Microsoft.Maui.Platform;
 using Plugin.BLE.Abstractions.Contracts;
 using Microsoft.Maui.Controls;
-using Evvilio.Evvilio.Utils.Extension;
-using Evvilio.Utils.Converter;
 using CommunityToolkit.Mvvm.Messaging;
-using Evvilio.Interfaces;
-using Evvilio.Services.BLEComms;
 
 namespace Evvilio.Clases
 {

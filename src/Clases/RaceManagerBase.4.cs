@@ -7,7 +7,6 @@ using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Platform.Services;
-using Evvilio.Plugin.YeelightAPI;
 using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views;

@@ -1,10 +1,8 @@
 using Mopups.Pages;
 using Mopups.Services;
-using Evvilio.Core.Common.DataSources;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
-using Evvilio.Platform.Common.DataSources;
 using Evvilio.Platform.Services;
 using Evvilio.Services;
 using Evvilio.ViewModels;

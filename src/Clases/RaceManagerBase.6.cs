@@ -5,14 +5,12 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Media;
-using Evvilio.Converter;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views.Widgets;
-using Evvilio.Views.Plugin;
 using Evvilio.Views;
 using Evvilio.Clases.Yeelight;
 using Evvilio.Platform.Services;
@@ -377,7 +375,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                     {
                         foreach (var driver in race.Drivers.Where(d => !d.Phantom))
                         {
-                            await BluetoothManager.WriteCarSetting(driver, "SILE", "");
+                            await BluetoothManager.WriteCarSetting(driver, "SILE");
                         }
                     }
                 }); return !final; }
@@ -453,7 +451,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                         }
                         else
                         {
-                            await BluetoothManager.Write(race.Drivers[carIndex].carid, "STOP", "");
+                            await BluetoothManager.Write(race.Drivers[carIndex].carid, "STOP");
                             return;
                         }
                     }
@@ -469,7 +467,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
         // The light command is sent only when the wanted state differs from the last state sent.
         if (driver.Lights != driver.GeneralStatus.LightsOn)
         {
-            await BluetoothManager.WriteCarSetting(driver, driver.Lights ? "SILU" : "NOLU", "");
+            await BluetoothManager.WriteCarSetting(driver, driver.Lights ? "SILU" : "NOLU");
             driver.GeneralStatus.LightsOn = driver.Lights;
         }
     }
@@ -744,7 +742,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                             }
                             else
                             {
-                                await BluetoothManager.WriteCarSetting(race.Drivers[carIndex], "STOP", "");
+                                await BluetoothManager.WriteCarSetting(race.Drivers[carIndex], "STOP");
                                 return;
                             }
                         }

@@ -131,6 +131,13 @@ namespace Evvilio.Clases
         private object lockChanges = true;
         private AccidentType AccidentTypeDeployed;
         private int currentZoom = 0;
+
+        private bool isLandscape;
+        public bool IsLandscape
+        {
+            get => isLandscape;
+            set => SetProperty(ref isLandscape, value);
+        }
         /// <summary>
         /// Sets up one race screen: takes the page's named controls, builds the commands,
         /// subscribes to Bluetooth and MessagingCenter events, then prepares the chosen mode. The
@@ -578,7 +585,7 @@ namespace Evvilio.Clases
                 if (d.GeneralStatus.Stopped)
                 {
                     anyConfig = true;
-                    await BluetoothManager.WriteCarSetting(d, "LIBRE", "");
+                    await BluetoothManager.WriteCarSetting(d, "LIBRE");
                     d.GeneralStatus.Stopped = false;
                 }
 

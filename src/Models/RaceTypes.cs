@@ -35,4 +35,12 @@ namespace Evvilio.Models
         public string IP { get; set; }
         public int Value { get; set; }
     }
+
+    /// <summary>
+    /// Lap sounds of a car; the first (0) is the one that plays no lap sound.
+    /// </summary>
+    public enum SCarsVoice
+    {
+        ALONSO
+    }
 }

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Maui.ApplicationModel;
 using Evvilio.Clases;
-using Evvilio.Clases.SignalR;
 using Evvilio.Clases.Yeelight;
 using Evvilio.Helper;
 using Evvilio.Models;

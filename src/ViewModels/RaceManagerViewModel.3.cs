@@ -3,7 +3,6 @@ using Evvilio.Clases;
 using Evvilio.Clases.Yeelight;
 using Evvilio.Controls;
 using Evvilio.Models;
-using Evvilio.Models.DTO;
 using Evvilio.Platform.Services;
 using Evvilio.Services;
 using Evvilio.Utils;
