@@ -96,5 +96,13 @@ namespace Evvilio.Clases
 			}
 			catch (Exception) { }
 		}
+
+        /// <summary>
+        /// Online rivals are the drivers that joined from the network (IsOnline).
+        /// </summary>
+        protected async Task LoadRivals()
+        {
+            HasRivals = race.Drivers.Any(d => d.IsOnline);
+        }
 	}
 }

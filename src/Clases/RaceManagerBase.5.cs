@@ -10,7 +10,6 @@ using Evvilio.Views;
 using Evvilio.Views.Widgets;
 using SyneDex.Entities;
 using System.Runtime.CompilerServices;
-using YeelightAPI;
 
 using Models = Evvilio.Models;
 

@@ -19,9 +19,7 @@ using Evvilio.Views.Widgets;
 using Syncfusion.Maui.ListView;
 using Syncfusion.Maui.ListView.Helpers;
 using Syncfusion.Maui.TabView;
-using YeelightAPI;
 using static Evvilio.Models.Race;
-using static Evvilio.Utils.Enums;
 
 namespace Evvilio.Clases;
 

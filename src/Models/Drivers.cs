@@ -39,8 +39,8 @@ namespace Evvilio.Models
         public bool JuniorBox { get; set; }
         public bool JuniorPenalty { get; set; }
         public int Sound { get; set; }
-        public int DriverRaceScreen { get; set; }
-        public int DriverImageSetting { get; set; }
+        public bool DriverRaceScreen { get; set; }
+        public bool DriverImageSetting { get; set; }
 
         // Car link: carid is the car's id in the control unit's messages, IP the id of the automatic
         // safety-car and tyre events.

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using Microsoft.Maui.Controls;
 
-using Evvilio.Extensions;
 using Evvilio.ViewModels;
 
 namespace Evvilio.Models

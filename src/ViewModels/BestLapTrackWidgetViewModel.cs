@@ -1,4 +1,3 @@
-using Android.Content;
 using Microsoft.Maui.Controls;
 using Evvilio.Models;
 using Evvilio.Models.Database;

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using YeelightAPI;
 
 namespace Evvilio.ViewModels {
   public partial class RaceManagerViewModel : RaceManagerBase {

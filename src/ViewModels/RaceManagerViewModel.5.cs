@@ -805,13 +805,5 @@ namespace Evvilio.ViewModels
                 Data = Newtonsoft.Json.JsonConvert.SerializeObject(statistics)
             });
         }
-
-        /// <summary>
-        /// Online rivals are the drivers that joined from the network (IsOnline).
-        /// </summary>
-        public async Task LoadRivals()
-        {
-            HasRivals = race.Drivers.Any(d => d.IsOnline);
-        }
     }
 }

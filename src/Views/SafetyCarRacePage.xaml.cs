@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
 using Mopups.Pages;
 using Mopups.Services;
-using Evvilio.Cars;
 
 namespace Evvilio.Views;
 

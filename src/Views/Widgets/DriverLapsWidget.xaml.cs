@@ -1,3 +1,4 @@
+using Evvilio.Models;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
@@ -10,7 +11,6 @@ using Evvilio.ViewModels;
 using Syncfusion.Maui.ListView;
 using Syncfusion.Maui.ListView.Helpers;
 using Syncfusion.Maui.DataSource;
-using Evvilio.DataGrid;
 
 namespace Evvilio.Views.Widgets;
 
@@ -25,11 +25,31 @@ public partial class DriverLapsWidget : ContentView, IWidget
 	private Picker DriverPickerAPP;
 	private SfListView SFList;
 
+	private DriverLapsWidgetViewModel viewModel;
+
 	public DriverLapsWidget()
 	{
 
 		InitializeComponent();
+		// The list and the picker are built in code; their names are registered so that the view
+		// model finds them.
+		Microsoft.Maui.Controls.Internals.INameScope names = new Microsoft.Maui.Controls.Internals.NameScope();
+		Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, names);
+		names.RegisterName("SFList", SFList);
+		names.RegisterName("DriverPickerAPP", DriverPickerAPP);
+		viewModel = new DriverLapsWidgetViewModel(this);
+		BindingContext = viewModel;
 	}
+
+	public void Initialize(Race raceData, string ID, long DriverID) => viewModel.Initialize(raceData, ID, DriverID);
+
+	public void OpenEdit() => viewModel.Edit();
+
+	public void CloseEdit() => viewModel.IsEditing = false;
+
+	public void Update() => viewModel.Update();
+
+	public void Clear() => viewModel.Clear();
 
     private async void DriverPicker_SelectedIndexChanged(object sender, EventArgs e)
     {
@@ -162,7 +182,7 @@ public partial class DriverLapsWidget : ContentView, IWidget
 			Direction = ListSortDirection.Descending
 		});
 		SFList.DataSource = lapsDataSource;
-		SFList.ItemTemplate = new DataTemplate(CreateItemTemplateContent);
+		SFList.ItemTemplate = CreateLapTemplate();
 
 		var contentLayout = new StackLayout
 		{
@@ -218,7 +238,7 @@ public partial class DriverLapsWidget : ContentView, IWidget
 			Content = frameLayout
 		};
 		frame.SetDynamicResource(VisualElement.BackgroundColorProperty, "Primary");
-		frame.SetDynamicResource(Frame.BorderColorProperty, "Black");
+		frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Black");
 
 		var mainLayout = new StackLayout
 		{
@@ -231,20 +251,4 @@ public partial class DriverLapsWidget : ContentView, IWidget
 		Content = mainLayout;
 	}
 
-	/// <summary>
-	/// Looks in local resources, then application resources; throws instead of returning null.
-	/// </summary>
-	private object FindResource(string key)
-	{
-		if (Resources.TryGetValue(key, out var value))
-			return value;
-		if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
-			return value;
-		throw new InvalidOperationException($"Static resource '{key}' not found.");
-	}
-
-	private static object Translate(string key)
-	{
-		return ((IMarkupExtension)new TranslateExtension { Text = key }).ProvideValue(null);
-	}
 }

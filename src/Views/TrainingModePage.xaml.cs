@@ -1,0 +1,21 @@
+using Mopups.Pages;
+using Mopups.Services;
+
+namespace Evvilio.Views;
+
+/// <summary>
+/// The training popup that the free mode opens. The first commit holds nothing of what it shows or
+/// sends, so it only closes.
+/// </summary>
+public partial class TrainingModePage : PopupPage
+{
+    public TrainingModePage()
+    {
+        InitializeComponent();
+    }
+
+    void ButtonCancel_Clicked(object sender, EventArgs e)
+    {
+        MopupService.Instance.PopAsync(true);
+    }
+}
