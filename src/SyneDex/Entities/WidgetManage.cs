@@ -16,7 +16,7 @@ namespace SyneDex.Entities
         {
             // Blocks on the async load, so the constructor waits for the database read; calling it
             // on a thread with a synchronization context that the load needs can hang.
-            var result = QueryDB().Result;
+            var result = Task.Run(QueryDB).Result;
         }
 
         private async Task<bool> QueryDB()
