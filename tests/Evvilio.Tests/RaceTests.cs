@@ -24,7 +24,6 @@ public sealed class RaceScreen : IAsyncLifetime
         Application.Current ??= new Application();
         PhoneDisplay.Install();
 
-        Console.Error.WriteLine("T: db");
         var config = new ConfigController();
         await config.SetDefaultConfig();
         var settings = await config.Get();
@@ -44,19 +43,16 @@ public sealed class RaceScreen : IAsyncLifetime
             await cars.InsertAssigment(new CarAssignedDB { CarID = car.ID, DriverID = driver.ID });
         }
 
-        Console.Error.WriteLine("T: ble");
         await BluetoothManager.Start();
         await BluetoothManager.ButtonConnect(TrackUnit.Current.Id);
         Wait(() => BluetoothManager.connected, "the link");
 
-        Console.Error.WriteLine("T: page");
         PhonePlatform.Run(() =>
         {
             Page = new RaceManagerPage();
             Vm = (RaceManagerViewModel)Page.BindingContext;
             return Task.CompletedTask;
         });
-        Console.Error.WriteLine("T: grid");
         Wait(() => Vm.race.Drivers.Count == 2, "the grid");
     }
 
