@@ -118,6 +118,7 @@ public sealed class PhoneDisplay : IDeviceDisplay
         .Invoke(null, new object[] { new PhoneDisplay() });
 }
 
+[Collection("App data")]
 public class RaceTests : IClassFixture<RaceScreen>
 {
     private readonly RaceScreen screen;

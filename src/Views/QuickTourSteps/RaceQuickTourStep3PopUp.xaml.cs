@@ -1,8 +1,6 @@
 using Evvilio.Models.Database;
-using Evvilio.Views.Controllers;
 using Newtonsoft.Json;
 using Evvilio.Services;
-using Evvilio.Views.QuickTour;
 using Evvilio.Helper;
 using System.Text;
 
