@@ -58,11 +58,13 @@ namespace Plugin.BLE.Simulation
             TrackUnit unit = TrackUnit.Current;
             if (deviceGuid != unit.Id)
                 throw new DeviceConnectionException($"No device {deviceGuid} in range");
-            if (unit.State != DeviceState.Connected)
+            lock (unit)
             {
+                if (unit.State == DeviceState.Connected)
+                    return Task.FromResult<IDevice>(unit);
                 unit.State = DeviceState.Connected;
-                DeviceConnected?.Invoke(this, new DeviceEventArgs { Device = unit });
             }
+            DeviceConnected?.Invoke(this, new DeviceEventArgs { Device = unit });
             return Task.FromResult<IDevice>(unit);
         }
 
