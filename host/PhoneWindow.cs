@@ -7,6 +7,7 @@ namespace Evvilio.Host;
 public static partial class PhonePlatform
 {
     static Page shownPage;
+    static IShellContentController failed; // a page that threw when created is not tried again
 
     public static Window Window { get; private set; }
 
@@ -38,8 +39,12 @@ public static partial class PhonePlatform
         {
             if (Window?.Page is Shell shell)
             {
-                if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content && content.Page == null)
+                if (shell.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content && content.Page == null && content != failed)
+                {
+                    failed = content;
                     content.GetOrCreateContent();
+                    failed = null;
+                }
                 return shell.CurrentPage;
             }
             var stack = Window?.Page?.Navigation.NavigationStack;
