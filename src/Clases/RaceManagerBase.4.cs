@@ -7,7 +7,6 @@ using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Platform.Services;
-using Evvilio.Plugin.YeelightAPI;
 using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views;
@@ -284,7 +283,7 @@ namespace Evvilio.Clases
                     // empty catch then drops the penalty.
                     var carTemp = race.Drivers.Where(d => d.ID == penalty.ID).First();
 
-                    if (penalty.Type == PenaltyType.PitSpeed)
+                    if (penalty.Type == PenaltyType.DriveThrough)
                     {
                         carTemp.PitBoxSpeedPenalty = true;
                         AnimatePenaltyAlert(race.Drivers.Where(d => d.ID == penalty.ID).First().Name);
