@@ -14,8 +14,8 @@ namespace SyneDex.Entities
 
         public WidgetManage()
         {
-            // Blocks on the async load, so the constructor waits for the database read; calling it
-            // on a thread with a synchronization context that the load needs can hang.
+            // Blocks on the async load, so the constructor waits for the database read; the load
+            // runs off the caller's thread, so a caller on the main thread does not wait on itself.
             var result = Task.Run(QueryDB).Result;
         }
 

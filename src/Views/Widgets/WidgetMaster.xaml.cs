@@ -399,7 +399,7 @@ public partial class WidgetMaster : ContentView
 
 		// This blocks on the async call with .Result, so the widget is stored before the repaint
 		// reads the list.
-		bool result = widgetManage.AddWidget(widgetPosition.Row, widgetPosition.Column, rowSpan, columnSpan, widgetType).Result;
+		bool result = Task.Run(() => widgetManage.AddWidget(widgetPosition.Row, widgetPosition.Column, rowSpan, columnSpan, widgetType)).Result;
 
 		WidgetPaint();
 
@@ -407,7 +407,7 @@ public partial class WidgetMaster : ContentView
 
 	private void UpdateWidget(WidgetElement widgetElement)
 	{
-		bool result = widgetManage.UpdateWidget(widgetElement).Result;
+		bool result = Task.Run(() => widgetManage.UpdateWidget(widgetElement)).Result;
 
 		WidgetPaint();
 	}
@@ -423,7 +423,7 @@ public partial class WidgetMaster : ContentView
 
 		WidgetElement widgetElement = wl.First();
 
-		bool result = widgetManage.RemoveWidget(ID).Result;
+		bool result = Task.Run(() => widgetManage.RemoveWidget(ID)).Result;
 
 		WidgetPaint();
 	}
