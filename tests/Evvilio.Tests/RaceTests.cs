@@ -156,6 +156,9 @@ public class RaceTests : IClassFixture<RaceScreen>
         Assert.Equal("ALONSO", screen.Vm.statistics.Winner);
         Assert.Equal(new[] { "ALONSO", "SAINZ" }, screen.Vm.statistics.Drivers.Select(d => d.Name));
         Assert.Equal(stored + 1, (await new RaceResultsController().GetList()).Count);
+
+        var results = PhonePlatform.Run(() => Task.FromResult(new RaceResultsPage(screen.Vm.statistics, true)));
+        Assert.Equal("ALONSO", results.FindByName<Label>("lblWinner").Text);
     }
 
     [Fact]
