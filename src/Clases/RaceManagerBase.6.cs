@@ -5,14 +5,12 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Media;
-using Evvilio.Converter;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views.Widgets;
-using Evvilio.Views.Plugin;
 using Evvilio.Views;
 using Evvilio.Clases.Yeelight;
 using Evvilio.Platform.Services;
@@ -79,7 +77,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                 driver.GasEmpty = false;
                 driver.GasoilShow = driver.GasoilQuantity * 100;
                 if (!driver.App && !driver.TyreChanged)
-                    if (driver.TimeInPit >= appGlobalSettings.TyreChangeSeconds)
+                    if (driver.TimeInPit >= config.TyreChangeSeconds)
                     {
                         if (config.Weather)
                         {
@@ -182,7 +180,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                     if (driver.weatherTyre == weatherList[weatherTick] || weatherList[weatherTick] == "N")
                     {
                         driver.TyrePit = false;
-                        if (driver.TimeInPit < appGlobalSettings.TyreChangeSeconds)
+                        if (driver.TimeInPit < config.TyreChangeSeconds)
                             return true;
                     }
                 }
