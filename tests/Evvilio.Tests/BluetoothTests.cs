@@ -86,14 +86,14 @@ public class BluetoothTests : IClassFixture<TrackLink>
     {
         // The unit does not answer a command it does not know, so the next one waits behind it.
         await BluetoothManager.Write("01", "XXXX");
-        await BluetoothManager.Write("01", "REDU", "50");
+        await BluetoothManager.Write("09", "REDU", "50");
         TrackUnit.Current.Send("&PRESENTO 0X12\r\n");
         TrackUnit.Current.Send("&APAGADO 0X12\r\n");
         Assert.True(link.WaitFor(() => link.Messages.Contains("&APAGADO 0X12\r\n")));
-        Assert.False(link.WaitFor(() => link.Messages.Contains("&OK,[REDU,01]\r\n"), 500));
+        Assert.False(link.WaitFor(() => link.Messages.Contains("&OK,[REDU,09]\r\n"), 500));
 
         TrackUnit.Current.Send("&OK,[STOP,01]\r\n");
-        Assert.True(link.WaitFor(() => link.Messages.Contains("&OK,[REDU,01]\r\n")));
+        Assert.True(link.WaitFor(() => link.Messages.Contains("&OK,[REDU,09]\r\n")));
     }
 
     [Fact]
