@@ -20,6 +20,10 @@ public class Car : CarDB, INotifyPropertyChanged
     [Ignore] public int AssignedIndex { get => assignedIndex; set => Set(ref assignedIndex, value); }
     [Ignore] public int OldAssignedIndex { get => oldAssignedIndex; set => Set(ref oldAssignedIndex, value); }
     [Ignore] public int SelectedPhantomIndex { get => selectedPhantomIndex; set => Set(ref selectedPhantomIndex, value); }
+    /// <summary>The garage list's marks: linked to a slot, the colour of its controller, and missing from the unit's memory.</summary>
+    [Ignore] public bool Linked { get; set; }
+    [Ignore] public string controllerColor { get; set; }
+    [Ignore] public bool NotFoundInMemory { get; set; }
 
     void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
     {

@@ -98,7 +98,7 @@ namespace Evvilio.ViewModels
                     // The brand picker must already hold its items here, because the stored brand
                     // is matched by exact string against them. If nothing matches (or Brand is
                     // null), index 0 is selected.
-                    bool a = false; var picker = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(Context, "pickerBrand") as Microsoft.Maui.Controls.Picker;
+                    bool a = false; var picker = Context.FindByName("pickerBrand") as Microsoft.Maui.Controls.Picker;
 
                     a = false;
                     //buscamos en la lista del picker si lo tenemos y sacamos la lista y seleccionamos el que vamos a editar
@@ -135,7 +135,7 @@ namespace Evvilio.ViewModels
                 CancelarCommand = new Command(async () => await _CancelarCommand());
 
                 //creamos la navbar
-                var nav = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(this.Context, "CustomNavigation") as CustomNavigationBar;
+                var nav = this.Context.FindByName("CustomNavigation") as CustomNavigationBar;
 
                 var collection = new System.Collections.ObjectModel.ObservableCollection<NavigationBarCommand>();
 
@@ -150,7 +150,7 @@ namespace Evvilio.ViewModels
                 nav.Initialize(true, ResourceManagerHelper.GetTranslation("CarDetailPage_10"), collection, Colors.Transparent);
 
                 //cargamos la imagen
-                var logo = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(context, "CarImage") as Microsoft.Maui.Controls.Image;
+                var logo = context.FindByName("CarImage") as Microsoft.Maui.Controls.Image;
                 // A missing or empty Image shows the bundled placeholder instead of decoding.
                 if (string.IsNullOrEmpty(this.cardb.Image))
                 {
@@ -276,7 +276,7 @@ namespace Evvilio.ViewModels
 
             try
             {
-                var logo = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(this.Context, "CarImage") as Microsoft.Maui.Controls.Image;
+                var logo = this.Context.FindByName("CarImage") as Microsoft.Maui.Controls.Image;
                 logo.Source = "nopicture.png";
                 // Empty string rather than null matches the IsNullOrEmpty test that shows the
                 // placeholder when the car is opened again.
@@ -298,7 +298,7 @@ namespace Evvilio.ViewModels
 
             try
             {
-                var picker = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(this.Context, "pickerSound") as Microsoft.Maui.Controls.Picker;
+                var picker = this.Context.FindByName("pickerSound") as Microsoft.Maui.Controls.Picker;
 
                 // The picker index itself is stored as the sound value. The save check treats any
                 // nonzero value as a sound that needs premium.
@@ -330,7 +330,7 @@ namespace Evvilio.ViewModels
 
             try
             {
-                var picker = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(this.Context, "pickerMaker") as Microsoft.Maui.Controls.Picker;
+                var picker = this.Context.FindByName("pickerMaker") as Microsoft.Maui.Controls.Picker;
 
                 // SelectedItem is null when nothing is chosen. ToString then throws and the catch
                 // leaves Maker unchanged. The same holds for Scale and Brand.
@@ -349,7 +349,7 @@ namespace Evvilio.ViewModels
 
             try
             {
-                var picker = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(this.Context, "pickerScale") as Microsoft.Maui.Controls.Picker;
+                var picker = this.Context.FindByName("pickerScale") as Microsoft.Maui.Controls.Picker;
                 this.cardb.Scale = picker.SelectedItem.ToString();
 
             }
@@ -366,7 +366,7 @@ namespace Evvilio.ViewModels
 
             try
             {
-                var picker = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(this.Context, "pickerBrand") as Microsoft.Maui.Controls.Picker;
+                var picker = this.Context.FindByName("pickerBrand") as Microsoft.Maui.Controls.Picker;
                 this.cardb.Brand = picker.SelectedItem.ToString();
 
             }
@@ -478,7 +478,7 @@ namespace Evvilio.ViewModels
         public void ImageEditResult(Stream stream)
         {
             Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => {
-                var logo = Microsoft.Maui.Controls.NameScopeExtensions.FindByName(Context, "CarImage") as Microsoft.Maui.Controls.Image;
+                var logo = Context.FindByName("CarImage") as Microsoft.Maui.Controls.Image;
                 this.Image = Microsoft.Maui.Controls.ImageSource.FromStream(() => { return stream; });
                 logo.Source = this.Image;
 

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Evvilio.Helper;
 using Evvilio.Models.Database;
 using Evvilio.Providers;

@@ -11,11 +11,6 @@ namespace Evvilio.Views;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class CarsPage : ContentPage
 {
-    public CarsPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one list row as a ViewCell whose BindingContext is a single car. Per-car values bind
     /// by plain path, while commands bind through the page's BindingContext, so one command serves
@@ -344,11 +339,57 @@ public partial class CarsPage : ContentPage
             HorizontalOptions = LayoutOptions.FillAndExpand,
             Content = rowStack
         };
-        frame.SetDynamicResource(Frame.BorderColorProperty, "Dark_Gray");
+        frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Dark_Gray");
 
         // A new cell and its controls are built on every call, so nothing here is shared between
         // rows.
         return new ViewCell { View = frame };
+    }
+
+    private object LoadListItemTemplate() => CreateCarCell();
+
+    /// <summary>
+    /// The grid tile, as CarsPage.xaml draws it: the photo with the name on a dark band, the
+    /// link, unlink and delete buttons over it; a tap on the tile edits the car.
+    /// </summary>
+    private object LoadGridItemTemplate()
+    {
+        var boolInverse = (IValueConverter)GetStaticResource("boolInverse");
+        var frame = new Microsoft.Maui.Controls.Frame { CornerRadius = 4, Padding = 0, Margin = 4, WidthRequest = 150, HeightRequest = 150, HasShadow = false };
+        frame.SetDynamicResource(VisualElement.BackgroundColorProperty, "controllerColor");
+        frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Light_Gray");
+        var tap = new TapGestureRecognizer();
+        tap.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.EditCarCommand", source: this));
+        tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("ID"));
+        frame.GestureRecognizers.Add(tap);
+
+        var grid = new Grid { Padding = 4, ColumnSpacing = 0 };
+        var image = new Image { BackgroundColor = Colors.Transparent, WidthRequest = 100, HeightRequest = 100, Aspect = Aspect.AspectFill };
+        image.SetBinding(Image.SourceProperty, new Binding("ImageSource", BindingMode.OneWay));
+        var band = new StackLayout { Opacity = 0.4, VerticalOptions = LayoutOptions.End, HeightRequest = 50 };
+        band.SetDynamicResource(VisualElement.BackgroundColorProperty, "Dark_Gray");
+        var name = new Label { HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.End, Padding = new Thickness(4, 0) };
+        SetStaticResource(name, VisualElement.StyleProperty, "BigTitleStyle");
+        SetStaticResource(name, Label.FontFamilyProperty, "ExtraBoldItalicFont");
+        name.SetDynamicResource(Label.TextColorProperty, "White");
+        name.SetBinding(Label.TextProperty, new Binding("Nombre"));
+
+        var buttons = new StackLayout { Orientation = StackOrientation.Horizontal, Spacing = 0, VerticalOptions = LayoutOptions.Center, HeightRequest = 50 };
+        foreach (var (icon, command, visible) in new[] { ("link", "LinkCommand", new Binding("Linked", converter: boolInverse)), ("unlink", "UnLinkCommand", new Binding("Linked")), ("delete", "DeleteCommand", null) })
+        {
+            var button = new ImageButton { Source = icon, BackgroundColor = Colors.Transparent, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.Center };
+            button.SetBinding(ImageButton.CommandProperty, new Binding("BindingContext." + command, source: this));
+            button.SetBinding(ImageButton.CommandParameterProperty, new Binding("ID"));
+            if (visible != null)
+                button.SetBinding(VisualElement.IsVisibleProperty, visible);
+            buttons.Children.Add(button);
+        }
+        grid.Children.Add(image);
+        grid.Children.Add(band);
+        grid.Children.Add(name);
+        grid.Children.Add(buttons);
+        frame.Content = grid;
+        return frame;
     }
 
     /// <summary>

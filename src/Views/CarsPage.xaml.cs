@@ -20,6 +20,7 @@ public partial class CarsPage : ContentPage
 	public CarsPage()
 	{
 		InitializeComponent();
+		BindingContext = new CarsViewModel(this);
 
 		GeneralSettings.OnThemeChanged += UpdateTheme;
 	}
@@ -80,6 +81,9 @@ public partial class CarsPage : ContentPage
 
 		CustomNavigation = new CustomNavigationBar();
 		mainStack.Children.Add(CustomNavigation);
+		// The view model finds these by name, as on the pages built from XAML.
+		Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, new Microsoft.Maui.Controls.Internals.NameScope());
+		((Microsoft.Maui.Controls.Internals.INameScope)this).RegisterName("CustomNavigation", CustomNavigation);
 
 		var viewModeBar = new StackLayout
 		{
@@ -133,6 +137,7 @@ public partial class CarsPage : ContentPage
 		emptyList.SetDynamicResource(VisualElement.BackgroundColorProperty, "White");
 
 		lblEmpty = CreateLoadingLabel();
+		((Microsoft.Maui.Controls.Internals.INameScope)this).RegisterName("lblEmpty", lblEmpty);
 		emptyList.Children.Add(lblEmpty);
 		listContainer.Children.Add(emptyList);
 		mainStack.Children.Add(listContainer);

@@ -1,5 +1,4 @@
 using Microsoft.Maui.Graphics;
-using Evvilio.Classes;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Services;
