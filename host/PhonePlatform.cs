@@ -1,5 +1,6 @@
 using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Networking;
@@ -9,7 +10,7 @@ namespace Evvilio.Host;
 
 // What a phone's platform gives the app before it starts: the main thread (its dispatcher, its
 // SynchronizationContext and MainThread's hook, one loop for posted work and timers), the Essentials
-// services that throw on plain net10.0, the push service the app asks DependencyService for, and the
+// services that throw or answer nothing on plain net10.0 (display, device), the push service the app asks DependencyService for, and the
 // snackbar drawn (printed). The host and the tests install it the same way.
 public static partial class PhonePlatform
 {
@@ -33,6 +34,8 @@ public static partial class PhonePlatform
                 new Func<bool>(() => loop.IsMainThread), new Action<Action>(a => loop.Enqueue(a)));
             SetInternal(typeof(FileSystem), "SetCurrent", services);
             SetInternal(typeof(Connectivity), "SetCurrent", services);
+            SetInternal(typeof(DeviceDisplay), "SetCurrent", services);
+            SetInternal(typeof(DeviceInfo), "SetCurrent", services);
             SetInternal(typeof(Preferences), "SetDefault", services);
             SetInternal(typeof(AppInfo), "SetCurrent", services);
             SetInternal(typeof(TextToSpeech), "SetDefault", services);

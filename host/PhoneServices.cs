@@ -1,5 +1,6 @@
 using System.Reflection;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
@@ -7,9 +8,9 @@ using Microsoft.Maui.Storage;
 namespace Evvilio.Host;
 
 // What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the
-// preferences and app version (under VersionTracking), speech, the browser and the push topics. Speech, the
+// display (a phone held landscape), the device (this machine's OS version), the preferences and app version (under VersionTracking), speech, the browser and the push topics. Speech, the
 // browser and the topics are printed where a phone would speak, open or subscribe.
-sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser,
+sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
     Evvilio.Services.IFirebaseAnalyticsService
 {
     readonly Dictionary<string, object> preferences = new();
@@ -51,6 +52,19 @@ sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo,
     public AppTheme RequestedTheme => AppTheme.Light;
     public AppPackagingModel PackagingModel => AppPackagingModel.Packaged;
     public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+
+    string IDeviceInfo.Model => "host";
+    string IDeviceInfo.Manufacturer => "";
+    string IDeviceInfo.Name => Environment.MachineName;
+    string IDeviceInfo.VersionString => Environment.OSVersion.Version.ToString();
+    Version IDeviceInfo.Version => Environment.OSVersion.Version;
+    DevicePlatform IDeviceInfo.Platform => DevicePlatform.Unknown;
+    DeviceIdiom IDeviceInfo.Idiom => DeviceIdiom.Phone;
+    DeviceType IDeviceInfo.DeviceType => DeviceType.Physical;
+
+    public bool KeepScreenOn { get; set; }
+    public DisplayInfo MainDisplayInfo => new(1080, 2400, 2.625, DisplayOrientation.Landscape, DisplayRotation.Rotation0);
+    public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
 
     public Task<IEnumerable<Locale>> GetLocalesAsync() =>
         Task.FromResult<IEnumerable<Locale>>([NewLocale("en", "US", "English"), NewLocale("es", "ES", "Español")]);
