@@ -8,12 +8,11 @@ using Button = Microsoft.Maui.Controls.Button;
 
 namespace Evvilio.Views.NavigationBar;
 
-[ContentProperty(nameof(Content))]
 public partial class CustomNavigationBar : ContentView
 {
     /// <summary>
-    /// Top bar shared by the main section pages; the page body goes in through Content, an optional
-    /// strip through BottomContent, and the bar shows the back button, the page title and the
+    /// Top bar shared by the main section pages; an optional strip goes in through BottomContent,
+    /// and the bar shows the back button, the page title and the
     /// page's command buttons.
     /// </summary>
     public CustomNavigationBar()
@@ -35,16 +34,6 @@ public partial class CustomNavigationBar : ContentView
         TitleLabel.Text = _labelString;
         viewModel.Commands = _menuBarCommands;
         viewModel.BackgroundColor = color;
-    }
-
-    public static readonly BindableProperty ContentProperty =
-        BindableProperty.Create(nameof(Content), typeof(View), typeof(CustomNavigationBar), null,
-            propertyChanged: OnContentChanged);
-
-    public View Content
-    {
-        get => (View)GetValue(ContentProperty);
-        set => SetValue(ContentProperty, value);
     }
 
     public static readonly BindableProperty BottomContentProperty =
@@ -89,19 +78,6 @@ public partial class CustomNavigationBar : ContentView
 
         control.BottomContentHost.Content = (View)newValue;
     }
-    /// <summary>
-    /// Places the new view in ContentHost when that named element exists.
-    /// </summary>
-    static void OnContentChanged(BindableObject bindable, object oldValue, object newValue)
-    {
-        var control = (CustomNavigationBar)bindable;
-
-        if (control.FindByName("ContentHost") is ContentView host)
-        {
-            host.Content = (View)newValue;
-        }
-    }
-
     public event EventHandler<int> TabSelected;
     void GeneralCommand(int index)
     {
