@@ -1,10 +1,8 @@
 using Mopups.Pages;
 using Mopups.Services;
-using Evvilio.Core.Common.DataSources;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
-using Evvilio.Platform.Common.DataSources;
 using Evvilio.Platform.Services;
 using Evvilio.Services;
 using Evvilio.ViewModels;
@@ -12,7 +10,6 @@ using Evvilio.Views;
 using Evvilio.Views.Widgets;
 using SyneDex.Entities;
 using System.Runtime.CompilerServices;
-using YeelightAPI;
 
 using Models = Evvilio.Models;
 
@@ -50,7 +47,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    SetGameMode();
+                    SetGameMode(true);
                 }
                 );
                 widgetMaster.Clear();
@@ -145,7 +142,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    SetGameMode();
+                    SetGameMode(true);
                 }
                 );
 
@@ -521,7 +518,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                                                    raceStarting = false;
                                                    if (!isAnalogic)
                                                    {
-                                                       if ((config.RaceMode == Race.RaceMode.Normal) || (config.RaceMode == Race.RaceMode.Quick) || (config.RaceMode == Race.RaceMode.Time) || (config.RaceMode == Race.RaceMode.Classification))
+                                                       if ((config.RaceMode == Race.RaceMode.Laps) || (config.RaceMode == Race.RaceMode.Quick) || (config.RaceMode == Race.RaceMode.Time) || (config.RaceMode == Race.RaceMode.Classification))
                                                        {
                                                            if (config.SafetyCar)
                                                            {

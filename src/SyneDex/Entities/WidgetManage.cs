@@ -14,9 +14,9 @@ namespace SyneDex.Entities
 
         public WidgetManage()
         {
-            // Blocks on the async load, so the constructor waits for the database read; calling it
-            // on a thread with a synchronization context that the load needs can hang.
-            var result = QueryDB().Result;
+            // Blocks on the async load, so the constructor waits for the database read; the load
+            // runs off the caller's thread, so a caller on the main thread does not wait on itself.
+            var result = Task.Run(QueryDB).Result;
         }
 
         private async Task<bool> QueryDB()
