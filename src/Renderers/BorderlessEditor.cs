@@ -3,9 +3,10 @@ using Microsoft.Maui.Controls;
 namespace Evvilio.Renderers
 {
     /// <summary>
-    /// Editor drawn without the platform's border or underline; the page's own frame outlines it.
+    /// Text box drawn without the platform's border or underline; the page's own frame outlines it.
+    /// An Entry: the pages give it IsPassword.
     /// </summary>
-    public class BorderlessEditor : Editor
+    public class BorderlessEditor : Entry
     {
     }
 
