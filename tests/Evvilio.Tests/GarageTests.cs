@@ -94,4 +94,112 @@ public class GarageTests : IClassFixture<TrackLink>
         Assert.Empty(Names());
         Assert.Empty(new CarController().GetList().Result);
     }
+
+    [Fact]
+    public void FilterNarrowsTheList()
+    {
+        var cars = new CarController();
+        cars.Insert(new CarDB { Nombre = "Quattro", Brand = "AUDI", Digital = true }).Wait();
+        cars.Insert(new CarDB { Nombre = "R8", Brand = "AUDI", Analogic = true }).Wait();
+        cars.Insert(new CarDB { Nombre = "M3", Brand = "BMW", Digital = true }).Wait();
+        PhonePlatform.Run(async () =>
+        {
+            await vm.LoadData();
+            Assert.Equal(3, vm.ListData.Count);
+
+            // Brand AUDI, analogue cars left out.
+            vm.FilterCommand.Execute(null);
+            await Task.Delay(100);
+            var popup = Top<CarFilterPage>();
+            var brand = popup.FindByName<Picker>("pickerBrand");
+            brand.SelectedIndex = brand.Items.IndexOf("AUDI");
+            popup.FindByName<Button>("filterAnalogic").SendClicked();
+            popup.FindByName<Button>("btnOK").SendClicked();
+            await Task.Delay(300);
+            Assert.Equal(new[] { "Quattro" }, Names());
+
+            // Cancel keeps the filter; "-" takes the brand off, and the chip back on.
+            vm.FilterCommand.Execute(null);
+            await Task.Delay(100);
+            Assert.Equal("AUDI", Top<CarFilterPage>().FindByName<Picker>("pickerBrand").SelectedItem);
+            Top<CarFilterPage>().FindByName<Button>("btnCancel").SendClicked();
+            await Task.Delay(300);
+            Assert.Equal(new[] { "Quattro" }, Names());
+
+            vm.FilterCommand.Execute(null);
+            await Task.Delay(100);
+            popup = Top<CarFilterPage>();
+            popup.FindByName<Picker>("pickerBrand").SelectedIndex = 0;
+            popup.FindByName<Button>("filterAnalogic").SendClicked();
+            popup.FindByName<Button>("btnOK").SendClicked();
+            await Task.Delay(300);
+            Assert.Equal(3, vm.ListData.Count);
+        });
+    }
+
+    [Fact]
+    public void LinkThroughTheUnit_ThenUnlink()
+    {
+        var cars = new CarController();
+        var car = new CarDB { Nombre = "Nuevo" };
+        cars.Insert(car).Wait();
+        // The unit's memory emptied first, so that a slot is free.
+        BluetoothManager.Write("01", "MEMO", "").Wait();
+        Thread.Sleep(500);
+
+        // When the unit answers, its memory (as last read) already holds this car's hardware on
+        // another car and this controller with a third car: both are to lose their link.
+        var oldCar = new CarDB { Nombre = "Viejo", SyncID = "05" };
+        var oldController = new CarDB { Nombre = "Otro", Sync = "HWOLD", SyncID = "06" };
+        EventHandler<string> unit = (s, msg) =>
+        {
+            if (!msg.StartsWith("&EMPA 0"))
+                return;
+            var ids = msg.Substring(msg.IndexOf(',') + 1).Replace(",", "").Split('-');
+            oldCar.Sync = ids[0];
+            cars.Insert(oldCar).Wait();
+            cars.Insert(oldController).Wait();
+            BluetoothManager.AddSync(new SyncTable { SyncID = "05", CarID = ids[0], ControllerID = "X" });
+            BluetoothManager.AddSync(new SyncTable { SyncID = "06", CarID = "HWOLD", ControllerID = ids[1] });
+        };
+        BluetoothManager.OnBLMessage += unit;
+        try
+        {
+            PhonePlatform.Run(async () =>
+            {
+                await vm.LoadData();
+                vm.LinkCommand.Execute(car.ID);
+                await Task.Delay(200);
+                var wizard = Top<LinkControllerPage>().viewModel;
+                wizard.StepsCommand.Execute(null);
+                await Task.Delay(100);
+                wizard.StepsCommand.Execute(null);
+            });
+            Assert.True(link.WaitFor(() => !string.IsNullOrEmpty(cars.Get(car.ID).Result.SyncID), 10000));
+            var linked = cars.Get(car.ID).Result;
+            Assert.Equal(oldCar.Sync, linked.Sync);
+            Assert.StartsWith("0", linked.SyncID);
+            Assert.Equal(BluetoothManager.syncTable.Single(t => t.SyncID == "06").ControllerID, linked.ControllerID);
+            Assert.False(linked.ObsoletedLink);
+            Assert.True(cars.Get(oldCar.ID).Result.ObsoletedLink);
+            Assert.True(cars.Get(oldController.ID).Result.ObsoletedLink);
+
+            PhonePlatform.Run(async () =>
+            {
+                await MopupService.Instance.PopAllAsync();
+                await vm.LoadData();
+                Assert.True(vm.ListData.Single(c => c.ID == car.ID).Linked);
+                vm.UnLinkCommand.Execute(car.ID);
+                await Task.Delay(300);
+                Assert.False(vm.ListData.Single(c => c.ID == car.ID).Linked);
+            });
+            var unlinked = cars.Get(car.ID).Result;
+            Assert.True(string.IsNullOrEmpty(unlinked.SyncID) && string.IsNullOrEmpty(unlinked.Sync) && string.IsNullOrEmpty(unlinked.ControllerID));
+        }
+        finally
+        {
+            BluetoothManager.OnBLMessage -= unit;
+            BluetoothManager.ClearSync();
+        }
+    }
 }
