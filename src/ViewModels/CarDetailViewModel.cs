@@ -479,12 +479,13 @@ namespace Evvilio.ViewModels
         {
             Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() => {
                 var logo = Context.FindByName("CarImage") as Microsoft.Maui.Controls.Image;
-                this.Image = Microsoft.Maui.Controls.ImageSource.FromStream(() => { return stream; });
+                var bytes = FileProvider.ReadToEnd(stream);
+                this.Image = Microsoft.Maui.Controls.ImageSource.FromStream(() => { return new MemoryStream(bytes); });
                 logo.Source = this.Image;
 
                 // The image is kept as base64 text in cardb.Image, the same form the constructor
                 // decodes with FileProvider.ImageFromBase64.
-                this.cardb.Image = Convert.ToBase64String(FileProvider.ReadToEnd(stream));
+                this.cardb.Image = Convert.ToBase64String(bytes);
             });
         }
     }
