@@ -6,6 +6,7 @@ using Microsoft.Maui.Graphics.Converters;
 using Mopups.Services;
 using Syncfusion.Licensing;
 using Syncfusion.Maui.TabView;
+using System.Collections.ObjectModel;
 namespace Evvilio.ViewModels
 {
     public class DriverCreateViewModel : BaseViewModel<DriverDB>

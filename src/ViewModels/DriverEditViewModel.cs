@@ -8,7 +8,6 @@ using Evvilio.Helper;
 using Evvilio.Models.Database;
 using Evvilio.Platform.Services;
 using Evvilio.Providers;
-using Evvilio.Resources.Fonts;
 using Evvilio.Services;
 using Evvilio.Utils;
 using Evvilio.Views;

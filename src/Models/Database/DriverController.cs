@@ -39,6 +39,7 @@ public class DriverController : BaseController
     public Task<List<DriverDB>> GetList() => All<DriverDB>();
     public Task<int> Insert(DriverDB item) => Add(item, item.ID != 0);
     public Task<int> Update(DriverDB item) => Save(item);
+    public Task<int> Delete(DriverDB item) => Remove(item);
     public Task<int> DeleteAll() => Clear<DriverDB>();
 }
 
