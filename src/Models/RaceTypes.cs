@@ -34,6 +34,9 @@ namespace Evvilio.Models
     {
         public string IP { get; set; }
         public int Value { get; set; }
+        // The tuning page's choice: the compound's picture and its description.
+        public string Image { get; set; }
+        public string Description { get; set; }
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using Mopups.Services;
-using Evvilio.Comms;
 using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Models.Database;
