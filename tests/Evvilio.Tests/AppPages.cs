@@ -1,0 +1,53 @@
+using Evvilio.Host;
+using System.Windows.Input;
+using Mopups.Services;
+
+namespace Evvilio.Tests;
+
+/// <summary>
+/// Pages of the app opened in tests as the app opens them: on the phone's main thread, inside a
+/// navigation stack, with the styles and font keys that App.xaml gives the pages.
+/// </summary>
+public static class AppPages
+{
+    public static void Install(string name)
+    {
+        PhonePlatform.Install(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N")));
+        PhoneDisplay.Install();
+        PhonePlatform.Run(async () =>
+        {
+            Application.Current ??= new Application();
+            var resources = Application.Current.Resources;
+            if (!resources.ContainsKey("BoldFont"))
+            {
+                resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
+                foreach (var font in new[] { "BoldFont", "ExtraBoldItalicFont", "ItalicFont", "LightFont", "SemiBoldFont", "SemiBoldItalicFont" })
+                    resources[font] = font;
+            }
+            while (MopupService.Instance.PopupStack.Count > 0)
+                await MopupService.Instance.PopAsync();
+        });
+    }
+
+    /// <summary>Builds the page on the main thread and pushes it on a navigation stack.</summary>
+    public static T Open<T>(Func<T> create) where T : Page => PhonePlatform.Run(async () =>
+    {
+        var page = create();
+        await new NavigationPage(new ContentPage()).Navigation.PushAsync(page);
+        return page;
+    });
+
+    /// <summary>Runs a command of the page's view model on the main thread.</summary>
+    public static void Execute(ICommand command, object parameter = null)
+        => PhonePlatform.Run(() => { command.Execute(parameter); return Task.CompletedTask; });
+
+    /// <summary>The message of the dialog on top, or null when no popup is shown.</summary>
+    public static string Dialog() => PhonePlatform.Run(() => Task.FromResult(
+        (MopupService.Instance.PopupStack.LastOrDefault() as Evvilio.Views.CustomDialogPage)?.FindByName<Label>("lblMessage").Text));
+
+    public static void CloseDialogs() => PhonePlatform.Run(async () =>
+    {
+        while (MopupService.Instance.PopupStack.Count > 0)
+            await MopupService.Instance.PopAsync();
+    });
+}
