@@ -84,6 +84,15 @@ public class BluetoothTests : IClassFixture<TrackLink>
     [Fact]
     public async Task TheQueueMovesOnlyOnAReplyNamingACommand()
     {
+        // Replies still on their way to earlier commands would advance the queue: let them land first.
+        int count;
+        do
+        {
+            count = link.Messages.Count;
+            Thread.Sleep(300);
+        }
+        while (count != link.Messages.Count);
+        BluetoothManager.ClearQueue();
         // The unit does not answer a command it does not know, so the next one waits behind it.
         await BluetoothManager.Write("01", "XXXX");
         await BluetoothManager.Write("09", "REDU", "50");
