@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Evvilio.Helper;
 using Evvilio.Models.Database;
 using Evvilio.Views;
@@ -6,7 +7,6 @@ using Microsoft.Maui.Graphics.Converters;
 using Mopups.Services;
 using Syncfusion.Licensing;
 using Syncfusion.Maui.TabView;
-using System.Collections.ObjectModel;
 namespace Evvilio.ViewModels
 {
     public class DriverCreateViewModel : BaseViewModel<DriverDB>
