@@ -3,9 +3,9 @@ using Microsoft.Maui.Controls;
 namespace Evvilio.Renderers
 {
     /// <summary>
-    /// Editor drawn without the platform's border or underline; the page's own frame outlines it.
+    /// Entry drawn without the platform's border or underline; the page's own frame outlines it.
     /// </summary>
-    public class BorderlessEditor : Editor
+    public class BorderlessEditor : Entry
     {
     }
 
