@@ -1,10 +1,7 @@
 using CommunityToolkit.Maui.Views;
 using Mopups.Pages;
 using Newtonsoft.Json.Linq;
-using Evvilio.DTOs.Responses;
-using Evvilio.ViewModels.Auth;
 using Evvilio.ViewModels.Online;
-using Evvilio.Views.Auth;
 using Syncfusion.Maui.ListView;
 using System;
 using System.Threading.Tasks;

@@ -14,7 +14,7 @@ public partial class RequestNewFriendPage : PopupPage
     private readonly Entry entry;
     private TaskCompletionSource<bool> _taskCompletionSource;
     /// <summary>
-    /// Completes only after a request is posted, so callers awaiting it wait until a send succeeds.
+    /// Completes only after the server accepts the request, so callers awaiting it wait until a send succeeds.
     /// </summary>
     public Task<bool> PopupClosedTask => _taskCompletionSource.Task;
 
@@ -40,7 +40,11 @@ public partial class RequestNewFriendPage : PopupPage
             ServiceConnect<bool> service = new();
             var JsonObj = new AddNewFriendRequestName();
             JsonObj.userName = entry.Text;
-            service.PostDataAsync("api/User/AddFriendRequestByName", Newtonsoft.Json.JsonConvert.SerializeObject(JsonObj), true).Wait();
+            if (!service.PostDataAsync("api/User/AddFriendRequestByName", Newtonsoft.Json.JsonConvert.SerializeObject(JsonObj), true).Result)
+            {
+                MopupService.Instance.PushAsync(new CustomDialogPage("ERROR", "Ocurrió un error al enviar la petición", false, true), true);
+                return;
+            }
 
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
             // Completed before the popup is popped, so the opening page sees true as the popup
