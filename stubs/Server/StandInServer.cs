@@ -198,6 +198,42 @@ public static class StandInServer
             });
         });
 
+        // Friend list (friends Type 1, requests received Type 0), answering a request, user search, global ranking,
+        // tournaments: forms that no file of the app's first commit shows (README.md).
+        var hub = app.Services.GetRequiredService<IHubContext<FriendHub>>();
+        api.MapGet("/api/User/GetFriendList", (HttpContext c) => Authorized(state, c, me => Json(
+            state.Friends.Where(f => f.Item1 == me.GUID).Select(f => (Id: f.Item2, Type: 1))
+                .Concat(state.Requests.Where(r => r.To == me.GUID).Select(r => (Id: r.From, Type: 0)))
+                .Select(f => (Account: state.ById(f.Id), f.Type)).Where(f => f.Account != null)
+                .Select(f => new { FriendID = f.Account.GUID, f.Account.UserName, f.Account.Image, f.Type }))));
+        api.MapPost("/api/User/AcceptFriendRequest", async (HttpContext c) =>
+        {
+            var body = await Body(c.Request);
+            return Authorized(state, c, me =>
+            {
+                string other = Str(body, "USERID");
+                if (!state.Requests.Remove((other, me.GUID)))
+                    return Json(false);
+                state.Requests.Remove((me.GUID, other));
+                state.Friends.Add((me.GUID, other));
+                state.Friends.Add((other, me.GUID));
+                _ = hub.Clients.Group(other).SendAsync("ACCEPT_FRIENDREQUEST", me.GUID);
+                return Json(true);
+            });
+        });
+        api.MapPost("/api/User/RejectFriendRequest", async (HttpContext c) =>
+        {
+            var body = await Body(c.Request);
+            return Authorized(state, c, me => Json(state.Requests.Remove((Str(body, "USERID"), me.GUID))));
+        });
+        api.MapGet("/api/User/SearchUser", (HttpContext c, string userName) => Authorized(state, c, me =>
+            Json(state.Accounts.Where(a => a != me && a.Active && !a.Deactivated && a.UserName.Contains(userName ?? "", StringComparison.OrdinalIgnoreCase))
+                .Select(a => a.Profile(false)))));
+        api.MapGet("/api/Track/GetGlobalRankingList", (HttpContext c) => Authorized(state, c, me =>
+            Json(state.Accounts.Where(a => a.Active && !a.Deactivated).Select(a => new { User = a.Profile(false), Points = state.TotalPoints(a.GUID) })
+                .OrderByDescending(r => r.Points))));
+        api.MapGet("/api/Tournament/GetTournaments", (HttpContext c) => Authorized(state, c, me => Json(state.Tournaments)));
+
         // Support request: "mailed" to the support desk.
         api.MapPost("/api/Support/SendMail", async (HttpRequest request) =>
         {

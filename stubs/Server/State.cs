@@ -1,4 +1,4 @@
-// Stand-in server's in-memory state: accounts, tokens, friend requests, friends, lap times, backups, mails sent.
+// Stand-in server's in-memory state: accounts, tokens, friend requests, friends, lap times, tournaments, backups, mails sent.
 using System.Security.Cryptography;
 
 namespace Evvilio.Server;
@@ -32,6 +32,8 @@ public class State
     public readonly HashSet<(string From, string To)> Requests = new();
     public readonly HashSet<(string, string)> Friends = new();
     public readonly List<LapTime> Times = new();
+    /// <summary>Tournaments as the app lists them (Name, Description, ParticipantsCount, Image); none is created here.</summary>
+    public readonly List<object> Tournaments = new();
     public readonly List<(string To, string Code)> Mails = new();
 
     public static string NewCode() => RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 5);

@@ -28,6 +28,7 @@ public sealed class OnlineServer : IAsyncLifetime
     public async Task<string> MailedCode(string email) => await new HttpClient().GetStringAsync($"{Url}/test/mail?to={Uri.EscapeDataString(email)}");
 }
 
+[Collection("App data")]
 public class OnlineTests : IClassFixture<OnlineServer>
 {
     private readonly OnlineServer server;
@@ -38,17 +39,17 @@ public class OnlineTests : IClassFixture<OnlineServer>
         SessionData.CloseSession();
     }
 
-    private static Task<bool> Register(string user, string email, string password) =>
+    internal static Task<bool> Register(string user, string email, string password) =>
         new ServiceConnect<bool>().PostDataAsync("api/Profile/Add", JsonConvert.SerializeObject(new ProfileSerialized
         {
             UserName = user, NameSurname = "Ana Ruiz", FirstName = "Ruiz", Birthday = new DateTime(1990, 5, 1), Email = email, Password = password
         }), true);
 
-    private static Task<bool> Activate(string email, string code) =>
+    internal static Task<bool> Activate(string email, string code) =>
         new ServiceConnect<bool>().PostDataAsync("api/Profile/Activate", JsonConvert.SerializeObject(new ActivateModel { email = email, token = code }), true);
 
     /// <summary>Sign-in as LoginViewModel does it: the token, then the profile.</summary>
-    private static async Task<bool> SignIn(string user, string password)
+    internal static async Task<bool> SignIn(string user, string password)
     {
         var response = await new ServiceConnect<List<User>>().POST_URL_ENCODED("Token", $"grant_type=password&username={Uri.EscapeDataString(user)}&password={Uri.EscapeDataString(password)}");
         if (!response.IsSuccessStatusCode)
@@ -58,7 +59,7 @@ public class OnlineTests : IClassFixture<OnlineServer>
         return SessionData.Logged_User != null;
     }
 
-    private async Task NewAccount(string user, string email, string password)
+    internal static async Task NewAccount(OnlineServer server, string user, string email, string password)
     {
         Assert.True(await Register(user, email, password));
         Assert.True(await Activate(email, await server.MailedCode(email)));
@@ -88,7 +89,7 @@ public class OnlineTests : IClassFixture<OnlineServer>
     [Fact]
     public async Task ForgottenAndChangedPassword()
     {
-        await NewAccount("bea", "bea@example.org", "secret1");
+        await NewAccount(server, "bea", "bea@example.org", "secret1");
         var sc = new ServiceConnect<bool>();
         Assert.False(await sc.PostDataAsync("/api/Profile/ForgotPasswordStart", "{Email:'nobody@example.org'}"));
         Assert.True(await sc.PostDataAsync("/api/Profile/ForgotPasswordStart", "{Email:'bea@example.org'}"));
@@ -106,7 +107,7 @@ public class OnlineTests : IClassFixture<OnlineServer>
     [Fact]
     public async Task LogOut_ThenDeleteAccount()
     {
-        await NewAccount("carla", "carla@example.org", "secret1");
+        await NewAccount(server, "carla", "carla@example.org", "secret1");
         Assert.True(await SignIn("carla", "secret1"));
         SessionData.CloseSession();
         Assert.Null(await new ServiceConnect<User>().RefreshDataAsync("api/Profile/Get", "", true));
