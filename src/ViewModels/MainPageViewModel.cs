@@ -101,6 +101,7 @@ namespace Evvilio.ViewModels
                 Microsoft.Maui.Controls.Shell.Current.FlyoutIsPresented = false;
 
             Context = context;
+            FriendListPage = new FriendListPage(context);
 
             TabViewMenu = Context.FindByName<SfTabView>("tabViewMenu");
 
@@ -299,8 +300,6 @@ namespace Evvilio.ViewModels
             BadgeFriendRequest = 0;
 
             Evvilio.Models.SessionData.FriendRequest = 0;
-
-            await popupService.ShowPopupAsync<FriendListPage>(FriendListPage);
 
             await MopupService.Instance.PushAsync(FriendListPage);
         }

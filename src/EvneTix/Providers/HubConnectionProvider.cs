@@ -61,7 +61,9 @@ namespace EvneTix.Providers
                 // Any failure in building or starting the connection is swallowed, leaving the app
                 // running without live notices.
                 await hubConnection.StartAsync();
-
+                // A sign-in made before the connection existed (the automatic one) is announced now.
+                if (Evvilio.Models.SessionData.Logged_User != null)
+                    await Connect();
             }
             catch (Exception ex)
             {
@@ -78,8 +80,9 @@ namespace EvneTix.Providers
         {
             try
             {
-                // ConnectionId is null until the connection is started, so nothing is sent before
-                // then.
+                // A connection stopped at log-out is started again for the next sign-in.
+                if (hubConnection.State == HubConnectionState.Disconnected)
+                    await hubConnection.StartAsync();
                 if (hubConnection.ConnectionId != null)
                 {
                     Evvilio.Models.UserHub data = new Evvilio.Models.UserHub()
