@@ -24,6 +24,7 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
     public OnlineFriendsTests(OnlineServer server)
     {
         this.server = server;
+        new SharedTests().Dispose(); // the App's styles and font names, as SharedTests installs them
         PhonePlatform.Install(folder);
         SessionData.CloseSession();
     }
@@ -38,8 +39,7 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
 
     static void Execute(Command command, object parameter = null) => PhonePlatform.Run(() => { command.Execute(parameter); return Task.CompletedTask; });
 
-    // Building a CustomNavigationBar (LoginPage holds one) never returns on the main thread (README).
-    [Fact(Skip = "CustomNavigationBar hangs when built")]
+    [Fact]
     public async Task SignInThroughLoginPage_WrongPasswordRefused_AccountKept()
     {
         await OnlineTests.NewAccount(server, "dora", "dora@example.org", "secret1");
@@ -130,7 +130,7 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
             Assert.True(await new ServiceConnect<bool>().PostDataAsync("api/Track/AddNewTime", JsonConvert.SerializeObject(new Track_Time { TRACKID = track, Time = time }), true));
         }
 
-        // The view model as OnlineStatisticsPage runs it (the page's XAML needs the App's styles, out with App).
+        // The view model as OnlineStatisticsPage runs it (its XAML, like FriendListPage's, asks for a named font size).
         var vm = OnMain(() => new OnlineStatisticsViewModel(new ContentPage()));
         Execute(vm.LoadItemsCommand);
         RaceScreen.Wait(() => !vm.IsBusy && vm.ListData.Count > 0, "the ranking");
