@@ -7,7 +7,6 @@ using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Providers;
 using Evvilio.Services;
-using Evvilio.Styles;
 using Evvilio.Views;
 using Evvilio.Views.NavigationBar;
 using YeelightAPI;
@@ -305,8 +304,9 @@ namespace Evvilio.ViewModels
 
                     light.ID = db.ID;
                     light.InternalID = db.InternalID;
-                    // Falls back to the device id when no name is stored.
-                    light.Name = (string.IsNullOrEmpty(db.Name)) ? light.InternalID : db.Name;
+                    // The name given by a rename is kept in the device table; without one, the device id.
+                    List<YeelightDeviceDB> names = await ctrl.GetDeviceByInternalID(db.InternalID);
+                    light.Name = (names.Count == 0) ? light.InternalID : names.First().Name;
                     light.Trigger = db.Trigger;
                     // A stored Effect string that is not an enum member throws, and the catch ends
                     // the load with a partial list.

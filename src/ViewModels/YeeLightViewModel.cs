@@ -6,7 +6,6 @@ using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Providers;
 using Evvilio.Services;
-using Evvilio.Styles;
 using Evvilio.Views;
 using Evvilio.Views.NavigationBar;
 

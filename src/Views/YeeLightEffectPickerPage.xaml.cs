@@ -29,11 +29,13 @@ public partial class YeeLightEffectPickerPage : PopupPage
         // 140 is left for picker, slider and button.
         ColorWheel.HeightRequest = deviceHeigth / mainDisplayInfo.Density - (50 + 90);
 
+        // The light's own colour, intensity and effect, as stored or as the caller set them.
+        ColorWheel.PickedColor = Color.FromArgb(Config.Color);
+        IntensitySlider.RangeEnd = Config.Intensity;
         ColorWheel.PickedColorChanged += ColorWheel_SelectedColorChanged;
         pickerEffect.SelectedIndexChanged += PickerEffect_SelectedIndexChanged;
-        // Set after subscribing so the handler fires and the lamp previews the first effect at
-        // once.
-        pickerEffect.SelectedIndex = 0;
+        // Set after subscribing so the handler fires and the lamp previews the effect at once.
+        pickerEffect.SelectedIndex = pickerEffect.Items.IndexOf(Config.Effect.ToString());
     }
 
     private void PickerEffect_SelectedIndexChanged(object? sender, EventArgs e)
@@ -52,7 +54,9 @@ public partial class YeeLightEffectPickerPage : PopupPage
 
     private void Button_SelectedColor(object? sender, EventArgs e)
     {
-        _taskCompletionSource.SetResult(Config);
+        Config.Intensity = (int)IntensitySlider.RangeEnd;
+        if (!_taskCompletionSource.TrySetResult(Config))
+            return;
 
         // Only race-finished and race-not-started events leave the lamp on after saving.
         if (EventName != YeelightEventsEnum.OnRaceFinished && EventName != YeelightEventsEnum.OnRaceNotStarted)

@@ -1,5 +1,5 @@
 using CommunityToolkit.Maui.Core;
-using Evvilio.Helper.Yeelight;
+using Evvilio.ViewModels;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using YeelightAPI;
@@ -24,21 +24,14 @@ namespace Evvilio.Views
         StackLayout emptyList;
         Label lblEmpty;
 
-        public YeelightEventPage(YeelightEventPageModel pageModel)
+        public YeelightEventPage(string name)
         {
             InitializeComponent();
-            BindingContext = pageModel;
-            // Overwrites the Translate text set in InitializeComponent, so findTxt ends up with
-            // LightStudio_13, not LightStudio_16.
-            findTxt.Text = TEXT.LightStudio_13;
-            lblEmpty.Text = TEXT.LightStudio_14;
-
-            // CustomNavigation exists only after InitializeComponent has run, so this must stay
-            // below that call.
-            CustomNavigation.BindingContext = new NavigationViewModel() { Title = TEXT.LightStudio_16 };
+            // The texts are those set in InitializeComponent; the view model titles the bar.
+            BindingContext = new YeeLightLightsViewModel(this, name);
         }
 
-        YeelightEventPageModel viewModel => this.BindingContext as YeelightEventPageModel;
+        YeeLightLightsViewModel viewModel => this.BindingContext as YeeLightLightsViewModel;
 
         private void InitializeComponent()
         {
@@ -111,7 +104,7 @@ namespace Evvilio.Views
             ItemsListView.SetBinding(VisualElement.IsVisibleProperty, new Binding("Data", converter: boolInverse));
             ItemsListView.SetBinding(ListView.RefreshCommandProperty, new Binding("LoadItemsCommand"));
             ItemsListView.SetBinding(ListView.IsRefreshingProperty, new Binding("IsBusy", BindingMode.OneWay));
-            ItemsListView.ItemTemplate = new DataTemplate(LoadItemTemplate);
+            ItemsListView.ItemTemplate = new DataTemplate(CreateEventItemCell);
             contentLayout.Children.Add(ItemsListView);
 
             emptyList = new StackLayout
@@ -146,6 +139,15 @@ namespace Evvilio.Views
             contentLayout.Children.Add(emptyList);
             pageLayout.Children.Add(contentLayout);
             Content = pageLayout;
+
+            // The names that the view model looks up, as a XAML page registers them.
+            Microsoft.Maui.Controls.Internals.INameScope names = new Microsoft.Maui.Controls.Internals.NameScope();
+            Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, names);
+            names.RegisterName("CustomNavigation", CustomNavigation);
+            names.RegisterName("findTxt", findTxt);
+            names.RegisterName("ItemsListView", ItemsListView);
+            names.RegisterName("emptyList", emptyList);
+            names.RegisterName("lblEmpty", lblEmpty);
         }
 
         static object Translate(string key)

@@ -79,6 +79,9 @@ namespace Syncfusion.Maui.Sliders
         public static readonly BindableProperty ThumbStyleProperty =
             BindableProperty.Create(nameof(ThumbStyle), typeof(SliderThumbStyle), typeof(SfRangeSlider));
 
+        public static readonly BindableProperty RangeEndProperty =
+            BindableProperty.Create(nameof(RangeEnd), typeof(double), typeof(SfRangeSlider), 1.0);
+
         public double Minimum
         {
             get => (double)GetValue(MinimumProperty);
@@ -113,6 +116,13 @@ namespace Syncfusion.Maui.Sliders
         {
             get => (SliderThumbStyle)GetValue(ThumbStyleProperty);
             set => SetValue(ThumbStyleProperty, value);
+        }
+
+        /// <summary>The upper thumb's value.</summary>
+        public double RangeEnd
+        {
+            get => (double)GetValue(RangeEndProperty);
+            set => SetValue(RangeEndProperty, value);
         }
     }
 

@@ -24,6 +24,7 @@ namespace Evvilio.Clases.Yeelight
         OnCloudyWeather,
         OnRainWeather,
         OnConnected,
-        OnApplicationClose
+        OnApplicationClose,
+        OnRaceFinished
     }
 }
