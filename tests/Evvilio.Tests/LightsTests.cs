@@ -112,7 +112,8 @@ public class LightsTests : IClassFixture<RaceScreen>, IDisposable
         });
         RaceScreen.Wait(() => vm.ListData.SingleOrDefault()?.Name == "Garage lamp", "the new name");
 
-        OnMain(() => vm.EditCommand.Execute(vm.ListData.Single().ID));
+        RaceScreen.Wait(() => !vm.IsBusy && vm.ListData.Count == 1, "the list");
+        OnMain(() => vm.EditCommand.Execute(light.ID));
         var picker = Popup<YeeLightEffectPickerPage>();
         Assert.Equal("Breathe", picker.FindByName<Picker>("pickerEffect").SelectedItem);
         OnMain(() => picker.FindByName<Button>("btnOK").SendClicked());
@@ -120,7 +121,8 @@ public class LightsTests : IClassFixture<RaceScreen>, IDisposable
         var row = (await new YeelightController().GetList()).Single();
         Assert.Equal(("Breathe", "#FF8000", 30), (row.Effect, row.Color, row.Intensity));
 
-        OnMain(() => vm.DeleteCommand.Execute(vm.ListData.Single().ID));
+        RaceScreen.Wait(() => !vm.IsBusy && vm.ListData.Count == 1, "the list");
+        OnMain(() => vm.DeleteCommand.Execute(light.ID));
         var ask = Popup<CustomDialogPage>();
         OnMain(() => ask.FindByName<Grid>("btnOK").Children.OfType<Button>().Single().SendClicked());
         RaceScreen.Wait(() => vm.ListData.Count == 0, "the light deleted");
