@@ -51,6 +51,22 @@ public class LightsTests : IClassFixture<RaceScreen>, IDisposable
     static void OnMain(Action action) => PhonePlatform.Run(() => { action(); return Task.CompletedTask; });
 
     [Fact]
+    public async Task Studio_ListsTheEventsWithTheirLightCount_OpensAnEventsLights()
+    {
+        await new YeelightController().Insert(new YeelightDB { InternalID = bulb.Id, Trigger = "OnWin", Effect = "Fixed", Color = "#FFFFFF", Intensity = 100 });
+        var nav = PhonePlatform.Run(() => Task.FromResult(new NavigationPage(new YeelightPage())));
+        var vm = (YeeLightViewModel)nav.CurrentPage.BindingContext;
+        PhonePlatform.Run(() => vm.LoadData());
+
+        Assert.Equal(12, vm.ListData.Count);
+        Assert.Equal(1, vm.ListData.Single(e => e.Trigger == "OnWin").Count);
+        Assert.Equal(0, vm.ListData.Single(e => e.Trigger == "OnBox").Count);
+
+        OnMain(() => vm.EventSelectCommand.Execute("OnWin"));
+        RaceScreen.Wait(() => nav.CurrentPage is YeelightEventPage { Title: "OnWin" }, "the event's lights");
+    }
+
+    [Fact]
     public async Task AddLight_StoresThePickedEffect_OncePerEvent()
     {
         var page = PhonePlatform.Run(() => Task.FromResult(new YeelightAddLightPage("OnGreenLight")));
