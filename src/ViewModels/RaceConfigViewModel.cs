@@ -573,9 +573,9 @@ namespace Evvilio.ViewModels
                 if (RainProbability == 0)
                     raceConfig.Weather = false;
 
-                // Numeric key of the database row for this mode, for example Time to 1 and
-                // Classification to 10. Modes with no case here, such as Classic and Ice, keep 0
-                // and share the row used by Laps.
+                // Numeric key of the database row for this mode, the one the mode popup
+                // (RaceChangeModeViewModel) reads, for example Time to 1 (50 analog) and
+                // Classification to 10. Classic, which the popup does not offer, keeps 0.
                 int mode = 0;
 
                 switch(raceConfig.RaceMode)
@@ -583,7 +583,13 @@ namespace Evvilio.ViewModels
                     case Models.Race.RaceMode.Laps:
                         { mode = 0; break; }
                     case Models.Race.RaceMode.Time:
-                        { mode = 1;break;}
+                        { mode = GlobalSettings.isAnalogic ? 50 : 1;break;}
+                    case Models.Race.RaceMode.Free:
+                        { mode = 2; break;}
+                    case Models.Race.RaceMode.Online:
+                        { mode = 7; break;}
+                    case Models.Race.RaceMode.Ice:
+                        { mode = 11; break;}
                     case Models.Race.RaceMode.Quick:
                         { mode = 3;break;}
                     case Models.Race.RaceMode.LapAttack:
