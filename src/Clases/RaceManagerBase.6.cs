@@ -591,7 +591,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                                             if (appGlobalSettings.SoundTiempo)
                                                 Text2Speech(ResourceManagerHelper.GetTranslation("RaceManagerBase_9"));
                                             YeelightEvents.OnLightEvent?.Invoke("", YeelightEventsEnum.OnRainWeather);
-                                            race.Events.Add(new RaceEvent() { Date = DateTime.Now, Type = raceEventType.Rain });
+                                            race.Events.Add(new RaceEvent() { Date = race.RaceTimer, Type = raceEventType.Rain });
                                             break;
                                     }
                                     foreach (var drv in race.Drivers.Where(d => !d.Phantom && (d.Junior ? (d.JuniorBox ? true : false) : true)))

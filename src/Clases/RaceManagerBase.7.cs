@@ -131,7 +131,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                 }
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    d.CurrentTyreShow = ImageSource.FromFile("tyrerain.png");
+                    d.CurrentTyreShow = ImageSource.FromFile("tyrewet.png");
                 });
                 d.weatherTyre = "LL";
                 d.weatherTyreInt = 1;
@@ -509,10 +509,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                     }
                     else
                     {
-                        // The loop walks forward while removing, so the entry that slides into
-                        // index i after a removal is not checked on this pass; two online rivals
-                        // in a row leave the second in place.
-                        for (int i = 0; i < ListData.Count(); i++)
+                        for (int i = ListData.Count() - 1; i >= 0; i--)
                         {
                             if (ListData[i].IsOnline)
                             {
@@ -667,9 +664,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
         {
             if (race.Drivers != null && race.Drivers.Count() > 0)
             {
-                // This matches the car ID against the driver ID, not against SelectedCar.ID as
-                // _CarChanged does.
-                var drivers = race.Drivers.Where(d => d.ID == e.ID);
+                var drivers = race.Drivers.Where(d => d.SelectedCar.ID == e.ID);
                 if (drivers != null && drivers.Count() > 0)
                 {
                     var driver = drivers.First();

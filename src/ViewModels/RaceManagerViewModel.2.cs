@@ -173,7 +173,7 @@ namespace Evvilio.ViewModels {
                     if (!this.race.Drivers[index].PitBoxSpeedPenalty) {
                       IEnumerable<Drivers> safetyCars = this.race.Drivers.Where<Drivers>((Func<Drivers, bool>) (d => d.PhantomSafetyCar));
                       if (safetyCars.Count<Drivers>() > 0) {
-                        if (safetyCars.First<Drivers>().LapsSafetyCar != 0 && (!this.race.Drivers[index].Phantom || !this.race.Drivers[index].Junior || this.race.Drivers[index].JuniorPenalty))
+                        if (safetyCars.First<Drivers>().LapsSafetyCar != 0 && !this.race.Drivers[index].Phantom && (!this.race.Drivers[index].Junior || this.race.Drivers[index].JuniorPenalty))
                           ++this.race.Drivers[index].LapsSafetyCar;
                         // A car that has done more laps under the safety car than the safety car
                         // itself gets the penalty.

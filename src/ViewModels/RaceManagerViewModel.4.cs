@@ -525,7 +525,6 @@ namespace Evvilio.ViewModels
                                             if (d.IsThief)
                                             {
                                                 d.Message = ResourceManagerHelper.GetTranslation("RacePursuitViewModel_07", false);
-                                                race.Events.Add(new RaceEvent { Date = race.RaceTimer, Type = raceEventType.Winner, Driver = d.Name });
                                             }
                                             else
                                             {

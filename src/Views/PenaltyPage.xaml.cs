@@ -5,8 +5,7 @@ namespace Evvilio.Views;
 public partial class PenaltyPage
 {
 	/// <summary>
-	/// Completed only by OK; Cancel pops the popup without setting a result, so an awaiter of
-	/// PopupClosedTask keeps waiting after a cancel.
+	/// Completed by OK with the penalty, by Cancel with null.
 	/// </summary>
 	TaskCompletionSource<Penalty> _taskCompletionSource;
 	List<Drivers> drivers;
@@ -28,6 +27,7 @@ public partial class PenaltyPage
 	async void Button_Clicked(System.Object sender, System.EventArgs e)
 	{
 		MessagingCenter.Send<object>(this, "HideOsNavigationBar");
+		_taskCompletionSource.TrySetResult(null);
 		await Mopups.Services.MopupService.Instance.PopAsync();
     }
 

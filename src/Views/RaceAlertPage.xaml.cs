@@ -12,6 +12,7 @@ public partial class RaceAlertPage : PopupPage
 	public RaceAlertPage(string Name)
 	{
 		InitializeComponent();
+		_taskCompletionSource = new TaskCompletionSource<bool>();
 
 		// One-shot timer: returning false stops it, so the popup is popped once, five seconds
 		// after construction.
@@ -22,6 +23,7 @@ public partial class RaceAlertPage : PopupPage
 			try
 			{
 				MopupService.Instance.PopAsync();
+				_taskCompletionSource.TrySetResult(true);
 			}
 			catch (Exception)
 			{

@@ -1,0 +1,106 @@
+using System.Globalization;
+using Evvilio.Host;
+using Evvilio.Models;
+using Evvilio.Views;
+using Mopups.Services;
+using Plugin.BLE.Simulation;
+
+namespace Evvilio.Tests;
+
+// The race modes and race control on the race screen, on the simulated unit.
+[Collection("App data")]
+public class RaceModesTests : IClassFixture<RaceScreen>
+{
+    private readonly RaceScreen screen;
+
+    public RaceModesTests(RaceScreen screen) => this.screen = screen;
+
+    private void Run(Action job) => PhonePlatform.Run(() =>
+    {
+        job();
+        return Task.CompletedTask;
+    });
+
+    private T Popup<T>() where T : Mopups.Pages.PopupPage
+    {
+        RaceScreen.Wait(() => MopupService.Instance.PopupStack.LastOrDefault() is T, typeof(T).Name);
+        return (T)MopupService.Instance.PopupStack.Last();
+    }
+
+    [Fact]
+    public void FormulaE_PowerCappedAt75_PitLaneCrossingGivesBoost()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.FormulaE, Minutes = 3 });
+        var car = screen.Driver("01");
+        Assert.Equal(75, car.GeneralStatus.Power);
+
+        screen.Cross("01", 10.0);
+        TrackUnit.Current.Send("[01]&VUEL I 12,00");
+        TrackUnit.Current.Send("0\r\n");
+        RaceScreen.Wait(() => car.GeneralStatus.Power == 100, "the boost");
+        Assert.True(car.IsBoostActive);
+        Assert.Equal(1, car.NumberOfTimesBoostActivated);
+        Assert.Equal(0, car.Laps);
+    }
+
+    [Fact]
+    public void Ice_FullPowerLeastBrake_WinnerFirstToLaps()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Ice, Laps = 1 });
+        Assert.All(screen.Vm.race.Drivers, d => Assert.Equal((100, 1), (d.GeneralStatus.Power, d.GeneralStatus.Brake)));
+
+        screen.Cross("02", 10.0);
+        screen.Cross("01", 10.5);
+        screen.Cross("01", 15.0);
+        RaceScreen.Wait(() => screen.Vm.final, "the finish");
+        Assert.True(screen.Driver("01").Winner);
+        Assert.False(screen.Driver("02").Winner);
+    }
+
+    [Fact]
+    public void Penalties_DriveThroughLapAndDisqualification()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10 });
+        screen.Cross("01", 10.0);
+        screen.Cross("01", 15.0);
+
+        void Give(string car, Func<PenaltyPage, RadioButton> choice)
+        {
+            Run(() => screen.Vm.PenaltyCommand.Execute(null));
+            var page = Popup<PenaltyPage>();
+            Run(() =>
+            {
+                var picker = page.FindByName<Picker>("pickerDriver");
+                picker.SelectedIndex = screen.Vm.race.Drivers.IndexOf(screen.Driver(car));
+                choice(page).IsChecked = true;
+                ((IButtonController)page.FindByName<Button>("btnOk")).SendClicked();
+            });
+            RaceScreen.Wait(() => !MopupService.Instance.PopupStack.Contains(page), "the penalty");
+        }
+
+        Give("02", p => p.FindByName<RadioButton>("radioDriveThrough"));
+        RaceScreen.Wait(() => screen.Driver("02").PitBoxSpeedPenalty, "the drive-through");
+        Assert.False(screen.Driver("02").Descalificado);
+
+        Give("01", p => p.FindByName<RadioButton>("radioLap"));
+        RaceScreen.Wait(() => screen.Driver("01").Laps == 0, "the lap taken");
+
+        Give("01", p => p.FindByName<RadioButton>("radioDQF"));
+        RaceScreen.Wait(() => screen.Driver("01").Descalificado, "the disqualification");
+    }
+
+    [Fact]
+    public void VirtualSafetyCar_SlowsTheCars_EndReleasesThem()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, SafetyCar = true });
+
+        Run(() => screen.Vm.SafetyCarCommand.Execute(null));
+        var popup = Popup<SafetyCarRacePage>();
+        Run(() => popup.FindByName<ImageButton>("btnVirtualSafetycar").Command.Execute(null));
+        RaceScreen.Wait(() => screen.Vm.race.SafetyCarDeployed, "the VSC");
+        RaceScreen.Wait(() => screen.Vm.race.Drivers.All(d => d.GeneralStatus.Stopped), "MOTO 5");
+
+        Run(() => screen.Vm.VirtualSafetyCarCommand.Execute(null));
+        RaceScreen.Wait(() => screen.Vm.race.Drivers.All(d => !d.GeneralStatus.Stopped) && !screen.Vm.race.SafetyCarDeployed, "the release");
+    }
+}
