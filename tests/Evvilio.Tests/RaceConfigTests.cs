@@ -86,19 +86,6 @@ public class RaceConfigTests : IClassFixture<RaceScreen>
     public void PremiumModeUnpaid_ShowsTheErrorAndKeepsTheMode()
     {
         PurchaseService.online = false;
-        PhonePlatform.Run(() =>
-        {
-            // The style dictionaries and font names that App gives the dialog (App is not in the build yet).
-            var app = Application.Current;
-            if (!app.Resources.ContainsKey("BoldFont"))
-            {
-                app.Resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-                app.Resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-                foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                    app.Resources[font] = font;
-            }
-            return Task.CompletedTask;
-        });
         Assert.Null(Choose("5"));
         var stack = MopupService.Instance.PopupStack;
         Assert.IsType<RaceChangeModePage>(stack[^2]);
