@@ -103,4 +103,25 @@ public class RaceModesTests : IClassFixture<RaceScreen>
         Run(() => screen.Vm.VirtualSafetyCarCommand.Execute(null));
         RaceScreen.Wait(() => screen.Vm.race.Drivers.All(d => !d.GeneralStatus.Stopped) && !screen.Vm.race.SafetyCarDeployed, "the release");
     }
+
+    [Fact]
+    public void CarOutOfFuel_GetsGaso1()
+    {
+        var acks = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        EventHandler<string> seen = (s, msg) => acks.Enqueue(msg);
+        Evvilio.Services.BluetoothManager.OnBLMessage += seen;
+        try
+        {
+            screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Gasoil = true });
+            screen.Cross("01", 10.0);
+            screen.Driver("01").GasoilQuantity = 0.001M;
+            screen.Cross("01", 15.0);
+            RaceScreen.Wait(() => acks.Contains("&OK,[GASO,01]\r\n"), "GASO 1");
+            Assert.True(screen.Driver("01").GasEmpty);
+        }
+        finally
+        {
+            Evvilio.Services.BluetoothManager.OnBLMessage -= seen;
+        }
+    }
 }
