@@ -3,7 +3,7 @@ using Evvilio.ViewModels.Online;
 namespace Evvilio.Views;
 
 /// <summary>
-/// The online mode's tutorial, shown modally the first time Online is chosen (OnlineTutorialViewModel).
+/// The online mode's tutorial, shown as a modal the first time that mode is chosen.
 /// </summary>
 public partial class OnlineTutorialPage : ContentPage
 {
