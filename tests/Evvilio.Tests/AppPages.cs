@@ -21,7 +21,8 @@ public static class AppPages
             if (!resources.ContainsKey("BoldFont"))
             {
                 resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-                foreach (var font in new[] { "BoldFont", "ExtraBoldItalicFont", "ItalicFont", "LightFont", "SemiBoldFont", "SemiBoldItalicFont" })
+                resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
+                foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
                     resources[font] = font;
             }
             while (MopupService.Instance.PopupStack.Count > 0)
