@@ -14,13 +14,15 @@ using Evvilio.Views;
 using Evvilio.Views.NavigationBar;
 using System.Collections.ObjectModel;
 using Syncfusion.Maui.ImageEditor;
-using YeelightAPI;
 
 namespace Evvilio.ViewModels
 {
     public partial class DriverEditViewModel : MasterViewModel, IImageParentHelper
     {
         ContentPage Context;
+
+        // The driver edited here; the base class keeps it in its untyped Data slot.
+        public new DriverDB Data { get => (DriverDB)base.Data; set => base.Data = value; }
 
         ObservableCollection<DriverStatsDB> statsdata = new ObservableCollection<DriverStatsDB>();
         public ObservableCollection<DriverStatsDB> StatsData
@@ -426,7 +428,7 @@ namespace Evvilio.ViewModels
 
             try
             {
-                this.StatsData.Clear();
+                this.ChartPoint.Clear();
 
                 DriverStatsController controller = new DriverStatsController();
                 var Stats = await controller.Get(this.Data.ID);
