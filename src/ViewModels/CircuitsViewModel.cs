@@ -135,6 +135,7 @@ namespace Evvilio.ViewModels
             BluetoothManager.OnConnected += OnConnectedEvent;
             BluetoothManager.OnDisconnected += OnDisconnectedEvent;
             BluetoothManager.OnVersion += OnVersionEvent;
+            LoadItemsCommand.Execute(null);
         }
 
         private void Context_Disappearing(object sender, EventArgs e)
@@ -277,6 +278,7 @@ namespace Evvilio.ViewModels
                     }
                     else
                     {
+                        this.Data = true;
                         (Context.FindByName<Label>("lblEmpty")).Text = ResourceManagerHelper.GetTranslation("CircuitsViewModel.cs_2");
                     }
                 });

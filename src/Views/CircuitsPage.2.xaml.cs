@@ -1,11 +1,6 @@
-using Evvilio.Cars.LEvvilio;
 using Evvilio.Helper;
-using Evvilio.Items;
-using Evvilio.ModelView;
-using Evvilio.Models.Circuits;
 using Evvilio.ViewModels;
 using Evvilio.Views;
-using Evvilio.Circuits;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
@@ -15,11 +10,6 @@ namespace Evvilio.Views;
 
 public partial class CircuitsPage : ContentPage
 {
-    public CircuitsPage()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one card for a saved circuit: a header row with name, edit and delete, then a row
     /// with connect or disconnect and version. The cell expects a circuit item with Nombre, ID,
@@ -41,7 +31,7 @@ public partial class CircuitsPage : ContentPage
         };
         // Dynamic resources follow later changes to the colour keys, whereas FindStaticResource
         // values are read once when the cell is built.
-        frame.SetDynamicResource(Frame.BorderColorProperty, "Light_Gray");
+        frame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Light_Gray");
 
         var stackParent = new StackLayout
         {

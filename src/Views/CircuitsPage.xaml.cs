@@ -8,8 +8,8 @@ namespace Evvilio.Views;
 public partial class CircuitsPage : ContentPage
 {
     /// <summary>
-    /// Each page creates its own ViewModelBase; the XAML bindings Data, ListData, IsBusy and
-    /// LoadItemsCommand resolve against its CircuitsViewModelWrite.
+    /// Each page creates its own CircuitsViewModel; the XAML bindings Data, ListData, IsBusy and
+    /// LoadItemsCommand resolve against it.
     /// </summary>
     public CircuitsPage()
 	{
@@ -17,6 +17,7 @@ public partial class CircuitsPage : ContentPage
         InitializeComponent();
 
         // Asignar el ViewModel para los datos
-        BindingContext = new ViewModelBase().CircuitsViewModelWrite;
+        BindingContext = new CircuitsViewModel(this);
+        ItemsListView.ItemTemplate = new DataTemplate(CreateCircuitCell);
     }
 }
