@@ -20,5 +20,6 @@ public class MandoController : BaseController
 
     public Task<List<MandoDB>> GetList() => All<MandoDB>();
     public Task<int> Insert(MandoDB item) => Add(item, item.ID != 0);
+    public Task<int> Delete(MandoDB item) => Remove(item);
     public Task<int> DeleteAll() => Clear<MandoDB>();
 }
