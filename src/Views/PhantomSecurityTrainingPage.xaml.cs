@@ -122,7 +122,7 @@ public partial class PhantomSecurityTrainingPage : ContentPage
 
             // Ignores presses before any lap start, or within 300 ms of it, so pressedBox stays
             // positive.
-            if (ticksNow > lapStart)
+            if (lapStart > 0 && ticksNow > lapStart)
             {
                 await BluetoothManager.Write(selectedCar, "SILE", "");
                 // Offset in ticks from the lap start. The test replays the lane change after this
@@ -356,16 +356,19 @@ public partial class PhantomSecurityTrainingPage : ContentPage
             // The old car is brought to a stop before control moves to the newly selected one.
             if (!string.IsNullOrEmpty(OldselectedCar))
             {
+                // A local copy, so the stop goes to the old car after the field moves on.
+                var previousCar = OldselectedCar;
                 Task.Run(async () =>
                 {
-                    await BluetoothManager.Write(OldselectedCar, "REDU", "100");
-                    await BluetoothManager.Write(OldselectedCar, "FRENO", "100");
-                    await BluetoothManager.Write(OldselectedCar, "GASO", "0");
+                    await BluetoothManager.Write(previousCar, "REDU", "100");
+                    await BluetoothManager.Write(previousCar, "FRENO", "100");
+                    await BluetoothManager.Write(previousCar, "GASO", "0");
                 });
             }
 
             // A selection that is not a Car throws here, and the empty catch swallows it.
             selectedCar = (((Picker)sender).SelectedItem as Car).SyncID;
+            currentSpeed = stepper.Value;
             OldselectedCar = selectedCar;
             Task.Run(async () =>
             {

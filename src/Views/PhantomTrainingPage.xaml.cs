@@ -48,7 +48,7 @@ public partial class PhantomTrainingPage : ContentPage
         {
             var carlist = new List<Car>();
             carlist = await new CarController().GetSyncList();
-            CarPicker.ItemsSource = carlist;
+            MainThread.BeginInvokeOnMainThread(() => CarPicker.ItemsSource = carlist);
         });
         var carsList = new CarController().GetSyncList().Result;
         if (carsList != null)
@@ -142,6 +142,8 @@ public partial class PhantomTrainingPage : ContentPage
                 });
             }
             selectedCar = ((Car)((Picker)sender).SelectedItem).SyncID;
+            // The pace saved is the stepper's, even when it is not moved after the car is picked.
+            currentSpeed = stepper.Value;
 
             // Remember the car now driven, so the next selection change stops it.
             OldselectedCar = selectedCar;
