@@ -14,6 +14,7 @@ using Evvilio.Views;
 using Evvilio.Views.NavigationBar;
 using System.Collections.ObjectModel;
 using Syncfusion.Maui.ImageEditor;
+using YeelightAPI;
 
 namespace Evvilio.ViewModels
 {

@@ -76,4 +76,44 @@ public class DriversTests
         var stored = Assert.Single(await new DriverController().GetList());
         Assert.Equal((driver.ID, "CAS"), (stored.ID, stored.Alias));
     }
+
+    [Fact]
+    public async Task List_ShowsTheDrivers_DeleteAfterConfirmingRemovesOne()
+    {
+        foreach (var (name, dorsal) in new[] { ("ALONSO", 14), ("SAINZ", 55) })
+            await new DriverController().Insert(new DriverDB { Nombre = name, Alias = name[..3], Dorsal = dorsal, Color = "Red" });
+        var vm = (DriversViewModel)AppPages.Open(() => new DriversPage()).BindingContext;
+        Wait(() => vm.ListData.Count == 2 && !(bool)vm.Data, "the list");
+
+        AppPages.Execute(vm.DeleteCommand, vm.ListData[0].ID);
+        Wait(() => AppPages.Dialog() != null, "the question");
+        PhonePlatform.Run(() =>
+        {
+            var dialog = (CustomDialogPage)Mopups.Services.MopupService.Instance.PopupStack.Last();
+            dialog.FindByName<Grid>("btnOK").Children.OfType<Button>().Single().SendClicked();
+            return Task.CompletedTask;
+        });
+
+        Wait(() => vm.ListData.Count == 1, "the delete");
+        Assert.Equal("SAINZ", Assert.Single(await new DriverController().GetList()).Nombre);
+    }
+
+    [Fact]
+    public async Task EditPage_CountsWinsAndPodiumsFromTheStats()
+    {
+        var driver = new DriverDB { Nombre = "ALONSO", Alias = "ALO", Dorsal = 14, Color = "Blue" };
+        await new DriverController().Insert(driver);
+        foreach (var position in new[] { 1, 3, 1, 5, 2 })
+            await new DriverStatsController().Insert(new DriverStatsDB { DriverID = driver.ID, Position = position });
+        await new DriverStatsController().Insert(new DriverStatsDB { DriverID = driver.ID + 1, Position = 1 });
+
+        var page = AppPages.Open(() => new DriverEditPage(driver));
+        var vm = (DriverEditViewModel)page.BindingContext;
+        Wait(() => vm.ChartPoint.Count == 5, "the stats");
+        string Text(string name) => PhonePlatform.Run(() => Task.FromResult(page.FindByName<Label>(name).Text));
+        Assert.Equal(("2", "4"), (Text("lblWin"), Text("lblPodios")));
+        AppPages.Execute(vm.LoadItemsCommand);
+        Wait(() => !vm.IsBusy, "the reload");
+        Assert.Equal(5, vm.ChartPoint.Count);
+    }
 }
