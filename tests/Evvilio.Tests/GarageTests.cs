@@ -96,6 +96,31 @@ public class GarageTests : IClassFixture<TrackLink>
     }
 
     [Fact]
+    public void ALapSoundNeedsThePurchase()
+    {
+        Assert.False(PurchaseService.online);
+        PhonePlatform.Run(async () =>
+        {
+            vm.NewCommand.Execute(null);
+            await Settle(2);
+            var page = Top<CarDetailPage>();
+            var detail = (CarDetailViewModel)page.BindingContext;
+            detail.Name = "Bocina";
+            page.FindByName<Picker>("pickerSound").SelectedIndex = 8;
+            detail.SaveCommand.Execute(null);
+            await Task.Delay(300);
+            Assert.IsType<CustomDialogPage>(Top<Page>());
+            await MopupService.Instance.PopAllAsync();
+            Assert.Empty(new CarController().GetList().Result);
+
+            page.FindByName<Picker>("pickerSound").SelectedIndex = 0;
+            detail.SaveCommand.Execute(null);
+            await Settle();
+            Assert.Equal(new[] { "Bocina" }, Names());
+        });
+    }
+
+    [Fact]
     public void FilterNarrowsTheList()
     {
         var cars = new CarController();
