@@ -64,10 +64,14 @@ public class GarageTests : IClassFixture<TrackLink>
             await Settle(2);
             var detail = (CarDetailViewModel)Top<CarDetailPage>().BindingContext;
             detail.Name = "Mustang";
+            var page = Top<CarDetailPage>();
+            page.FindByName<Picker>("pickerMaker").SelectedItem = "SCALEAUTO";
+            page.FindByName<Picker>("pickerScale").SelectedItem = "1:24";
             detail.SaveCommand.Execute(null);
             await Settle();
         });
-        Assert.Equal("Mustang", new CarController().GetList().Result.Single().Nombre);
+        var stored = new CarController().GetList().Result.Single();
+        Assert.Equal(("Mustang", "SCALEAUTO", "1:24"), (stored.Nombre, stored.Maker, stored.Scale));
         Assert.Equal(new[] { "Mustang" }, Names());
         long id = vm.ListData[0].ID;
 
@@ -82,7 +86,8 @@ public class GarageTests : IClassFixture<TrackLink>
             await Settle();
         });
         Assert.Equal(new[] { "Shelby" }, Names());
-        Assert.Single(new CarController().GetList().Result);
+        // The edit keeps what it did not change.
+        Assert.Equal("SCALEAUTO", new CarController().GetList().Result.Single().Maker);
 
         PhonePlatform.Run(async () =>
         {
