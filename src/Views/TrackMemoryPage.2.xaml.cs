@@ -3,6 +3,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Mopups.Pages;
 using Evvilio;
+using Evvilio.Helper;
 
 namespace Evvilio.Views;
 
@@ -47,7 +48,7 @@ public partial class TrackMemoryPage : PopupPage
         // are loaded.
         var idLabel = new Label
         {
-            Text = Translation.MemoryPage_01,
+            Text = ResourceManagerHelper.GetTranslation("MemoryPage_01"),
             HorizontalOptions = LayoutOptions.StartAndExpand,
             VerticalOptions = LayoutOptions.CenterAndExpand,
             Style = (Style)Resources["BigTitleStyle"],
@@ -88,7 +89,7 @@ public partial class TrackMemoryPage : PopupPage
 
         var nameLabel = new Label
         {
-            Text = Translation.MemoryPage_02,
+            Text = ResourceManagerHelper.GetTranslation("MemoryPage_02"),
             HorizontalOptions = LayoutOptions.StartAndExpand,
             VerticalOptions = LayoutOptions.CenterAndExpand,
             Style = (Style)Resources["BigTitleStyle"],
@@ -135,7 +136,7 @@ public partial class TrackMemoryPage : PopupPage
 
         var controllerLabel = new Label
         {
-            Text = Translation.MemoryPage_03,
+            Text = ResourceManagerHelper.GetTranslation("MemoryPage_03"),
             HorizontalOptions = LayoutOptions.StartAndExpand,
             VerticalOptions = LayoutOptions.CenterAndExpand,
             Style = (Style)Resources["BigTitleStyle"],
@@ -169,7 +170,7 @@ public partial class TrackMemoryPage : PopupPage
         // Free entry label
         var freeLabel = new Label
         {
-            Text = Translation.MemoryPage_04,
+            Text = ResourceManagerHelper.GetTranslation("MemoryPage_04"),
             HorizontalOptions = LayoutOptions.StartAndExpand,
             VerticalOptions = LayoutOptions.CenterAndExpand,
             Style = (Style)Resources["BigTitleStyle"],

@@ -1,6 +1,9 @@
 using System.Reflection;
 using Evvilio.Host;
+using Evvilio.Models;
 using Evvilio.Models.Database;
+using Evvilio.Services;
+using Evvilio.ViewModels;
 using Evvilio.Views;
 using Mopups.Services;
 
@@ -8,10 +11,14 @@ namespace Evvilio.Tests;
 
 // Circuits (control units), controllers and ghosts, on the phone's main thread with a data folder of their own.
 [Collection("App data")]
-public class CircuitsTests
+public class CircuitsTests : IClassFixture<TrackLink>
 {
-    public CircuitsTests()
+    const string Free = "0XFF0XFF0XFF0XFF0XFF0XFF0XFF0XFF0XFF0XFF";
+    private readonly TrackLink link;
+
+    public CircuitsTests(TrackLink link)
     {
+        this.link = link;
         PhonePlatform.Install(Path.Combine(Path.GetTempPath(), "evvilio-circuits-" + Guid.NewGuid().ToString("N")));
         Application.Current ??= new Application();
         // The styles the pages take as static resources, as App.xaml's start gives them.
@@ -20,7 +27,7 @@ public class CircuitsTests
             Application.Current.Resources.MergedDictionaries.Add(new GeneralDevicesStyle());
             Application.Current.Resources.MergedDictionaries.Add(new GeneralDevicesButtonStyle());
             // and the font names App.xaml holds.
-            foreach (var font in new[] { "BoldFont", "ExtraBoldItalicFont", "LightFont" })
+            foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
                 Application.Current.Resources[font] = font;
         }
     }
@@ -33,11 +40,51 @@ public class CircuitsTests
             var popup = new NewMandoControlPage("0X0A0B", false, 1);
             await MopupService.Instance.PushAsync(popup);
             popup.FindByName<Entry>("txtNumber").Text = "3";
-            typeof(NewMandoControlPage).GetMethod("Save_Clicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { null, EventArgs.Empty });
+            Tap(popup, "Save_Clicked");
             Assert.True(await popup.PopupClosedTask);
         });
         var mando = await new MandoController().GetByGUID("0X0A0B");
         Assert.Equal(3, mando.Number);
         Assert.Equal("Black", mando.Color);
+    }
+
+    private static void Tap(Page popup, string handler) =>
+        popup.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(popup, new object[] { null, EventArgs.Empty });
+
+    [Fact]
+    public async Task TheMemoryPageListsTheUnitsSlotsAndResetFreesThem()
+    {
+        var car = new CarDB { Nombre = "Memory car", Sync = "0X01", SyncID = "01", ControllerID = "0X02" };
+        await new CarController().Insert(car);
+        // The slots as the unit's PARE dump gives them: one linked, one free.
+        BluetoothManager.ClearQueue();
+        BluetoothManager.ClearSync();
+        BluetoothManager.AddSync(new SyncTable { SyncID = "01", CarID = "0X01", ControllerID = "0X02" });
+        BluetoothManager.AddSync(new SyncTable { SyncID = "02", CarID = Free, ControllerID = Free });
+        TrackMemoryViewModel vm = null;
+        PhonePlatform.Run(() =>
+        {
+            vm = (TrackMemoryViewModel)new TrackMemoryPage().BindingContext;
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => vm.ListData.Count == 2 && !vm.IsBusy, "the slots");
+        Assert.Equal(new[] { "Memory car", null }, vm.ListData.Select(m => m.Nombre));
+        Assert.Equal(new[] { false, true }, vm.ListData.Select(m => m.Libre));
+
+        PhonePlatform.Run(async () =>
+        {
+            vm.ResetCommand.Execute(null);
+            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.Count == 0; i++)
+                await Task.Delay(50);
+            Tap(MopupService.Instance.PopupStack.Last(), "ButtonOK_Clicked");
+            for (int i = 0; i < 100 && !link.Messages.Contains("&OK,[MEMO,01]\r\n"); i++)
+                await Task.Delay(50);
+        });
+        Assert.True(BluetoothManager.connected);
+        Assert.Contains("&OK,[MEMO,01]\r\n", link.Messages);
+        Assert.All(vm.ListData, m => Assert.True(m.Libre));
+        Assert.Empty(BluetoothManager.syncTable);
+        var stored = await new CarController().Get(car.ID);
+        Assert.True(string.IsNullOrEmpty(stored.Sync) && string.IsNullOrEmpty(stored.SyncID) && string.IsNullOrEmpty(stored.ControllerID));
     }
 }
