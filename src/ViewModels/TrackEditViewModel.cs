@@ -67,14 +67,14 @@ namespace Evvilio.ViewModels
             CancelarCommand = new Command(async () => await _CancelarCommand());
             SafetyCarConfigCommand = new Command(async () => await _SafetyCarConfigCommand());
 
-            // The page must declare elements named "CustomNavigation" and "trackImage"; the casts
+            // The page must declare elements named "CustomNavigation" and "CarImage"; the casts
             // throw during construction if either is absent.
             var navigation = (CustomNavigationBar)Context.FindByName("CustomNavigation");
             ObservableCollection<NavigationBarCommand> itemsNavBar = new ();
             itemsNavBar.Add(new NavigationBarCommand { Icon = "navsave", Text = ResourceManagerHelper.GetTranslation("General_Save"), Command = SaveCommand });
             navigation.Initialize(true, ResourceManagerHelper.GetTranslation("TrackInfoPage_0"), itemsNavBar, Colors.Transparent);
 
-            var trackimage = (Image)Context.FindByName("trackImage");
+            var trackimage = (Image)Context.FindByName("CarImage");
             if (string.IsNullOrEmpty(trackdb.Image))
                 trackimage.Source = "nopicture";
             else

@@ -1,4 +1,3 @@
-using Evvilio.Engine.RacingEngine;
 using Evvilio.Helper;
 using Evvilio.Models.Database;
 using Evvilio.Providers;
@@ -13,7 +12,6 @@ using Mopups.Services;
 using SyneDex.Entities;
 using Evvilio.Models;
 using Newtonsoft.Json;
-using Evvilio.Views.Popups;
 using System.Numerics;
 using Microsoft.Extensions.Logging;
 
@@ -28,5 +26,43 @@ namespace Evvilio.ViewModels
         {
 
         }
+    }
+}
+
+namespace Evvilio.ViewModels
+{
+    public partial class TracksViewModel
+    {
+        /// <summary>
+        /// The user's tracks (ListTracks) and the catalogue (ListData); the first commit holds no
+        /// source for the catalogue, so it stays empty.
+        /// </summary>
+        public async Task LoadData()
+        {
+            if (IsBusy)
+                return;
+            IsBusy = true;
+            try
+            {
+                var tracks = await new TrackController().GetList();
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    ListTracks.Clear();
+                    foreach (var t in tracks)
+                    {
+                        t.ImageSource = string.IsNullOrEmpty(t.Image) ? null : FileProvider.ImageFromBase64(t.Image);
+                        ListTracks.Add(t);
+                    }
+                    HasCustom = ListTracks.Count > 0;
+                    Data = ListData.Count == 0;
+                });
+            }
+            finally
+            {
+                IsBusy = false;
+            }
+        }
+
+        private Task _ChangeTabCommand() => ExecuteLoadItemsCommand();
     }
 }

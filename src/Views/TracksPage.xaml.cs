@@ -1,4 +1,4 @@
-using Evvilio.Data.ViewModels;
+using Evvilio.ViewModels;
 using Evvilio.Converters;
 using Evvilio.Helper;
 using Evvilio.Views.NavigationBar;
@@ -19,7 +19,11 @@ public partial class TracksPage : ContentPage
     /// Constructor de la página de configuración de circuitos.
     /// Tiene 2 pestañas, Precargados y Custom.
     /// </summary>
-    public TracksPage(TracksViewModel trackViewModel)
+    TracksPage root;
+    CustomNavigationBar CustomNavigation;
+    SfTabView TabView;
+
+    public TracksPage()
     {
         // Builds the whole view tree, and StaticResource lookups happen here, so the application
         // resources must be loaded before this page is constructed.
@@ -27,7 +31,7 @@ public partial class TracksPage : ContentPage
 
         // The bindings created in InitializeComponent take no source and resolve against this
         // context, so they stay empty until this assignment.
-        this.BindingContext = trackViewModel;
+        this.BindingContext = new TracksViewModel(this);
     }
 
     /// <summary>
@@ -94,6 +98,9 @@ public partial class TracksPage : ContentPage
         };
 
         CustomNavigation = new CustomNavigationBar();
+        // Named as a XAML page would, for the view model's FindByName.
+        NameScope.SetNameScope(this, new NameScope());
+        ((INameScope)NameScope.GetNameScope(this)).RegisterName("CustomNavigation", CustomNavigation);
         mainStack.Children.Add(CustomNavigation);
 
         TabView = new SfTabView
@@ -140,7 +147,7 @@ public partial class TracksPage : ContentPage
         };
         Grid.SetRow(preloadedEmptyFrame, 0);
         Grid.SetColumn(preloadedEmptyFrame, 0);
-        preloadedEmptyFrame.SetDynamicResource(Frame.BorderColorProperty, "Dark_Gray");
+        preloadedEmptyFrame.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Dark_Gray");
         preloadedEmptyFrame.SetBinding(VisualElement.IsVisibleProperty, new Binding("HasCustom", converter: boolInverse));
 
         var preloadedEmptyStack = new StackLayout
@@ -232,11 +239,10 @@ public partial class TracksPage : ContentPage
     /// </summary>
     private static FlexLayout CreateFlexLayout(double margin)
     {
-        return new FlexLayout
+        var flex = new FlexLayout
         {
             Margin = new Thickness(margin),
             AlignItems = FlexAlignItems.Start,
-            AlignSelf = FlexAlignSelf.Start,
             FlowDirection = FlowDirection.LeftToRight,
             Direction = FlexDirection.Row,
             JustifyContent = FlexJustify.Start,
@@ -244,6 +250,8 @@ public partial class TracksPage : ContentPage
             HorizontalOptions = LayoutOptions.FillAndExpand,
             VerticalOptions = LayoutOptions.Fill,
         };
+        FlexLayout.SetAlignSelf(flex, FlexAlignSelf.Start);
+        return flex;
     }
 
     /// <summary>
