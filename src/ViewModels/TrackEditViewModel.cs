@@ -120,9 +120,8 @@ namespace Evvilio.ViewModels
                 var carimage = (Image)Context.FindByName("CarImage");
                 carimage.Source = Image;
 
-                // This reads the same stream after ReadAsync has advanced it, so the stored Base64
-                // depends on where ReadToEnd starts reading.
-                trackdb.Image = Convert.ToBase64String(FileProvider.ReadToEnd(file));
+                // The bytes already read: the stream itself is consumed.
+                trackdb.Image = Convert.ToBase64String(byteArray);
             }
             catch (Exception) { }
         }
@@ -251,10 +250,10 @@ namespace Evvilio.ViewModels
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 var carimage = (Image)Context.FindByName("CarImage");
-                // The preview shows the previously set Image field, while the stored Base64 comes
-                // from the returned stream.
-                carimage.Source = Image;
-                trackdb.Image = Convert.ToBase64String(FileProvider.ReadToEnd(stream));
+                // The preview and the stored Base64 both come from the returned picture.
+                var bytes = FileProvider.ReadToEnd(stream);
+                carimage.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
+                trackdb.Image = Convert.ToBase64String(bytes);
             });
         }
         #endregion
