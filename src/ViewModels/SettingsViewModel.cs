@@ -749,6 +749,7 @@ namespace Evvilio.ViewModels
                     btnOpc4.BackgroundColor = Color.FromHex("FFFFFF");
                     btnOpc5.BackgroundColor = Color.FromHex("FFFFFF");
                     btnOpc6.BackgroundColor = Color.FromHex("FFFFFF");
+                    btnOpc7.BackgroundColor = Color.FromHex("FFFFFF");
 
                     switch (index_int)
                     {
@@ -1404,6 +1405,7 @@ namespace Evvilio.ViewModels
 
                 DriverRaceScreen = item.DriverRaceScreen;
                 DriverRaceColor = item.DriverRaceColor;
+                DriverImage = item.DriverImage;
 
                 WebSocketPort = item.WebSocketPort;
                 PhantomAuto = item.PhantomAuto ? 1 : 0;
@@ -1424,9 +1426,9 @@ namespace Evvilio.ViewModels
                         
 
                         if (index != 0)
-                            item.BackgroundMusic = false;
-                        else
                             item.BackgroundMusic = true;
+                        else
+                            item.BackgroundMusic = false;
 
                         break;
                     }
@@ -1466,9 +1468,8 @@ namespace Evvilio.ViewModels
             // Clearing raises CollectionChanged, which announces ListTimes again to the bindings.
             ListTimes.Clear();
             // The flag follows the count before filtering by user, so error times of any user
-            // raise it. This method never sets it back to false.
-            if (timesWithError.Count() > 0)
-                HasErrorTimes = true;
+            // raise it.
+            HasErrorTimes = timesWithError.Count() > 0;
             // With no logged user the list stays empty. Otherwise only that user's times are
             // copied into Track_Time items.
             if (SessionData.Logged_User != null)
