@@ -67,14 +67,14 @@ namespace Evvilio.ViewModels
             CancelarCommand = new Command(async () => await _CancelarCommand());
             SafetyCarConfigCommand = new Command(async () => await _SafetyCarConfigCommand());
 
-            // The page must declare elements named "CustomNavigation" and "trackImage"; the casts
+            // The page must declare elements named "CustomNavigation" and "CarImage"; the casts
             // throw during construction if either is absent.
             var navigation = (CustomNavigationBar)Context.FindByName("CustomNavigation");
             ObservableCollection<NavigationBarCommand> itemsNavBar = new ();
             itemsNavBar.Add(new NavigationBarCommand { Icon = "navsave", Text = ResourceManagerHelper.GetTranslation("General_Save"), Command = SaveCommand });
             navigation.Initialize(true, ResourceManagerHelper.GetTranslation("TrackInfoPage_0"), itemsNavBar, Colors.Transparent);
 
-            var trackimage = (Image)Context.FindByName("trackImage");
+            var trackimage = (Image)Context.FindByName("CarImage");
             if (string.IsNullOrEmpty(trackdb.Image))
                 trackimage.Source = "nopicture";
             else
@@ -120,9 +120,8 @@ namespace Evvilio.ViewModels
                 var carimage = (Image)Context.FindByName("CarImage");
                 carimage.Source = Image;
 
-                // This reads the same stream after ReadAsync has advanced it, so the stored Base64
-                // depends on where ReadToEnd starts reading.
-                trackdb.Image = Convert.ToBase64String(FileProvider.ReadToEnd(file));
+                // The bytes already read: the stream itself is consumed.
+                trackdb.Image = Convert.ToBase64String(byteArray);
             }
             catch (Exception) { }
         }
@@ -251,10 +250,10 @@ namespace Evvilio.ViewModels
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 var carimage = (Image)Context.FindByName("CarImage");
-                // The preview shows the previously set Image field, while the stored Base64 comes
-                // from the returned stream.
-                carimage.Source = Image;
-                trackdb.Image = Convert.ToBase64String(FileProvider.ReadToEnd(stream));
+                // The preview and the stored Base64 both come from the returned picture.
+                var bytes = FileProvider.ReadToEnd(stream);
+                carimage.Source = ImageSource.FromStream(() => new MemoryStream(bytes));
+                trackdb.Image = Convert.ToBase64String(bytes);
             });
         }
         #endregion
