@@ -5,8 +5,6 @@ using Evvilio.Models.Database;
 
 namespace Evvilio.ViewModels
 {
-    using static Evvilio.Helper.ExceptionHelper;
-
     /// <summary>
     /// Drives the first-run slides and the single button that advances or finishes them.
     /// </summary>
