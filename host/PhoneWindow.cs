@@ -14,6 +14,7 @@ public static partial class PhonePlatform
     // Builds the App from the MauiApp's services, lets `configure` adjust it (resources), opens its window.
     public static Window Start(MauiApp mauiApp, Action<Application> configure = null)
     {
+        Closed = false;
         Window = Run(() =>
         {
             var context = new MauiContext(mauiApp.Services);

@@ -6,7 +6,7 @@ namespace Evvilio.Host;
 // What a phone's screen shows, as text: the top popup, else the shell's open flyout, else the current page;
 // each visible element in order with its x:Name and its text or value ([..] marks what can be tapped), and
 // each list's items as its item template shows them. The commands find their element here.
-static class Screen
+public static class Screen
 {
     public static Element Root =>
         (Element)PhonePlatform.Popups.LastOrDefault()
