@@ -10,7 +10,8 @@ namespace Evvilio.Host;
 
 // What a phone's platform gives the app before it starts: the main thread (its dispatcher, its
 // SynchronizationContext and MainThread's hook, one loop for posted work and timers), the Essentials
-// services that throw or answer nothing on plain net10.0 (display, device), the push service the app asks DependencyService for, and the
+// services that throw or answer nothing on plain net10.0 (display, device), the push service and the named font sizes that
+// the app asks DependencyService for, and the
 // snackbar drawn (printed). The host and the tests install it the same way.
 public static partial class PhonePlatform
 {
@@ -41,6 +42,7 @@ public static partial class PhonePlatform
             SetInternal(typeof(TextToSpeech), "SetDefault", services);
             SetInternal(typeof(Browser), "SetDefault", services);
             DependencyService.RegisterSingleton<Evvilio.Services.IFirebaseAnalyticsService>(services);
+            DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(services);
             CommunityToolkit.Maui.Alerts.Snackbar.Shown += (bar, _) =>
                 Console.WriteLine("[snackbar] " + ((CommunityToolkit.Maui.Alerts.Snackbar)bar).Text);
         }

@@ -9,9 +9,10 @@ namespace Evvilio.Host;
 
 // What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the
 // display (a phone held landscape), the device (this machine's OS version), the preferences and app version (under VersionTracking), speech, the browser and the push topics. Speech, the
-// browser and the topics are printed where a phone would speak, open or subscribe.
+// browser and the topics are printed where a phone would speak, open or subscribe. The named font sizes
+// (FontSize="Small" ...) are a phone's.
 sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
-    Evvilio.Services.IFirebaseAnalyticsService
+    Evvilio.Services.IFirebaseAnalyticsService, Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
     readonly Dictionary<string, object> preferences = new();
 
@@ -83,6 +84,18 @@ sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo,
 
     public void SubscribeFCMToDiscount() => Console.WriteLine("[push] subscribed to the discount topic");
     public void UnSubscribeFCMToDiscount() => Console.WriteLine("[push] unsubscribed from the discount topic");
+
+    public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => size switch
+    {
+        NamedSize.Micro => 10,
+        NamedSize.Medium => 17,
+        NamedSize.Large => 22,
+        NamedSize.Header => 96,
+        NamedSize.Title => 24,
+        NamedSize.Subtitle => 16,
+        NamedSize.Caption => 12,
+        _ => 14,
+    };
 
     static Locale NewLocale(string language, string country, string name) =>
         (Locale)Activator.CreateInstance(typeof(Locale), BindingFlags.Instance | BindingFlags.NonPublic, null,
