@@ -89,7 +89,7 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         string eva = vm.ListData.Single(f => f.UserName == "eva").FriendID, gina = vm.ListData.Single(f => f.UserName == "gina").FriendID;
         Execute(vm.AcceptRequestCommand, eva);
         Execute(vm.RejectRequestCommand, gina);
-        RaceScreen.Wait(() => vm.ListData.Count == 1 && !vm.ListData[0].IsRequest, "the answers");
+        RaceScreen.Wait(() => vm.ListData.Count == 1 && !vm.ListData[0].IsRequest && SessionData.FriendRequest == 0, "the answers");
         Assert.Equal(eva, vm.ListData[0].FriendID);
         Assert.Equal(eva, SessionData.FriendList.Single().FriendID);
         Assert.Equal(0, SessionData.FriendRequest);
