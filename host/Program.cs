@@ -16,7 +16,6 @@ for (int i = 0; i + 1 < args.Length; i += 2)
 }
 
 PhonePlatform.Install(data);
-#if APP
 PhonePlatform.Start(Evvilio.MauiProgram.CreateMauiApp(), app =>
 {
     if (api != null)
@@ -24,7 +23,6 @@ PhonePlatform.Start(Evvilio.MauiProgram.CreateMauiApp(), app =>
     if (hub != null)
         app.Resources["signalurl"] = hub;
 });
-#endif
 PhonePlatform.Settle(TimeSpan.FromSeconds(10));
 
 string line;
