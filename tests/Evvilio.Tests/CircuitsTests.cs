@@ -6,6 +6,7 @@ using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views;
 using Mopups.Services;
+using Plugin.BLE.Simulation;
 
 namespace Evvilio.Tests;
 
@@ -86,5 +87,45 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.Empty(BluetoothManager.syncTable);
         var stored = await new CarController().Get(car.ID);
         Assert.True(string.IsNullOrEmpty(stored.Sync) && string.IsNullOrEmpty(stored.SyncID) && string.IsNullOrEmpty(stored.ControllerID));
+    }
+
+    // The page's Appearing / Disappearing as the platform sends them (a page without a window gets none).
+    private static void Lifecycle(object vm, string handler, Page page) =>
+        vm.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(vm, new object[] { page, EventArgs.Empty });
+
+    // Searching from the circuits page finds the unit, stores it once however often it is found, and lists it connected.
+    [Fact]
+    public async Task AUnitFoundIsStoredOnceAndConnects()
+    {
+        var page = AppPages.Open(() => new CircuitsPage());
+        var vm = (CircuitsViewModel)page.BindingContext;
+        PhonePlatform.Run(() =>
+        {
+            Lifecycle(vm, "Context_Appearing", page);
+            return Task.CompletedTask;
+        });
+        string id = TrackUnit.Current.Id.ToString();
+        try
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                BluetoothManager.Disconnect().Wait();
+                Assert.True(link.WaitFor(() => !BluetoothManager.connected));
+                BluetoothManager.autoconnect = true;
+                AppPages.Execute(vm.NewCommand);
+                RaceScreen.Wait(() => BluetoothManager.connected && vm.ListData.Any(c => c.Connected), "the unit listed connected");
+                PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+            }
+        }
+        finally
+        {
+            PhonePlatform.Run(() =>
+            {
+                Lifecycle(vm, "Context_Disappearing", page);
+                return Task.CompletedTask;
+            });
+        }
+        Assert.Single((await new CircuitController().GetList()).Where(c => c.GUID == id));
+        Assert.Equal(id, vm.ListData.Single(c => c.Connected).GUID);
     }
 }
