@@ -128,4 +128,29 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.Single((await new CircuitController().GetList()).Where(c => c.GUID == id));
         Assert.Equal(id, vm.ListData.Single(c => c.Connected).GUID);
     }
+
+    // Unpaid, one ghost of each kind per circuit: a second is refused, the first of the other kind opens its training.
+    [Fact]
+    public async Task UnpaidOneGhostOfEachKind()
+    {
+        string guid = Guid.NewGuid().ToString();
+        await new CircuitController().Insert(new CircuitDB { GUID = guid, Nombre = "Ghost track" });
+        await new PhantomController().Insert(new PhantomDB { Nombre = "Ghost", circuitGUID = guid, speed = "50" });
+        var page = AppPages.Open(() => new PhantomsPage(guid));
+        var vm = (PhantomsViewModel)page.BindingContext;
+        RaceScreen.Wait(() => vm.ListData.Count == 1 && !vm.IsBusy, "the ghost listed");
+        Assert.False(PurchaseService.online);
+
+        AppPages.Execute(vm.TrainPhantomCommand);
+        RaceScreen.Wait(() => AppPages.Dialog() != null, "the refusal");
+        Assert.Equal(Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_PremiumErrorDescription"), AppPages.Dialog());
+        AppPages.CloseDialogs();
+        Assert.IsType<PhantomsPage>(page.Navigation.NavigationStack[^1]);
+
+        AppPages.Execute(vm.TrainSecurityCommand);
+        RaceScreen.Wait(() => page.Navigation.NavigationStack.Any(p => p is PhantomSecurityTrainingPage), "the security training");
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        Assert.DoesNotContain(MopupService.Instance.PopupStack.OfType<CustomDialogPage>(), d => d.FindByName<Label>("lblMessage").Text == Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_PremiumErrorDescription"));
+        AppPages.CloseDialogs();
+    }
 }
