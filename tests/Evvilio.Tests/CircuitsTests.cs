@@ -153,4 +153,47 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.DoesNotContain(MopupService.Instance.PopupStack.OfType<CustomDialogPage>(), d => d.FindByName<Label>("lblMessage").Text == Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_PremiumErrorDescription"));
         AppPages.CloseDialogs();
     }
+
+    // A circuit renamed (a name under five letters is refused) and deleted, which drops the unit's link.
+    [Fact]
+    public async Task ACircuitRenamedAndDeleted()
+    {
+        var circuit = new CircuitDB { GUID = Guid.NewGuid().ToString(), Nombre = "Old name" };
+        await new CircuitController().Insert(circuit);
+        var vm = (CircuitsViewModel)AppPages.Open(() => new CircuitsPage()).BindingContext;
+        PhonePlatform.Run(() => vm.LoadData());
+        Page Top() => MopupService.Instance.PopupStack.LastOrDefault();
+
+        AppPages.Execute(vm.EditCircuitCommand, circuit.ID);
+        RaceScreen.Wait(() => Top() is CircuitEditControlPage, "the name editor");
+        var editor = Top();
+        PhonePlatform.Run(async () =>
+        {
+            editor.FindByName<Entry>("txtName").Text = "Abc";
+            Tap(editor, "Button_Clicked");
+            await Task.Delay(100);
+        });
+        Assert.Equal(Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_NameTooShort"), AppPages.Dialog());
+        PhonePlatform.Run(async () =>
+        {
+            await MopupService.Instance.PopAsync();
+            editor.FindByName<Entry>("txtName").Text = "Home track";
+            Tap(editor, "Button_Clicked");
+        });
+        RaceScreen.Wait(() => vm.ListData.Any(c => c.Nombre == "Home track"), "the new name listed");
+        Assert.Equal("Home track", (await new CircuitController().Get(circuit.GUID)).Nombre);
+
+        AppPages.Execute(vm.DeleteCommand, circuit.ID);
+        RaceScreen.Wait(() => AppPages.Dialog() != null, "the question");
+        PhonePlatform.Run(() => { Tap(Top(), "ButtonOK_Clicked"); return Task.CompletedTask; });
+        PhonePlatform.Settle(TimeSpan.FromSeconds(3));
+        Assert.True(link.WaitFor(() => !BluetoothManager.connected));
+        Assert.Null(await new CircuitController().Get(circuit.GUID));
+        RaceScreen.Wait(() => vm.ListData.All(c => c.ID != circuit.ID), "the circuit gone");
+        // the unit back for the other tests
+        BluetoothManager.autoconnect = true;
+        await BluetoothManager.Connect();
+        Assert.True(link.WaitFor(() => BluetoothManager.connected, 10000));
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+    }
 }
