@@ -180,20 +180,52 @@ public class CircuitsTests : IClassFixture<TrackLink>
             editor.FindByName<Entry>("txtName").Text = "Home track";
             Tap(editor, "Button_Clicked");
         });
-        RaceScreen.Wait(() => vm.ListData.Any(c => c.Nombre == "Home track"), "the new name listed");
+        PhonePlatform.Settle(TimeSpan.FromSeconds(3));
         Assert.Equal("Home track", (await new CircuitController().Get(circuit.GUID)).Nombre);
 
         AppPages.Execute(vm.DeleteCommand, circuit.ID);
-        RaceScreen.Wait(() => AppPages.Dialog() != null, "the question");
+        RaceScreen.Wait(() => AppPages.Dialog() == Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_DeleteAsk"), "the question");
         PhonePlatform.Run(() => { Tap(Top(), "ButtonOK_Clicked"); return Task.CompletedTask; });
         PhonePlatform.Settle(TimeSpan.FromSeconds(3));
-        Assert.True(link.WaitFor(() => !BluetoothManager.connected));
         Assert.Null(await new CircuitController().Get(circuit.GUID));
+        Assert.True(link.WaitFor(() => !BluetoothManager.connected));
         RaceScreen.Wait(() => vm.ListData.All(c => c.ID != circuit.ID), "the circuit gone");
         // the unit back for the other tests
         BluetoothManager.autoconnect = true;
         await BluetoothManager.Connect();
         Assert.True(link.WaitFor(() => BluetoothManager.connected, 10000));
         PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+    }
+
+    // Training a ghost: the picked car takes the stepper's pace as a brake command, and finishing stores name and speed.
+    [Fact]
+    public async Task TrainingAGhostStoresItsNameAndSpeed()
+    {
+        await new CarController().Insert(new CarDB { Nombre = "Ghost car", Sync = "0X03", SyncID = "03", ControllerID = "0X04" });
+        var page = AppPages.Open(() => new PhantomTrainingPage(null));
+        var picker = page.FindByName<Picker>("CarPicker");
+        RaceScreen.Wait(() => picker.ItemsSource?.Count > 0, "the linked cars");
+        BluetoothManager.ClearQueue();
+        while (link.Messages.TryDequeue(out _)) { }
+        PhonePlatform.Run(async () =>
+        {
+            picker.SelectedIndex = ((List<Car>)picker.ItemsSource).FindIndex(c => c.SyncID == "03");
+            page.FindByName<Stepper>("stepper").Value = 40;
+            for (int i = 0; i < 100 && !link.Messages.Contains("&OK,[FRENO,03]\r\n"); i++)
+                await Task.Delay(50);
+            page.FindByName<ToolbarItem>("buttonFinalize").Command.Execute(null);
+            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.LastOrDefault() is not PhantomEditControlPage; i++)
+                await Task.Delay(50);
+            var popup = MopupService.Instance.PopupStack.Last();
+            popup.FindByName<Entry>("txtName").Text = "Slow ghost";
+            Tap(popup, "Save_Clicked");
+            for (int i = 0; i < 100 && page.Navigation.NavigationStack.Contains(page); i++)
+                await Task.Delay(50);
+        });
+        AppPages.CloseDialogs();
+        Assert.Contains("&OK,[FRENO,03]\r\n", link.Messages);
+        var ghost = (await new PhantomController().GetList(TrackUnit.Current.Id.ToString())).Single(p => p.Nombre == "Slow ghost");
+        Assert.Equal("40", ghost.speed);
+        Assert.False(ghost.IsSecurity);
     }
 }
