@@ -228,4 +228,30 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.Equal("40", ghost.speed);
         Assert.False(ghost.IsSecurity);
     }
+
+    // A custom track: a save without a name is refused, then it is stored, and an edit updates that same track.
+    [Fact]
+    public async Task ACustomTrackCreatedAndEdited()
+    {
+        var vm = (TrackEditViewModel)AppPages.Open(() => new TrackEditPage(null)).BindingContext;
+        AppPages.Execute(vm.SaveCommand);
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        Assert.NotNull(AppPages.Dialog());
+        AppPages.CloseDialogs();
+        vm.Name = "Kitchen oval";
+        vm.Lenght = 7.5;
+        AppPages.Execute(vm.SaveCommand);
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        var track = (await new TrackController().GetList()).Single(t => t.Name == "Kitchen oval");
+        Assert.Equal(7.5, track.Lenght);
+
+        vm = (TrackEditViewModel)AppPages.Open(() => new TrackEditPage(track)).BindingContext;
+        Assert.Equal("Kitchen oval", vm.Name);
+        vm.Name = "Hall oval";
+        AppPages.Execute(vm.SaveCommand);
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        var stored = (await new TrackController().GetList()).Where(t => t.ID == track.ID).ToList();
+        Assert.Equal("Hall oval", Assert.Single(stored).Name);
+        Assert.DoesNotContain(await new TrackController().GetList(), t => t.Name == "Kitchen oval");
+    }
 }
