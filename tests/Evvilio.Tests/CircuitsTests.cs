@@ -6,6 +6,7 @@ using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views;
 using Mopups.Services;
+using Plugin.BLE.Simulation;
 
 namespace Evvilio.Tests;
 
@@ -86,5 +87,171 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.Empty(BluetoothManager.syncTable);
         var stored = await new CarController().Get(car.ID);
         Assert.True(string.IsNullOrEmpty(stored.Sync) && string.IsNullOrEmpty(stored.SyncID) && string.IsNullOrEmpty(stored.ControllerID));
+    }
+
+    // The page's Appearing / Disappearing as the platform sends them (a page without a window gets none).
+    private static void Lifecycle(object vm, string handler, Page page) =>
+        vm.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(vm, new object[] { page, EventArgs.Empty });
+
+    // Searching from the circuits page finds the unit, stores it once however often it is found, and lists it connected.
+    [Fact]
+    public async Task AUnitFoundIsStoredOnceAndConnects()
+    {
+        var page = AppPages.Open(() => new CircuitsPage());
+        var vm = (CircuitsViewModel)page.BindingContext;
+        PhonePlatform.Run(() =>
+        {
+            Lifecycle(vm, "Context_Appearing", page);
+            return Task.CompletedTask;
+        });
+        string id = TrackUnit.Current.Id.ToString();
+        try
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                BluetoothManager.Disconnect().Wait();
+                Assert.True(link.WaitFor(() => !BluetoothManager.connected));
+                BluetoothManager.autoconnect = true;
+                AppPages.Execute(vm.NewCommand);
+                RaceScreen.Wait(() => BluetoothManager.connected && vm.ListData.Any(c => c.Connected), "the unit listed connected");
+                PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+            }
+        }
+        finally
+        {
+            PhonePlatform.Run(() =>
+            {
+                Lifecycle(vm, "Context_Disappearing", page);
+                return Task.CompletedTask;
+            });
+        }
+        Assert.Single((await new CircuitController().GetList()).Where(c => c.GUID == id));
+        Assert.Equal(id, vm.ListData.Single(c => c.Connected).GUID);
+    }
+
+    // Unpaid, one ghost of each kind per circuit: a second is refused, the first of the other kind opens its training.
+    [Fact]
+    public async Task UnpaidOneGhostOfEachKind()
+    {
+        string guid = Guid.NewGuid().ToString();
+        await new CircuitController().Insert(new CircuitDB { GUID = guid, Nombre = "Ghost track" });
+        await new PhantomController().Insert(new PhantomDB { Nombre = "Ghost", circuitGUID = guid, speed = "50" });
+        var page = AppPages.Open(() => new PhantomsPage(guid));
+        var vm = (PhantomsViewModel)page.BindingContext;
+        RaceScreen.Wait(() => vm.ListData.Count == 1 && !vm.IsBusy, "the ghost listed");
+        Assert.False(PurchaseService.online);
+
+        AppPages.Execute(vm.TrainPhantomCommand);
+        RaceScreen.Wait(() => AppPages.Dialog() != null, "the refusal");
+        Assert.Equal(Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_PremiumErrorDescription"), AppPages.Dialog());
+        AppPages.CloseDialogs();
+        Assert.IsType<PhantomsPage>(page.Navigation.NavigationStack[^1]);
+
+        AppPages.Execute(vm.TrainSecurityCommand);
+        RaceScreen.Wait(() => page.Navigation.NavigationStack.Any(p => p is PhantomSecurityTrainingPage), "the security training");
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        Assert.DoesNotContain(MopupService.Instance.PopupStack.OfType<CustomDialogPage>(), d => d.FindByName<Label>("lblMessage").Text == Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_PremiumErrorDescription"));
+        AppPages.CloseDialogs();
+    }
+
+    // A circuit renamed (a name under five letters is refused) and deleted, which drops the unit's link.
+    [Fact]
+    public async Task ACircuitRenamedAndDeleted()
+    {
+        var circuit = new CircuitDB { GUID = Guid.NewGuid().ToString(), Nombre = "Old name" };
+        await new CircuitController().Insert(circuit);
+        var vm = (CircuitsViewModel)AppPages.Open(() => new CircuitsPage()).BindingContext;
+        PhonePlatform.Run(() => vm.LoadData());
+        Page Top() => MopupService.Instance.PopupStack.LastOrDefault();
+
+        AppPages.Execute(vm.EditCircuitCommand, circuit.ID);
+        RaceScreen.Wait(() => Top() is CircuitEditControlPage, "the name editor");
+        var editor = Top();
+        PhonePlatform.Run(async () =>
+        {
+            editor.FindByName<Entry>("txtName").Text = "Abc";
+            Tap(editor, "Button_Clicked");
+            await Task.Delay(100);
+        });
+        Assert.Equal(Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_NameTooShort"), AppPages.Dialog());
+        PhonePlatform.Run(async () =>
+        {
+            await MopupService.Instance.PopAsync();
+            editor.FindByName<Entry>("txtName").Text = "Home track";
+            Tap(editor, "Button_Clicked");
+        });
+        PhonePlatform.Settle(TimeSpan.FromSeconds(3));
+        Assert.Equal("Home track", (await new CircuitController().Get(circuit.GUID)).Nombre);
+
+        AppPages.Execute(vm.DeleteCommand, circuit.ID);
+        RaceScreen.Wait(() => AppPages.Dialog() == Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_DeleteAsk"), "the question");
+        PhonePlatform.Run(() => { Tap(Top(), "ButtonOK_Clicked"); return Task.CompletedTask; });
+        PhonePlatform.Settle(TimeSpan.FromSeconds(3));
+        Assert.Null(await new CircuitController().Get(circuit.GUID));
+        Assert.True(link.WaitFor(() => !BluetoothManager.connected));
+        RaceScreen.Wait(() => vm.ListData.All(c => c.ID != circuit.ID), "the circuit gone");
+        // the unit back for the other tests
+        BluetoothManager.autoconnect = true;
+        await BluetoothManager.Connect();
+        Assert.True(link.WaitFor(() => BluetoothManager.connected, 10000));
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+    }
+
+    // Training a ghost: the picked car takes the stepper's pace as a brake command, and finishing stores name and speed.
+    [Fact]
+    public async Task TrainingAGhostStoresItsNameAndSpeed()
+    {
+        await new CarController().Insert(new CarDB { Nombre = "Ghost car", Sync = "0X03", SyncID = "03", ControllerID = "0X04" });
+        var page = AppPages.Open(() => new PhantomTrainingPage(null));
+        var picker = page.FindByName<Picker>("CarPicker");
+        RaceScreen.Wait(() => picker.ItemsSource?.Count > 0, "the linked cars");
+        BluetoothManager.ClearQueue();
+        while (link.Messages.TryDequeue(out _)) { }
+        PhonePlatform.Run(async () =>
+        {
+            picker.SelectedIndex = ((List<Car>)picker.ItemsSource).FindIndex(c => c.SyncID == "03");
+            page.FindByName<Stepper>("stepper").Value = 40;
+            for (int i = 0; i < 100 && !link.Messages.Contains("&OK,[FRENO,03]\r\n"); i++)
+                await Task.Delay(50);
+            page.FindByName<ToolbarItem>("buttonFinalize").Command.Execute(null);
+            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.LastOrDefault() is not PhantomEditControlPage; i++)
+                await Task.Delay(50);
+            var popup = MopupService.Instance.PopupStack.Last();
+            popup.FindByName<Entry>("txtName").Text = "Slow ghost";
+            Tap(popup, "Save_Clicked");
+            for (int i = 0; i < 100 && page.Navigation.NavigationStack.Contains(page); i++)
+                await Task.Delay(50);
+        });
+        AppPages.CloseDialogs();
+        Assert.Contains("&OK,[FRENO,03]\r\n", link.Messages);
+        var ghost = (await new PhantomController().GetList(TrackUnit.Current.Id.ToString())).Single(p => p.Nombre == "Slow ghost");
+        Assert.Equal("40", ghost.speed);
+        Assert.False(ghost.IsSecurity);
+    }
+
+    // A custom track: a save without a name is refused, then it is stored, and an edit updates that same track.
+    [Fact]
+    public async Task ACustomTrackCreatedAndEdited()
+    {
+        var vm = (TrackEditViewModel)AppPages.Open(() => new TrackEditPage(null)).BindingContext;
+        AppPages.Execute(vm.SaveCommand);
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        Assert.NotNull(AppPages.Dialog());
+        AppPages.CloseDialogs();
+        vm.Name = "Kitchen oval";
+        vm.Lenght = 7.5;
+        AppPages.Execute(vm.SaveCommand);
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        var track = (await new TrackController().GetList()).Single(t => t.Name == "Kitchen oval");
+        Assert.Equal(7.5, track.Lenght);
+
+        vm = (TrackEditViewModel)AppPages.Open(() => new TrackEditPage(track)).BindingContext;
+        Assert.Equal("Kitchen oval", vm.Name);
+        vm.Name = "Hall oval";
+        AppPages.Execute(vm.SaveCommand);
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        var stored = (await new TrackController().GetList()).Where(t => t.ID == track.ID).ToList();
+        Assert.Equal("Hall oval", Assert.Single(stored).Name);
+        Assert.DoesNotContain(await new TrackController().GetList(), t => t.Name == "Kitchen oval");
     }
 }
