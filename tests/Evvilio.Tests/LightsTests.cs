@@ -116,8 +116,8 @@ public class LightsTests : IClassFixture<RaceScreen>, IDisposable
         var page = PhonePlatform.Run(() => Task.FromResult(new YeelightEventPage("OnWin")));
         var vm = (YeeLightLightsViewModel)page.BindingContext;
         PhonePlatform.Run(() => vm.LoadData());
-        var light = Assert.Single(vm.ListData);
-        Assert.True(light.Connected);
+        RaceScreen.Wait(() => !vm.IsBusy && vm.ListData.Count == 1 && vm.ListData[0].Connected, "the light");
+        var light = vm.ListData[0];
 
         OnMain(() => vm.ChangeNameCommand.Execute(bulb.Id));
         var rename = Popup<CircuitEditControlPage>();
