@@ -110,4 +110,31 @@ public class AssignmentTests
         Assert.Single(await new CarController().GetAssignedSyncList());
         Assert.Equal(new[] { first.ID, first.ID }, removed);
     }
+
+    [Fact]
+    public async Task Analog_EachLanesDriverAndCarAreStored_AndShownAgain()
+    {
+        await new DriverController().Insert(new DriverDB { Nombre = "ALONSO", Alias = "ALO" });
+        CarAssigmentAnalogicViewModel Open()
+        {
+            var page = (CarAssigmentAnalogicViewModel)AppPages.Open(() => new CarAssigmentAnalogicPage()).BindingContext;
+            Wait(() => page.ListData.Count == 2 && page.CarList.Count == 3 && !page.IsBusy, "the lanes");
+            return page;
+        }
+        var vm = Open();
+        var lane = vm.ListData[1];
+
+        AppPages.Execute(vm.DriverFocusedCommand);
+        lane.DriverAssignedIndex = 1;
+        AppPages.Execute(vm.SelectedDriverCommand, lane.ID);
+        AppPages.Execute(vm.CarFocusedCommand);
+        lane.CarAssignedIndex = 2;
+        AppPages.Execute(vm.SelectedCarCommand, lane.ID);
+
+        Wait(() => new CarController().GetAssignedSyncList().Result.Any(a => a.CarID == cars[1].ID), "the lane stored");
+        var row = Assert.Single(await new CarController().GetAssignedSyncList());
+        Assert.Equal((2L, vm.DriverList[1].ID, cars[1].ID), (row.ID, row.DriverID, row.CarID));
+        vm = Open();
+        Assert.Equal((0, 0, 1, 2), (vm.ListData[0].DriverAssignedIndex, vm.ListData[0].CarAssignedIndex, vm.ListData[1].DriverAssignedIndex, vm.ListData[1].CarAssignedIndex));
+    }
 }

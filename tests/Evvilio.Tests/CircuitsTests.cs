@@ -229,6 +229,47 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.False(ghost.IsSecurity);
     }
 
+    // Training a safety car: a lane change pressed before the first lap start is ignored; the one
+    // pressed after it is sent and stored as its offset from that start.
+    [Fact]
+    public async Task SafetyCarTrainingStoresTheLaneChangeOffsetFromTheLapStart()
+    {
+        await new CarController().Insert(new CarDB { Nombre = "Safety car", Sync = "0X05", SyncID = "05", ControllerID = "0X06" });
+        var page = AppPages.Open(() => new PhantomSecurityTrainingPage(null));
+        var picker = page.FindByName<Picker>("CarPicker");
+        RaceScreen.Wait(() => picker.ItemsSource?.Count > 0, "the linked cars");
+        AppPages.CloseDialogs();
+        PhonePlatform.Run(() =>
+        {
+            picker.SelectedIndex = ((List<Car>)picker.ItemsSource).FindIndex(c => c.SyncID == "05");
+            return Task.CompletedTask;
+        });
+        void Press() => AppPages.Execute(page.FindByName<Button>("btnChangeLane").Command);
+        int Sent() => link.Messages.Count(m => m == "&OK,[SILE,05]\r\n");
+        int before = Sent();
+        Press();
+        TrackUnit.Current.Send("[05]&VUEL B 12,00\r\n");
+        Assert.True(link.WaitFor(() => link.Messages.Contains("[05]&VUEL B 12,00\r\n")));
+        Thread.Sleep(1000);
+        Press();
+        Assert.True(link.WaitFor(() => Sent() == before + 1));
+        PhonePlatform.Run(async () =>
+        {
+            page.FindByName<ToolbarItem>("buttonFinalize").Command.Execute(null);
+            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.LastOrDefault() is not PhantomEditControlPage; i++)
+                await Task.Delay(50);
+            var popup = MopupService.Instance.PopupStack.Last();
+            popup.FindByName<Entry>("txtName").Text = "Safety ghost";
+            Tap(popup, "Save_Clicked");
+            for (int i = 0; i < 100 && page.Navigation.NavigationStack.Contains(page); i++)
+                await Task.Delay(50);
+        });
+        Assert.Equal(before + 1, Sent());
+        var ghost = (await new PhantomController().GetList(TrackUnit.Current.Id.ToString())).Single(p => p.Nombre == "Safety ghost");
+        Assert.True(ghost.IsSecurity);
+        Assert.InRange(ghost.ChangeLine, TimeSpan.FromSeconds(0.5).Ticks, TimeSpan.FromSeconds(3).Ticks);
+    }
+
     // A custom track: a save without a name is refused, then it is stored, and an edit updates that same track.
     [Fact]
     public async Task ACustomTrackCreatedAndEdited()
