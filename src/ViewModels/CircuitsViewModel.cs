@@ -367,7 +367,7 @@ namespace Evvilio.ViewModels
 
                     });
 
-                    await BluetoothManager.Connect();
+                    await BluetoothManager.ButtonConnect(null);
                 }
 
             }

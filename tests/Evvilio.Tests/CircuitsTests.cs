@@ -111,7 +111,6 @@ public class CircuitsTests : IClassFixture<TrackLink>
             {
                 BluetoothManager.Disconnect().Wait();
                 Assert.True(link.WaitFor(() => !BluetoothManager.connected));
-                BluetoothManager.autoconnect = true;
                 AppPages.Execute(vm.NewCommand);
                 RaceScreen.Wait(() => BluetoothManager.connected && vm.ListData.Any(c => c.Connected), "the unit listed connected");
                 PhonePlatform.Settle(TimeSpan.FromSeconds(2));
