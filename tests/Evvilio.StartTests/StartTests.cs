@@ -1,5 +1,3 @@
-// Compiled once App joins the build (as the host's start, under APP: App waits for CarAssigmentAnalogicPage).
-#if APP
 using System.Globalization;
 using Evvilio.Clases;
 using Evvilio.Clases.Yeelight;
@@ -13,10 +11,11 @@ using Evvilio.Views.QuickTourSteps;
 using Mopups.Services;
 using Plugin.BLE.Simulation;
 
-namespace Evvilio.Tests;
+namespace Evvilio.StartTests;
 
 // The start as a phone makes it: MauiProgram's app in the host's platform, its shell, the flyout, the exit
-// and the first-run tour on the simulated track unit (BluetoothManager is one link for the whole process).
+// and the first-run tour on the simulated track unit (BluetoothManager is one link for the whole process,
+// so these run in a test project of their own).
 [Collection("App data")]
 public class StartTests : IDisposable
 {
@@ -224,4 +223,3 @@ public class StartTests : IDisposable
         Tap(ResourceManagerHelper.GetTranslation("QuickTourPage_02"));
     }
 }
-#endif
