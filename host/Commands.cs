@@ -5,14 +5,25 @@ namespace Evvilio.Host;
 // The typed commands that touch the screen; each runs on the main thread and returns an error or null.
 static class Commands
 {
+    static bool asleep;
+
     public static string Run(string command, string name, string rest)
     {
         if (command == "show")
             return null;
         if (command == "back")
             return Back();
+        if (command == "sleep" || command == "resume") // the phone's home button; the app opened again
+        {
+            var window = (IWindow)PhonePlatform.Window;
+            if (asleep == (command == "sleep"))
+                return "the app is " + (asleep ? "already asleep" : "not asleep");
+            if (asleep = command == "sleep") { window.Deactivated(); window.Stopped(); }
+            else { window.Resumed(); window.Activated(); }
+            return null;
+        }
         if (name == null)
-            return "usage: show | tap NAME-or-TEXT | type NAME TEXT | pick NAME INDEX | toggle NAME | item LIST INDEX | back | wait SECONDS | track TEXT | quit";
+            return "usage: show | tap NAME-or-TEXT | type NAME TEXT | pick NAME INDEX | toggle NAME | item LIST INDEX | back | sleep | resume | wait SECONDS | track TEXT | quit";
         var element = Screen.Find(command == "tap" && rest != null ? name + " " + rest : name);
         if (element == null)
             return "nothing named or showing \"" + name + "\"";

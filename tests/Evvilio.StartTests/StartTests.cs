@@ -101,11 +101,17 @@ public class StartTests : IDisposable
         Configured();
         Connect();
         var shell = Start();
-        // A car linked on the unit: the shell reads the slots from the unit's PARE answer.
+        // A car linked on the unit ("&EMPA <slot>,<car>-<controller>"): the shell reads the slots from the unit's PARE answer.
+        string linked = null;
+        EventHandler<string> empa = (s, msg) => linked ??= msg.StartsWith("&EMPA 0") ? msg : null;
+        BluetoothManager.OnBLMessage += empa;
         BluetoothManager.Write("01", "EMPA", "SI").Wait();
         BluetoothManager.Write("01", "PARE").Wait();
         Assert.True(WaitFor(() => BluetoothManager.syncTable.Any(s => !s.CarID.StartsWith("0XFF")), 10));
-        string slot = OnMain(() => BluetoothManager.syncTable.First(s => !s.CarID.StartsWith("0XFF")).SyncID);
+        BluetoothManager.OnBLMessage -= empa;
+        var pair = OnMain(() => BluetoothManager.syncTable.Single(s => !s.CarID.StartsWith("0XFF")));
+        string slot = pair.SyncID;
+        Assert.Equal(linked[6..].Replace(",", "").Replace("\r\n", ""), $"{slot}{pair.CarID}-{pair.ControllerID}");
 
         var sent = new List<string>();
         EventHandler<string> heard = (s, msg) => { lock (sent) sent.Add(msg); };
