@@ -1,4 +1,4 @@
-// Stands in for Syncfusion.Maui.Sliders: SfSlider (here a MAUI Slider) and SfRangeSlider, with their track and thumb styles.
+// Stands in for Syncfusion.Maui.Sliders: SfSlider (here a MAUI Slider) and SfRangeSlider (an SfSlider), with their track and thumb styles.
 // ValueChanging is raised, as on a phone, only while the user drags: for Value changes between the Slider's DragStarted and DragCompleted
 // (what a platform's slider handler sends), not when code sets Value.
 namespace Syncfusion.Maui.Sliders
@@ -59,46 +59,11 @@ namespace Syncfusion.Maui.Sliders
         }
     }
 
-    public class SfRangeSlider : View
+    /// <summary>A slider whose upper thumb (RangeEnd) is the slider's Value.</summary>
+    public class SfRangeSlider : SfSlider
     {
-        public static readonly BindableProperty MinimumProperty =
-            BindableProperty.Create(nameof(Minimum), typeof(double), typeof(SfRangeSlider), 0.0);
-
-        public static readonly BindableProperty MaximumProperty =
-            BindableProperty.Create(nameof(Maximum), typeof(double), typeof(SfRangeSlider), 1.0);
-
-        public static readonly BindableProperty IntervalProperty =
-            BindableProperty.Create(nameof(Interval), typeof(double), typeof(SfRangeSlider), 0.0);
-
         public static readonly BindableProperty EnableIntervalSelectionProperty =
             BindableProperty.Create(nameof(EnableIntervalSelection), typeof(bool), typeof(SfRangeSlider), false);
-
-        public static readonly BindableProperty TrackStyleProperty =
-            BindableProperty.Create(nameof(TrackStyle), typeof(SliderTrackStyle), typeof(SfRangeSlider));
-
-        public static readonly BindableProperty ThumbStyleProperty =
-            BindableProperty.Create(nameof(ThumbStyle), typeof(SliderThumbStyle), typeof(SfRangeSlider));
-
-        public static readonly BindableProperty RangeEndProperty =
-            BindableProperty.Create(nameof(RangeEnd), typeof(double), typeof(SfRangeSlider), 1.0);
-
-        public double Minimum
-        {
-            get => (double)GetValue(MinimumProperty);
-            set => SetValue(MinimumProperty, value);
-        }
-
-        public double Maximum
-        {
-            get => (double)GetValue(MaximumProperty);
-            set => SetValue(MaximumProperty, value);
-        }
-
-        public double Interval
-        {
-            get => (double)GetValue(IntervalProperty);
-            set => SetValue(IntervalProperty, value);
-        }
 
         public bool EnableIntervalSelection
         {
@@ -106,23 +71,10 @@ namespace Syncfusion.Maui.Sliders
             set => SetValue(EnableIntervalSelectionProperty, value);
         }
 
-        public SliderTrackStyle TrackStyle
-        {
-            get => (SliderTrackStyle)GetValue(TrackStyleProperty);
-            set => SetValue(TrackStyleProperty, value);
-        }
-
-        public SliderThumbStyle ThumbStyle
-        {
-            get => (SliderThumbStyle)GetValue(ThumbStyleProperty);
-            set => SetValue(ThumbStyleProperty, value);
-        }
-
-        /// <summary>The upper thumb's value.</summary>
         public double RangeEnd
         {
-            get => (double)GetValue(RangeEndProperty);
-            set => SetValue(RangeEndProperty, value);
+            get => Value;
+            set => Value = value;
         }
     }
 

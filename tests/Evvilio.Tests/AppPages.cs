@@ -10,9 +10,12 @@ namespace Evvilio.Tests;
 /// </summary>
 public static class AppPages
 {
-    public static void Install(string name)
+    /// <summary>A new data folder (returned), the display, App's style dictionaries for it and App.xaml's font keys
+    /// (App itself is not built: its constructor starts the whole app).</summary>
+    public static string Install(string name)
     {
-        PhonePlatform.Install(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N")));
+        string folder = Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N"));
+        PhonePlatform.Install(folder);
         PhoneDisplay.Install();
         PhonePlatform.Run(async () =>
         {
@@ -28,6 +31,7 @@ public static class AppPages
             while (MopupService.Instance.PopupStack.Count > 0)
                 await MopupService.Instance.PopAsync();
         });
+        return folder;
     }
 
     /// <summary>Builds the page on the main thread and pushes it on a navigation stack.</summary>

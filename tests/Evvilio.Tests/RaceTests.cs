@@ -20,22 +20,7 @@ public sealed class RaceScreen : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        PhonePlatform.Install(Path.Combine(Path.GetTempPath(), "evvilio-race-" + Guid.NewGuid().ToString("N")));
-        Application.Current ??= new Application();
-        PhoneDisplay.Install();
-        PhonePlatform.Run(() =>
-        {
-            // The style dictionaries and font names that App gives the popups (App is not in the build yet).
-            var app = Application.Current;
-            if (!app.Resources.ContainsKey("BoldFont"))
-            {
-                app.Resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-                app.Resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-                foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                    app.Resources[font] = font;
-            }
-            return Task.CompletedTask;
-        });
+        AppPages.Install("evvilio-race-");
 
         var config = new ConfigController();
         await config.SetDefaultConfig();

@@ -11,25 +11,7 @@ namespace Evvilio.Tests;
 [Collection("App data")]
 public class SharedTests : IDisposable
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "evvilio-shared-" + Guid.NewGuid().ToString("N"));
-
-    public SharedTests()
-    {
-        PhonePlatform.Install(folder);
-        PhonePlatform.Run(() =>
-        {
-            // The style dictionaries App merges, and App.xaml's font names (App is not in the build yet).
-            var app = Application.Current ??= new Application();
-            if (!app.Resources.ContainsKey("BoldFont"))
-            {
-                app.Resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-                app.Resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-                foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                    app.Resources[font] = font;
-            }
-            return Task.CompletedTask;
-        });
-    }
+    readonly string folder = AppPages.Install("evvilio-shared-");
 
     public void Dispose()
     {

@@ -1,26 +1,6 @@
-using Evvilio.Models;
-using Evvilio.ViewModels;
-
 namespace Evvilio.Views.Widgets;
 
-public partial class CurrentTimeWidget : ContentView, IWidget
+public partial class CurrentTimeWidget
 {
-    private CurrentTimeWidgetViewModel viewModel;
-
-    public CurrentTimeWidget()
-    {
-        InitializeComponent();
-        viewModel = new CurrentTimeWidgetViewModel(this);
-        BindingContext = viewModel;
-    }
-
-    public void Initialize(Race raceData, string ID) => viewModel.Initialize(raceData, ID);
-
-    public void OpenEdit() => viewModel.Edit();
-
-    public void CloseEdit() => viewModel.IsEditing = false;
-
-    public void Update() => viewModel.Update();
-
-    public void Clear() => viewModel.Clear();
+    public CurrentTimeWidget() => InitializeComponent();
 }

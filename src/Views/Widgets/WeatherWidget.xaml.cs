@@ -1,26 +1,6 @@
-using Evvilio.Models;
-using Evvilio.ViewModels;
-
 namespace Evvilio.Views.Widgets;
 
-public partial class WeatherWidget : ContentView, IWidget
+public partial class WeatherWidget
 {
-    private WeatherWidgetViewModel viewModel;
-
-    public WeatherWidget()
-    {
-        InitializeComponent();
-        viewModel = new WeatherWidgetViewModel(this);
-        BindingContext = viewModel;
-    }
-
-    public void Initialize(Race raceData, string ID) => viewModel.Initialize(raceData, ID);
-
-    public void OpenEdit() => viewModel.Edit();
-
-    public void CloseEdit() => viewModel.IsEditing = false;
-
-    public void Update() => viewModel.Update();
-
-    public void Clear() => viewModel.Clear();
+    public WeatherWidget() => InitializeComponent();
 }
