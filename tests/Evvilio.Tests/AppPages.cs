@@ -10,14 +10,13 @@ namespace Evvilio.Tests;
 /// </summary>
 public static class AppPages
 {
-    /// <summary>A new data folder (returned), the display, App's style dictionaries for it and App.xaml's font keys
+    /// <summary>A new data folder (returned), App's style dictionaries for the phone's display and App.xaml's font keys
     /// (App itself is not built: its constructor starts the whole app).</summary>
     public static string Install(string name)
     {
         string folder = Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N"));
         PhonePlatform.Install(folder);
-        PhoneDisplay.Install();
-        PhonePlatform.Run(async () =>
+        PhonePlatform.Run(() =>
         {
             Application.Current ??= new Application();
             var resources = Application.Current.Resources;
@@ -28,8 +27,7 @@ public static class AppPages
                 foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
                     resources[font] = font;
             }
-            while (MopupService.Instance.PopupStack.Count > 0)
-                await MopupService.Instance.PopAsync();
+            return MopupService.Instance.PopAllAsync();
         });
         return folder;
     }
@@ -50,9 +48,5 @@ public static class AppPages
     public static string Dialog() => PhonePlatform.Run(() => Task.FromResult(
         (MopupService.Instance.PopupStack.LastOrDefault() as Evvilio.Views.CustomDialogPage)?.FindByName<Label>("lblMessage").Text));
 
-    public static void CloseDialogs() => PhonePlatform.Run(async () =>
-    {
-        while (MopupService.Instance.PopupStack.Count > 0)
-            await MopupService.Instance.PopAsync();
-    });
+    public static void CloseDialogs() => PhonePlatform.Run(() => MopupService.Instance.PopAllAsync());
 }

@@ -103,19 +103,6 @@ public sealed class RaceScreen : IAsyncLifetime
     }
 }
 
-/// <summary>
-/// The phone's screen, which the race page measures (the host's platform part has none yet).
-/// </summary>
-public sealed class PhoneDisplay : IDeviceDisplay
-{
-    public bool KeepScreenOn { get; set; }
-    public DisplayInfo MainDisplayInfo => new(1080, 2400, 2.625, DisplayOrientation.Landscape, DisplayRotation.Rotation0);
-    public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
-
-    public static void Install() => typeof(DeviceDisplay).GetMethod("SetCurrent", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-        .Invoke(null, new object[] { new PhoneDisplay() });
-}
-
 [Collection("App data")]
 public class RaceTests : IClassFixture<RaceScreen>
 {
