@@ -1,6 +1,8 @@
+using Evvilio.ViewModels;
+
 namespace Evvilio.Views.Widgets;
 
 public partial class BestLapTrackWidget
 {
-    public BestLapTrackWidget() => InitializeComponent();
+    public BestLapTrackWidget() : base(widget => new BestLapTrackWidgetViewModel(widget)) => InitializeComponent();
 }

@@ -1,6 +1,8 @@
+using Evvilio.ViewModels;
+
 namespace Evvilio.Views.Widgets;
 
 public partial class BestLapWidget
 {
-    public BestLapWidget() => InitializeComponent();
+    public BestLapWidget() : base(widget => new BestLapWidgetViewModel(widget)) => InitializeComponent();
 }

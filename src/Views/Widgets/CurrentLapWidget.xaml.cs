@@ -1,6 +1,8 @@
+using Evvilio.ViewModels;
+
 namespace Evvilio.Views.Widgets;
 
 public partial class CurrentLapWidget
 {
-    public CurrentLapWidget() => InitializeComponent();
+    public CurrentLapWidget() : base(widget => new CurrentLapWidgetViewModel(widget)) => InitializeComponent();
 }

@@ -1,6 +1,8 @@
+using Evvilio.ViewModels;
+
 namespace Evvilio.Views.Widgets;
 
 public partial class CurrentTimeWidget
 {
-    public CurrentTimeWidget() => InitializeComponent();
+    public CurrentTimeWidget() : base(widget => new CurrentTimeWidgetViewModel(widget)) => InitializeComponent();
 }

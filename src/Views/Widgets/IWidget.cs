@@ -15,15 +15,15 @@ public interface IWidget
 }
 
 /// <summary>
-/// A race widget bound to its view model T, which is built with the widget (new T(widget)).
+/// A race widget bound to the view model that it builds for itself.
 /// </summary>
-public class WidgetBase<T> : ContentView, IWidget where T : WidgetBaseViewModel<Race>
+public class WidgetBase : ContentView, IWidget
 {
-    private T viewModel;
+    private WidgetBaseViewModel<Race> viewModel;
 
-    public WidgetBase()
+    protected WidgetBase(Func<ContentView, WidgetBaseViewModel<Race>> createViewModel)
     {
-        viewModel = (T)Activator.CreateInstance(typeof(T), this);
+        viewModel = createViewModel(this);
         BindingContext = viewModel;
     }
 

@@ -1,6 +1,8 @@
+using Evvilio.ViewModels;
+
 namespace Evvilio.Views.Widgets;
 
 public partial class WeatherWidget
 {
-    public WeatherWidget() => InitializeComponent();
+    public WeatherWidget() : base(widget => new WeatherWidgetViewModel(widget)) => InitializeComponent();
 }
