@@ -21,6 +21,10 @@ public static partial class PhonePlatform
             var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
             app.Handler = new Handler(context);
             configure?.Invoke(app);
+            // An Android phone's compiled XAML keeps of each OnPlatform resource (the font names) Android's value.
+            foreach (var (key, value) in app.Resources.ToList())
+                if (value is OnPlatform<string> font)
+                    app.Resources[key] = font.Platforms.First(on => on.Platform.Contains("Android")).Value.ToString();
             var window = (Window)((IApplication)app).CreateWindow(new ActivationState(context));
             window.Handler = new Handler(context);
             ((IWindow)window).Created();

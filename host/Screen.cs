@@ -174,14 +174,17 @@ public static class Screen
         return true;
     }
 
-    // A tap on a list's item: a selectable list selects it, a list of rows in the tree taps the row, else the
-    // first tappable element of the item as its template shows it.
+    // A tap on a list's item: a selectable list selects it, a ListView taps the row (and the cell's own tap on its
+    // whole view, if it has one), a list of rows in the tree taps the row, else the first tappable element of the
+    // item as its template shows it.
     public static bool TapItem(Element list, int index)
     {
         switch (list)
         {
             case ListView listView:
                 listView.NotifyRowTapped(0, index, null);
+                if (ItemView(list, listView.ItemsSource.Cast<object>().ElementAt(index)) is View cell && OwnTap(cell))
+                    Tap(cell);
                 return true;
             case SelectableItemsView items when items.SelectionMode != SelectionMode.None:
                 items.SelectedItem = items.ItemsSource.Cast<object>().ElementAt(index);

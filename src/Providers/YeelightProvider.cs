@@ -9,12 +9,11 @@ namespace Evvilio.Providers;
 /// The bulbs found on the network, the same objects from scan to scan (a rename changes the one in
 /// the list); and the lights following the app: each YeelightEvents.OnLightEvent plays, on the bulbs
 /// found, the effects stored for that event (on every light, or on the one named).
+/// YeelightEvents.OnLightEvent starts with PlayEvent.
 /// </summary>
 public static class YeelightProvider
 {
     static readonly List<Device> devices = new();
-
-    static YeelightProvider() => YeelightEvents.OnLightEvent += PlayEvent;
 
     public static async Task DiscoverDevice()
     {
@@ -30,11 +29,14 @@ public static class YeelightProvider
             return devices.ToList();
     }
 
-    static async void PlayEvent(string light, YeelightEventsEnum trigger)
+    public static async void PlayEvent(string light, YeelightEventsEnum trigger)
     {
         try
         {
-            foreach (YeelightDB row in await new YeelightController().FindEffectByTrigger(trigger.ToString()))
+            var rows = await new YeelightController().FindEffectByTrigger(trigger.ToString());
+            if (rows.Any(row => !GetDeviceList().Any(d => d.Id == row.InternalID)))
+                await DiscoverDevice(); // a stored light not found since the start
+            foreach (YeelightDB row in rows)
             {
                 Device device = GetDeviceList().FirstOrDefault(d => d.Id == row.InternalID);
                 if (device != null && (string.IsNullOrEmpty(light) || light == row.InternalID))

@@ -23,14 +23,6 @@ public class LightsTests : IClassFixture<RaceScreen>, IDisposable
         this.screen = screen;
         PhonePlatform.Run(async () =>
         {
-            var app = Application.Current;
-            if (!app.Resources.ContainsKey("BoldFont"))
-            {
-                app.Resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-                app.Resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-                foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                    app.Resources[font] = font;
-            }
             await new YeelightController().DeleteAll();
             await YeelightProvider.DiscoverDevice();
         });
