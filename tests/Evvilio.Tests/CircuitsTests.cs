@@ -269,11 +269,16 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.InRange(ghost.ChangeLine, TimeSpan.FromSeconds(0.5).Ticks, TimeSpan.FromSeconds(3).Ticks);
     }
 
-    // A custom track: a save without a name is refused, then it is stored, and an edit updates that same track.
+    // A custom track from the tracks page: a save without a name is refused, then it is stored and
+    // listed (TRACK_MODIFY), and an edit updates that same track.
     [Fact]
     public async Task ACustomTrackCreatedAndEdited()
     {
-        var vm = (TrackEditViewModel)AppPages.Open(() => new TrackEditPage(null)).BindingContext;
+        var tracksPage = AppPages.Open(() => new TracksPage());
+        var tracks = (TracksViewModel)tracksPage.BindingContext;
+        AppPages.Execute(tracks.NewCommand);
+        RaceScreen.Wait(() => tracksPage.Navigation.NavigationStack[^1] is NewTrackPage, "the track editor");
+        var vm = (TrackEditViewModel)tracksPage.Navigation.NavigationStack[^1].BindingContext;
         AppPages.Execute(vm.SaveCommand);
         PhonePlatform.Settle(TimeSpan.FromSeconds(2));
         Assert.NotNull(AppPages.Dialog());
@@ -284,6 +289,7 @@ public class CircuitsTests : IClassFixture<TrackLink>
         PhonePlatform.Settle(TimeSpan.FromSeconds(2));
         var track = (await new TrackController().GetList()).Single(t => t.Name == "Kitchen oval");
         Assert.Equal(7.5, track.Lenght);
+        RaceScreen.Wait(() => tracks.ListTracks.Any(t => t.Name == "Kitchen oval"), "the track listed");
 
         vm = (TrackEditViewModel)AppPages.Open(() => new TrackEditPage(track)).BindingContext;
         Assert.Equal("Kitchen oval", vm.Name);
