@@ -17,7 +17,8 @@ public class CarDB
     public bool Analogic { get; set; }
     public bool Digital { get; set; }
     public int Sound { get; set; }
-    public int SpeedLimit { get; set; }
+    /// <summary>The power the race gives the car, 0-100; a new car runs at full power until tuned.</summary>
+    public int SpeedLimit { get; set; } = 100;
     public int Brake { get; set; }
     public int FuelTank { get; set; }
     public bool Light { get; set; }
