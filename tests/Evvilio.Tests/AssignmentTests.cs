@@ -127,6 +127,7 @@ public class AssignmentTests
         AppPages.Execute(vm.DriverFocusedCommand);
         lane.DriverAssignedIndex = 1;
         AppPages.Execute(vm.SelectedDriverCommand, lane.ID);
+        Wait(() => new CarController().GetAssignedSyncList().Result.Any(a => a.DriverID == vm.DriverList[1].ID), "the driver stored");
         AppPages.Execute(vm.CarFocusedCommand);
         lane.CarAssignedIndex = 2;
         AppPages.Execute(vm.SelectedCarCommand, lane.ID);

@@ -20,17 +20,7 @@ public class CircuitsTests : IClassFixture<TrackLink>
     public CircuitsTests(TrackLink link)
     {
         this.link = link;
-        PhonePlatform.Install(Path.Combine(Path.GetTempPath(), "evvilio-circuits-" + Guid.NewGuid().ToString("N")));
-        Application.Current ??= new Application();
-        // The styles the pages take as static resources, as App.xaml's start gives them.
-        if (!Application.Current.Resources.ContainsKey("BigTitleStyle"))
-        {
-            Application.Current.Resources.MergedDictionaries.Add(new GeneralDevicesStyle());
-            Application.Current.Resources.MergedDictionaries.Add(new GeneralDevicesButtonStyle());
-            // and the font names App.xaml holds.
-            foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                Application.Current.Resources[font] = font;
-        }
+        AppPages.Install("evvilio-circuits-");
     }
 
     [Fact]

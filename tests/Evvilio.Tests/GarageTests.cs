@@ -22,15 +22,7 @@ public class GarageTests : IClassFixture<TrackLink>
     public GarageTests(TrackLink link)
     {
         this.link = link;
-        // The style dictionaries App merges, and App.xaml's font names (App is not in the build yet).
-        var app = Application.Current ??= new Application();
-        if (!app.Resources.ContainsKey("BoldFont"))
-        {
-            app.Resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-            app.Resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-            foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                app.Resources[font] = font;
-        }
+        AppPages.Install("evvilio-garage-");
         new CarController().DeleteAll().Wait();
         PhonePlatform.Run(async () =>
         {
