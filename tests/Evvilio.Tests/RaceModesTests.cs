@@ -104,24 +104,111 @@ public class RaceModesTests : IClassFixture<RaceScreen>
         RaceScreen.Wait(() => screen.Vm.race.Drivers.All(d => !d.GeneralStatus.Stopped) && !screen.Vm.race.SafetyCarDeployed, "the release");
     }
 
-    [Fact]
-    public void CarOutOfFuel_GetsGaso1()
+    /// <summary>Runs the job and waits until the unit has acknowledged the command ("&OK,[CMD,car]").</summary>
+    private static void Acked(string command, string car, Action job)
     {
         var acks = new System.Collections.Concurrent.ConcurrentQueue<string>();
         EventHandler<string> seen = (s, msg) => acks.Enqueue(msg);
         Evvilio.Services.BluetoothManager.OnBLMessage += seen;
         try
         {
-            screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Gasoil = true });
-            screen.Cross("01", 10.0);
-            screen.Driver("01").GasoilQuantity = 0.001M;
-            screen.Cross("01", 15.0);
-            RaceScreen.Wait(() => acks.Contains("&OK,[GASO,01]\r\n"), "GASO 1");
-            Assert.True(screen.Driver("01").GasEmpty);
+            job();
+            RaceScreen.Wait(() => acks.Contains($"&OK,[{command},{car}]\r\n"), command + " " + car);
         }
         finally
         {
             Evvilio.Services.BluetoothManager.OnBLMessage -= seen;
         }
+    }
+
+    [Fact]
+    public void CarOutOfFuel_GetsGaso1()
+    {
+        Acked("GASO", "01", () =>
+        {
+            screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Gasoil = true });
+            screen.Cross("01", 10.0);
+            screen.Driver("01").GasoilQuantity = 0.001M;
+            screen.Cross("01", 15.0);
+        });
+        Assert.True(screen.Driver("01").GasEmpty);
+    }
+
+    [Fact]
+    public void PitStop_RefuelsAndChangesTyres()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Gasoil = true, Tyres = true });
+        var car = screen.Driver("01");
+        screen.Cross("01", 10.0);
+        screen.Cross("01", 15.0);
+        Assert.True(car.GasoilQuantity < 1);
+
+        TrackUnit.Current.Send("[01]&VUEL I 17,00");
+        TrackUnit.Current.Send("0\r\n");
+        RaceScreen.Wait(() => car.Box && car.GasoilQuantity == 1 && car.TyreChanged, "the refuel and the tyre change");
+        Assert.Equal(1, car.TyreQuantity);
+        Assert.Equal(1, car.Stops);
+    }
+
+    [Fact]
+    public void LapAttack_LastCarStoppedOnLeadersTenthLap_EndsWithTwoLeft()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.LapAttack });
+        Assert.Equal(10, screen.Vm.config.Laps);
+        screen.Cross("02", 9.0);
+        screen.Cross("02", 13.0);
+        Acked("STOP", "02", () =>
+        {
+            for (int lap = 0; lap <= 10; lap++)
+                screen.Cross("01", 10.0 + 3 * lap);
+        });
+        RaceScreen.Wait(() => screen.Vm.final, "the finish");
+        Assert.False(screen.Driver("02").Active);
+        Assert.True(screen.Driver("01").Active);
+    }
+
+    [Fact]
+    public void Pursuit_ChasersCountAfterThiefsThirdLap_AChaserAheadWins()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Pursuit, Laps = 10 });
+        var thief = screen.Vm.race.Drivers.Single(d => d.IsThief);
+        var chaser = screen.Vm.race.Drivers.Single(d => !d.IsThief);
+
+        screen.Cross(chaser.carid, 9.0);
+        screen.Cross(chaser.carid, 12.0);
+        Assert.Equal(0, chaser.Laps);
+        for (int lap = 0; lap <= 3; lap++)
+            screen.Cross(thief.carid, 10.0 + 3 * lap);
+        Assert.True(screen.Vm.config.PerseguidoresReady);
+
+        for (int lap = 0; lap <= 3; lap++)
+            screen.Cross(chaser.carid, 20.0 + 3 * lap);
+        Assert.Equal(3, chaser.Laps);
+        Assert.False(screen.Vm.final);
+        screen.Cross(chaser.carid, 32.0);
+        RaceScreen.Wait(() => screen.Vm.final, "the catch");
+        Assert.Equal(chaser.Name, screen.Vm.race.Events.Last(e => e.Type == raceEventType.Winner).Driver);
+    }
+
+    [Fact]
+    public void Hunting_PowerByPosition_LeaderSlowed()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Hunting, Laps = 2 });
+        screen.Cross("01", 10.0);
+        screen.Cross("02", 10.5);
+        Acked("REDU", "01", () => screen.Cross("01", 15.0));
+        Assert.Equal(70, screen.Driver("01").GeneralStatus.Power);
+        screen.Cross("02", 16.0);
+        Assert.Equal(100, screen.Driver("02").currentSpeed);
+
+        screen.Cross("01", 20.0);
+        RaceScreen.Wait(() => screen.Vm.final, "the finish");
+        Assert.True(screen.Driver("01").Winner);
+    }
+
+    [Fact]
+    public void Madness_ChangesEveryCarsLane()
+    {
+        Acked("SILE", "02", () => screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Maddness, Laps = 5 }));
     }
 }
