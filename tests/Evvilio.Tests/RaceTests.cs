@@ -5,6 +5,8 @@ using Evvilio.Models.Database;
 using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views;
+using Evvilio.Views.Widgets;
+using Mopups.Services;
 using Plugin.BLE.Simulation;
 
 namespace Evvilio.Tests;
@@ -249,4 +251,89 @@ public class RaceTests : IClassFixture<RaceScreen>
         Assert.Equal(2, screen.Driver("01").Laps);
         Assert.Equal(5.0, screen.Driver("01").LastLapShow, 3);
     }
+    private static void Click(Element view, string name) => PhonePlatform.Run(() =>
+    {
+        var found = view.FindByName<View>(name);
+        var button = found as Button ?? ((IVisualTreeElement)found).GetVisualTreeDescendants().OfType<Button>().First();
+        ((IButtonController)button).SendClicked();
+        return Task.CompletedTask;
+    });
+
+    private static T Popup<T>() where T : Mopups.Pages.PopupPage
+    {
+        RaceScreen.Wait(() => MopupService.Instance.PopupStack.LastOrDefault() is T, typeof(T).Name);
+        return (T)MopupService.Instance.PopupStack.Last();
+    }
+
+    /// <summary>The widgets button, then a button of the profile editor (on the chosen profile).</summary>
+    private WidgetEditPage Widgets(string button, int profile = -1)
+    {
+        PhonePlatform.Run(() =>
+        {
+            screen.Vm.WidgetsCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        var editor = Popup<WidgetEditPage>();
+        if (profile >= 0)
+            PhonePlatform.Run(() =>
+            {
+                editor.FindByName<Picker>("pickerProfile").SelectedIndex = profile;
+                return Task.CompletedTask;
+            });
+        Click(editor, button);
+        return editor;
+    }
+
+    [Fact]
+    public async Task Widgets_NewProfile_AddedWidgetShowsTheBestLap_DeletedProfileGone()
+    {
+        var stored = new WidgetController();
+        await stored.Insert(new WidgetProfileDB { Name = "Default", Active = true });
+        PhonePlatform.Run(() =>
+        {
+            MessagingCenter.Send(LapRace(5), "CHANGE_GAMEMODE");
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => !screen.Vm.raceStarted, "the restart");
+
+        Widgets("btnNuevo");
+        var add = Popup<WidgetAddPage>();
+        PhonePlatform.Run(() =>
+        {
+            add.FindByName<Entry>("txtName").Text = "Mine";
+            return Task.CompletedTask;
+        });
+        Click(add, "btnOk");
+        var master = screen.Page.FindByName<WidgetMaster>("widgetMaster");
+        RaceScreen.Wait(() => master.GetProfiles().Any(p => p.Name == "Mine"), "the new profile");
+        Widgets("btnActivar", 1);
+        RaceScreen.Wait(() => stored.GetList().Result.Single(p => p.Active).Name == "Mine", "the profile activated");
+
+        Widgets("btnEdit");
+        var grid = master.FindByName<Grid>("GridWidgets");
+        RaceScreen.Wait(() => grid.GetVisualTreeDescendants().OfType<Picker>().Any(), "the empty cells");
+        PhonePlatform.Run(() =>
+        {
+            grid.GetVisualTreeDescendants().OfType<Picker>().First().SelectedIndex = 5;
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => stored.GetList().Result.Single(p => p.Name == "Mine").Data?.Contains("\"Type\":5") == true, "the widget stored");
+        Widgets("btnEditClose");
+
+        screen.StartRace(LapRace(5));
+        screen.Cross("01", 10.5);
+        screen.Cross("01", 15.2);
+        RaceScreen.Wait(() => grid.GetVisualTreeDescendants().OfType<BestLapWidget>().SingleOrDefault()?.FindByName<Label>("lblValue").Text == "00:04.700", "the best lap shown");
+
+        PhonePlatform.Run(() =>
+        {
+            MessagingCenter.Send(LapRace(5), "CHANGE_GAMEMODE");
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => !screen.Vm.raceStarted, "the restart");
+        Widgets("btnDelete", 1);
+        Click(Popup<CustomDialogPage>(), "btnOK");
+        RaceScreen.Wait(() => stored.GetList().Result.Select(p => (p.Name, p.Active)).SequenceEqual(new[] { ("Default", true) }), "the profile deleted");
+    }
 }
+
