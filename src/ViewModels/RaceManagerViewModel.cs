@@ -69,12 +69,15 @@ namespace Evvilio.ViewModels
             if (isTutorial)
             {
                 // Steps run in the order they are chained, so step 6 shows before step 4.
+                // The driver and car that step 6 assigns join the grid when the tour ends.
+                var lastStep = new RaceQuickTourStep4PopUp();
+                lastStep.Disappearing += (s, e) => LoadItemsCommand.Execute(null);
                 var quickTourLauncher = QuickTourBuilder<RaceQuickTourStep1PopUp>
                             .Initialize()
                             .Next(new RaceQuickTourStep2PopUp(), false)
                             .Next(new RaceQuickTourStep3PopUp(), false)
                             .Next(new RaceQuickTourStep6PopUp(), false)
-                            .Next(new RaceQuickTourStep4PopUp(), false)
+                            .Next(lastStep, false)
                             .Build();
 
                 // Assigned only on first use, so it stays null otherwise. The getter-only property
