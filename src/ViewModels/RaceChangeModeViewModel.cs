@@ -416,7 +416,7 @@ namespace Evvilio.ViewModels
                         else
                         {
                             config.RaceMode = Race.RaceMode.Hunting;
-                            config.Minutes = 10;
+                            config.Laps = 10;
                             config.Minutes = 5;
                             config.Gasoil = false;
                             config.Spoiler = false;

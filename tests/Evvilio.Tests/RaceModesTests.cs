@@ -190,10 +190,33 @@ public class RaceModesTests : IClassFixture<RaceScreen>
         Assert.Equal(chaser.Name, screen.Vm.race.Events.Last(e => e.Type == raceEventType.Winner).Driver);
     }
 
-    [Fact]
-    public void Hunting_PowerByPosition_LeaderSlowed()
+    /// <summary>Chooses the mode in the mode popup (paid, by the test's own call) and returns the settings it sends.</summary>
+    private static RaceConfig Choose(string mode)
     {
-        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Hunting, Laps = 2 });
+        RaceConfig chosen = null;
+        MessagingCenter.Subscribe<RaceConfig>(new object(), "CHANGE_GAMEMODE", c => chosen ??= c);
+        Evvilio.Services.PurchaseService.online = true;
+        try
+        {
+            PhonePlatform.Run(async () =>
+            {
+                var popup = new RaceChangeModePage();
+                await MopupService.Instance.PushAsync(popup);
+                ((Evvilio.ViewModels.RaceChangeModeViewModel)popup.BindingContext).ModeSelectCommand.Execute(mode);
+            });
+            RaceScreen.Wait(() => chosen != null, "the mode");
+        }
+        finally
+        {
+            Evvilio.Services.PurchaseService.online = false;
+        }
+        return chosen;
+    }
+
+    [Fact]
+    public void Hunting_FromThePopup_PowerByPosition_WinnerAtItsLaps()
+    {
+        screen.StartRace(Choose("9"));
         screen.Cross("01", 10.0);
         screen.Cross("02", 10.5);
         Acked("REDU", "01", () => screen.Cross("01", 15.0));
@@ -201,9 +224,11 @@ public class RaceModesTests : IClassFixture<RaceScreen>
         screen.Cross("02", 16.0);
         Assert.Equal(100, screen.Driver("02").currentSpeed);
 
-        screen.Cross("01", 20.0);
+        for (int lap = 2; lap <= 10; lap++)
+            screen.Cross("01", 12.0 + 3 * lap);
         RaceScreen.Wait(() => screen.Vm.final, "the finish");
         Assert.True(screen.Driver("01").Winner);
+        Assert.Equal(10, screen.Driver("01").Laps);
     }
 
     [Fact]
