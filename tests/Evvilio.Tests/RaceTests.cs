@@ -22,22 +22,7 @@ public sealed class RaceScreen : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        PhonePlatform.Install(Path.Combine(Path.GetTempPath(), "evvilio-race-" + Guid.NewGuid().ToString("N")));
-        Application.Current ??= new Application();
-        PhoneDisplay.Install();
-        PhonePlatform.Run(() =>
-        {
-            // The style dictionaries and font names that App gives the popups (App is not in the build yet).
-            var app = Application.Current;
-            if (!app.Resources.ContainsKey("BoldFont"))
-            {
-                app.Resources.MergedDictionaries.Add(GeneralDevicesStyle.SharedInstance);
-                app.Resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-                foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
-                    app.Resources[font] = font;
-            }
-            return Task.CompletedTask;
-        });
+        AppPages.Install("evvilio-race-");
 
         var config = new ConfigController();
         await config.SetDefaultConfig();
@@ -118,19 +103,6 @@ public sealed class RaceScreen : IAsyncLifetime
         TrackUnit.Current.Send($"{time[^1]}\r\n");
         Thread.Sleep(300);
     }
-}
-
-/// <summary>
-/// The phone's screen, which the race page measures (the host's platform part has none yet).
-/// </summary>
-public sealed class PhoneDisplay : IDeviceDisplay
-{
-    public bool KeepScreenOn { get; set; }
-    public DisplayInfo MainDisplayInfo => new(1080, 2400, 2.625, DisplayOrientation.Landscape, DisplayRotation.Rotation0);
-    public event EventHandler<DisplayInfoChangedEventArgs> MainDisplayInfoChanged { add { } remove { } }
-
-    public static void Install() => typeof(DeviceDisplay).GetMethod("SetCurrent", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
-        .Invoke(null, new object[] { new PhoneDisplay() });
 }
 
 [Collection("App data")]
