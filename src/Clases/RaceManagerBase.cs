@@ -687,7 +687,8 @@ namespace Evvilio.Clases
                     anyConfig = true;
                 }
 
-                if (anyConfig)
+                // Only a linked track takes the settings and empties the queue that enables it again.
+                if (anyConfig && BluetoothManager.connected)
                 {
                     MainThread.BeginInvokeOnMainThread(() =>
                     {
