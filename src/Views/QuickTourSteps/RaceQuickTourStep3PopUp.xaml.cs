@@ -66,9 +66,10 @@ public partial class RaceQuickTourStep3PopUp : BaseQuickTourPage, IQuickTourLaun
         {
             synchronicing = true;
             BluetoothManager.ClearQueue();
+            // Cleared before the write: a reply that comes back at once must not be dropped.
+            globalMessages.Clear();
 
             await BluetoothManager.Write("01", "EMPA", "SI");
-            globalMessages.Clear();
         }
         catch (Exception ex)
         {
