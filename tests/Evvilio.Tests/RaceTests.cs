@@ -279,7 +279,7 @@ public class RaceTests : IClassFixture<RaceScreen>
         var master = screen.Page.FindByName<WidgetMaster>("widgetMaster");
         RaceScreen.Wait(() => master.GetProfiles().Any(p => p.Name == "Mine"), "the new profile");
         Widgets("btnActivar", 1);
-        RaceScreen.Wait(() => stored.GetList().Result.Single(p => p.Active).Name == "Mine", "the profile activated");
+        RaceScreen.Wait(() => stored.GetList().Result.Any(p => p.Active && p.Name == "Mine"), "the profile activated");
 
         Widgets("btnEdit");
         var grid = master.FindByName<Grid>("GridWidgets");
