@@ -35,6 +35,9 @@ static class Commands
             case "type" when element is InputView input:
                 input.Text = rest ?? "";
                 return null;
+            case "type" when element is Stepper stepper && double.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out double number):
+                stepper.Value = number;
+                return null;
             case "pick" when element is Picker picker && index >= 0 && index < picker.Items.Count:
                 picker.SelectedIndex = index;
                 return null;
