@@ -1,8 +1,12 @@
+using Evvilio.Helper;
 using Evvilio.Host;
+using Evvilio.Models;
 using Evvilio.Models.Database;
 using Evvilio.Platform.Services;
+using Evvilio.Services;
 using Evvilio.ViewModels;
 using Evvilio.Views;
+using Evvilio.Views.Online;
 using Evvilio.Views.QuickTourSteps;
 using Mopups.Services;
 
@@ -10,10 +14,13 @@ namespace Evvilio.Tests;
 
 // The settings page as the main menu opens it, on the phone's main thread, each test on a database of its own.
 [Collection("App data")]
-public class SettingsTests
+public class SettingsTests : IClassFixture<OnlineServer>
 {
-    public SettingsTests()
+    readonly OnlineServer server;
+
+    public SettingsTests(OnlineServer server)
     {
+        this.server = server;
         AppPages.Install("evvilio-settings-");
         // The confirmations need the button styles and fonts that App.xaml gives (AppPages leaves some out).
         PhonePlatform.Run(() =>
@@ -174,5 +181,81 @@ public class SettingsTests
         Wait(() => told != null, "MODIFY_SETTINGS");
         Assert.Equal((50, true), (told.VSCSpeed, told.SoundBox));
         Assert.Equal((50, true), (vm.VSCSpeed, vm.SoundBox));
+    }
+
+    // Signs in through the login page, as the main menu's "21" does.
+    static void SignIn(string user, string password)
+    {
+        SessionData.CloseSession();
+        var login = (LoginViewModel)AppPages.Open(() => new LoginPage()).BindingContext;
+        ((UserLogin)login.Data).UserName = user;
+        ((UserLogin)login.Data).Password = password;
+        AppPages.Execute(login.LoginCommand);
+        Wait(() => SessionData.IsOnline, "the sign-in");
+    }
+
+    [Fact]
+    public async Task Backup_RefusedUnpaid_ThenRestoredIntoAFreshDataFolder()
+    {
+        PurchaseService.online = false;
+        await OnlineTests.NewAccount(server, "olga", "olga@example.org", "secret1");
+        var config = new ConfigController();
+        await config.SetDefaultConfig();
+        var settings = await config.Get();
+        settings.VSCSpeed = 33;
+        await config.Update(settings);
+        await new CarController().Insert(new CarDB { Nombre = "Car 01", SyncID = "01" });
+        await new DriverController().Insert(new DriverDB { Nombre = "ALONSO", Alias = "ALO", Dorsal = 14 });
+        await new TrackController().Insert(new TrackDB { ID = "T1", Name = "Home" });
+        await new TrackController().Insert(new TrackTimeDB { TRACKID = "T1", Time = 8.5 });
+        await new TrackController().Insert(new TrackTimeDB { TRACKID = "T1", Time = 7.5, Online = true });
+        await new MandoController().Insert(new MandoDB { GUID = "M1" });
+        await new PhantomController().Insert(new PhantomDB());
+        await new RaceResultsController().Insert(new RaceResultsDB { Data = "race" });
+        await new WidgetController().Insert(new WidgetProfileDB { Name = "Default" });
+
+        SignIn("olga", "secret1");
+        var vm = Open();
+        AppPages.Execute(vm.BackupCommand);
+        Wait(() => AppPages.Dialog() != null, "the refusal");
+        Assert.Equal(ResourceManagerHelper.GetTranslation("General_ONLINEPASSERROR", false), AppPages.Dialog());
+        AppPages.CloseDialogs();
+
+        // A subscriber holds the pass from the sign-in on; a restore before any backup finds none.
+        await new HttpClient().PostAsync($"{server.Url}/test/subscribe?user=olga&on=true", null);
+        SignIn("olga", "secret1");
+        AppPages.Execute(vm.RestoreCommand);
+        Wait(() => AppPages.Dialog() != null, "the confirmation");
+        Answer("btnOK");
+        Wait(() => AppPages.Dialog() == ResourceManagerHelper.GetTranslation("SettingsPage_14", false), "no backup");
+        Assert.Single(await new CarController().GetList());
+        AppPages.CloseDialogs();
+
+        AppPages.Execute(vm.BackupCommand);
+        Wait(() => AppPages.Dialog() != null, "the confirmation");
+        Answer("btnOK");
+        Wait(() => AppPages.Dialog() == ResourceManagerHelper.GetTranslation("SettingsPage_17", false), "the backup");
+        AppPages.CloseDialogs();
+
+        // Another phone: a fresh data folder with the first start's settings.
+        AppPages.Install("evvilio-settings-restore-");
+        await config.SetDefaultConfig();
+        vm = Open();
+        AppPages.Execute(vm.RestoreCommand);
+        Wait(() => AppPages.Dialog() != null, "the confirmation");
+        Answer("btnOK");
+        Wait(() => AppPages.Dialog() == ResourceManagerHelper.GetTranslation("SettingsPage_13", false), "the restore");
+        AppPages.CloseDialogs();
+        Assert.Equal("Car 01", (await new CarController().GetList()).Single().Nombre);
+        Assert.Equal("ALO", (await new DriverController().GetList()).Single().Alias);
+        Assert.Equal("Home", (await new TrackController().GetList()).Single().Name);
+        Assert.Equal(8.5, (await new TrackController().GetListTrackTimes()).Single().Time);
+        Assert.Equal("M1", (await new MandoController().GetList()).Single().GUID);
+        Assert.Single(await new PhantomController().GetList());
+        Assert.Equal("race", (await new RaceResultsController().GetList()).Single().Data);
+        Assert.Equal("Default", (await new WidgetController().GetList()).Single().Name);
+        Assert.Equal((33, 33), ((await config.Get()).VSCSpeed, vm.VSCSpeed));
+        SessionData.CloseSession();
+        PurchaseService.online = false;
     }
 }
