@@ -609,8 +609,8 @@ namespace Evvilio.ViewModels
         {
             try
             {
-                // The first call after construction only sets the flag and returns without
-                // writing. The flag is never cleared, so every later selection is stored.
+                // A call before the stored language is loaded (the picker's first binding) only
+                // sets the flag and returns without writing. Once loaded, every selection is stored.
                 if (this.languagePickerCkicked == false)
                 {
                     this.languagePickerCkicked = true;
@@ -1354,6 +1354,7 @@ namespace Evvilio.ViewModels
                 {
                     SelectedIndexLanguage = 1;
                 }
+                languagePickerCkicked = true;
 
                 SelectedIndexVSC = item.VSC;
                 VSCSpeed = item.VSCSpeed;

@@ -119,6 +119,16 @@ public class SettingsTests : IClassFixture<OnlineServer>
             return Task.CompletedTask;
         });
         Wait(() => new ConfigController().Get().Result.Language == "es", "Spanish stored");
+
+        // From Spanish, the first choice counts too.
+        page = AppPages.Open(() => new SettingsPage());
+        PhonePlatform.Run(() => ((SettingsViewModel)page.BindingContext).LoadData());
+        PhonePlatform.Run(() =>
+        {
+            page.FindByName<Picker>("pickerLanguages").SelectedIndex = 1;
+            return Task.CompletedTask;
+        });
+        Wait(() => new ConfigController().Get().Result.Language == "en", "English stored");
     }
 
     [Fact]
