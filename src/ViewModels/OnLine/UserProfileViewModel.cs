@@ -240,13 +240,14 @@ namespace Evvilio.ViewModels.Online
             bar.Initialize(true, ResourceManagerHelper.GetTranslation("UserPage_0"), listcommands, Color.FromHex("#C13635"));
             
 
-            // Your own profile shows the session settings. Someone else's profile gets a single
-            // toolbar action, and only while online.
+            // Your own profile shows the session settings and the account's deletion. Someone else's
+            // profile gets a single toolbar action, and only while online.
             if (myProfile)
             {
                 Context.FindByName<StackLayout>("sessionSettings").IsVisible = true;
             }
             else {
+                Context.FindByName<StackLayout>("deleteStack").IsVisible = false;
                 if (SessionData.IsOnline)
                 {
                     // Friendship is decided once, from the cached SessionData.FriendList, when the
