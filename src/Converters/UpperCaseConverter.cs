@@ -3,7 +3,7 @@ using System.Globalization;
 namespace Evvilio.Converters;
 
 /// <summary>
-/// The bound text in capitals.
+/// The bound text in capitals, both ways (an entry's typed text reaches the view model as shown).
 /// </summary>
 public class UpperCaseConverter : IValueConverter
 {
@@ -14,6 +14,6 @@ public class UpperCaseConverter : IValueConverter
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        throw new NotSupportedException();
+        return value?.ToString().ToUpper(culture);
     }
 }
