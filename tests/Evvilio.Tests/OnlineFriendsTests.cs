@@ -63,6 +63,29 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
     }
 
     [Fact]
+    public async Task ForgottenPassword_ThroughItsPage_CodeTypedInSmallLetters()
+    {
+        await OnlineTests.NewAccount(server, "pia", "pia@example.org", "secret1");
+        var page = OnMain(() => new ForgotPasswordPage());
+        var vm = (ForgotPasswordViewModel)page.BindingContext;
+        vm.Email = "pia@example.org";
+        Execute(vm.ForgotCommand);
+        RaceScreen.Wait(() => server.MailedCode("pia@example.org").Result != "", "the code mailed");
+
+        string code = await server.MailedCode("pia@example.org");
+        PhonePlatform.Run(() =>
+        {
+            page.FindByName<Entry>("TokenEditor1").Text = code.ToLowerInvariant();
+            (vm.Password, vm.RepeatPassword) = ("forgot1", "forgot1");
+            vm.ForgotValidateCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => MopupService.Instance.PopupStack.Count > 0, "the answer");
+        Assert.Equal(ResourceManagerHelper.GetTranslation("ForgotPassword_1"), MopupService.Instance.PopupStack[^1].FindByName<Label>("lblMessage").Text);
+        Assert.True(await OnlineTests.SignIn("pia", "forgot1"));
+    }
+
+    [Fact]
     public async Task FriendRequest_AcceptedOrRejected_ListedOnBothSides()
     {
         await OnlineTests.NewAccount(server, "eva", "eva@example.org", "secret1");
