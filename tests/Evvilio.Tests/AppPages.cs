@@ -10,11 +10,13 @@ namespace Evvilio.Tests;
 /// </summary>
 public static class AppPages
 {
-    public static void Install(string name)
+    /// <summary>A new data folder (returned), App's style dictionaries for the phone's display and App.xaml's font keys
+    /// (App itself is not built: its constructor starts the whole app).</summary>
+    public static string Install(string name)
     {
-        PhonePlatform.Install(Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N")));
-        PhoneDisplay.Install();
-        PhonePlatform.Run(async () =>
+        string folder = Path.Combine(Path.GetTempPath(), name + Guid.NewGuid().ToString("N"));
+        PhonePlatform.Install(folder);
+        PhonePlatform.Run(() =>
         {
             Application.Current ??= new Application();
             var resources = Application.Current.Resources;
@@ -25,9 +27,9 @@ public static class AppPages
                 foreach (var font in new[] { "BoldFont", "BoldItalicFont", "ExtraBoldFont", "ExtraBoldItalicFont", "SemiBoldFont", "SemiBoldItalicFont", "NormalFont", "ItalicFont", "LightFont" })
                     resources[font] = font;
             }
-            while (MopupService.Instance.PopupStack.Count > 0)
-                await MopupService.Instance.PopAsync();
+            return MopupService.Instance.PopAllAsync();
         });
+        return folder;
     }
 
     /// <summary>Builds the page on the main thread and pushes it on a navigation stack.</summary>
@@ -46,9 +48,5 @@ public static class AppPages
     public static string Dialog() => PhonePlatform.Run(() => Task.FromResult(
         (MopupService.Instance.PopupStack.LastOrDefault() as Evvilio.Views.CustomDialogPage)?.FindByName<Label>("lblMessage").Text));
 
-    public static void CloseDialogs() => PhonePlatform.Run(async () =>
-    {
-        while (MopupService.Instance.PopupStack.Count > 0)
-            await MopupService.Instance.PopAsync();
-    });
+    public static void CloseDialogs() => PhonePlatform.Run(() => MopupService.Instance.PopAllAsync());
 }
