@@ -127,6 +127,23 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
     }
 
     [Fact]
+    public async Task Profile_OwnOffersDeletion_AnothersOffersFriendshipOnly()
+    {
+        await OnlineTests.NewAccount(server, "rita", "rita@example.org", "secret1");
+        await OnlineTests.NewAccount(server, "sara", "sara@example.org", "secret1");
+        Assert.True(await OnlineTests.SignIn("sara", "secret1"));
+        string sara = SessionData.Logged_User.GUID;
+        Assert.True(await OnlineTests.SignIn("rita", "secret1"));
+        SessionData.IsOnline = true; // as the sign-in through LoginPage leaves it
+
+        var own = OnMain(() => new UserPage(SessionData.Logged_User.GUID));
+        Assert.True(own.FindByName<StackLayout>("deleteStack").IsVisible);
+        var other = OnMain(() => new UserPage(sara, false));
+        Assert.False(other.FindByName<StackLayout>("deleteStack").IsVisible);
+        Assert.Single(other.ToolbarItems);
+    }
+
+    [Fact]
     public async Task Search_ListsOtherUsersByPartOfTheName()
     {
         await OnlineTests.NewAccount(server, "marta", "marta@example.org", "secret1");
