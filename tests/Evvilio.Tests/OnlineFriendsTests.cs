@@ -19,13 +19,11 @@ namespace Evvilio.Tests;
 public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
 {
     readonly OnlineServer server;
-    readonly string folder = Path.Combine(Path.GetTempPath(), "evvilio-online-" + Guid.NewGuid().ToString("N"));
+    readonly string folder = AppPages.Install("evvilio-online-");
 
     public OnlineFriendsTests(OnlineServer server)
     {
         this.server = server;
-        new SharedTests().Dispose(); // the App's styles and font names, as SharedTests installs them
-        PhonePlatform.Install(folder);
         SessionData.CloseSession();
     }
 
