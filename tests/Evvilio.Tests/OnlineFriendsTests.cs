@@ -19,13 +19,11 @@ namespace Evvilio.Tests;
 public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
 {
     readonly OnlineServer server;
-    readonly string folder = Path.Combine(Path.GetTempPath(), "evvilio-online-" + Guid.NewGuid().ToString("N"));
+    readonly string folder = AppPages.Install("evvilio-online-");
 
     public OnlineFriendsTests(OnlineServer server)
     {
         this.server = server;
-        new SharedTests().Dispose(); // the App's styles and font names, as SharedTests installs them
-        PhonePlatform.Install(folder);
         SessionData.CloseSession();
     }
 
@@ -60,6 +58,29 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         var stored = await new UserDBController().Get();
         Assert.Equal(SessionData.Logged_User.ID, stored.GUID);
         Assert.Equal("dora;secret1", CryptoProvider.Base64Decode(stored.pwdhass));
+    }
+
+    [Fact]
+    public async Task ForgottenPassword_ThroughItsPage_CodeTypedInSmallLetters()
+    {
+        await OnlineTests.NewAccount(server, "pia", "pia@example.org", "secret1");
+        var page = OnMain(() => new ForgotPasswordPage());
+        var vm = (ForgotPasswordViewModel)page.BindingContext;
+        vm.Email = "pia@example.org";
+        Execute(vm.ForgotCommand);
+        RaceScreen.Wait(() => server.MailedCode("pia@example.org").Result != "", "the code mailed");
+
+        string code = await server.MailedCode("pia@example.org");
+        PhonePlatform.Run(() =>
+        {
+            page.FindByName<Entry>("TokenEditor1").Text = code.ToLowerInvariant();
+            (vm.Password, vm.RepeatPassword) = ("forgot1", "forgot1");
+            vm.ForgotValidateCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => MopupService.Instance.PopupStack.Count > 0, "the answer");
+        Assert.Equal(ResourceManagerHelper.GetTranslation("ForgotPassword_1"), MopupService.Instance.PopupStack[^1].FindByName<Label>("lblMessage").Text);
+        Assert.True(await OnlineTests.SignIn("pia", "forgot1"));
     }
 
     [Fact]
@@ -101,6 +122,23 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         PhonePlatform.Run(() => vm.UpdateFriendList());
         Assert.Empty(vm.ListData);
         Assert.False((bool)vm.Data);
+    }
+
+    [Fact]
+    public async Task Profile_OwnOffersDeletion_AnothersOffersFriendshipOnly()
+    {
+        await OnlineTests.NewAccount(server, "rita", "rita@example.org", "secret1");
+        await OnlineTests.NewAccount(server, "sara", "sara@example.org", "secret1");
+        Assert.True(await OnlineTests.SignIn("sara", "secret1"));
+        string sara = SessionData.Logged_User.GUID;
+        Assert.True(await OnlineTests.SignIn("rita", "secret1"));
+        SessionData.IsOnline = true; // as the sign-in through LoginPage leaves it
+
+        var own = OnMain(() => new UserPage(SessionData.Logged_User.GUID));
+        Assert.True(own.FindByName<StackLayout>("deleteStack").IsVisible);
+        var other = OnMain(() => new UserPage(sara, false));
+        Assert.False(other.FindByName<StackLayout>("deleteStack").IsVisible);
+        Assert.Single(other.ToolbarItems);
     }
 
     [Fact]
