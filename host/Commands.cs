@@ -24,7 +24,15 @@ static class Commands
         }
         if (name == null)
             return "usage: show | tap NAME-or-TEXT | type NAME TEXT | pick NAME INDEX | toggle NAME | item LIST INDEX | back | sleep | resume | wait SECONDS | track TEXT | quit";
-        var element = Screen.Find(command == "tap" && rest != null ? name + " " + rest : name);
+        string text = command == "tap" && rest != null ? name + " " + rest : name;
+        // Else a text shown in a list's item, else (tap) one of the page's toolbar items.
+        var element = Screen.Find(text) ?? Screen.Visible(Screen.Root).Select(e => Screen.Items(e.Element) is { } items ? items.Cast<object>().Select(i => Screen.ItemView(e.Element, i)) : []).SelectMany(v => v)
+            .SelectMany(v => Screen.Visible(v).Select(e => e.Element)).FirstOrDefault(e => Screen.Value(e) == text);
+        if (element == null && command == "tap" && Screen.Root is Page page && page.ToolbarItems.FirstOrDefault(t => t.Text == text) is { } tool)
+        {
+            ((IMenuItemController)tool).Activate();
+            return null;
+        }
         if (element == null)
             return "nothing named or showing \"" + name + "\"";
         int.TryParse(rest, out int index);
@@ -37,6 +45,9 @@ static class Commands
                 return null;
             case "type" when element is Stepper stepper && double.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out double number):
                 stepper.Value = number;
+                return null;
+            case "type" when element is DatePicker date && DateTime.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out var day):
+                date.Date = day;
                 return null;
             case "pick" when element is Picker picker && index >= 0 && index < picker.Items.Count:
                 picker.SelectedIndex = index;

@@ -23,6 +23,9 @@ public static class Screen
             Page page => "# " + (string.IsNullOrEmpty(page.Title) ? page.GetType().Name : page.Title),
             _ => "",
         });
+        if (root is Page { } shown && !PhonePlatform.Popups.Contains(shown))
+            foreach (var tool in shown.ToolbarItems)
+                Console.WriteLine("toolbar: [" + tool.Text + "]");
         foreach (var (element, depth) in Visible(root))
         {
             string line = Describe(element);
@@ -164,6 +167,9 @@ public static class Screen
                 return true;
             case CheckBox check:
                 check.IsChecked = !check.IsChecked;
+                return true;
+            case SearchBar search:
+                ((ISearchBar)search).SearchButtonPressed();
                 return true;
         }
         var target = TapTarget(element);
