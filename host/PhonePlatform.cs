@@ -41,6 +41,7 @@ public static partial class PhonePlatform
             SetInternal(typeof(AppInfo), "SetCurrent", services);
             SetInternal(typeof(TextToSpeech), "SetDefault", services);
             SetInternal(typeof(Browser), "SetDefault", services);
+            SetInternal(typeof(MediaPicker), "SetDefault", services);
             DependencyService.RegisterSingleton<Evvilio.Services.IFirebaseAnalyticsService>(services);
             DependencyService.RegisterSingleton<Microsoft.Maui.Controls.Internals.IFontNamedSizeService>(services);
             CommunityToolkit.Maui.Alerts.Snackbar.Shown += (bar, _) =>

@@ -9,10 +9,11 @@ namespace Evvilio.Host;
 
 // What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the
 // display (a phone held landscape), the device (this machine's OS version), the preferences and app version (under VersionTracking), speech, the browser and the push topics. Speech, the
-// browser and the topics are printed where a phone would speak, open or subscribe. The named font sizes
+// browser and the topics are printed where a phone would speak, open or subscribe; the gallery and the camera
+// give a plain grey picture. The named font sizes
 // (FontSize="Small" ...) are a phone's.
 sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
-    Evvilio.Services.IFirebaseAnalyticsService, Microsoft.Maui.Controls.Internals.IFontNamedSizeService
+    IMediaPicker, Evvilio.Services.IFirebaseAnalyticsService, Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
     readonly Dictionary<string, object> preferences = new();
 
@@ -80,6 +81,27 @@ sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo,
     {
         Console.WriteLine("[browser] " + uri);
         return Task.FromResult(true);
+    }
+
+    public bool IsCaptureSupported => true;
+    public Task<FileResult> PickPhotoAsync(MediaPickerOptions options = null) => Task.FromResult(Photo("gallery"));
+    public Task<FileResult> CapturePhotoAsync(MediaPickerOptions options = null) => Task.FromResult(Photo("camera"));
+    public Task<List<FileResult>> PickPhotosAsync(MediaPickerOptions options = null) => Task.FromResult(new List<FileResult> { Photo("gallery") });
+    public Task<FileResult> PickVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
+    public Task<List<FileResult>> PickVideosAsync(MediaPickerOptions options = null) => Task.FromResult(new List<FileResult>());
+    public Task<FileResult> CaptureVideoAsync(MediaPickerOptions options = null) => Task.FromResult<FileResult>(null);
+
+    FileResult Photo(string from)
+    {
+        string path = Path.Combine(CacheDirectory, from + ".png");
+        using (var bitmap = new SkiaSharp.SKBitmap(64, 64))
+        using (var file = File.Create(path))
+        {
+            bitmap.Erase(SkiaSharp.SKColors.Gray);
+            bitmap.Encode(file, SkiaSharp.SKEncodedImageFormat.Png, 100);
+        }
+        Console.WriteLine("[" + from + "] a photo");
+        return new FileResult(path);
     }
 
     public void SubscribeFCMToDiscount() => Console.WriteLine("[push] subscribed to the discount topic");

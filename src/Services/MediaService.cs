@@ -7,13 +7,13 @@ public class MediaService
     public async Task<Stream> GetMediaFromFolder()
     {
         var photo = await MediaPicker.Default.PickPhotoAsync();
-        return photo == null ? null : await photo.OpenReadAsync();
+        return photo == null ? null : File.OpenRead(photo.FullPath);
     }
 
     /// <summary>A picture taken with the camera, or null when the user cancels.</summary>
     public async Task<Stream> GetMedia()
     {
         var photo = await MediaPicker.Default.CapturePhotoAsync();
-        return photo == null ? null : await photo.OpenReadAsync();
+        return photo == null ? null : File.OpenRead(photo.FullPath);
     }
 }
