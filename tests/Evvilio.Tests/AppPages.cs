@@ -40,6 +40,13 @@ public static class AppPages
         return page;
     });
 
+    /// <summary>On the main thread: waits (up to 5 s) for what a tap or a command sets off.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (int i = 0; i < 250 && !done(); i++)
+            await Task.Delay(20);
+    }
+
     /// <summary>Runs a command of the page's view model on the main thread.</summary>
     public static void Execute(ICommand command, object parameter = null)
         => PhonePlatform.Run(() => { command.Execute(parameter); return Task.CompletedTask; });

@@ -65,11 +65,9 @@ public class CircuitsTests : IClassFixture<TrackLink>
         PhonePlatform.Run(async () =>
         {
             vm.ResetCommand.Execute(null);
-            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.Count == 0; i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => MopupService.Instance.PopupStack.Count != 0);
             Tap(MopupService.Instance.PopupStack.Last(), "ButtonOK_Clicked");
-            for (int i = 0; i < 100 && !link.Messages.Contains("&OK,[MEMO,01]\r\n"); i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => link.Messages.Contains("&OK,[MEMO,01]\r\n"));
         });
         Assert.True(BluetoothManager.connected);
         Assert.Contains("&OK,[MEMO,01]\r\n", link.Messages);
@@ -200,16 +198,13 @@ public class CircuitsTests : IClassFixture<TrackLink>
         {
             picker.SelectedIndex = ((List<Car>)picker.ItemsSource).FindIndex(c => c.SyncID == "03");
             page.FindByName<Stepper>("stepper").Value = 40;
-            for (int i = 0; i < 100 && !link.Messages.Contains("&OK,[FRENO,03]\r\n"); i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => link.Messages.Contains("&OK,[FRENO,03]\r\n"));
             page.FindByName<ToolbarItem>("buttonFinalize").Command.Execute(null);
-            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.LastOrDefault() is not PhantomEditControlPage; i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => MopupService.Instance.PopupStack.LastOrDefault() is PhantomEditControlPage);
             var popup = MopupService.Instance.PopupStack.Last();
             popup.FindByName<Entry>("txtName").Text = "Slow ghost";
             Tap(popup, "Save_Clicked");
-            for (int i = 0; i < 100 && page.Navigation.NavigationStack.Contains(page); i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => !page.Navigation.NavigationStack.Contains(page));
         });
         AppPages.CloseDialogs();
         Assert.Contains("&OK,[FRENO,03]\r\n", link.Messages);
@@ -245,13 +240,11 @@ public class CircuitsTests : IClassFixture<TrackLink>
         PhonePlatform.Run(async () =>
         {
             page.FindByName<ToolbarItem>("buttonFinalize").Command.Execute(null);
-            for (int i = 0; i < 100 && MopupService.Instance.PopupStack.LastOrDefault() is not PhantomEditControlPage; i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => MopupService.Instance.PopupStack.LastOrDefault() is PhantomEditControlPage);
             var popup = MopupService.Instance.PopupStack.Last();
             popup.FindByName<Entry>("txtName").Text = "Safety ghost";
             Tap(popup, "Save_Clicked");
-            for (int i = 0; i < 100 && page.Navigation.NavigationStack.Contains(page); i++)
-                await Task.Delay(50);
+            await AppPages.Until(() => !page.Navigation.NavigationStack.Contains(page));
         });
         Assert.Equal(before + 1, Sent());
         var ghost = (await new PhantomController().GetList(TrackUnit.Current.Id.ToString())).Single(p => p.Nombre == "Safety ghost");

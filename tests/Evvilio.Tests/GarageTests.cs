@@ -37,17 +37,9 @@ public class GarageTests : IClassFixture<TrackLink>
     // (the platform's Appearing, which a page without a window does not get).
     private async Task Settle(int depth = 1)
     {
-        for (int i = 0; i < 100 && nav.Navigation.NavigationStack.Count != depth; i++)
-            await Task.Delay(20);
+        await AppPages.Until(() => nav.Navigation.NavigationStack.Count == depth);
         if (depth == 1)
             await vm.LoadData();
-    }
-
-    // Waits (up to 5 s) for what a tap sets off on the main thread.
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 250 && !done(); i++)
-            await Task.Delay(20);
     }
 
     private List<string> Names() => vm.ListData.Select(c => c.Nombre).ToList();
@@ -91,9 +83,9 @@ public class GarageTests : IClassFixture<TrackLink>
         PhonePlatform.Run(async () =>
         {
             vm.DeleteCommand.Execute(id);
-            await Until(() => Top<Page>() is CustomDialogPage);
+            await AppPages.Until(() => Top<Page>() is CustomDialogPage);
             ((Button)((Grid)Top<CustomDialogPage>().FindByName("btnOK")).Children[1]).SendClicked();
-            await Until(() => Names().Count == 0);
+            await AppPages.Until(() => Names().Count == 0);
         });
         Assert.Empty(Names());
         Assert.Empty(new CarController().GetList().Result);
@@ -112,7 +104,7 @@ public class GarageTests : IClassFixture<TrackLink>
             detail.Name = "Bocina";
             page.FindByName<Picker>("pickerSound").SelectedIndex = 8;
             detail.SaveCommand.Execute(null);
-            await Until(() => Top<Page>() is CustomDialogPage);
+            await AppPages.Until(() => Top<Page>() is CustomDialogPage);
             Assert.IsType<CustomDialogPage>(Top<Page>());
             await MopupService.Instance.PopAllAsync();
             Assert.Empty(new CarController().GetList().Result);
@@ -138,30 +130,30 @@ public class GarageTests : IClassFixture<TrackLink>
 
             // Brand AUDI, analogue cars left out.
             vm.FilterCommand.Execute(null);
-            await Until(() => Top<Page>() is CarFilterPage);
+            await AppPages.Until(() => Top<Page>() is CarFilterPage);
             var popup = Top<CarFilterPage>();
             var brand = popup.FindByName<Picker>("pickerBrand");
             brand.SelectedIndex = brand.Items.IndexOf("AUDI");
             popup.FindByName<Button>("filterAnalogic").SendClicked();
             popup.FindByName<Button>("btnOK").SendClicked();
-            await Until(() => MopupService.Instance.PopupStack.Count == 0 && Names().SequenceEqual(new[] { "Quattro" }));
+            await AppPages.Until(() => MopupService.Instance.PopupStack.Count == 0 && Names().SequenceEqual(new[] { "Quattro" }));
             Assert.Equal(new[] { "Quattro" }, Names());
 
             // Cancel keeps the filter; "-" takes the brand off, and the chip back on.
             vm.FilterCommand.Execute(null);
-            await Until(() => Top<Page>() is CarFilterPage);
+            await AppPages.Until(() => Top<Page>() is CarFilterPage);
             Assert.Equal("AUDI", Top<CarFilterPage>().FindByName<Picker>("pickerBrand").SelectedItem);
             Top<CarFilterPage>().FindByName<Button>("btnCancel").SendClicked();
-            await Until(() => MopupService.Instance.PopupStack.Count == 0 && Names().SequenceEqual(new[] { "Quattro" }));
+            await AppPages.Until(() => MopupService.Instance.PopupStack.Count == 0 && Names().SequenceEqual(new[] { "Quattro" }));
             Assert.Equal(new[] { "Quattro" }, Names());
 
             vm.FilterCommand.Execute(null);
-            await Until(() => Top<Page>() is CarFilterPage);
+            await AppPages.Until(() => Top<Page>() is CarFilterPage);
             popup = Top<CarFilterPage>();
             popup.FindByName<Picker>("pickerBrand").SelectedIndex = 0;
             popup.FindByName<Button>("filterAnalogic").SendClicked();
             popup.FindByName<Button>("btnOK").SendClicked();
-            await Until(() => vm.ListData.Count == 3);
+            await AppPages.Until(() => vm.ListData.Count == 3);
             Assert.Equal(3, vm.ListData.Count);
         });
     }
@@ -198,7 +190,7 @@ public class GarageTests : IClassFixture<TrackLink>
             {
                 await vm.LoadData();
                 vm.LinkCommand.Execute(car.ID);
-                await Until(() => Top<Page>() is LinkControllerPage);
+                await AppPages.Until(() => Top<Page>() is LinkControllerPage);
                 var wizard = Top<LinkControllerPage>().viewModel;
                 wizard.StepsCommand.Execute(null);
                 await Task.Delay(100);
@@ -219,7 +211,7 @@ public class GarageTests : IClassFixture<TrackLink>
                 await vm.LoadData();
                 Assert.True(vm.ListData.Single(c => c.ID == car.ID).Linked);
                 vm.UnLinkCommand.Execute(car.ID);
-                await Until(() => !vm.ListData.Single(c => c.ID == car.ID).Linked);
+                await AppPages.Until(() => !vm.ListData.Single(c => c.ID == car.ID).Linked);
                 Assert.False(vm.ListData.Single(c => c.ID == car.ID).Linked);
             });
             var unlinked = cars.Get(car.ID).Result;

@@ -22,18 +22,6 @@ public class SettingsTests : IClassFixture<OnlineServer>
     {
         this.server = server;
         AppPages.Install("evvilio-settings-");
-        // The confirmations need the button styles and fonts that App.xaml gives (AppPages leaves some out).
-        PhonePlatform.Run(() =>
-        {
-            var resources = Application.Current.Resources;
-            if (!resources.ContainsKey("BoldItalicFont"))
-            {
-                resources.MergedDictionaries.Add(GeneralDevicesButtonStyle.SharedInstance);
-                foreach (var font in new[] { "BoldItalicFont", "ExtraBoldFont", "NormalFont" })
-                    resources[font] = font;
-            }
-            return Task.CompletedTask;
-        });
     }
 
     static void Wait(Func<bool> done, string what) => RaceScreen.Wait(done, what);

@@ -41,8 +41,7 @@ public class SharedTests : IDisposable
             var back = bar.FindByName<Button>("BackButton");
             Assert.True(back.IsVisible);
             back.SendClicked();
-            for (int i = 0; i < 50 && nav.Navigation.NavigationStack.Count > 1; i++)
-                await Task.Delay(20);
+            await AppPages.Until(() => nav.Navigation.NavigationStack.Count <= 1);
             Assert.Single(nav.Navigation.NavigationStack);
         });
     }
@@ -100,8 +99,7 @@ public class SharedTests : IDisposable
             Assert.Equal((3, 3), (last.ActualStep, last.TotalSteps));
 
             first.NextCommand.Execute(first.NextPage);
-            for (int i = 0; i < 50 && MopupService.Instance.PopupStack.LastOrDefault() != second; i++)
-                await Task.Delay(20);
+            await AppPages.Until(() => MopupService.Instance.PopupStack.LastOrDefault() == second);
             Assert.Same(second, MopupService.Instance.PopupStack.Single());
         });
     }
