@@ -7,11 +7,11 @@ using Microsoft.Maui.Storage;
 
 namespace Evvilio.Host;
 
-// What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the
-// display (a phone held landscape), the device (this machine's OS version), the preferences and app version (under VersionTracking), speech, the browser and the push topics. Speech, the
-// browser and the topics are printed where a phone would speak, open or subscribe; the gallery and the camera
-// give a plain grey picture. The named font sizes
-// (FontSize="Small" ...) are a phone's.
+// What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the display
+// (a phone held landscape), the device (this machine's OS version), the preferences and app version (under
+// VersionTracking), speech, the browser, the camera and gallery, the push topics and the named font sizes
+// (FontSize="Small" ...). Speech, the browser and the topics are printed where a phone would speak, open or
+// subscribe; the camera and the gallery give a plain grey picture.
 sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
     IMediaPicker, Evvilio.Services.IFirebaseAnalyticsService, Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
