@@ -542,6 +542,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                     // switched off Penalty, Gasoil and Tyres on that same object, so those flags
                     // stay off for the SetGameMode call.
                     config = e;
+                    OnPropertyChanged(nameof(Config));
 
                     SetGameMode(false);
                 });

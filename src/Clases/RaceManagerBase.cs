@@ -94,6 +94,8 @@ namespace Evvilio.Clases
         private bool racePaused;
         public Race race = new Race();
         public RaceConfig config;
+        // The race list's rows show fuel and tyres where these settings have them on.
+        public RaceConfig Config => config;
         private string YellowFlagCar = string.Empty;
         private int phantomChangeLine = 1;
 

@@ -151,6 +151,24 @@ public class RaceModesTests : IClassFixture<RaceScreen>
     }
 
     [Fact]
+    public void RaceRow_ShowsFuelWhereTheRaceHasItOn_NotTyres()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Gasoil = true, Tyres = false });
+        var car = screen.Driver("01");
+        screen.Cross("01", 10.0);
+        screen.Cross("01", 15.0);
+        List<string> shown = null;
+        Run(() =>
+        {
+            var rows = (Layout)screen.Page.FindByName<Syncfusion.Maui.ListView.SfListView>("ItemsListView").Content;
+            var row = rows.Children.OfType<Grid>().Single(r => r.BindingContext == car);
+            shown = row.Children.OfType<Label>().Where(l => l.IsVisible).Select(l => l.Text).ToList();
+        });
+        Assert.True(car.GasoilShow < 100);
+        Assert.Equal([$"{car.GasoilShow:0}%"], shown.Where(t => t != null && t.EndsWith('%')));
+    }
+
+    [Fact]
     public void LapAttack_LastCarStoppedOnLeadersTenthLap_EndsWithTwoLeft()
     {
         screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.LapAttack });
