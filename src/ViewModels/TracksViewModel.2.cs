@@ -20,6 +20,19 @@ namespace Evvilio.ViewModels
             await Context.Navigation.PushAsync(new Evvilio.Views.NewTrackPage(Context,track), true);
         }
         /// <summary>
+        /// The user's track chosen for the races: one at a time, the one chosen before loses it.
+        /// </summary>
+        async Task _SelectCommand(string ID) {
+            var tracks = await new TrackController().GetList();
+            foreach (var t in tracks)
+            {
+                t.Selected = t.ID == ID;
+                await new TrackController().Update(t);
+            }
+            MessagingCenter.Send(tracks.First(d => d.ID == ID), "TRACK_MODIFY");
+            await Context.Navigation.PopAsync();
+        }
+        /// <summary>
         /// Lookup order: the user's own tracks first, then the built-in catalogue in ListData.
         /// </summary>
         async Task _InfoCommand(string id) {
@@ -29,12 +42,12 @@ namespace Evvilio.ViewModels
                 var track2 = track.First();
                 // The copy is marked IsCustom so the info page treats it as user-made.
                 var t = new Track() { ID = track2.ID, Description = track2.Description, Image = track2.Image, ImageSource = track2.ImageSource, Lenght = track2.Lenght, Level = track2.Level, Name = track2.Name, Sections = track2.Sections,IsCustom = true };
-                await Context.Navigation.PushAsync(new Evvilio.Views.TrackInfoPage(t), true);
+                await Context.Navigation.PushAsync(new Evvilio.Views.TrackInfoPage(t, this), true);
             }
             else {
                 // First() throws if the ID is in neither list.
                 var track2 = ListData.Where(d => d.ID == id).First();
-                await Context.Navigation.PushAsync(new Evvilio.Views.TrackInfoPage(track2), true);
+                await Context.Navigation.PushAsync(new Evvilio.Views.TrackInfoPage(track2, this), true);
             }
         }
     }

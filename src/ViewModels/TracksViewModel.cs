@@ -72,6 +72,8 @@ namespace Evvilio.ViewModels
         public Command InfoCommand { get; set; }
         public Command DeleteCommand { get; set; }
         public Command ChangeTabCommand { get; set; }
+        public Command EditCommand { get; set; }
+        public Command SelectCommand { get; set; }
 
         ContentPage Context;
 
@@ -86,6 +88,9 @@ namespace Evvilio.ViewModels
             NewCommand = new Command(async () => await _NewCommand());
             InfoCommand = new Command<string>(async (string id) => await _InfoCommand(id));
             ChangeTabCommand = new Command(async () => await _ChangeTabCommand());
+            EditCommand = new Command<string>(async (string id) => await _EditCommand(id));
+            SelectCommand = new Command<string>(async (string id) => await _SelectCommand(id));
+            Context.Appearing += async (s, e) => await ExecuteLoadItemsCommand();
 
             // FindByName returns null when the page has no element named "CustomNavigation", and
             // the Initialize call below would then throw, so every page built with this view model

@@ -1,3 +1,4 @@
+using Evvilio.ViewModels;
 using SyneDex.Entities;
 
 namespace Evvilio.Views;
@@ -5,9 +6,12 @@ namespace Evvilio.Views;
 /// <summary>A track's name, length, level, description and picture.</summary>
 public partial class TrackInfoPage : ContentPage
 {
-    public TrackInfoPage(Track track)
+    public TrackInfoPage(Track track, TracksViewModel viewModel)
     {
         InitializeComponent();
         BindingContext = track;
+        // A user's own track (IsCustom) can be edited again and chosen for the races.
+        btnEdit.Command = viewModel.EditCommand;
+        btnSelect.Command = viewModel.SelectCommand;
     }
 }

@@ -283,4 +283,25 @@ public class CircuitsTests : IClassFixture<TrackLink>
         Assert.Equal("Hall oval", Assert.Single(stored).Name);
         Assert.DoesNotContain(await new TrackController().GetList(), t => t.Name == "Kitchen oval");
     }
+
+    // A track chosen for the races on its info page: GetSelectedTrack gives it, the one chosen before loses it.
+    [Fact]
+    public async Task ChoosingATrackUnselectsTheOneBefore()
+    {
+        var before = new TrackDB { Name = "Before", Selected = true };
+        var chosen = new TrackDB { Name = "Chosen" };
+        await new TrackController().Insert(before);
+        await new TrackController().Insert(chosen);
+        var tracksPage = AppPages.Open(() => new TracksPage());
+        var tracks = (TracksViewModel)tracksPage.BindingContext;
+        PhonePlatform.Run(() => tracks.LoadData());
+        RaceScreen.Wait(() => tracks.ListTracks.Count == 2, "the tracks listed");
+        AppPages.Execute(tracks.InfoCommand, chosen.ID);
+        RaceScreen.Wait(() => tracksPage.Navigation.NavigationStack[^1] is TrackInfoPage, "the info page");
+        var info = tracksPage.Navigation.NavigationStack[^1];
+        PhonePlatform.Run(() => { ((IButton)info.FindByName<Button>("btnSelect")).Clicked(); return Task.CompletedTask; });
+        RaceScreen.Wait(() => !tracksPage.Navigation.NavigationStack.Contains(info), "back on the list");
+        Assert.Equal(chosen.ID, (await new TrackController().GetSelectedTrack()).ID);
+        Assert.False((await new TrackController().GetList()).Single(t => t.ID == before.ID).Selected);
+    }
 }
