@@ -108,7 +108,9 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         Assert.Empty(SessionData.FriendList);
 
         string eva = vm.ListData.Single(f => f.UserName == "eva").FriendID, gina = vm.ListData.Single(f => f.UserName == "gina").FriendID;
+        // One answer after the other, as a finger taps them: a reload still running skips the next one.
         Execute(vm.AcceptRequestCommand, eva);
+        RaceScreen.Wait(() => vm.ListData.Any(f => !f.IsRequest) && !vm.IsBusy, "the acceptance");
         Execute(vm.RejectRequestCommand, gina);
         RaceScreen.Wait(() => vm.ListData.Count == 1 && !vm.ListData[0].IsRequest && SessionData.FriendRequest == 0, "the answers");
         Assert.Equal(eva, vm.ListData[0].FriendID);
