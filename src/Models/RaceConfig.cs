@@ -7,7 +7,7 @@ namespace Evvilio.Models
     public class RaceConfig
     {
         public Race.RaceMode RaceMode { get; set; }
-        public int Laps { get; set; }
+        public int Laps { get; set; } = 10;
         public int Minutes { get; set; }
         public bool Free { get; set; }
         public bool isSpecial { get; set; }

@@ -7,6 +7,6 @@ public static class DateUtils
         DateTime dateTime = new DateTime();
         // Counts seconds from DateTime.MinValue (year 1), not from the Unix epoch; for example
         // 86400 gives 2 January of year 1.
-        return dateTime.AddSeconds(Math.Round(value, 3));
+        return dateTime.AddMilliseconds(Math.Round(value * 1000));
     }
 }

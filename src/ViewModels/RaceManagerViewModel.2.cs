@@ -311,7 +311,7 @@ namespace Evvilio.ViewModels {
               if (this.config.RaceMode != Race.RaceMode.Classification)
                 orderedList = this.ListData.OrderByDescending<Drivers, int>((Func<Drivers, int>) (d => d.Laps)).ThenBy<Drivers, long>((Func<Drivers, long>) (v => v.lastlapTimeSpan)).ToList<Drivers>();
               else
-                orderedList = this.ListData.OrderBy<Drivers, double>((Func<Drivers, double>) (d => d.BestLap)).ToList<Drivers>();
+                orderedList = this.ListData.OrderBy<Drivers, bool>((Func<Drivers, bool>) (d => d.BestLap == 0.0)).ThenBy<Drivers, double>((Func<Drivers, double>) (d => d.BestLap)).ToList<Drivers>();
               // Captured before renumbering so a change to first place can be detected below.
               string previousIndex = this.race.Drivers[index].Index.ToString();
               int position = 0;

@@ -144,7 +144,7 @@ namespace Evvilio.ViewModels
         /// <summary>
         /// A lap message "[car]&amp;VUEL lane time" keeps its car, lane and time; the time lacks its
         /// last digit, which comes as the next message "d\r\n" and is appended by the mode's
-        /// handler, so the crossing is handed over then. Analog laps come whole and go at once.
+        /// handler (lap attack's here), so the crossing is handed over then. Analog laps come whole and go at once.
         /// </summary>
         protected override void ProcessMessage(string msg)
         {
@@ -163,6 +163,7 @@ namespace Evvilio.ViewModels
                 switch (config.RaceMode)
                 {
                     case Race.RaceMode.LapAttack:
+                        tiempo += msg.Substring(0, 1);
                         LapAttackGameMode(msg);
                         break;
                     case Race.RaceMode.FormulaE:

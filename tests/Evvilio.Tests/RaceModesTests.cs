@@ -232,6 +232,16 @@ public class RaceModesTests : IClassFixture<RaceScreen>
     }
 
     [Fact]
+    public void Quick_FromThePopup_CountsLaps_EndsAtTen()
+    {
+        screen.StartRace(Choose("3"));
+        for (int lap = 0; lap <= 10; lap++)
+            screen.Cross("01", 10.0 + 3 * lap);
+        RaceScreen.Wait(() => screen.Vm.final, "the finish");
+        Assert.Equal(10, screen.Driver("01").Laps);
+    }
+
+    [Fact]
     public void Madness_ChangesEveryCarsLane()
     {
         Acked("SILE", "02", () => screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Maddness, Laps = 5 }));

@@ -183,6 +183,16 @@ public class RaceTests : IClassFixture<RaceScreen>
     }
 
     [Fact]
+    public void Qualifying_DriverWithoutATimedLapRanksLast()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Classification, Minutes = 1 });
+        screen.Cross("01", 10.0);
+        screen.Cross("02", 10.5);
+        screen.Cross("02", 15.4);
+        Assert.Equal(new[] { 2, 1 }, new[] { screen.Driver("01").Index, screen.Driver("02").Index });
+    }
+
+    [Fact]
     public void Restart_ClearsTheGridsLaps()
     {
         screen.StartRace(LapRace(5));

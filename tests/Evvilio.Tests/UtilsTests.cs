@@ -11,6 +11,12 @@ public class UtilsTests
         Assert.Equal(new DateTime(1, 1, 2, 0, 1, 1, 500), date);
     }
 
+    [Fact]
+    public void DateFromDouble_LapTimeKeepsItsExactMilliseconds()
+    {
+        Assert.Equal(new DateTime(1, 1, 1, 0, 0, 4, 300), DateUtils.DateFromDouble(4.3));
+    }
+
     [Theory]
     [InlineData(2, "retro")]
     [InlineData(11, "cucarachaHorn")]
