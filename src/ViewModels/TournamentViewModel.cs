@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Evvilio.Helper;
 using Evvilio.Models;
 using Evvilio.Providers;
 using Evvilio.Services;
@@ -6,16 +7,19 @@ using Evvilio.Services;
 namespace Evvilio.ViewModels
 {
     /// <summary>
-    /// Backs the tournaments page: the list from api/Tournament/GetTournaments. Data is true (the loading notice)
-    /// until a list with items comes back.
+    /// Backs the tournaments page: the list from api/Tournament/GetTournaments. Data is true (the loading notice,
+    /// General_NoData once an empty list is back) until a list with items comes back.
     /// </summary>
     public class TournamentViewModel : MasterViewModel
     {
         public Command LoadItemsCommand { get; set; }
         public ObservableCollection<Tournament> ListTournaments { get; } = new ObservableCollection<Tournament>();
 
+        ContentPage Context;
+
         public TournamentViewModel(ContentPage context)
         {
+            Context = context;
             Data = true;
             LoadItemsCommand = new Command(async () => await ExecuteLoadItemsCommand());
         }
@@ -38,6 +42,8 @@ namespace Evvilio.ViewModels
                     ListTournaments.Add(tournament);
                 }
                 Data = ListTournaments.Count == 0;
+                if (ListTournaments.Count == 0)
+                    Context.FindByName<Label>("lblEmpty").Text = ResourceManagerHelper.GetTranslation("General_NoData");
             }
             catch (Exception ex)
             {

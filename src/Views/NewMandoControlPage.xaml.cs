@@ -40,7 +40,7 @@ public partial class NewMandoControlPage : PopupPage
     {
         if (!int.TryParse(txtNumber.Text, out int number) || number < 1)
         {
-            await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("MandosPage_0"), false, true));
+            await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("NewMandoPage_02"), false, true));
             return;
         }
         var controller = new MandoController();
