@@ -46,11 +46,21 @@ static class Commands
             case "type" when element is Stepper stepper && double.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out double number):
                 stepper.Value = number;
                 return null;
+            case "type" when element is Slider slider && double.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out double number):
+                ((ISlider)slider).DragStarted(); // as a finger drags the thumb there
+                slider.Value = number;
+                ((ISlider)slider).DragCompleted();
+                return null;
+            case "type" when element is ColorPicker.Maui.ColorPicker wheel && Color.TryParse(rest, out var colour):
+                wheel.PickedColor = colour;
+                return null;
             case "type" when element is DatePicker date && DateTime.TryParse(rest, System.Globalization.CultureInfo.InvariantCulture, out var day):
                 date.Date = day;
                 return null;
             case "pick" when element is Picker picker && index >= 0 && index < picker.Items.Count:
+                ((IView)picker).IsFocused = true; // a finger opens the picker, picks and closes it
                 picker.SelectedIndex = index;
+                ((IView)picker).IsFocused = false;
                 return null;
             case "toggle" when element is Switch toggle:
                 toggle.IsToggled = !toggle.IsToggled;

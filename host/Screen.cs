@@ -5,9 +5,12 @@ namespace Evvilio.Host;
 
 // What a phone's screen shows, as text: the top popup, else the shell's open flyout, else the current page;
 // each visible element in order with its x:Name and its text or value ([..] marks what can be tapped), and
-// each list's items as its item template shows them. The commands find their element here.
+// each list's items as its item template shows them. The commands find their element here: a control with no name
+// and no text, and each control in a list's item, is printed with a handle #N (`[#12]`, `sliderLimit#4: 50`).
 public static class Screen
 {
+    static readonly List<Element> handles = [];
+
     public static Element Root =>
         (Element)PhonePlatform.Popups.LastOrDefault()
         ?? (PhonePlatform.Window?.Page is Shell { FlyoutIsPresented: true } shell ? shell : PhonePlatform.CurrentPage);
@@ -15,6 +18,7 @@ public static class Screen
     public static void Print()
     {
         var root = Root;
+        handles.Clear();
         Console.WriteLine(root switch
         {
             null => "# (nothing shown)",
@@ -28,7 +32,8 @@ public static class Screen
                 Console.WriteLine("toolbar: [" + tool.Text + "]");
         foreach (var (element, depth) in Visible(root))
         {
-            string line = Describe(element);
+            bool unnamed = string.IsNullOrEmpty(element.StyleId) && (Tappable(element) ? string.IsNullOrEmpty(Value(element)) : Control(element));
+            string line = Describe(element, unnamed ? Handle(element) : null);
             if (line != null)
                 Console.WriteLine(new string(' ', 2 * depth) + line);
             if (Items(element) is { } items)
@@ -36,7 +41,7 @@ public static class Screen
                 int i = 0;
                 foreach (var item in items)
                     Console.WriteLine(new string(' ', 2 * depth + 2) + i++ + ": " +
-                        string.Join(" | ", Visible(ItemView(element, item)).Select(e => Value(e.Element)).Where(v => !string.IsNullOrEmpty(v))));
+                        string.Join(" | ", Visible(ItemView(element, item)).Select(e => Control(e.Element) ? Describe(e.Element, Handle(e.Element)) : Value(e.Element)).Where(v => !string.IsNullOrEmpty(v))));
                 if (i == 0)
                     Console.WriteLine(new string(' ', 2 * depth + 2) + "(empty)");
             }
@@ -68,12 +73,20 @@ public static class Screen
                 yield return found;
     }
 
-    public static string Describe(Element element)
+    static string Handle(Element element)
+    {
+        handles.Add(element);
+        return "#" + handles.Count;
+    }
+
+    public static string Describe(Element element, string handle = null)
     {
         if (element is Page)
             return null;
-        string name = element.StyleId;
+        string name = element.StyleId + handle;
         string value = Value(element);
+        if (Tappable(element) && string.IsNullOrEmpty(value) && name == handle)
+            return "[" + handle + "]";
         if (Tappable(element))
             value = "[" + value + "]";
         else if (Items(element) != null)
@@ -94,6 +107,7 @@ public static class Screen
         Picker picker => (picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "") +
             " (" + string.Join(", ", picker.Items.Select((text, i) => i + " " + text)) + ")",
         Slider slider => slider.Value.ToString(),
+        ColorPicker.Maui.ColorPicker wheel => wheel.PickedColor.ToHex(),
         Stepper stepper => stepper.Value.ToString(),
         ProgressBar bar => bar.Progress.ToString("P0"),
         DatePicker date => date.Date?.ToShortDateString(),
@@ -123,6 +137,10 @@ public static class Screen
 
     static bool Tappable(Element element) => OwnTap(element) || TapTarget(element) != null;
 
+    // What a finger taps, types, picks or toggles.
+    static bool Control(Element element) =>
+        OwnTap(element) || element is InputView or Picker or Slider or Stepper or Switch or DatePicker or TimePicker or ColorPicker.Maui.ColorPicker;
+
     static bool OwnTap(Element element) =>
         element is Button or ImageButton or RadioButton or CheckBox
         || element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
@@ -140,6 +158,9 @@ public static class Screen
 
     public static Element Find(string nameOrText)
     {
+        int hash = nameOrText.LastIndexOf('#');
+        if (hash >= 0 && int.TryParse(nameOrText[(hash + 1)..], out int n) && n >= 1 && n <= handles.Count && nameOrText[..hash] == (handles[n - 1].StyleId ?? ""))
+            return handles[n - 1];
         var all = Visible(Root).Select(e => e.Element).ToList();
         return all.FirstOrDefault(e => e.StyleId == nameOrText)
             ?? all.FirstOrDefault(e => Value(e) == nameOrText)
