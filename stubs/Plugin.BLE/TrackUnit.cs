@@ -150,6 +150,7 @@ namespace Plugin.BLE.Simulation
             if (State != DeviceState.Connected)
                 return Task.FromResult(false);
             string frame = Encoding.UTF8.GetString(data).TrimEnd('\r', '\n');
+            Console.WriteLine($"[track] {frame}"); // what the unit receives, as the bulbs print their state
             lock (cars)
             {
                 Answer(frame);
