@@ -23,11 +23,12 @@ namespace Evvilio.ViewModels
         /// The user's track chosen for the races: one at a time, the one chosen before loses it.
         /// </summary>
         async Task _SelectCommand(string ID) {
-            var tracks = await new TrackController().GetList();
+            var controller = new TrackController();
+            var tracks = await controller.GetList();
             foreach (var t in tracks)
             {
                 t.Selected = t.ID == ID;
-                await new TrackController().Update(t);
+                await controller.Update(t);
             }
             MessagingCenter.Send(tracks.First(d => d.ID == ID), "TRACK_MODIFY");
             await Context.Navigation.PopAsync();
