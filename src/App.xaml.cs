@@ -82,6 +82,8 @@ public partial class App : Application {
 
             MainPage = new AppShell();
         } catch (Exception ex) {
+            System.Diagnostics.Debug.WriteLine(ex);
+            MainPage = new ContentPage { Content = new Label { Text = ex.Message } };
             var st = new System.Diagnostics.StackTrace(ex, true);
             var frame = st.GetFrame(0);
             var line = frame.GetFileLineNumber();
