@@ -200,14 +200,6 @@ namespace Evvilio.Clases {
                 safetyCarStartLap = 0;
                 safetyEntryPitCalled = false;
                 safetyBackToPit = false;
-                await SafetyCarStartRun();
-
-                // A VSC event is logged here and again once the cars are slowed further down, so
-                // one deployment gives two entries.
-                race.Events.Add(new RaceEvent() {
-                    Date = race.RaceTimer,
-                    Type = raceEventType.VSC
-                });
 
                 // Si esta habilitado el DFQ
                 if(config.SafetyDQF != 0) {
@@ -238,6 +230,15 @@ namespace Evvilio.Clases {
 
 
 
+                await SafetyCarStartRun();
+
+                // A VSC event is logged here and again once the cars are slowed further down, so
+                // one deployment gives two entries.
+                race.Events.Add(new RaceEvent() {
+                    Date = race.RaceTimer,
+                    Type = raceEventType.VSC
+                });
+
                 // Human cars are slowed only when there is no phantom safety car, because a
                 // phantom safety car holds them up on track. Mode 0 cuts power to 5 and any other
                 // mode stops them.
@@ -253,12 +254,14 @@ namespace Evvilio.Clases {
                     } else {
                         // In mode 0 phantoms brake at 80% of their speed, e.g. speed 90 gives 72
                         // and a FRENO of (100-72)*-1 = -28. Any other mode sends full brake 100.
-                        if (config.VSCSettings == 0) {
-                            int speed = (100 - (Convert.ToInt32(Convert.ToInt32(d.SelectedPhantom.speed) * 0.8))) * -1;
-                            string txtSpeed = speed.ToString();
-                            await BluetoothManager.WriteCarSetting(d, "FRENO", txtSpeed);
-                        } else {
-                            await BluetoothManager.WriteCarSetting(d, "FRENO", "100");
+                        if (!d.PhantomSafetyCar) {
+                            if (config.VSCSettings == 0) {
+                                int speed = (100 - (Convert.ToInt32(Convert.ToInt32(d.SelectedPhantom.speed) * 0.8))) * -1;
+                                string txtSpeed = speed.ToString();
+                                await BluetoothManager.WriteCarSetting(d, "FRENO", txtSpeed);
+                            } else {
+                                await BluetoothManager.WriteCarSetting(d, "FRENO", "100");
+                            }
                         }
                     }
                 }
@@ -465,8 +468,7 @@ namespace Evvilio.Clases {
                         else
                             await BluetoothManager.WriteCarSetting(d, "STOP", "");
                     } else {
-                        // The phantom safety car is skipped, unlike in OnSafetyCarEventHandler,
-                        // which brakes every phantom.
+                        // The phantom safety car is skipped, as in OnSafetyCarEventHandler.
                         if (!d.PhantomSafetyCar) {
                             if (config.VSCSettings == 0) {
                                 string txtSpeed = ((100 - (Convert.ToInt32(Convert.ToInt32(d.SelectedPhantom.speed) * 0.8))) * -1).ToString();
