@@ -68,7 +68,7 @@ namespace Evvilio.Clases
 		{
 			try
 			{
-				var onlineDrivers = race.Drivers.Where(d => !d.IsOnline);
+				var onlineDrivers = race.Drivers.Where(d => d.IsOnline);
 				if (onlineDrivers != null)
 				{
 					double time = 0;
@@ -80,16 +80,16 @@ namespace Evvilio.Clases
 					var res = await tctrl.RefreshDataAsync("api/Track/GetTimeByTrack?TRACKID=" + selectedTrack.ID, "", true);
 					if (res != null)
 					{
-						// With no matching driver, First throws and the empty catch below ends the
-						// method with nothing changed.
+						// The service time is shown as the race's fastest lap and as the online
+						// driver's best lap.
+						race.FastestLapShow = res.Time;
+						race.FastestLapShowFormatted = DateUtils.DateFromDouble(res.Time);
+						// With no online driver, First throws and the empty catch below ends the
+						// method with only the race's fastest lap set.
 						var driver = onlineDrivers.First();
 						driver.BestLap = res.Time;
 						driver.BestLapShowFormatted = DateUtils.DateFromDouble(res.Time);
-						// The service time is shown as both the driver's best lap and the race's
-						// fastest lap.
 						driver.FastestLapShowFormatted = DateUtils.DateFromDouble(res.Time);
-						race.FastestLapShow = res.Time;
-						race.FastestLapShowFormatted = DateUtils.DateFromDouble(res.Time);
 						driver.Speed = res.Speed;
 					}
 				}
