@@ -225,9 +225,8 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                         {
                             driver.CurrentTimeBoost = driver.CurrentTimeBoost.AddSeconds(-1);
                             driver.Message = driver.CurrentTimeBoost.ToString(@"mm\:ss");
-                            // The boost ends when the seconds field of CurrentTimeBoost reaches 0.
-                            // For example, a 1:30 boost stops at 1:00, not at 0:00.
-                            if (driver.CurrentTimeBoost.Second == 0)
+                            // The boost ends when CurrentTimeBoost reaches 0:00.
+                            if (driver.CurrentTimeBoost.Minute == 0 && driver.CurrentTimeBoost.Second == 0)
                             {
                                 driver.IsBoostActive = false;
                                 if (!driver.Junior)
@@ -675,8 +674,12 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                             });
                             // weatherTick moves on before the dispatched work runs, so the lambda
                             // must read the weather before the next tick can overwrite it.
-                            weatherTick++;
-                            return true;
+                            if (weatherTick < weatherList.Count() - 1)
+                            {
+                                weatherTick++;
+                                return true;
+                            }
+                            return false;
                         }
                         else return false;
                     }
@@ -705,6 +708,10 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
                         if (race.Drivers[carIndex].Speed != 0)
                         {
                             speedCoef -= (decimal)(race.Drivers[carIndex].Speed - appGlobalSettings.SimulationSpeedReference);
+                            if (speedCoef <= 0)
+                            {
+                                speedCoef = 1M;
+                            }
                         }
                     }
                     if (race.Drivers[carIndex].TyreQuantity >= 0)

@@ -151,6 +151,25 @@ public class RaceModesTests : IClassFixture<RaceScreen>
     }
 
     [Fact]
+    public void Simulation_CarFarAboveTheReferenceSpeed_WearsItsTyres()
+    {
+        screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Tyres = true });
+        var car = screen.Driver("01");
+        screen.Vm.appGlobalSettings.Simulation = true;
+        try
+        {
+            screen.Cross("01", 10.0);
+            car.Speed = screen.Vm.appGlobalSettings.SimulationSpeedReference + car.TyreLaps + 10;
+            screen.Cross("01", 15.0);
+            Assert.True(car.TyreQuantity < 1);
+        }
+        finally
+        {
+            screen.Vm.appGlobalSettings.Simulation = false;
+        }
+    }
+
+    [Fact]
     public void RaceRow_ShowsFuelWhereTheRaceHasItOn_NotTyres()
     {
         screen.StartRace(new RaceConfig { RaceMode = Race.RaceMode.Laps, Laps = 10, Gasoil = true, Tyres = false });
