@@ -45,7 +45,7 @@ namespace Evvilio.Controls
             while (max - min > 1)
             {
                 var mid = (min + max) / 2;
-                var height = TextHeightForFontSize(max);
+                var height = TextHeightForFontSize(mid);
                 if (height > this.Height)
                     max = mid;
                 else
