@@ -111,7 +111,8 @@ public partial class StepperSliderControl : ContentView
     protected override void OnPropertyChanged(string propertyName = null)
     {
         // Also copies the text directly into the labels, since their XAML bindings read from the
-        // inherited BindingContext, not from this control. No base call is made here.
+        // inherited BindingContext, not from this control. The base call is made first.
+        base.OnPropertyChanged(propertyName);
         if (propertyName == Option1Property.PropertyName)
         {
             lblOption1.Text = Option1;
