@@ -275,7 +275,8 @@ namespace Evvilio.Services {
                 }
                 catch (Exception ex)
                 {
-
+                    connected = false;
+                    if (characteristic != null) characteristic.ValueUpdated -= MessageReceived!;
 
                 }
             });
@@ -373,7 +374,8 @@ namespace Evvilio.Services {
 
         public static void ClearQueue()
         {
-            queue.Clear();
+            lock (locker)
+                queue.Clear();
         }
 
 
@@ -519,6 +521,7 @@ namespace Evvilio.Services {
                         }
                     }
                     // Removes the command just answered, then writes the next one in line, if any.
+                    lock (locker)
                     if (queue.Count > 0) // dequeue is done here to be synchronized with responses
                     {
                         queue.Dequeue();
@@ -576,10 +579,23 @@ namespace Evvilio.Services {
                 string str = Encoding.UTF8.GetString(write.ToArray());
                 if(!String.IsNullOrEmpty(str))
                 {
-                    queue.Enqueue(str);
-                    if (queue.Count == 1)
+                    bool first;
+                    lock (locker)
                     {
-                        await characteristic!.WriteAsync(write.ToArray());
+                        queue.Enqueue(str);
+                        first = queue.Count == 1;
+                    }
+                    if (first)
+                    {
+                        try
+                        {
+                            await characteristic!.WriteAsync(write.ToArray());
+                        }
+                        catch
+                        {
+                            ClearQueue();
+                            throw;
+                        }
                     }
                 }
             }catch(Exception ex)
@@ -653,13 +669,26 @@ namespace Evvilio.Services {
 
                 if (!String.IsNullOrEmpty(str))
                 {
-                    queue.Enqueue(str);
-                    if (queue.Count == 1)
+                    bool first;
+                    lock (locker)
                     {
-                        await MainThread.InvokeOnMainThreadAsync(async () =>
+                        queue.Enqueue(str);
+                        first = queue.Count == 1;
+                    }
+                    if (first)
+                    {
+                        try
                         {
-                            await characteristic!.WriteAsync(write.ToArray());
-                        });
+                            await MainThread.InvokeOnMainThreadAsync(async () =>
+                            {
+                                await characteristic!.WriteAsync(write.ToArray());
+                            });
+                        }
+                        catch
+                        {
+                            ClearQueue();
+                            throw;
+                        }
                     }
                 }
 
