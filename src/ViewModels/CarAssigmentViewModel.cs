@@ -150,6 +150,7 @@ namespace Evvilio.ViewModels
                 // "no driver" and each real driver sits at its position in the list. Drivers A and
                 // B give [blank, A, B], and choosing B sets AssignedIndex to 2.
                 var firtsDriver = new DriverDB() { ID = -1, Nombre = "" };
+                DriverList.Clear();
                 DriverList.Add(firtsDriver);
                 foreach (var d in Drivers)
                 {

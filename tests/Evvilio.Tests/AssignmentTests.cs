@@ -112,6 +112,18 @@ public class AssignmentTests
     }
 
     [Fact]
+    public void Assignment_ARefreshListsEachDriverOnce()
+    {
+        new DriverController().Insert(new DriverDB { Nombre = "ALONSO", Alias = "ALO" }).Wait();
+        var vm = (CarAssigmentViewModel)AppPages.Open(() => new CarAssigmentPage()).BindingContext;
+        Wait(() => vm.ListData.Count == 2 && vm.DriverList.Count == 2 && !vm.IsBusy, "the cars");
+
+        AppPages.Execute(vm.LoadItemsCommand);
+        Wait(() => vm.ListData.Count == 2 && !vm.IsBusy, "the cars again");
+        Assert.Equal(new[] { "", "ALONSO" }, vm.DriverList.Select(d => d.Nombre));
+    }
+
+    [Fact]
     public async Task Analog_EachLanesDriverAndCarAreStored_AndShownAgain()
     {
         await new DriverController().Insert(new DriverDB { Nombre = "ALONSO", Alias = "ALO" });
