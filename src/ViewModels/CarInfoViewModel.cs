@@ -88,11 +88,11 @@ namespace Evvilio.ViewModels
 
         protected async Task _CloseCommand()
         {
-            // SetResult throws if called a second time, so a second tap on close fails before
-            // reaching PopAsync.
+            // TrySetResult ignores a second call, so a repeated tap on close does not throw
+            // before reaching PopAsync.
             if (_taskCompletionSource != null)
             {
-                _taskCompletionSource.SetResult(true); // Marca el popup como cerrado
+                _taskCompletionSource.TrySetResult(true); // Marca el popup como cerrado
             }
 
             // Not awaited, so the close command finishes before the popup is actually removed.
