@@ -326,7 +326,7 @@ namespace Evvilio.ViewModels
                     {
                         // Counts every car whose selected entry is a security ghost. The -1 guard
                         // keeps an unmatched index from being used to index the list.
-                        if (currentCar.SelectedPhantomIndex != -1 && ListPhantoms[currentCar.SelectedPhantomIndex].IsSecurity)
+                        if (currentCar.Phantom && currentCar.SelectedPhantomIndex != -1 && ListPhantoms[currentCar.SelectedPhantomIndex].IsSecurity)
                             fantasmasSecurity++;
                     }
 
@@ -426,12 +426,13 @@ namespace Evvilio.ViewModels
                 List<PhantomDB> phantoms = new List<PhantomDB>();
 
                 PhantomController pController = new PhantomController();
-                // connectedID is a nullable; if no track is connected, .Value throws, the catch
-                // swallows it, and the ghost list stays cleared.
-                phantoms = await pController.GetList(BluetoothManager.connectedID.Value.ToString());
+                // connectedID is a nullable; if no track is connected, no ghosts are fetched and
+                // only the placeholder is listed.
+                if (BluetoothManager.connectedID.HasValue)
+                    phantoms = await pController.GetList(BluetoothManager.connectedID.Value.ToString());
                 // Index 0 is always an empty placeholder with ID -1. The save logic reads
                 // SelectedPhantomIndex 0 as "no ghost car", so this entry must stay first.
-                ListPhantoms.Add(new PhantomDB() { ID = -1, Nombre = "", circuitGUID = BluetoothManager.connectedID.Value.ToString() });
+                ListPhantoms.Add(new PhantomDB() { ID = -1, Nombre = "", circuitGUID = BluetoothManager.connectedID?.ToString() });
                 foreach (var phantom in phantoms)
                 {
                     // Ghost entries without a name are left out, so they can never be selected.

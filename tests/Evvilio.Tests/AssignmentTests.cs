@@ -34,7 +34,7 @@ public class AssignmentTests
         Wait(() => BluetoothManager.connected, "the link");
         var vm = (CarTunningViewModel)AppPages.Open(() => new CarTunningPage()).BindingContext;
         AppPages.Execute(vm.LoadItemsCommand);
-        Wait(() => vm.ListData.Count == 2 && !vm.IsBusy, "the cars");
+        Wait(() => vm.ListData.Count == cars.Count && !vm.IsBusy, "the cars");
         return vm;
     }
 
@@ -76,6 +76,27 @@ public class AssignmentTests
         var stored = (await new CarController().GetList()).OrderBy(c => c.ID).ToList();
         Assert.Equal((true, vm.ListPhantoms[1].ID), (stored[0].Phantom, stored[0].PhantomID));
         Assert.False(stored[1].Phantom);
+    }
+
+    [Fact]
+    public async Task Tuning_ASafetyGhostLeftOnACarThatIsNoGhostIsNotCounted()
+    {
+        var third = new CarDB { Nombre = "Car 03", Sync = "HW03", SyncID = "03", SpeedLimit = 90 };
+        await new CarController().Insert(third);
+        cars.Add(third);
+        await new PhantomController().Insert(new PhantomDB { Nombre = "SC", speed = "40", IsSecurity = true, circuitGUID = TrackUnit.Current.Id.ToString() });
+        await new PhantomController().Insert(new PhantomDB { Nombre = "Ghost", speed = "50", circuitGUID = TrackUnit.Current.Id.ToString() });
+        var vm = OpenTuning();
+        Wait(() => vm.ListPhantoms.Count == 3, "the ghosts");
+        var list = vm.ListData.OrderBy(c => c.ID).ToList();
+        (list[0].Phantom, list[0].SelectedPhantomIndex) = (true, 1);
+        (list[1].Phantom, list[1].SelectedPhantomIndex) = (true, 2);
+        (list[2].Phantom, list[2].SelectedPhantomIndex) = (false, 1);
+
+        AppPages.Execute(vm.SaveCommand);
+        Wait(() => AppPages.Dialog() != null, "the save");
+        Assert.Equal(Evvilio.Helper.ResourceManagerHelper.GetTranslation("General_ApplyChanges"), AppPages.Dialog());
+        Assert.True((await new CarController().Get(cars[0].ID)).Phantom);
     }
 
     [Fact]
