@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Text.Json;
 using Mopups.Services;
 using Evvilio.Helper;
 using Evvilio.Providers;
@@ -116,7 +117,7 @@ namespace Evvilio.ViewModels
 
 
                 var wsGeneral = new ServiceConnect<bool>();
-                var parms = string.Format("'oldPassword':'{0}','newPassword':'{1}'", oldPassword, Password);
+                var parms = string.Format("\"oldPassword\":{0},\"newPassword\":{1}", JsonSerializer.Serialize(oldPassword), JsonSerializer.Serialize(Password));
 
 
                 if (ValidatedForm)

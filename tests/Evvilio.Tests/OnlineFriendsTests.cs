@@ -179,4 +179,18 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         Assert.Equal(new[] { ("ivan", 3m), ("hana", 1m) }, ranked);
         Assert.Equal(vm.ListData.Select(r => r.Points).OrderDescending(), vm.ListData.Select(r => r.Points));
     }
+
+    [Fact]
+    public async Task ChangePassword_ThroughItsPage_QuotesInThePasswords()
+    {
+        await OnlineTests.NewAccount(server, "olga", "olga@example.org", "it's_me1");
+        Assert.True(await OnlineTests.SignIn("olga", "it's_me1"));
+        var page = OnMain(() => new ChangePasswordPage());
+        var vm = (ChangePasswordViewModel)page.BindingContext;
+        (vm.OldPassword, vm.Password, vm.RepeatPassword) = ("it's_me1", "say \"hi\"", "say \"hi\"");
+        Execute(vm.ForgotValidateCommand);
+        RaceScreen.Wait(() => MopupService.Instance.PopupStack.Count > 0, "the answer");
+        Assert.Equal(ResourceManagerHelper.GetTranslation("ForgotPassword_1"), MopupService.Instance.PopupStack[^1].FindByName<Label>("lblMessage").Text);
+        Assert.True(await OnlineTests.SignIn("olga", "say \"hi\""));
+    }
 }
