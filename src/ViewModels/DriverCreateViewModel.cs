@@ -78,16 +78,14 @@ namespace Evvilio.ViewModels
                 //Comprobaciones
                 List<DriverDB> drivers = await new DriverController().GetList();
 
-                // Throws if Nombre is null; the outer catch swallows it, so the save silently does
-                // nothing.
-                if ((Data as DriverDB).Nombre.Length < 5)
+                if (((Data as DriverDB).Nombre ?? "").Length < 5)
                 {
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_0"), false, true));
                     return;
                 }
 
                 // Alias must be exactly three characters, for example "ABC".
-                if ((Data as DriverDB).Alias.Length != 3)
+                if (((Data as DriverDB).Alias ?? "").Length != 3)
                 {
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_1"), false, true));
                     return;
@@ -95,13 +93,13 @@ namespace Evvilio.ViewModels
 
                 // Excluding the same ID lets an edited driver keep its own name; in create mode
                 // the new record's ID is compared against stored ones.
-                if (drivers.Where(d => d.Nombre == (Data as DriverDB).Nombre && d.ID != (Data as DriverDB).ID).Count() > 0)
+                if (drivers.Where(d => d.Nombre == (Data as DriverDB).Nombre.ToUpper() && d.ID != (Data as DriverDB).ID).Count() > 0)
                 {
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_2"), false, true));
                     return;
                 }
 
-                if (drivers.Where(d => d.Alias == (Data as DriverDB).Alias && d.ID != (Data as DriverDB).ID).Count() > 0)
+                if (drivers.Where(d => d.Alias == (Data as DriverDB).Alias.ToUpper() && d.ID != (Data as DriverDB).ID).Count() > 0)
                 {
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_3"), false, true));
                     return;
@@ -122,7 +120,7 @@ namespace Evvilio.ViewModels
                 // may have none.
                 if (!string.IsNullOrEmpty((Data as DriverDB).AppID))
                 {
-                    if (drivers.Where(d => d.AppID == (Data as DriverDB).AppID && d.ID != (Data as DriverDB).ID).Count() > 0)
+                    if (drivers.Where(d => d.AppID == (Data as DriverDB).AppID.ToUpper() && d.ID != (Data as DriverDB).ID).Count() > 0)
                     {
                         await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_6"), false, true));
                         return;
@@ -180,6 +178,7 @@ namespace Evvilio.ViewModels
             {
 
                 //Error...
+                await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), exc.Message, false, true));
             }
         }
 
