@@ -119,17 +119,15 @@ namespace Evvilio.ViewModels
                 DriverController cheie = new DriverController();
                 var Drivers = await cheie.GetList();
 
-                // The name must have at least 5 characters and the alias exactly 3. If Nombre or
-                // Alias is null, Length throws. The catch below swallows it, and nothing is saved
-                // and no page is closed.
-                if (Data.Nombre.Length < 5)
+                // The name must have at least 5 characters and the alias exactly 3.
+                if ((Data.Nombre ?? "").Length < 5)
                 {
 
 
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR", false), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_0", false), false, true));
                     return;
                 }
-                if (Data.Alias.Length != 3)
+                if ((Data.Alias ?? "").Length != 3)
                 {
 
 
@@ -139,14 +137,14 @@ namespace Evvilio.ViewModels
                 // Each uniqueness check leaves out the record with the same ID. This lets an
                 // existing driver be saved again without matching itself. For a new driver,
                 // Data.ID is expected not to match any stored ID.
-                if (Drivers.Where(d => d.Nombre == Data.Nombre && d.ID != Data.ID).Count() > 0)
+                if (Drivers.Where(d => d.Nombre == Data.Nombre.ToUpper() && d.ID != Data.ID).Count() > 0)
                 {
 
 
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR", false), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_2", false), false, true));
                     return;
                 }
-                if (Drivers.Where(d => d.Alias == Data.Alias && d.ID != Data.ID).Count() > 0)
+                if (Drivers.Where(d => d.Alias == Data.Alias.ToUpper() && d.ID != Data.ID).Count() > 0)
                 {
 
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR", false), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_3", false), false, true));
@@ -170,7 +168,7 @@ namespace Evvilio.ViewModels
                 // have no app id.
                 if(!String.IsNullOrEmpty(Data.AppID))
                 { 
-                if (Drivers.Where(d => d.AppID == Data.AppID && d.ID != Data.ID).Count() > 0)
+                if (Drivers.Where(d => d.AppID == Data.AppID.ToUpper() && d.ID != Data.ID).Count() > 0)
                 {
 
                     await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR", false), ResourceManagerHelper.GetTranslation("DriverCreateViewModel_6", false), false, true));
@@ -179,7 +177,7 @@ namespace Evvilio.ViewModels
                 // A driver whose stored record has this ID but a different AppID means the app id
                 // was changed in this edit. Any car assigned to this driver is then announced
                 // through "REMOVE_RACINGCAR", so the car is released from the old app id.
-                if (Drivers.Where(d => d.AppID != Data.AppID && d.ID == Data.ID).Count() > 0)
+                if (Drivers.Where(d => d.AppID != Data.AppID.ToUpper() && d.ID == Data.ID).Count() > 0)
                 {
                     CarController carController = new CarController();
                     var Cars = await carController.GetAssignedSyncList();
@@ -244,6 +242,7 @@ namespace Evvilio.ViewModels
 
             catch (Exception ex)
             {
+                await MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR", false), ex.Message, false, true));
             }
         }
 

@@ -78,6 +78,23 @@ public class DriversTests
     }
 
     [Fact]
+    public async Task EditPage_RefusesANameOrAliasTakenInSmallLetters()
+    {
+        await new DriverController().Insert(new DriverDB { Nombre = "SAINZ", Alias = "SAI", Dorsal = 55, Color = "Red" });
+
+        foreach (var (name, alias, key) in new[] { ("sainz", "CAR", "DriverCreateViewModel_2"), ("CARLOS", "sai", "DriverCreateViewModel_3") })
+        {
+            var vm = (DriverEditViewModel)AppPages.Open(() => new DriverEditPage(null)).BindingContext;
+            (vm.Data.Nombre, vm.Data.Alias, vm.Data.Dorsal, vm.Data.Color) = (name, alias, 14, "Blue");
+            AppPages.Execute(vm.CreateCommand);
+            Wait(() => AppPages.Dialog() != null, key);
+            Assert.Equal(Evvilio.Helper.ResourceManagerHelper.GetTranslation(key), AppPages.Dialog());
+            AppPages.CloseDialogs();
+        }
+        Assert.Single(await new DriverController().GetList());
+    }
+
+    [Fact]
     public async Task List_ShowsTheDrivers_DeleteAfterConfirmingRemovesOne()
     {
         foreach (var (name, dorsal) in new[] { ("ALONSO", 14), ("SAINZ", 55) })
