@@ -77,9 +77,12 @@ namespace Evvilio.ViewModels
             if (currentPlayerID > 0)
             {
                  //Mostrar el Player que está asignado a este widget
-                var d = DriverList.Where(d => d.ID == currentPlayerID).First();
-                AssignedIndex = DriverList.IndexOf(d);
-                DriverName = d.Nombre;
+                var d = DriverList.Where(d => d.ID == currentPlayerID).FirstOrDefault();
+                if (d != null)
+                {
+                    AssignedIndex = DriverList.IndexOf(d);
+                    DriverName = d.Nombre;
+                }
             }
         }
 
@@ -126,6 +129,7 @@ namespace Evvilio.ViewModels
             {
                 // Laps of the previous driver are dropped before switching.
                 ListData.Clear();
+                BestTime = 0;
                 IsEmpty = true;
                 driverTapped = false;
                 var d = DriverList.Where(d => d.ID == ((DriverDB)picker.SelectedItem).ID).First();
@@ -194,8 +198,11 @@ namespace Evvilio.ViewModels
 
         public override void Clear()
         {
-            // BestTime is not reset here, so the gaps after a reset still use the old best lap.
+            // The laps and BestTime are reset here, so after a reset only the new laps are listed
+            // and measured.
             base.Clear();
+            ListData.Clear();
+            BestTime = 0;
             IsEmpty = true;
         }
 
