@@ -31,7 +31,11 @@ namespace Evvilio.ViewModels
 		public string Token
 		{
 			get => token;
-			set => SetProperty(ref token, value);
+			set
+			{
+				SetProperty(ref token, value);
+				ValidatedForm = ValidateFormData();
+			}
 		}
 
 		public string Password
@@ -123,7 +127,7 @@ namespace Evvilio.ViewModels
 				}
 				
 				var sc = new ServiceConnect<Boolean>();
-				var POST = "Email:'" + Email + "'";
+				var POST = "Email:'" + EscapeJsonValue(Email) + "'";
 				var response = await sc.PostDataAsync("/api/Profile/ForgotPasswordStart", "{" + POST + "}");
 				if (response)
 				{
@@ -146,6 +150,11 @@ namespace Evvilio.ViewModels
 			{
 				//	ignore	
 			}
+		}
+
+		private static string EscapeJsonValue(string value)
+		{
+			return value.Replace("\\", "\\\\").Replace("'", "\\u0027");
 		}
 
 		private async Task _CancelCommand()
@@ -181,7 +190,7 @@ namespace Evvilio.ViewModels
 				var sc = new ServiceConnect<Boolean>();
 				// The server receives the token in upper case, so a code typed in lower case still
 				// matches.
-				var POST = "'email':'" + Email + "','token':'" + Token.ToUpper() + "','newPassword':'" + Password + "'";
+				var POST = "'email':'" + EscapeJsonValue(Email) + "','token':'" + EscapeJsonValue(Token.ToUpper()) + "','newPassword':'" + EscapeJsonValue(Password) + "'";
 				var response = await sc.PostDataAsync("/api/Profile/Recovery", "{" + POST + "}");
 				if (response)
 				{

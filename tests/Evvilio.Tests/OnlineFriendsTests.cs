@@ -84,6 +84,30 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
     }
 
     [Fact]
+    public async Task ForgottenPassword_ApostropheInTheAddress_CodeTypedAfterThePasswords()
+    {
+        await OnlineTests.NewAccount(server, "quim", "o'neil@example.org", "secret1");
+        string activation = await server.MailedCode("o'neil@example.org");
+        var page = OnMain(() => new ForgotPasswordPage());
+        var vm = (ForgotPasswordViewModel)page.BindingContext;
+        vm.Email = "o'neil@example.org";
+        Execute(vm.ForgotCommand);
+        RaceScreen.Wait(() => server.MailedCode("o'neil@example.org").Result != activation, "the code mailed");
+
+        string code = await server.MailedCode("o'neil@example.org");
+        PhonePlatform.Run(() =>
+        {
+            (vm.Password, vm.RepeatPassword) = ("forgot1", "forgot1");
+            page.FindByName<Entry>("TokenEditor1").Text = code;
+            vm.ForgotValidateCommand.Execute(null);
+            return Task.CompletedTask;
+        });
+        RaceScreen.Wait(() => MopupService.Instance.PopupStack.Count > 0, "the answer");
+        Assert.Equal(ResourceManagerHelper.GetTranslation("ForgotPassword_1"), MopupService.Instance.PopupStack[^1].FindByName<Label>("lblMessage").Text);
+        Assert.True(await OnlineTests.SignIn("quim", "forgot1"));
+    }
+
+    [Fact]
     public async Task FriendRequest_AcceptedOrRejected_ListedOnBothSides()
     {
         await OnlineTests.NewAccount(server, "eva", "eva@example.org", "secret1");
