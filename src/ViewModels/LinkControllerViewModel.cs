@@ -97,11 +97,11 @@ public class LinkControllerViewModel : MasterViewModel
     protected async Task _OkCommand()
     {
         await Mopups.Services.MopupService.Instance.PopAsync(true);
-        // Cancel and Ok both call SetResult, so a second close of the same popup throws because
-        // the task has already completed.
+        // Cancel and Ok both complete the task; only the first close of the same popup sets the
+        // result.
         if (_taskCompletionSource != null)
         {
-            _taskCompletionSource.SetResult(true);
+            _taskCompletionSource.TrySetResult(true);
         }
     }
 
@@ -111,7 +111,7 @@ public class LinkControllerViewModel : MasterViewModel
         await Mopups.Services.MopupService.Instance.PopAsync(true);
         if (_taskCompletionSource != null)
         {
-            _taskCompletionSource.SetResult(false);
+            _taskCompletionSource.TrySetResult(false);
         }
     }
 
@@ -268,9 +268,6 @@ public class LinkControllerViewModel : MasterViewModel
             received = true;
         }
 
-        // This sets received to true for every message, so the if below always runs, not only
-        // after an EMPA reply.
-        received = true;
         if (received)
         {
             // Stores only fragments without a line break; the reply is complete when a message
@@ -289,17 +286,22 @@ public class LinkControllerViewModel : MasterViewModel
                     strb.Append(m);
                 }
 
-                await _StepsCommand();
                 string temp = strb.ToString().Replace("&EMPA ", "");
-                // Removes the first two characters of the joined reply. With fewer than two
-                // characters, Substring throws.
+                if (temp.Length < 2 || !temp.Substring(2).Contains("-"))
+                {
+                    globalMessages.Clear();
+                    return;
+                }
+                await _StepsCommand();
+                // Removes the first two characters of the joined reply. Shorter replies are
+                // skipped above.
                 SelectedSync.Sync = temp.Replace("&EMPA ", "").Substring(2, temp.Length - 2);
 
                 syncID = syncid;
                 var savedCar = Services.BluetoothManager.syncTable;
                 // The reply holds "car-controller". The part before the first '-' is the car ID
-                // and the part after it is the controller ID, with commas and spaces removed. With
-                // no '-', index [1] throws.
+                // and the part after it is the controller ID, with commas and spaces removed.
+                // Replies with no '-' are skipped above.
                 string carID = SelectedSync.Sync.Split(new string[] { "-" }, StringSplitOptions.None)[0]
                     .Replace(",", "").Replace(" ", "");
                 string controllerID = SelectedSync.Sync.Split(new string[] { "-" }, StringSplitOptions.None)[1]
