@@ -32,7 +32,7 @@ public class PhantomsAdvancedViewModel : BaseViewModel<PhantomDB>
 
     void Context_Appearing(object sender, EventArgs e)
     {
-        Task.Run(async () =>
+        MainThread.BeginInvokeOnMainThread(async () =>
         {
             await ExecuteLoadItemsCommand();
         });
@@ -89,7 +89,9 @@ public class PhantomsAdvancedViewModel : BaseViewModel<PhantomDB>
         var result = await popup.PopupClosedTask;
         if (result)
         {
-            await new PhantomController().DeleteAll();
+            PhantomController ctrl = new PhantomController();
+            foreach (var p in await ctrl.GetList(circuitDB.GUID.ToString()))
+                await ctrl.Delete(p);
             await LoadData();
         }
     }
