@@ -47,7 +47,7 @@ public class PhantomsViewModel : BaseViewModel<PhantomDB>
 
     void Context_Appearing(object sender, EventArgs e)
     {
-        Task.Run(async () =>
+        MainThread.BeginInvokeOnMainThread(async () =>
         {
             await ExecuteLoadItemsCommand();
         });
@@ -104,7 +104,9 @@ public class PhantomsViewModel : BaseViewModel<PhantomDB>
         var result = await popup.PopupClosedTask;
         if (result)
         {
-            await new PhantomController().DeleteAll();
+            PhantomController ctrl = new PhantomController();
+            foreach (var p in await ctrl.GetList(circuitDB.GUID.ToString()))
+                await ctrl.Delete(p);
             await LoadData();
         }
     }

@@ -141,6 +141,24 @@ public class CircuitsTests : IClassFixture<TrackLink>
         AppPages.CloseDialogs();
     }
 
+    // Delete all on one circuit's ghost page takes that circuit's ghosts only.
+    [Fact]
+    public async Task DeleteAllKeepsTheOtherCircuitsGhosts()
+    {
+        string guid = Guid.NewGuid().ToString();
+        await new CircuitController().Insert(new CircuitDB { GUID = guid, Nombre = "Ghost track" });
+        await new PhantomController().Insert(new PhantomDB { Nombre = "Ghost", circuitGUID = guid, speed = "50" });
+        await new PhantomController().Insert(new PhantomDB { Nombre = "Elsewhere", circuitGUID = Guid.NewGuid().ToString(), speed = "50" });
+        var vm = (PhantomsViewModel)AppPages.Open(() => new PhantomsPage(guid)).BindingContext;
+        RaceScreen.Wait(() => vm.ListData.Count == 1 && !vm.IsBusy, "the ghost listed");
+
+        AppPages.Execute(vm.DeleteAllCommand);
+        RaceScreen.Wait(() => AppPages.Dialog() != null, "the question");
+        PhonePlatform.Run(() => { Tap(MopupService.Instance.PopupStack.Last(), "ButtonOK_Clicked"); return Task.CompletedTask; });
+        RaceScreen.Wait(() => vm.ListData.Count == 0 && !vm.IsBusy, "the ghost gone");
+        Assert.Equal("Elsewhere", Assert.Single(await new PhantomController().GetList()).Nombre);
+    }
+
     // A circuit renamed (a name under five letters is refused) and deleted, which drops the unit's link.
     [Fact]
     public async Task ACircuitRenamedAndDeleted()
