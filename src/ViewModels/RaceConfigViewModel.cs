@@ -331,6 +331,12 @@ namespace Evvilio.ViewModels
             Laps = raceConfig.Laps;
             Minutes = raceConfig.Minutes;
             RainProbability = raceConfig.RainProbability;
+            Free = raceConfig.Free;
+            Weight = raceConfig.Weight;
+            Drs = raceConfig.Drs;
+            YellowFlag = raceConfig.YellowFlag;
+            GasoilQuantity = raceConfig.GasoilQuantity;
+            TyresQuantity = raceConfig.TyresQuantity;
 
             // The controls are set from Laps and Minutes as they stand at this point. Changes the
             // mode switch makes to these properties later are not pushed back into the steppers.
@@ -471,18 +477,21 @@ namespace Evvilio.ViewModels
         }
 
         /// <summary>
-        /// The bool argument is not read. Any OnHasPIT event turns off fuel, tyres and weather, and
-        /// also the spoiler when the firmware is not updated. The work is marshalled to the main
+        /// The bool argument is stored as the pit flag. When it reports no pit lane, fuel, tyres and
+        /// weather are turned off, and the spoiler too when the firmware is not updated. The work is marshalled to the main
         /// thread because the event may be raised from a Bluetooth callback.
         /// </summary>
         private void OnHasPit(object sender, bool value)
         {
             MainThread.BeginInvokeOnMainThread(() => {
 
-                hasPIT = false;
-                Gasoil = false;
-                Tyres = false;
-                Weather = false;
+                hasPIT = value;
+                if (!value)
+                {
+                    Gasoil = false;
+                    Tyres = false;
+                    Weather = false;
+                }
                 if (!BluetoothManager.isUpdated)
                 {
                     Gasoil = false;

@@ -83,6 +83,14 @@ public class RaceConfigTests : IClassFixture<RaceScreen>
     }
 
     [Fact]
+    public void SettingsTheStepsDoNotChange_AreSavedAsStored()
+    {
+        var saved = JsonConvert.DeserializeObject<RaceConfig>(Save(new RaceConfig { RaceMode = Race.RaceMode.Laps, Minutes = 3,
+            Free = true, Weight = false, Drs = false, YellowFlag = false, GasoilQuantity = 40, TyresQuantity = 60 }, 12));
+        Assert.Equal((true, false, false, false, 40, 60), (saved.Free, saved.Weight, saved.Drs, saved.YellowFlag, saved.GasoilQuantity, saved.TyresQuantity));
+    }
+
+    [Fact]
     public void PremiumModeUnpaid_ShowsTheErrorAndKeepsTheMode()
     {
         PurchaseService.online = false;
