@@ -122,9 +122,8 @@ public class RaceLapAttackViewModel : RaceManagerBase
                                 // lap count first ranks higher.
                                 race.Drivers[index].lastlapTimeSpan = DateTime.UtcNow.Ticks;
                                 // This ordering is deferred, so every later enumeration re-sorts
-                                // ListData. After the eliminated car is stopped, Last() still
-                                // returns it, because the sort uses only Laps and lastlapTimeSpan,
-                                // not Active.
+                                // ListData. The sort uses only Laps and lastlapTimeSpan, not Active,
+                                // so the last car still running is taken from the active ones.
                                 var orderedList = ListData.OrderByDescending(d => d.Laps).ThenBy(v => v.lastlapTimeSpan);
                                 int posicion = 1;
                                 foreach (Drivers driver in orderedList)
@@ -155,29 +154,30 @@ public class RaceLapAttackViewModel : RaceManagerBase
                                     {
 
                                         int cocheenpista = orderedList.Where(d => d.Active == true).Count();
+                                        Drivers ultimo = orderedList.Where(d => d.Active == true).Last();
                                         // Two or fewer active cars before this stop means only the
                                         // winner remains afterwards, so the race ends.
                                         if (cocheenpista <= 2)
                                         {
                                             final = true;
-                                            orderedList.Last().currentSpeed = 30;
-                                            orderedList.Last().Active = false;
-                                            Task.Run(async () => await BluetoothManager.Write(orderedList.Last().carid, "STOP", ""));
-                                            Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), orderedList.Last().Name));
-                                            orderedList.Last().Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
+                                            ultimo.currentSpeed = 30;
+                                            ultimo.Active = false;
+                                            Task.Run(async () => await BluetoothManager.Write(ultimo.carid, "STOP", ""));
+                                            Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), ultimo.Name));
+                                            ultimo.Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
                                         }
                                         else
                                         {
-                                            orderedList.Last().currentSpeed = 30;
-                                            orderedList.Last().Active = false;
-                                            Task.Run(async () => await BluetoothManager.Write(orderedList.Last().carid, "STOP", ""));
-                                            Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), orderedList.Last().Name));
-                                            orderedList.Last().Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
+                                            ultimo.currentSpeed = 30;
+                                            ultimo.Active = false;
+                                            Task.Run(async () => await BluetoothManager.Write(ultimo.carid, "STOP", ""));
+                                            Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), ultimo.Name));
+                                            ultimo.Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
                                         }
                                     }
                                     else
                                     {
-                                        orderedList.Last().Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_03", false);
+                                        orderedList.Where(d => d.Active == true).Last().Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_03", false);
                                     }
                                 }
                                 // The final announcement runs on the main thread and fires on any
