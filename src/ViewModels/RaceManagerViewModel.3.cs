@@ -32,6 +32,8 @@ public partial class RaceManagerViewModel : RaceManagerBase
 
 				await checkPhantom(race.Drivers[driverindex]);
 
+				var alreadyFinal = final;
+
 				// A LastLap of zero means the car has not yet crossed the line, so this crossing
 				// only starts its clock and counts no lap.
 				if (race.Drivers[driverindex].LastLap != 0)
@@ -155,7 +157,7 @@ public partial class RaceManagerViewModel : RaceManagerBase
 
 						// Eliminations are checked only when the leader crosses the line, so every
 						// ten of the leader's laps drops one car.
-						if (race.Drivers[driverindex] == orderedList.First())
+						if (race.Drivers[driverindex] == orderedList.First() && !alreadyFinal)
 						{
 							foreach (var item in orderedList)
 							{
@@ -217,9 +219,10 @@ public partial class RaceManagerViewModel : RaceManagerBase
 
 						// Announcements and button visibility are changed on the main thread
 						// because they touch the UI.
+						var decided = final && !alreadyFinal;
 						MainThread.BeginInvokeOnMainThread(() =>
 						{
-							if (final)
+							if (decided)
 							{
 								if (appGlobalSettings.SoundGanador)
 									Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_05", true),
