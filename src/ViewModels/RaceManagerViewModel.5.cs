@@ -164,9 +164,9 @@ namespace Evvilio.ViewModels
 
                             MainThread.BeginInvokeOnMainThread(() =>
                             {
-                                // The lap counter shows the laps of the first entry in that order
+                                // The lap counter shows the highest lap count of any driver
                                 // against the configured race length.
-                                txtVueltas.Text = String.Format("{0}/{1}", orderedList[0].Laps.ToString(), config.Laps.ToString());
+                                txtVueltas.Text = String.Format("{0}/{1}", orderedList.Max(d => d.Laps).ToString(), config.Laps.ToString());
 
                                 widgetMaster.Update(WidgetType.CurrentLap);
                             });
@@ -185,23 +185,25 @@ namespace Evvilio.ViewModels
 
                         }
 
-                        // Car distance is stored on every counted reading, using each driver's
-                        // total laps. For example, Lenght 2000 with 50 laps adds 2000*50/100000 =
+                        // Car distance of the reading's driver grows by the lap just counted. For
+                        // example, Lenght 2000 on lap 50 adds 2000*50/100000 - 2000*49/100000 =
                         // 1.
-                        if (pista != "I")
+                        if (pista != "I" && race.Drivers[Index].Laps > 0)
                         {
+                            var lapDriver = race.Drivers[Index];
+                            var lapCount = lapDriver.Laps;
                             //update driver stats db only when training off
                             Task.Run(async () =>
                             {
                                 var carController = new CarController();
 
-                                foreach (var item in race.Drivers)
+                                foreach (var item in race.Drivers.Where(d => d == lapDriver))
                                 {
                                     var cardb = await carController.Get(item.SelectedCar.ID);
 
                                     if (selectedTrack != null)
                                     {
-                                        cardb.KilometrosRecorridos = cardb.KilometrosRecorridos + (selectedTrack.Lenght * item.Laps / 100000);
+                                        cardb.KilometrosRecorridos = cardb.KilometrosRecorridos + (selectedTrack.Lenght * lapCount / 100000) - (selectedTrack.Lenght * (lapCount - 1) / 100000);
                                     }
 
                                     await carController.Update(cardb);
@@ -507,10 +509,11 @@ namespace Evvilio.ViewModels
                                             {
                                                 var cardb = await carController.Get(item.SelectedCar.ID);
 
-                                                // A win adds to both Victory and VictorySpecial
-                                                // here, whether or not the race is special.
+                                                // A win adds to Victory, and to VictorySpecial
+                                                // only when the race is special.
                                                 cardb.Victory = item.Winner == true ? cardb.Victory + 1 : cardb.Victory;
-                                                cardb.VictorySpecial = item.Winner == true ? cardb.VictorySpecial + 1 : cardb.VictorySpecial;
+                                                if (config.isSpecial)
+                                                    cardb.VictorySpecial = item.Winner == true ? cardb.VictorySpecial + 1 : cardb.VictorySpecial;
                                                 cardb.Stops = cardb.Stops + item.Stops;
 
                                                 if (selectedTrack != null)
