@@ -60,9 +60,12 @@ namespace Evvilio.ViewModels
 
         private async Task _DetailViewCommand(long ID)
         {
-            // Assumes the ID comes from an item currently in ListData; First() throws if a reload
+            // Assumes the ID comes from an item currently in ListData; nothing opens if a reload
             // has since cleared or replaced the list.
-            await Context.Navigation.PushAsync(new RaceResultsPage(ListData.Where(d => d.ID == ID).First()));
+            var race = ListData.FirstOrDefault(d => d.ID == ID);
+            if (race == null)
+                return;
+            await Context.Navigation.PushAsync(new RaceResultsPage(race));
         }
         public async Task LoadData()
         {
