@@ -119,6 +119,13 @@ namespace Evvilio.ViewModels
             }
             catch (Exception exc)
             {
+                ProcessButtonReset.IsBusy = false;
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    btnCancel.IsVisible = true;
+                });
+                CustomDialogPage errorPopup = new CustomDialogPage(ResourceManagerHelper.GetTranslation("CarPage_DeleteTitle", false), exc.Message, false, true);
+                await MopupService.Instance.PushAsync(errorPopup, true);
                 return;
             }
         }
