@@ -65,8 +65,8 @@ namespace Evvilio.ViewModels
 
         private void Context_Appearing(object? sender, EventArgs e)
         {
-            // Runs the load off the UI thread without awaiting; exceptions there are not observed.
-            _ = Task.Run(async () =>
+            // Queues the load on the UI thread without awaiting; exceptions there are not observed.
+            MainThread.BeginInvokeOnMainThread(async () =>
              {
                  await LoadData();
              });
