@@ -102,7 +102,7 @@ public partial class CarFilterPage : Mopups.Pages.PopupPage
         MessagingCenter.Send<object>(this, "HideOsNavigationBar");
         if (_taskCompletionSource != null)
         {
-            _taskCompletionSource.SetResult(filter);
+            _taskCompletionSource.TrySetResult(filter);
         }
         MopupService.Instance.PopAsync(true);
 
@@ -113,7 +113,7 @@ public partial class CarFilterPage : Mopups.Pages.PopupPage
         MessagingCenter.Send<object>(this, "HideOsNavigationBar");
         if (_taskCompletionSource != null)
         {
-            _taskCompletionSource.SetResult(null);
+            _taskCompletionSource.TrySetResult(null);
         }
         MopupService.Instance.PopAsync(true);
     }
