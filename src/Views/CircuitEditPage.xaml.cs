@@ -39,7 +39,7 @@ public partial class CircuitEditControlPage : Mopups.Pages.PopupPage
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
             // Completed before the pop, so the awaiting caller resumes without waiting for the
             // close animation.
-            _taskCompletionSource.SetResult(entry.Text);
+            _taskCompletionSource.TrySetResult(entry.Text);
             MopupService.Instance.PopAsync();
         }
     }
