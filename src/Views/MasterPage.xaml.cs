@@ -133,9 +133,9 @@ namespace Evvilio.Views
                     carId = carId.Replace("Mando,1", "-").Replace("Mando,2", "-").Replace("Mando,3", "-").Replace("Mando,4", "-").Replace("Mando,5", "-").Replace("Mando,6", "-").Replace("Mando,7", "-").Replace("Mando,8", "-").Replace("Mando,9", "-").Replace("Mando", "-").Replace("&OK,[PARE,01]", "").Replace("\r\n", "");
                     string[] pieces = carId.Split(new string[] { "-" }, StringSplitOptions.None);
                     carId = pieces[0].Replace(",", "");
-                    // Indexing pieces[1] assumes a "Mando" marker was present in the block;
-                    // without one this throws inside an async void handler.
-                    controllerId = pieces[1].Replace(",", "").Replace("&OK[PARE01]", "");
+                    // A block without a "Mando" marker has no controller, so the controller id
+                    // stays empty.
+                    controllerId = pieces.Length > 1 ? pieces[1].Replace(",", "").Replace("&OK[PARE01]", "") : string.Empty;
                     BluetoothManager.AddSync(new SyncTable { SyncID = syncId, ControllerID = controllerId, CarID = carId });
                 }
             }
