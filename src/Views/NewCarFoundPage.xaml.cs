@@ -26,6 +26,7 @@ public partial class NewCarFoundPage : PopupPage
         {
             // Navegamos a CarsPage para mostrar dónde añadirlo
             await Navigation.PushAsync(new CarsPage());
+            _taskCompletionSource?.TrySetResult(true);
             // The garage page is pushed first, then the popup is dismissed so it no longer covers
             // it.
             await MopupService.Instance.PopAsync();
