@@ -107,7 +107,6 @@ public partial class NewCarPage : ContentPage
         {
             Margin = new Thickness(4),
             AlignItems = FlexAlignItems.End,
-            AlignSelf = FlexAlignSelf.Start,
             FlowDirection = FlowDirection.LeftToRight,
             Direction = FlexDirection.Column,
             JustifyContent = FlexJustify.End,
@@ -115,6 +114,7 @@ public partial class NewCarPage : ContentPage
             HorizontalOptions = LayoutOptions.FillAndExpand,
             VerticalOptions = LayoutOptions.Fill
         };
+        FlexLayout.SetAlignSelf(carItemsLayout, FlexAlignSelf.Start);
         carItemsLayout.SetBinding(VisualElement.IsVisibleProperty, new Binding("Data", converter: boolInverse));
         carItemsLayout.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("ListData"));
         var itemTemplate = new ListDataTemplate { root = this };
