@@ -5,7 +5,7 @@ namespace Evvilio.Views;
 public partial class PenaltyPage
 {
 	/// <summary>
-	/// Completed by OK with the penalty, by Cancel with null.
+	/// Completed by OK with the penalty, by Cancel or a tap outside with null.
 	/// </summary>
 	TaskCompletionSource<Penalty> _taskCompletionSource;
 	List<Drivers> drivers;
@@ -30,6 +30,12 @@ public partial class PenaltyPage
 		_taskCompletionSource.TrySetResult(null);
 		await Mopups.Services.MopupService.Instance.PopAsync();
     }
+
+	protected override bool OnBackgroundClicked()
+	{
+		_taskCompletionSource.TrySetResult(null);
+		return true;
+	}
 
     private async void pickerDriver_SelectedIndexChanged(object sender, EventArgs e)
     {
@@ -56,8 +62,9 @@ public partial class PenaltyPage
 			ID = driverSelected.ID,
 			Type = penaltyType
 		};
-		// SetResult throws if called twice, so a second OK tap before the pop finishes would fail.
-		_taskCompletionSource.SetResult(penalty);
+		// A second OK tap before the pop finishes is ignored.
+		if (!_taskCompletionSource.TrySetResult(penalty))
+			return;
 		MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 		await Mopups.Services.MopupService.Instance.PopAsync();
     }
