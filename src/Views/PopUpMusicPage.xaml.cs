@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -34,9 +35,9 @@ public partial class PopUpMusicPage : PopupPage
     {
         try
         {
-            // Pops the topmost popup with animation, not necessarily this page, if another popup
-            // was pushed meanwhile.
-            Mopups.Services.MopupService.Instance.PopAsync(true);
+            // Removes this popup with animation, if it is still shown.
+            if (Mopups.Services.MopupService.Instance.PopupStack.Contains(this))
+                Mopups.Services.MopupService.Instance.RemovePageAsync(this, true);
         }
         catch (Exception e)
         {

@@ -1,5 +1,6 @@
 // Stands in for Mopups (NuGet "Mopups"): MopupService.Instance, the popup stack drawn over the current page.
-// PushAsync puts a popup on top and sends it Appearing; PopAsync takes the top one off and sends it Disappearing.
+// PushAsync puts a popup on top and sends it Appearing; PopAsync takes the top one off (RemovePageAsync the given one)
+// and sends it Disappearing.
 // Nothing is drawn or animated here: PopupStack is what a screen would show, the last one on top.
 using Mopups.Interfaces;
 using Mopups.Pages;
@@ -44,6 +45,20 @@ namespace Mopups.Services
                 });
             }
 
+            public async Task RemovePageAsync(PopupPage page, bool animate = true)
+            {
+                await page.Dispatcher.DispatchAsync(() =>
+                {
+                    if (!stack.Remove(page))
+                    {
+                        throw new InvalidOperationException("The popup is not shown.");
+                    }
+
+                    page.SendDisappearing();
+                    page.Parent = null;
+                });
+            }
+
             public async Task PopAllAsync(bool animate = true)
             {
                 while (stack.Count > 0)
@@ -64,6 +79,8 @@ namespace Mopups.Interfaces
         Task PushAsync(PopupPage page, bool animate = true);
 
         Task PopAsync(bool animate = true);
+
+        Task RemovePageAsync(PopupPage page, bool animate = true);
 
         Task PopAllAsync(bool animate = true);
     }
