@@ -38,7 +38,7 @@ public partial class RaceQuickTourStep2PopUp : BaseQuickTourPage, IQuickTourLaun
             BluetoothManager.OnNewCircuit += OnNewCircuitEvent;
             // Bluetooth is started inside CheckPermission only when permission is granted. On
             // false the controller is never connected.
-            if (CheckPermission().Result)
+            if (await CheckPermission())
             {
                 // Waits 5 s after starting Bluetooth before enabling autoconnect and connecting.
                 await Task.Delay(5000);
