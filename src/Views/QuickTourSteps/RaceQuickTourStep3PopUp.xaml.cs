@@ -125,7 +125,9 @@ public partial class RaceQuickTourStep3PopUp : BaseQuickTourPage, IQuickTourLaun
                 var sync = sb.ToString().Replace("&EMPA ", "");
 
                 // Drops the first two characters of the joined reply. A reply shorter than two
-                // characters makes Substring throw inside an async void handler.
+                // characters is ignored.
+                if (sync.Length < 2)
+                    return;
                 SelectedSync.Sync = sync.Replace("&EMPA ", "").Substring(2, sync.Length - 2);
 
                 syncID = syncid;
@@ -135,7 +137,9 @@ public partial class RaceQuickTourStep3PopUp : BaseQuickTourPage, IQuickTourLaun
 
                 // The reply is split on '-': the part before it becomes the car's sync value, the
                 // part after it the controller ID, with commas and spaces removed. Without a '-',
-                // index 1 throws.
+                // the reply is ignored.
+                if (!SelectedSync.Sync.Contains('-'))
+                    return;
                 string newSync = SelectedSync.Sync.Split('-')[0].Replace(",", "").Replace(" ", "");
                 string controllerID = SelectedSync.Sync.Split('-')[1].Replace(",", "").Replace(" ", "");
 
