@@ -41,7 +41,7 @@ namespace Evvilio.Views
 
             if (_taskCompletionSource != null)
             {
-                _taskCompletionSource.SetResult(true);
+                _taskCompletionSource.TrySetResult(true);
 
             }
 
@@ -58,7 +58,7 @@ namespace Evvilio.Views
 
             if (_taskCompletionSource != null)
             {
-                _taskCompletionSource.SetResult(false);
+                _taskCompletionSource.TrySetResult(false);
 
             }
             MopupService.Instance.PopAsync();

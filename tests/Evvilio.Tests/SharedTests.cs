@@ -79,6 +79,24 @@ public class SharedTests : IDisposable
     }
 
     [Fact]
+    public void ResizeDialog_OkTappedTwiceBeforeItCloses_AnswersOnce()
+    {
+        var closed = PhonePlatform.Run(async () =>
+        {
+            var dialog = new ResizeDialogPage();
+            await MopupService.Instance.PushAsync(dialog);
+            var ok = dialog.FindByName<Button>("btnOK");
+            ok.SendClicked();
+            ok.SendClicked();
+            var answer = await dialog.PopupClosedTask;
+            await AppPages.Until(() => MopupService.Instance.PopupStack.Count == 0);
+            Assert.Empty(MopupService.Instance.PopupStack);
+            return answer;
+        });
+        Assert.True(closed);
+    }
+
+    [Fact]
     public void Tour_StepsAreNumberedAndChained_NextShowsTheFollowingStep()
     {
         PhonePlatform.Run(async () =>
