@@ -8,7 +8,7 @@ namespace Evvilio.Views;
 public partial class SafetyCarRacePage : PopupPage
 {
     /// <summary>
-    /// Completed exactly once by whichever button is pressed. The opener awaits PopupClosedTask to
+    /// Completed exactly once, by the first button pressed or a tap outside. The opener awaits PopupClosedTask to
     /// learn the choice.
     /// </summary>
     TaskCompletionSource<AccidentTypeEvent> _taskCompletionSource;
@@ -44,18 +44,21 @@ public partial class SafetyCarRacePage : PopupPage
         }
         // The result is set before the pop, so the awaiting screen may resume while the panel is
         // still closing.
-        _taskCompletionSource.SetResult(new() { Type = a });
+        if (!_taskCompletionSource.TrySetResult(new() { Type = a })) return;
         await MopupService.Instance.PopAsync();
     }
 
     protected override bool OnBackgroundClicked()
-        => true;
+    {
+        _taskCompletionSource.TrySetResult(new() { Type = AccidentType.None });
+        return true;
+    }
 
     private async Task _CloseCommand()
     {
         // Cancel reports None rather than leaving the task incomplete.
         AccidentType a = AccidentType.None;
-        _taskCompletionSource.SetResult(new() { Type = a });
+        if (!_taskCompletionSource.TrySetResult(new() { Type = a })) return;
         await MopupService.Instance.PopAsync();
     }
 }
