@@ -66,7 +66,7 @@ public partial class TracksPage : ContentPage
         normalState.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Colors.Transparent });
 
         var selectedState = new VisualState { Name = "Selected" };
-        selectedState.Setters.Add(new Setter { Property = SfTabItem.TextColorProperty, Value = new DynamicResource("Dark_Gray") });
+        selectedState.Setters.Add(new Setter { Property = SfTabItem.TextColorProperty, Value = new DynamicResource("White") });
         selectedState.Setters.Add(new Setter { Property = SfTabItem.FontFamilyProperty, Value = StaticResource("ExtraBoldItalicFont") });
         selectedState.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = new DynamicResource("Dark_Gray") });
 
