@@ -77,6 +77,7 @@ namespace Evvilio.Views.Widgets
 
         void ButtonActivate_Clicked(object sender, System.EventArgs e)
         {
+            if (_taskCompletionSource.Task.IsCompleted) return;
             // Each action asks subscribers to hide the system navigation bar again before the
             // popup closes.
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
@@ -90,6 +91,7 @@ namespace Evvilio.Views.Widgets
 
         void ButtonNew_Clicked(object sender, System.EventArgs e)
         {
+            if (_taskCompletionSource.Task.IsCompleted) return;
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 
             dataProfile.Action = WidgetAction.Add;
@@ -101,6 +103,7 @@ namespace Evvilio.Views.Widgets
 
         void ButtonEdit_Clicked(object sender, System.EventArgs e)
         {
+            if (_taskCompletionSource.Task.IsCompleted) return;
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 
             dataProfile.Action = WidgetAction.Edit;
@@ -111,6 +114,7 @@ namespace Evvilio.Views.Widgets
 
         void ButtonEditClose_Clicked(object sender, System.EventArgs e)
         {
+            if (_taskCompletionSource.Task.IsCompleted) return;
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 
             dataProfile.Action = WidgetAction.CloseEdit;
@@ -121,6 +125,7 @@ namespace Evvilio.Views.Widgets
 
         void ButtonDelete_Clicked(object sender, System.EventArgs e)
         {
+            if (_taskCompletionSource.Task.IsCompleted) return;
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 
             dataProfile.Action = WidgetAction.Delete;
@@ -131,6 +136,7 @@ namespace Evvilio.Views.Widgets
 
         void ButtonCancel_Clicked(object sender, System.EventArgs e)
         {
+            if (_taskCompletionSource.Task.IsCompleted) return;
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 
             _taskCompletionSource?.SetResult(null);
