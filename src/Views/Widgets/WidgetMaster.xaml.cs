@@ -306,7 +306,7 @@ public partial class WidgetMaster : ContentView
 						// The tall driver option is offered only in row 0, because it spans 3 rows
 						// and would overflow the 3-row grid from any lower row. Its picker index
 						// is 6, which AddNewWidget maps to a 3x2 DriverTime widget.
-						if (x <= 0)
+						if (x <= 0 && widgetPositions.Where(d => d.Column == y && d.Row > 0 && d.Row < 3).Count() == 0)
 						{
 							newPicker.Items.Add(ResourceManagerHelper.GetTranslation("WidgetsPage_7", false));
 						}
