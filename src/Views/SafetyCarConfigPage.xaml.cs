@@ -90,9 +90,7 @@ void ButtonCancel_Clicked(System.Object sender, System.EventArgs e)
         {
             MessagingCenter.Send<object>(this, "HideOsNavigationBar");
 
-            // A second SetResult on the same source throws, so a repeated cancel would fail here
-            // before the pop.
-            if (_taskCompletionSource != null) _taskCompletionSource.SetResult(false);
+            if (_taskCompletionSource != null) _taskCompletionSource.TrySetResult(false);
             MopupService.Instance.PopAsync(true);
         
     }
