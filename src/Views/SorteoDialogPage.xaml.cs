@@ -32,8 +32,7 @@ public partial class SorteoDialogPage : PopupPage
     private void ButtonCancel_Clicked(object sender, EventArgs e)
     {
         MessagingCenter.Send<object>(this, "HideOsNavigationBar");
-        // SetResult may run only once per instance; a second click would throw.
-        _taskCompletionSource?.SetResult(false);
+        _taskCompletionSource?.TrySetResult(false);
         _ = Mopups.Services.MopupService.Instance.PopAsync();
     }
     public async Task Close()
