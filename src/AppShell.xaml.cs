@@ -101,11 +101,10 @@ public partial class AppShell : Shell
                     // on the next step yields the car id before the dash and the controller id
                     // after it.
                     carMando = carMando.Replace("Mando,1", "-").Replace("Mando,2", "-").Replace("Mando,3", "-").Replace("Mando,4", "-").Replace("Mando,5", "-").Replace("Mando,6", "-").Replace("Mando,7", "-").Replace("Mando,8", "-").Replace("Mando,9", "-").Replace("Mando", "-").Replace("&OK,[PARE,01]", "").Replace("\r\n", "");
-                    // The length check above does not guarantee a dash exists; a block without
-                    // "Mando" makes carSplited[1] throw, and nothing in this handler catches it.
+                    // A block without "Mando" has no controller, so the controller id stays empty.
                     var carSplited = carMando.Split(new string[] { "-" }, StringSplitOptions.None);
                     carId = carSplited[0].Replace(",", "");
-                    controllerId = carSplited[1].Replace(",", "").Replace("&OK[PARE01]", "");
+                    controllerId = carSplited.Length > 1 ? carSplited[1].Replace(",", "").Replace("&OK[PARE01]", "") : string.Empty;
                     BluetoothManager.AddSync(new SyncTable() { SyncID = syncId, ControllerID = controllerId, CarID = carId });
                 }
             }
