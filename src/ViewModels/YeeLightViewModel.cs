@@ -47,7 +47,7 @@ namespace Evvilio.ViewModels
         {
             // Reloads on every appearance without awaiting, so counts refresh after returning from
             // an event page.
-            _ = Task.Run(async () =>
+            MainThread.BeginInvokeOnMainThread(async () =>
              {
                  await LoadData();
              });
