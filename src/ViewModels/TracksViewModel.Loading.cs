@@ -34,7 +34,7 @@ namespace Evvilio.ViewModels
     public partial class TracksViewModel
     {
         /// <summary>
-        /// The user's tracks (ListTracks) and the catalogue (ListData); the first commit holds no
+        /// The user's tracks (ListTracks) and the catalogue (ListData); no file holds a
         /// source for the catalogue, so it stays empty.
         /// </summary>
         public async Task LoadData()

@@ -1,6 +1,6 @@
 namespace Evvilio.Views;
 
-// Opened from the main menu; the first commit holds nothing of what it shows.
+// Opened from the main menu; no file says what it shows.
 public partial class SXAnalogicPage : ContentPage
 {
     public SXAnalogicPage()

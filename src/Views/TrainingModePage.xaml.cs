@@ -4,7 +4,7 @@ using Mopups.Services;
 namespace Evvilio.Views;
 
 /// <summary>
-/// The training popup that the free mode opens. The first commit holds nothing of what it shows or
+/// The training popup that the free mode opens. No file says what it shows or
 /// sends, so it only closes.
 /// </summary>
 public partial class TrainingModePage : PopupPage

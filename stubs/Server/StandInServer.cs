@@ -1,4 +1,4 @@
-// Stand-in for the app's web API and SignalR hub: the routes the app calls (shared/inventory/online.md section 5),
+// Stand-in for the app's web API and SignalR hub: the routes the app calls,
 // answered from the in-memory State. Hand-built bodies ({Email:'x'}) are read leniently with Newtonsoft.
 using Microsoft.AspNetCore.SignalR;
 using Newtonsoft.Json;
@@ -199,7 +199,7 @@ public static class StandInServer
         });
 
         // Friend list (friends Type 1, requests received Type 0), answering a request, user search, global ranking,
-        // tournaments: forms that no file of the app's first commit shows (README.md).
+        // tournaments: forms that no file of the app shows (README.md).
         var hub = app.Services.GetRequiredService<IHubContext<FriendHub>>();
         api.MapGet("/api/User/GetFriendList", (HttpContext c) => Authorized(state, c, me => Json(
             state.Friends.Where(f => f.Item1 == me.GUID).Select(f => (Id: f.Item2, Type: 1))
