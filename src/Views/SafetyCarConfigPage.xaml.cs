@@ -9,7 +9,7 @@ namespace Evvilio.Views;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
 
-public partial class SafetyCarDonfigPage : Mopups.Pages.PopupPage
+public partial class SafetyCarConfigPage : Mopups.Pages.PopupPage
 {
 
     /// <summary>
@@ -26,7 +26,7 @@ public partial class SafetyCarDonfigPage : Mopups.Pages.PopupPage
 
     int pageCount;
 
-    public SafetyCarDonfigPage( bool IsCancellable = false, bool canDismiss = true)
+    public SafetyCarConfigPage( bool IsCancellable = false, bool canDismiss = true)
     {
         InitializeComponent();
         _taskCompletionSource = new TaskCompletionSource<bool>();
