@@ -372,6 +372,32 @@ namespace Evvilio.Services {
             }
         }
 
+        /// <summary>
+        /// Queues a frame; the first in line is written at once, each next one when the one before is
+        /// answered. A failed write empties the queue, so later frames are not left waiting.
+        /// </summary>
+        private static async Task Enqueue(string str, Func<Task> write)
+        {
+            bool first;
+            lock (locker)
+            {
+                queue.Enqueue(str);
+                first = queue.Count == 1;
+            }
+            if (first)
+            {
+                try
+                {
+                    await write();
+                }
+                catch
+                {
+                    ClearQueue();
+                    throw;
+                }
+            }
+        }
+
         public static void ClearQueue()
         {
             lock (locker)
@@ -579,24 +605,7 @@ namespace Evvilio.Services {
                 string str = Encoding.UTF8.GetString(write.ToArray());
                 if(!String.IsNullOrEmpty(str))
                 {
-                    bool first;
-                    lock (locker)
-                    {
-                        queue.Enqueue(str);
-                        first = queue.Count == 1;
-                    }
-                    if (first)
-                    {
-                        try
-                        {
-                            await characteristic!.WriteAsync(write.ToArray());
-                        }
-                        catch
-                        {
-                            ClearQueue();
-                            throw;
-                        }
-                    }
+                    await Enqueue(str, () => characteristic!.WriteAsync(write.ToArray()));
                 }
             }catch(Exception ex)
             {
@@ -669,27 +678,10 @@ namespace Evvilio.Services {
 
                 if (!String.IsNullOrEmpty(str))
                 {
-                    bool first;
-                    lock (locker)
+                    await Enqueue(str, () => MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        queue.Enqueue(str);
-                        first = queue.Count == 1;
-                    }
-                    if (first)
-                    {
-                        try
-                        {
-                            await MainThread.InvokeOnMainThreadAsync(async () =>
-                            {
-                                await characteristic!.WriteAsync(write.ToArray());
-                            });
-                        }
-                        catch
-                        {
-                            ClearQueue();
-                            throw;
-                        }
-                    }
+                        await characteristic!.WriteAsync(write.ToArray());
+                    }));
                 }
 
             }catch(Exception ex)

@@ -158,22 +158,12 @@ public class RaceLapAttackViewModel : RaceManagerBase
                                         // Two or fewer active cars before this stop means only the
                                         // winner remains afterwards, so the race ends.
                                         if (cocheenpista <= 2)
-                                        {
                                             final = true;
-                                            ultimo.currentSpeed = 30;
-                                            ultimo.Active = false;
-                                            Task.Run(async () => await BluetoothManager.Write(ultimo.carid, "STOP", ""));
-                                            Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), ultimo.Name));
-                                            ultimo.Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
-                                        }
-                                        else
-                                        {
-                                            ultimo.currentSpeed = 30;
-                                            ultimo.Active = false;
-                                            Task.Run(async () => await BluetoothManager.Write(ultimo.carid, "STOP", ""));
-                                            Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), ultimo.Name));
-                                            ultimo.Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
-                                        }
+                                        ultimo.currentSpeed = 30;
+                                        ultimo.Active = false;
+                                        Task.Run(async () => await BluetoothManager.Write(ultimo.carid, "STOP", ""));
+                                        Text2Speech(string.Format(Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_01", false), ultimo.Name));
+                                        ultimo.Message = Helper.ResourceManagerHelper.GetTranslation("RaceLapAttackViewModel_02", false);
                                     }
                                     else
                                     {
