@@ -10,7 +10,7 @@ namespace Evvilio.Host;
 
 // What a phone's platform gives the app before it starts: the main thread (its dispatcher, its
 // SynchronizationContext and MainThread's hook, one loop for posted work and timers), the Essentials
-// services that throw or answer nothing on plain net10.0 (display, device), the push service and the named font
+// services that throw or answer nothing on plain net10.0 (display, device, secure storage), the push service and the named font
 // sizes that the app asks DependencyService for, and the snackbar drawn (printed). The host and the tests install it the same way.
 public static partial class PhonePlatform
 {
@@ -37,6 +37,7 @@ public static partial class PhonePlatform
             SetInternal(typeof(DeviceDisplay), "SetCurrent", services);
             SetInternal(typeof(DeviceInfo), "SetCurrent", services);
             SetInternal(typeof(Preferences), "SetDefault", services);
+            SetInternal(typeof(SecureStorage), "SetDefault", services);
             SetInternal(typeof(AppInfo), "SetCurrent", services);
             SetInternal(typeof(TextToSpeech), "SetDefault", services);
             SetInternal(typeof(Browser), "SetDefault", services);

@@ -9,10 +9,10 @@ namespace Evvilio.Host;
 
 // What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the display
 // (a phone held landscape), the device (this machine's OS version), the preferences and app version (under
-// VersionTracking), speech, the browser, the camera and gallery, the push topics and the named font sizes
+// VersionTracking), the secure storage (the phone's keystore: a file of the data folder here, kept across starts), speech, the browser, the camera and gallery, the push topics and the named font sizes
 // (FontSize="Small" ...). Speech, the browser and the topics are printed where a phone would speak, open or
 // subscribe; the camera and the gallery give a plain grey picture.
-sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
+sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, ISecureStorage, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
     IMediaPicker, Evvilio.Services.IFirebaseAnalyticsService, Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
     readonly Dictionary<string, object> preferences = new();
@@ -44,6 +44,33 @@ sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, IAppInfo,
         lock (preferences)
             return preferences.TryGetValue(sharedName + "/" + key, out var value) && value is T t ? t : defaultValue;
     }
+
+    string SecureFile => Path.Combine(DataFolder, "securestorage.json");
+    Dictionary<string, string> ReadSecure() => File.Exists(SecureFile)
+        ? System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(SecureFile)) : new();
+    void WriteSecure(Dictionary<string, string> values) => File.WriteAllText(SecureFile, System.Text.Json.JsonSerializer.Serialize(values));
+    public Task<string> GetAsync(string key) { lock (preferences) return Task.FromResult(ReadSecure().GetValueOrDefault(key)); }
+    public Task SetAsync(string key, string value)
+    {
+        lock (preferences)
+        {
+            var values = ReadSecure();
+            values[key] = value;
+            WriteSecure(values);
+        }
+        return Task.CompletedTask;
+    }
+    public bool Remove(string key)
+    {
+        lock (preferences)
+        {
+            var values = ReadSecure();
+            bool removed = values.Remove(key);
+            WriteSecure(values);
+            return removed;
+        }
+    }
+    public void RemoveAll() { lock (preferences) File.Delete(SecureFile); }
 
     public string PackageName => "com.evvilio.app";
     public string Name => "Evvilio";

@@ -127,7 +127,8 @@ namespace Evvilio.ViewModels
                         var ctr = new UserDBController();
                         var usr = await ctr.Get();
 
-                        usr.pwdhass = CryptoProvider.Base64Encode(string.Format("{0};{1}", usr.UserName, Password));
+                        await SecureStorage.Default.SetAsync(nameof(UserDB.pwdhass), CryptoProvider.Base64Encode(string.Format("{0};{1}", usr.UserName, Password)));
+                        usr.pwdhass = null;
                         await ctr.Update(usr);
 
 

@@ -90,7 +90,9 @@ public class LoginViewModel : BaseViewModel<User>
                     rUser.Image = userResult.Image;
                     rUser.Email = userResult.Email;
 
-                    rUser.pwdhass = CryptoProvider.Base64Encode($"{rUser.UserName};{(Data as UserLogin).Password.ToString()}");
+                    // The password goes to the phone's secure storage, not to the database.
+                    await SecureStorage.Default.SetAsync(nameof(UserDB.pwdhass), CryptoProvider.Base64Encode($"{rUser.UserName};{(Data as UserLogin).Password.ToString()}"));
+                    rUser.pwdhass = null;
 
                     if (NEW)
                         await userDDBB.Insert(rUser);

@@ -670,10 +670,12 @@ namespace Evvilio.ViewModels
 
                 if (account != null)
                 {
-                    if (string.IsNullOrEmpty(account.pwdhass))
+                    // Kept in the phone's secure storage; a database of an older version holds it itself.
+                    var pwdhass = await SecureStorage.Default.GetAsync(nameof(UserDB.pwdhass)) ?? account.pwdhass;
+                    if (string.IsNullOrEmpty(pwdhass))
                         return false;
 
-                    var passwordDecrypt = CryptoProvider.Base64Decode(account.pwdhass);
+                    var passwordDecrypt = CryptoProvider.Base64Decode(pwdhass);
 
                     var username = passwordDecrypt.Split(new string[] { ";" }, StringSplitOptions.None)[0];
                     var password = passwordDecrypt.Split(new string[] { ";" }, StringSplitOptions.None)[1];

@@ -57,7 +57,8 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         RaceScreen.Wait(() => SessionData.IsOnline, "the sign-in");
         var stored = await new UserDBController().Get();
         Assert.Equal(SessionData.Logged_User.ID, stored.GUID);
-        Assert.Equal("dora;secret1", CryptoProvider.Base64Decode(stored.pwdhass));
+        Assert.Null(stored.pwdhass);
+        Assert.Equal("dora;secret1", CryptoProvider.Base64Decode(await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync(nameof(UserDB.pwdhass))));
     }
 
     [Fact]

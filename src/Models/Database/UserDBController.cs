@@ -15,7 +15,8 @@ public class UserDB
     public DateTime Birthday { get; set; }
     /// <summary>The photo in base64.</summary>
     public string Image { get; set; }
-    /// <summary>"user;password" in base64.</summary>
+    /// <summary>Empty: "user;password" in base64 is kept in the phone's secure storage under this name
+    /// (a database of an older version holds it here, until the next sign-in clears it).</summary>
     public string pwdhass { get; set; }
 }
 

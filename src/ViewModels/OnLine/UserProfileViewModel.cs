@@ -525,6 +525,7 @@ namespace Evvilio.ViewModels.Online
 
                 var dbo = new UserDBController();
                 await dbo.DeleteAll();
+                SecureStorage.Default.Remove(nameof(UserDB.pwdhass));
 
                 MessagingCenter.Send<Friend>(new Friend(), "ONLINE_DISCONNECTED");
 
@@ -557,6 +558,7 @@ namespace Evvilio.ViewModels.Online
 
                             var dbo = new UserDBController();
                             await dbo.DeleteAll();
+                            SecureStorage.Default.Remove(nameof(UserDB.pwdhass));
                             MessagingCenter.Send<Friend>(new Friend(), "ONLINE_DISCONNECTED");
                             await Context.Navigation.PopAsync(true);
                             await Context.Navigation.PopAsync(true);
