@@ -54,14 +54,7 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
             }
         }
 
-        // These flags are cleared before the confirmation check below, so raceStarted is always
-        // false by the time it is tested and the confirmation dialog is never shown from this
-        // method.
-        raceStarted = false; final = false; race.SafetyCarDeployed = false;
-
-        // A fresh list replaces the old one, so any reference held elsewhere to the previous
-        // events list keeps the old entries.
-        race.Events = new List<RaceEvent>();
+        // A race still running is ended only once the user confirms; a cancel leaves it as it is.
         var confirm = true;
         if (raceStarted)
         {
@@ -77,6 +70,11 @@ public abstract partial class RaceManagerBase : BaseViewModel<Drivers>
 
         if (confirm)
         {
+            raceStarted = false; final = false; race.SafetyCarDeployed = false;
+
+            // A fresh list replaces the old one, so any reference held elsewhere to the previous
+            // events list keeps the old entries.
+            race.Events = new List<RaceEvent>();
             Yeelight.YeelightEvents.OnLightEvent?.Invoke("", Yeelight.YeelightEventsEnum.OnRaceNotStarted);
 
 

@@ -74,11 +74,7 @@ public sealed class RaceScreen : IAsyncLifetime
     /// <summary>Chooses the mode as the mode popup does, then starts as the Start button does, up to the green light.</summary>
     public void StartRace(RaceConfig config)
     {
-        PhonePlatform.Run(() =>
-        {
-            MessagingCenter.Send(config, "CHANGE_GAMEMODE");
-            return Task.CompletedTask;
-        });
+        ChangeMode(config);
         var start = Page.FindByName<Button>("btnStart");
         Wait(() => Vm.config == config && !Vm.final && !Vm.raceStarted, "the mode");
         // The restart reloads the grid a second later and sets the cars up over the link.
@@ -90,6 +86,22 @@ public sealed class RaceScreen : IAsyncLifetime
             return Task.CompletedTask;
         });
         Wait(() => Vm.raceStarted, "the green light");
+    }
+
+    /// <summary>The mode chosen as the mode popup sends it; a race still running ends once the user says so.</summary>
+    public void ChangeMode(RaceConfig config)
+    {
+        bool running = Vm.raceStarted;
+        PhonePlatform.Run(() =>
+        {
+            MessagingCenter.Send(config, "CHANGE_GAMEMODE");
+            return Task.CompletedTask;
+        });
+        if (running)
+        {
+            Wait(() => AppPages.Dialog() != null, "the end-race question");
+            SettingsTests.Answer("btnOK");
+        }
     }
 
     /// <summary>
@@ -192,19 +204,32 @@ public class RaceTests : IClassFixture<RaceScreen>
         Assert.Equal(new[] { 2, 1 }, new[] { screen.Driver("01").Index, screen.Driver("02").Index });
     }
 
+    // A restart while the race runs asks first: Cancel keeps the race and its laps, OK clears them.
     [Fact]
-    public void Restart_ClearsTheGridsLaps()
+    public void Restart_WhileRunning_AsksFirst_ThenClearsTheGridsLaps()
     {
         screen.StartRace(LapRace(5));
         screen.Cross("01", 10.0);
         screen.Cross("01", 15.0);
         Assert.Equal(1, screen.Driver("01").Laps);
 
-        PhonePlatform.Run(() =>
+        void Restart() => PhonePlatform.Run(() =>
         {
             screen.Vm.RestartCommand.Execute(null);
             return Task.CompletedTask;
         });
+        Restart();
+        RaceScreen.Wait(() => AppPages.Dialog() != null, "the end-race question");
+        SettingsTests.Answer("btnCancel");
+        PhonePlatform.Settle(TimeSpan.FromSeconds(2));
+        Assert.True(screen.Vm.raceStarted);
+        Assert.Equal(1, screen.Driver("01").Laps);
+        screen.Cross("01", 20.0);
+        Assert.Equal(2, screen.Driver("01").Laps);
+
+        Restart();
+        RaceScreen.Wait(() => AppPages.Dialog() != null, "the end-race question");
+        SettingsTests.Answer("btnOK");
         RaceScreen.Wait(() => !screen.Vm.raceStarted && screen.Driver("01").Laps == 0, "the restart");
 
         Assert.All(screen.Vm.race.Drivers, d => Assert.Equal(0, d.BestLap));
@@ -271,11 +296,7 @@ public class RaceTests : IClassFixture<RaceScreen>
     {
         var stored = new WidgetController();
         await stored.Insert(new WidgetProfileDB { Name = "Default", Active = true });
-        PhonePlatform.Run(() =>
-        {
-            MessagingCenter.Send(LapRace(5), "CHANGE_GAMEMODE");
-            return Task.CompletedTask;
-        });
+        screen.ChangeMode(LapRace(5));
         RaceScreen.Wait(() => !screen.Vm.raceStarted, "the restart");
 
         Widgets("btnNuevo");
@@ -307,11 +328,7 @@ public class RaceTests : IClassFixture<RaceScreen>
         screen.Cross("01", 15.2);
         RaceScreen.Wait(() => grid.GetVisualTreeDescendants().OfType<BestLapWidget>().SingleOrDefault()?.FindByName<Label>("lblValue").Text == "00:04.700", "the best lap shown");
 
-        PhonePlatform.Run(() =>
-        {
-            MessagingCenter.Send(LapRace(5), "CHANGE_GAMEMODE");
-            return Task.CompletedTask;
-        });
+        screen.ChangeMode(LapRace(5));
         RaceScreen.Wait(() => !screen.Vm.raceStarted, "the restart");
         Widgets("btnDelete", 1);
         Click(Popup<CustomDialogPage>(), "btnOK");

@@ -35,7 +35,7 @@ public class SettingsTests : IClassFixture<OnlineServer>
     }
 
     // Answers the confirmation on top as a finger on OK or Cancel does.
-    static void Answer(string button) => PhonePlatform.Run(() =>
+    internal static void Answer(string button) => PhonePlatform.Run(() =>
     {
         var dialog = (CustomDialogPage)MopupService.Instance.PopupStack.Last();
         dialog.FindByName<Grid>(button).Children.OfType<Button>().Single().SendClicked();
