@@ -76,9 +76,10 @@ public partial class PhantomSecurityTrainingPage : ContentPage
         {
             if (carList.Count() == 0)
             {
-                // With no cars there is nothing to train, so the page shows an error and leaves.
+                // With no cars there is nothing to train, so the page shows an error and leaves once
+                // it is on the stack.
                 Mopups.Services.MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR", false), ResourceManagerHelper.GetTranslation("PhantomTrainingPage_3", false), isMessage: false, isPhantom: true), true);
-                Navigation.PopToRootAsync();
+                NavigatedTo += async (s, e) => await Navigation.PopToRootAsync();
             }
             else
             {
@@ -207,7 +208,8 @@ public partial class PhantomSecurityTrainingPage : ContentPage
         base.OnDisappearing();
 
         // Leaving the page brakes the car and cuts throttle, so it does not keep driving
-        // unattended.
+        // unattended; a test running ends with it.
+        testingMode = false;
         if (!string.IsNullOrEmpty(selectedCar))
         {
             Task.Run(async () =>
@@ -260,13 +262,13 @@ public partial class PhantomSecurityTrainingPage : ContentPage
                                 await BluetoothManager.Write(selectedCar, "SILE", "");
                             }
                         });
-                        // The timer keeps running until the pit entry is seen, so later laps can
-                        // repeat the lane change.
+                        // The timer keeps running until the pit entry is seen or the test ends, so
+                        // later laps can repeat the lane change.
                         if (testBoxEntry)
                             return false;
                     }
                 }
-                return true;
+                return testingMode;
             });
         }
     }

@@ -53,11 +53,11 @@ public partial class PhantomTrainingPage : ContentPage
         var carsList = new CarController().GetSyncList().Result;
         if (carsList != null)
         {
-            // With no cars, show an error and return to the root page.
+            // With no cars, show an error and return to the root page once this page is on the stack.
             if (carsList.Count() == 0)
             {
                 MopupService.Instance.PushAsync(new CustomDialogPage(ResourceManagerHelper.GetTranslation("General_ERROR"), ResourceManagerHelper.GetTranslation("PhantomTrainingPage_3"), false, true));
-                Navigation.PopToRootAsync();
+                NavigatedTo += async (s, e) => await Navigation.PopToRootAsync();
             }
             else
                 txtDescription.Text = ResourceManagerHelper.GetTranslation("PhantomTrainingPage_4");
