@@ -369,7 +369,7 @@ namespace Evvilio.ViewModels
                 case "2":
                     if (ConnectedControl())
                     {
-
+                        pushedMenu = false;
                     }
                     break;
                 case "3":
