@@ -32,7 +32,7 @@ namespace Evvilio.Views
             FlyoutLayoutBehavior = FlyoutLayoutBehavior.Popover;
             _masterPage = this.FindByName<MasterPageMaster>("masterPage");
             _masterPage.ListView.ItemSelected += ListView_ItemSelected;
-            Detail = racePage;
+            Detail = racePage = new RaceManagerPage();
             BluetoothManager.OnConnected += OnConnectedEvent;
             BluetoothManager.OnPare += OnPareEventHandler;
             preparing = new CustomDialogPage(ResourceManagerHelper.GetTranslation("MasterPage_1", false), ResourceManagerHelper.GetTranslation("MasterPage_2", false), false, false);
