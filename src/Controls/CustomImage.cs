@@ -65,10 +65,15 @@ namespace Evvilio.Controls
             return this.OnMeasure(this.Width, double.PositiveInfinity).Request.Height;
         }
 
+        /// <summary>
+        /// The size that AutoSize requested comes back as the next allocation; sizing again then would
+        /// start another layout pass, so it runs only for a size it did not request itself.
+        /// </summary>
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);
-            AutoSize();
+            if (width != WidthRequest || height != HeightRequest)
+                AutoSize();
         }
     }
 }
