@@ -678,7 +678,7 @@ namespace Evvilio.ViewModels
                     var passwordDecrypt = CryptoProvider.Base64Decode(pwdhass);
 
                     var username = passwordDecrypt.Split(new string[] { ";" }, StringSplitOptions.None)[0];
-                    var password = passwordDecrypt.Split(new string[] { ";" }, StringSplitOptions.None)[1];
+                    var password = passwordDecrypt.Split(new string[] { ";" }, 2, StringSplitOptions.None)[1];
 
                     var serviceConnect = new Evvilio.Services.ServiceConnect<List<Evvilio.Models.User>>();
                     var response = await serviceConnect.POST_URL_ENCODED("Token", string.Format("grant_type=password&username={0}&password={1}", Uri.EscapeDataString(username), Uri.EscapeDataString(password)), false);

@@ -61,6 +61,25 @@ public class OnlineFriendsTests : IClassFixture<OnlineServer>, IDisposable
         Assert.Equal("dora;secret1", CryptoProvider.Base64Decode(await Microsoft.Maui.Storage.SecureStorage.Default.GetAsync(nameof(UserDB.pwdhass))));
     }
 
+    // The next start signs the stored account in again (the main menu's CheckLogin), whole passwords with a ';' too.
+    [Fact]
+    public async Task TheNextStart_SignsTheStoredAccountIn_SemicolonInThePassword()
+    {
+        await OnlineTests.NewAccount(server, "semi", "semi@example.org", "se;cret1");
+        var login = (LoginViewModel)OnMain(() => new LoginPage()).BindingContext;
+        ((UserLogin)login.Data).UserName = "semi";
+        ((UserLogin)login.Data).Password = "se;cret1";
+        Execute(login.LoginCommand);
+        RaceScreen.Wait(() => SessionData.IsOnline, "the sign-in");
+        SessionData.CloseSession();
+
+        // Not the whole menu: a MainPage built here stays hooked to the app's static events for the later tests.
+        var menu = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(MainPageViewModel));
+        var checkLogin = typeof(MainPageViewModel).GetMethod("CheckLogin", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        Assert.True(PhonePlatform.Run(() => (Task<bool>)checkLogin.Invoke(menu, null)));
+        Assert.Equal("semi", SessionData.Logged_User.UserName);
+    }
+
     [Fact]
     public async Task ForgottenPassword_ThroughItsPage_CodeTypedInSmallLetters()
     {
