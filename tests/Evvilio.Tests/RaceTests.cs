@@ -219,8 +219,7 @@ public class RaceTests : IClassFixture<RaceScreen>
             return Task.CompletedTask;
         });
         Restart();
-        RaceScreen.Wait(() => AppPages.Dialog() != null, "the end-race question");
-        SettingsTests.Answer("btnCancel");
+        Click(Popup<CustomDialogPage>(), "btnCancel");
         PhonePlatform.Settle(TimeSpan.FromSeconds(2));
         Assert.True(screen.Vm.raceStarted);
         Assert.Equal(1, screen.Driver("01").Laps);
@@ -228,8 +227,7 @@ public class RaceTests : IClassFixture<RaceScreen>
         Assert.Equal(2, screen.Driver("01").Laps);
 
         Restart();
-        RaceScreen.Wait(() => AppPages.Dialog() != null, "the end-race question");
-        SettingsTests.Answer("btnOK");
+        Click(Popup<CustomDialogPage>(), "btnOK");
         RaceScreen.Wait(() => !screen.Vm.raceStarted && screen.Driver("01").Laps == 0, "the restart");
 
         Assert.All(screen.Vm.race.Drivers, d => Assert.Equal(0, d.BestLap));
