@@ -10,8 +10,8 @@ namespace Evvilio.Host;
 
 // What a phone's platform gives the app before it starts: the main thread (its dispatcher, its
 // SynchronizationContext and MainThread's hook, one loop for posted work and timers), the Essentials
-// services that throw or answer nothing on plain net10.0 (display, device, secure storage), the push service and the named font
-// sizes that the app asks DependencyService for, and the snackbar drawn (printed). The host and the tests install it the same way.
+// services that throw or answer nothing on plain net10.0 (display, device, secure storage), the push service and the
+// named font sizes that the app asks DependencyService for, and the snackbar drawn (printed). The host and the tests install it the same way.
 public static partial class PhonePlatform
 {
     static readonly object gate = new();

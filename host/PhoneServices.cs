@@ -9,9 +9,10 @@ namespace Evvilio.Host;
 
 // What the phone's platform gives the Essentials calls of the app: the app-data folder, the network, the display
 // (a phone held landscape), the device (this machine's OS version), the preferences and app version (under
-// VersionTracking), the secure storage (the phone's keystore: a file of the data folder here, kept across starts), speech, the browser, the camera and gallery, the push topics and the named font sizes
-// (FontSize="Small" ...). Speech, the browser and the topics are printed where a phone would speak, open or
-// subscribe; the camera and the gallery give a plain grey picture.
+// VersionTracking), the secure storage (the phone's keystore: a file of the data folder here, kept across starts),
+// speech, the browser, the camera and gallery, the push topics and the named font sizes (FontSize="Small" ...).
+// Speech, the browser and the topics are printed where a phone would speak, open or subscribe; the camera and the
+// gallery give a plain grey picture.
 sealed class PhoneServices : IFileSystem, IConnectivity, IPreferences, ISecureStorage, IAppInfo, ITextToSpeech, IBrowser, IDeviceDisplay, IDeviceInfo,
     IMediaPicker, Evvilio.Services.IFirebaseAnalyticsService, Microsoft.Maui.Controls.Internals.IFontNamedSizeService
 {
