@@ -56,7 +56,23 @@ public sealed class RaceScreen : IAsyncLifetime
         Wait(() => Vm.race.Drivers.Count == 2, "the grid");
     }
 
-    public Task DisposeAsync() => Task.CompletedTask;
+    // A race left running is finished as the Finish button does: this screen still hears the later tests' mode
+    // changes, and would ask each time whether to end it.
+    public Task DisposeAsync()
+    {
+        if (Vm.raceStarted)
+        {
+            PhonePlatform.Run(() =>
+            {
+                Vm.FinishCommand.Execute(null);
+                return Task.CompletedTask;
+            });
+            Wait(() => AppPages.Dialog() != null, "the end-race question");
+            SettingsTests.Answer("btnOK");
+            Wait(() => !Vm.raceStarted, "the finish");
+        }
+        return Task.CompletedTask;
+    }
 
     public static void Wait(Func<bool> done, string what, int seconds = 20)
     {
